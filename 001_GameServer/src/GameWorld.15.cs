@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Numerics;
 using System.Text.Json;
-using Game.PluginApi;
 using Game.Plugins;
 using Game.Shared;
 using Microsoft.Extensions.Logging;

@@ -56,7 +56,7 @@ internal sealed class PanelForm : Form
             if (args[i] == "--plugins") _autoPlugins = args[i + 1];
             // Commands are separated by ';'. Blank pieces are dropped and each is trimmed, so
             // "list; ;heal Bo" sends two commands.
-            if (args[i] == "--cmd") _autoCommands = args[i + 1].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            if (args[i] == "--cmd") _autoCommands = args[i + 1].Split(';', StringSplitOptions.RemoveEmptyEntries | Compat.TrimEntries);
             if (args[i] == "--seconds" && int.TryParse(args[i + 1], out var s)) _seconds = s;
             if (args[i] == "--cmdat" && int.TryParse(args[i + 1], out var c)) _commandsAt = c;
         }
@@ -457,7 +457,6 @@ internal sealed class PanelForm : Form
             RedirectStandardError = true,
             StandardOutputEncoding = new UTF8Encoding(false),
             StandardErrorEncoding = new UTF8Encoding(false),
-            StandardInputEncoding = new UTF8Encoding(false),
         };
         info.Environment["SURVIVAL_PANEL"] = "1";
         var p = new Process { StartInfo = info, EnableRaisingEvents = true };
@@ -531,8 +530,10 @@ internal sealed class PanelForm : Form
         if (echo) Print("> " + (line.StartsWith("console-login", StringComparison.OrdinalIgnoreCase) ? "console-login ..." : line), Look.Ember);
         try
         {
-            _proc!.StandardInput.WriteLine(line);
-            _proc.StandardInput.Flush();
+            // Written as UTF-8 bytes: .NET Framework has no StandardInputEncoding, and Mono's default can't carry "£" or "é".
+            var bytes = new UTF8Encoding(false).GetBytes(line + Environment.NewLine);
+            _proc!.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
+            _proc.StandardInput.BaseStream.Flush();
         }
         catch (Exception e) when (e is IOException or InvalidOperationException)
         {

@@ -248,10 +248,11 @@ sealed class SetupDialog : Form
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                // No byte-order mark: the server reads its answers by line.
-                StandardInputEncoding = new UTF8Encoding(false),
             })!;
-            p.StandardInput.Write(sb.ToString());
+            // No byte-order mark: the server reads its answers by line.
+            var input = new StreamWriter(p.StandardInput.BaseStream, new UTF8Encoding(false));
+            input.Write(sb.ToString());
+            input.Flush();
             // Closing input marks the end of the answers, so setup does not wait for more.
             p.StandardInput.Close();
             // All output is read before waiting on the process, so a full output pipe cannot stall
@@ -268,7 +269,7 @@ sealed class SetupDialog : Form
             if (p.ExitCode != 0)
             {
                 // The last non-empty output line is taken as the reason for the failure.
-                var line = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                var line = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | Compat.TrimEntries);
                 var why = line.Length > 0 ? line[^1] : "Setup failed.";
                 _error.Text = why.Replace(" Nothing was saved.", "");
                 return;
