@@ -246,10 +246,10 @@ public sealed partial class GameWorld
 	/// <summary>Adds one brew, or replaces the one with its id.</summary>
 	private void AddBrew(BrewDef d)
 	{
-		string item = Low(d.Item);
+		string item = NormalizeKey(d.Item);
 		// With no id, the brew takes its output item's id.
-		string id = Low(d.Id).Length > 0 ? Low(d.Id) : item;
-		string baseItem = Low(d.Base);
+		string id = NormalizeKey(d.Id).Length > 0 ? NormalizeKey(d.Id) : item;
+		string baseItem = NormalizeKey(d.Base);
 		if (!ItemIdRule().IsMatch(id)) throw new ArgumentException("\"" + d.Id + "\" is not a brew id: use 2 to 32 of a-z, 0-9 and _.");
 		if (Item(item) == null) throw new ArgumentException($"Brew {id} makes \"{d.Item}\", and there is no such item. Register the item first.");
 		if (Item(baseItem) == null) throw new ArgumentException($"Brew {id} starts from \"{d.Base}\", and there is no such item.");
@@ -258,10 +258,10 @@ public sealed partial class GameWorld
 		var parts = new Dictionary<string, int>();
 		foreach (var (p, s) in d.Parts)
 		{
-			if (Item(Low(p)) == null) throw new ArgumentException($"Brew {id} lists \"{p}\", and there is no such item.");
+			if (Item(NormalizeKey(p)) == null) throw new ArgumentException($"Brew {id} lists \"{p}\", and there is no such item.");
 			// Names are lowercased, so two that differ only in case collapse and the later count
 			// wins. Counts are held to 1..100.
-			parts[Low(p)] = Math.Clamp(s, 1, 100);
+			parts[NormalizeKey(p)] = Math.Clamp(s, 1, 100);
 		}
 		var info = new BrewInfo
 		{
@@ -358,7 +358,7 @@ public sealed partial class GameWorld
 	/// <summary>Who is on, for the control panel: name, id, role, mode,
 	/// health, hunger, coins, where, and whether in a fight.</summary>
 	public List<PanelPlayer> PanelPlayers() => _players.Values.OrderBy(p => p.Conn.Name, StringComparer.OrdinalIgnoreCase).Select(p =>
-		new PanelPlayer(p.Conn.Name, p.Conn.UserId, _roles.Display(p.Conn.Roles).Word, new List<string>(p.Conn.Roles ?? new()), ModeName(p.Mode),
+		new PanelPlayer(p.Conn.Name, p.Conn.UserId, _roles.Display(p.Conn.Roles).Tag, new List<string>(p.Conn.Roles ?? new()), ModeName(p.Mode),
 			(int)MathF.Ceiling(p.Health), (int)MathF.Ceiling(p.Hunger), p.Coins,
 			(int)p.Pos.X, (int)p.Pos.Y, (int)p.Pos.Z, InCombat(p))).ToList();
 
@@ -420,7 +420,7 @@ public sealed partial class GameWorld
 	/// A null title sends a bare "side" message. A blank title becomes one space, and at most 12
 	/// lines of 48 go out.
 	/// </summary>
-	private static NetMsg SideMsg(string? title, string[]? lines) => title == null ? new NetMsg { T = "side" } : new()
+	private static NetMsg SideMsg(string? title = null, string[]? lines = null) => title == null ? new NetMsg { T = "side" } : new()
 	{ T = "side", Name = string.IsNullOrEmpty(Clip(title, 32)) ? " " : Clip(title, 32),
 		Lines = (lines ?? Array.Empty<string>()).Take(12).Select(l => Clip(l, 48)).ToList() };
 
@@ -439,7 +439,7 @@ public sealed partial class GameWorld
 	/// <summary>
 	/// The handle is made once and kept on the structure, so plugins always get the same object.
 	/// </summary>
-	private IStructure Handle(Structure s) => s.Handle ??= new StructureHandle(this, s);
+	private IStructure Handle(Structure s) => (IStructure)(s.Handle ??= new StructureHandle(this, s));
 
 	private bool Breaking(Structure s, Player? by, string cause)
 	{

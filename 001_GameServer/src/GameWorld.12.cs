@@ -137,6 +137,7 @@ public sealed partial class GameWorld
     void HoloCommand(Player? p, string[] parts, Action<string> say)
     {
         string sl = p == null ? "" : "/";    // what comes before a command someone would type into the world
+        var a = new CommandArgs { parts = parts, say = say, sl = sl };
 
         switch (parts.Length >= 2 ? parts[1].ToLowerInvariant() : "")
         {
@@ -171,7 +172,7 @@ public sealed partial class GameWorld
 
                     var holo = new Holo(this, _nextHolo++) { Pos = at, Name = parts[2] };
                     _holos[holo.Id] = holo;
-                    holo.Lines = new[] { LineFrom(parts, from) };
+                    holo.Lines = new[] { JoinFrom(from, ref a) };
                     SaveDisplays();
                     say($"Made hologram {holo.Name} at X {at.X:0.#} Y {at.Y:0.#} Z {at.Z:0.#}. Add lines with {sl}holo addline {holo.Name} <text>.");
                     break;
@@ -179,12 +180,12 @@ public sealed partial class GameWorld
 
             case "addline":
                 {
-                    var holo = HoloNamed(parts, say);
+                    var holo = PickHolo(ref a);
                     if (holo == null) break;
                     if (parts.Length < 4) { say("Usage: " + sl + "holo addline <name> <text>"); break; }
                     // Twelve lines is the most a hologram holds.
                     if (holo.Text.Count >= 12) { say("A hologram holds 12 lines."); break; }
-                    holo.Lines = holo.Text.Append(LineFrom(parts, 3)).ToList();
+                    holo.Lines = holo.Text.Append(JoinFrom(3, ref a)).ToList();
                     SaveDisplays();
                     say($"{holo.Name} now has {holo.Text.Count} lines.");
                     break;
@@ -192,7 +193,7 @@ public sealed partial class GameWorld
 
             case "setline":
                 {
-                    var holo = HoloNamed(parts, say);
+                    var holo = PickHolo(ref a);
                     if (holo == null) break;
                     // Line numbers are 1-based, from 1 to the current count.
                     if (parts.Length < 5 || !int.TryParse(parts[3], out int i) || i < 1 || i > holo.Text.Count)
@@ -201,7 +202,7 @@ public sealed partial class GameWorld
                         break;
                     }
                     var l = new List<string>(holo.Text);
-                    l[i - 1] = LineFrom(parts, 4);
+                    l[i - 1] = JoinFrom(4, ref a);
                     holo.Lines = l;
                     SaveDisplays();
                     say($"Changed line {i} of {holo.Name}.");
@@ -210,7 +211,7 @@ public sealed partial class GameWorld
 
             case "delline" or "removeline":
                 {
-                    var holo = HoloNamed(parts, say);
+                    var holo = PickHolo(ref a);
                     if (holo == null) break;
                     if (parts.Length < 4 || !int.TryParse(parts[3], out int i) || i < 1 || i > holo.Text.Count) { say("Usage: " + sl + "holo removeline <name> <line>"); break; }
                     // A hologram always keeps at least one line, and delete removes it entirely.
@@ -225,7 +226,7 @@ public sealed partial class GameWorld
 
             case "move" or "movehere":
                 {
-                    var holo = HoloNamed(parts, say);
+                    var holo = PickHolo(ref a);
                     if (holo == null) break;
                     // Coordinates are tried first even for a player. If they don't parse, a
                     // player's hologram moves to where that player stands.
@@ -242,7 +243,7 @@ public sealed partial class GameWorld
             case "tp":
                 {
                     if (p == null) { say("Only a player can use that."); break; }
-                    var holo = HoloNamed(parts, say);
+                    var holo = PickHolo(ref a);
                     if (holo == null) break;
                     // Two metres down undoes the head-height offset used at create and move, so
                     // the player lands where a creator would have stood.
@@ -253,7 +254,7 @@ public sealed partial class GameWorld
 
             case "kill" or "delete" or "remove":
                 {
-                    var holo = HoloNamed(parts, say);
+                    var holo = PickHolo(ref a);
                     if (holo == null) break;
                     // The name is taken before Remove so the reply can still use it.
                     string name = holo.Name;

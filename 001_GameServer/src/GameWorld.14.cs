@@ -319,7 +319,7 @@ public sealed partial class GameWorld
 
     int UpgradeLevel(Piece piece, int material)
     {
-        if (!_leveling) return 1;
+        if (!Leveling) return 1;
         // Materials above index 1 need their own level, at least 1; the rest need the piece's own
         // level.
         return material > 1 ? Math.Max(1, Materials.All[material].Level) : LevelNeed(Defs.Pieces[(int)piece].Id);

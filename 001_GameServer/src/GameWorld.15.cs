@@ -483,7 +483,7 @@ public sealed partial class GameWorld
         foreach (var s in _hs.Values) s.Work = false;
         // An awake square queues itself and its four neighbours.
         foreach (var s in _hs.Values)
-            if (s.Awake) { zb(s); zb(s.E); zb(s.W); zb(s.S); zb(s.N); }
+            if (s.Awake) { QueueWork(s); QueueWork(s.E); QueueWork(s.W); QueueWork(s.S); QueueWork(s.N); }
         if (_work.Count > 0)
         {
             // Substeps keep each one short enough that the fastest wave, sqrt(Grav*depth) plus the

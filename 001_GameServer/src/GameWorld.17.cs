@@ -478,7 +478,7 @@ public sealed partial class GameWorld
         if (dmg <= 0) return;
         // Slayer is set before Hurt so a death caused by this hit is credited to the mob.
         p.Slayer = m.Name is { Length: > 0 } nm ? Styled.Strip(nm) : AOrAn(m.Type.Name);
-        if (Hurt(p, dmg, "mob", sound: true, at: m.Pos) && !m.Gone)
+        if (Hurt(p, dmg, "mob", armored: true, from: m.Pos) && !m.Gone)
             SetTarget(m, null, "lost");
     }
 
@@ -605,7 +605,7 @@ public sealed partial class GameWorld
     }
 
     /// Returns whether the mob died.
-    private bool HurtMob(Mob m, float dmg, Player? by, string? item)
+    private bool HurtMob(Mob m, float dmg, Player? by = null, string? item = null)
     {
         // Non-finite or non-positive damage is ignored.
         if (m.Gone || !float.IsFinite(dmg) || dmg <= 0) return false;

@@ -86,7 +86,7 @@ public sealed partial class GameWorld
             }
 
         // Union–find, joining ports at the same place (a joint or a pump on a run).
-        int[] parent = new int[total];
+        var sets = new BeltSets { parent = new int[total] }; int[] parent = sets.parent;
         for (int i = 0; i < total; i++) parent[i] = i;
         var endGrid = new Dictionary<(int, int, int), List<int>>();
         for (int i = 0; i < total; i++)
@@ -102,23 +102,23 @@ public sealed partial class GameWorld
             for (int dz = -1; dz <= 1; dz++)
                 if (endGrid.TryGetValue((ix + dx, iy + dy, iz + dz), out List<int>? at3))
                     foreach (int j in at3)
-                        if (Vector3.DistanceSquared(nodes[j].at, p) <= reach2) Union(i, j, ref parent);
+                        if (Vector3.DistanceSquared(nodes[j].at, p) <= reach2) Union(i, j, ref sets);
             // A port is filed only after it has been compared, so each pair is tested once, later
             // against earlier.
             if (!endGrid.TryGetValue((ix, iy, iz), out List<int>? at4)) endGrid[(ix, iy, iz)] = at4 = [];
             at4.Add(i);
         }
         int[] rootOf = new int[total];
-        for (int i = 0; i < total; i++) rootOf[i] = Find(i, ref parent);
+        for (int i = 0; i < total; i++) rootOf[i] = FindRoot(i, ref sets);
 
         // Both ends of a pipe belong to one line.
-        int[] lineOf = new int[total];
+        int[] lineOf = sets.lineOf = new int[total];
         for (int i = 0; i < total; i++) lineOf[i] = i;
         // Pipe ends sit in pairs from heads on: heads+2k is the A end and heads+2k+1 is the B end
         // of the same pipe.
         for (int i = heads; i + 1 < total; i += 2)
         {
-            int a = FindLine(rootOf[i], ref lineOf), b = FindLine(rootOf[i + 1], ref lineOf);
+            int a = FindLine(rootOf[i], ref sets), b = FindLine(rootOf[i + 1], ref sets);
             if (a != b) lineOf[a] = b;
         }
 
@@ -126,7 +126,7 @@ public sealed partial class GameWorld
         Dictionary<int, int> nodeFor = new(); // root port -> node number in its net
         for (int i = 0; i < total; i++)
         {
-            int r = FindLine(rootOf[i], ref lineOf);
+            int r = FindLine(rootOf[i], ref sets);
             if (!byRoot.TryGetValue(r, out WaterNet? net)) { byRoot[r] = net = new WaterNet { Limit = float.MaxValue }; _waterNets.Add(net); }
             // Ports joined at one place share one node number. Numbers run densely from 0 within
             // each net, and Route sizes its arrays by Nodes.

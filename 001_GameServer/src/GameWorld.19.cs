@@ -297,7 +297,7 @@ public sealed partial class GameWorld
                 // With several lines, only the first four are listed.
                 if (w?.Lines is {Count: >1} l) lines.Add(string.Join("   ", l.Take(4).Select(
                     l => $"LINE: {Litres(l.Rate)} OF {Litres(l.Limit)} L/S")));
-                else lines.Add(Pipes(w?.Net));
+                else lines.Add(PipeLine(w?.Net));
                 frac = s.Fill / Holds(s);
                 act = held == "bucket" ? "FILL THE BUCKET"
                     : held == "water_bucket" ? "POUR IT IN"
@@ -306,7 +306,7 @@ public sealed partial class GameWorld
             case Game.Shared.Piece.HAND_PUMP:
                 lines.Add(name + (s.Fill > .5f ? "  HOLDS " + Litres(s.Fill) + " L" : ""));
                 lines.Add(Intake(s, Now) is not null
-                    ? (w?.Net?.Pipes is {Count: >0} ? Pipes(w.Net) : "NO PIPE: IT RUNS OUT AT ITS FOOT")
+                    ? (w?.Net?.Pipes is {Count: >0} ? PipeLine(w.Net) : "NO PIPE: IT RUNS OUT AT ITS FOOT")
                     : "NO WATER WITHIN REACH");
                 act = held == "bucket" ? "FILL THE BUCKET" : "PUMP";
                 break;
@@ -315,7 +315,7 @@ public sealed partial class GameWorld
                 lines.Add(s.Off ? "SWITCHED OFF"
                     : Intake(s, Now) is null ? "NO WATER WITHIN REACH"
                     : w?.Net?.Pipes is not {Count: >0} ? "NO PIPE JOINS IT"
-                    : w.Busy ? (s.Power > 0 ? $"POWER {s.Power}%   {Pipes(w.Net)}" : "NO POWER")
+                    : w.Busy ? (s.Power > 0 ? $"POWER {s.Power}%   {PipeLine(w.Net)}" : "NO POWER")
                     : "NOTHING ASKS FOR WATER");
                 act = s.Off ? "SWITCH IT ON" : "SWITCH IT OFF";
                 break;
@@ -327,14 +327,14 @@ public sealed partial class GameWorld
                     : s.Piece == Game.Shared.Piece.WATER_VALVE && w!.Ask <= 0 ? $"{w.Plots.Count} PLOTS, ALL WET"
                     : s.Flow <= .001f ? "NO WATER REACHES IT"
                     : s.Piece == Game.Shared.Piece.WATER_VALVE ? $"WATERING {w!.Plots.Count} PLOTS"
-                    : Pipes(w?.Net));
+                    : PipeLine(w?.Net));
                 act = s.Off ? "SWITCH IT ON" : "SWITCH IT OFF";
                 break;
             case Game.Shared.Piece.WATER_BARREL:
             case Game.Shared.Piece.WATER_WHEEL:
                 lines.Add(name + (MathF.Abs(s.Flow) > .001f ? "  " + Litres(MathF.Abs(s.Flow)) + " L/S"
                     : w is {Wet: true} ? "  FULL, STANDING" : "  EMPTY"));
-                lines.Add(Pipes(w?.Net));
+                lines.Add(PipeLine(w?.Net));
                 break;
             case Game.Shared.Piece.WATER_PLOT:
                 PlotLines(s, held, lines, out act, out frac);

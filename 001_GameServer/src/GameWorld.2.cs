@@ -316,7 +316,7 @@ public sealed partial class GameWorld
     }
 
     /// <summary>Tell plugins that someone swung, at a player, a mob or nothing.</summary>
-    private void Swung(Player a, ItemInfo? weapon, Player? at, Mob? mob)
+    private void Swung(Player a, ItemInfo? weapon, Player? at = null, Mob? mob = null)
     {
         if (!_plugins.Listens<Plugins.PlayerSwingEvent>()) return;
         Fire(new Plugins.PlayerSwingEvent { Player = Handle(a), Item = weapon?.Id,
@@ -520,6 +520,6 @@ public sealed partial class GameWorld
     [GeneratedRegex("^[A-Za-z0-9_]{3,16}$")]
     private static partial Regex NameRule();
 
-    private static void Reply(Player p, string text) =>
-        p.Conn.Send(new NetMsg { T = "chat", Text = text, A = 1 });
+    private static void Reply(Player p, string text, uint color = 0) =>
+        p.Conn.Send(new NetMsg { T = "chat", Text = text, A = 1, Color = color });
 }

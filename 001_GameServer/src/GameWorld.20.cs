@@ -31,14 +31,15 @@ public sealed partial class GameWorld
             parts.Add(n);
         }
         if (parts.Count == 0) return;
+        var scan = new SupportScan { gone = gone, parts = parts, cells = cells };
 
         // What can be reached from the gone piece, part by part.
         var under = new bool[parts.Count];
         var queue = new Queue<int>();
         // This is a breadth-first walk; the flags make sure each part is queued at most once.
-        foreach (var j in Supports(gone)) if (!under[j]) { under[j] = true; queue.Enqueue(j); }
+        foreach (var j in scan.HeldBy(gone)) if (!under[j]) { under[j] = true; queue.Enqueue(j); }
         while (queue.Count > 0)
-            foreach (var j in Supports(parts[queue.Dequeue()]))
+            foreach (var j in scan.HeldBy(parts[queue.Dequeue()]))
                 if (!under[j]) { under[j] = true; queue.Enqueue(j); }
 
         // What still reaches the ground: a foundation, or a loose base whose lowest box is close to the
@@ -50,7 +51,7 @@ public sealed partial class GameWorld
             bool on = Placing.IsFoundation(n.Piece);
             // The parts all share the gone piece's frame, so inside a frame only a foundation
             // anchors. Only a loose base that no bench holds can also be held by the terrain.
-            if (!on && n.Fid == 0 && !HeldByBench(n))
+            if (!on && n.Fid == 0 && !scan.HeldByGone(n))
             {
                 // The lowest box, measured against the terrain under the piece's centre.
                 Span<Box> boxes = stackalloc Box[8];
@@ -69,7 +70,7 @@ public sealed partial class GameWorld
             queue.Enqueue(i);
         }
         while (queue.Count > 0)
-            foreach (var j in Supports(parts[queue.Dequeue()]))
+            foreach (var j in scan.HeldBy(parts[queue.Dequeue()]))
                 if (!anchored[j]) { anchored[j] = true; queue.Enqueue(j); }
 
         // What goes: what was reached from the gone piece and is no longer anchored. Then what was set into
@@ -222,7 +223,7 @@ public sealed partial class GameWorld
         var s = new Structure { Id = Store.NewId(), Piece = t, Gx = gx, Y2 = y2, Gz = gz, Rot = r, Cx = cx, Cz = cz, Fr = frameFr, OwnerId = owner?.Conn.UserId ?? "", OwnerName = owner?.Conn.Name ?? "Server", Free = true };
         if (Defs.IsContainer(t)) s.Store = [];
         Index(s);
-        _store.Put(new() { Id = s.Id, Piece = (int)t, Gx = gx, Y2 = y2, Gz = gz, Rot = r, Cx = cx, Cz = cz, Fr = frameFr, Owner = s.OwnerId, OwnerName = s.OwnerName, At = DateTime.UtcNow, Free = true });
+        _store.Put(new StructureDoc { Id = s.Id, Piece = (int)t, Gx = gx, Y2 = y2, Gz = gz, Rot = r, Cx = cx, Cz = cz, Fr = frameFr, Owner = s.OwnerId, OwnerName = s.OwnerName, At = DateTime.UtcNow, Free = true });
         SendNear(cx, cz, new() { T = "struct", Struct = s.Info(Now) });
         return Handle(s);
     }

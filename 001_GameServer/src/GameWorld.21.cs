@@ -541,6 +541,13 @@ public sealed partial class GameWorld
                 say("  " + pre + "region flags | list | info [name] | delete <name>");
                 break;
         }
+        // The region named by the i-th word; when there is none, the caller is told why.
+        RegionInfo? RegionArg(int i)
+        {
+            var r = parts.Length > i ? _regions.Get(parts[i]) : null;
+            if (r == null) say(parts.Length > i ? $"There is no region called {parts[i]}. See: {pre}region list" : $"Name the region. See: {pre}region list");
+            return r;
+        }
     }
 
     // ---------- reins ----------

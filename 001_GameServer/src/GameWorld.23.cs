@@ -29,7 +29,7 @@ public sealed partial class GameWorld
                 if (!_roles.All.TryGetValue(name, out var def)) { say("There is no role called " + name + ". See: role list"); break; }
                 say($"{name}: priority {def.Priority}, tag {def.Tag ?? "none"}, colour {def.Color ?? "none"}{(name == _roles.Default ? ", given to new players" : "")}");
                 say(def.Permissions.Count == 0 ? "  no permissions" : "  " + string.Join("  ", def.Permissions));
-                var on = _players.Values.Where(o => o.Conn.Roles.Has(name)).Select(o => o.Conn.Name).ToList();
+                var on = _players.Values.Where(o => o.Conn.Roles?.Contains(name) == true).Select(o => o.Conn.Name).ToList();
                 if (on.Count > 0) say("  online now: " + string.Join(", ", on));
                 break;
             }

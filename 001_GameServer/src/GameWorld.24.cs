@@ -64,6 +64,7 @@ public sealed partial class GameWorld
     var F = stone ? Piece.stonefloor : Piece.floor;
     var W = stone ? Piece.stonewall : Piece.wall;
     var LW = stone ? Piece.lowstone : Piece.low;
+    var kit = new RuinKit { wall = W, low = LW };
     var Bm = stone ? Piece.stonebeam : Piece.beam;
     var Rf = stone ? Piece.stoneroof : Piece.roof;
     var Ba = stone ? Piece.brace : Piece.brace2;
@@ -113,11 +114,11 @@ public sealed partial class GameWorld
           if (rng.Next() > 0.15 || (c == 1 && row == 1)) plan.Add(F, c, row, 0, 0, false);
       for (var c = 0; c < 3; c++)
       {
-        var a = c == 1 ? (stone ? Piece.stoneblock : Piece.block) : RubbleP(ref rng, W, LW);
-        var b = RubbleP(ref rng, W, LW);
-        var d = RubbleP(ref rng, W, LW);
-        var e2 = RubbleP(ref rng, W, LW);
-        // A negative RubbleP result means no piece in that spot.
+        var a = c == 1 ? (stone ? Piece.stoneblock : Piece.block) : RuinPiece(ref rng, ref kit);
+        var b = RuinPiece(ref rng, ref kit);
+        var d = RuinPiece(ref rng, ref kit);
+        var e2 = RuinPiece(ref rng, ref kit);
+        // A negative RuinPiece result means no piece in that spot.
         if (a >= 0) plan.Add(a, c, 0, 0, 0, false);
         if (b >= 0) plan.Add(b, c, 2, 0, 2, false);
         if (d >= 0) plan.Add(d, 0, c, 0, 3, false);
@@ -270,6 +271,7 @@ public sealed partial class GameWorld
     // An odd turn swaps width and depth.
     var reachX = (turn & 1) == 0 ? plan.W : plan.D;
     var reachZ = (turn & 1) == 0 ? plan.D : plan.W;
+    var pt = new PlotTurn { plan = plan, turn = turn };
     var hx = (int)MathF.Floor(x / 2f);
     var hz = (int)MathF.Floor(z / 2f);
     var lo = float.MaxValue; var hi = float.MinValue;
@@ -305,8 +307,8 @@ public sealed partial class GameWorld
       // how 1 or 3 places across cells, and how 2 or more follows the ground at the piece centre.
       bool offsided = how == 1 || how == 3, reach = how >= 2;
       int lx, lz;
-      if (!offsided) (lx, lz) = Along(ax, az, turn, reachX, reachZ);
-      else (lx, lz) = Across(ax, az, turn, reachX, reachZ);
+      if (!offsided) (lx, lz) = TurnCell(ax, az, ref pt);
+      else (lx, lz) = TurnCorner(ax, az, ref pt);
       var gx = hx + lx; var gz = hz + lz;
       var r = (rot + turn) & 3;
       var def = Defs.Pieces[(int)piece];
@@ -331,7 +333,7 @@ public sealed partial class GameWorld
       for (int row = kind == "cabin" ? 1 : 0; row <= plan.D; row++)
         for (int col = 0; col <= plan.W; col++)
         {
-          var (lx, lz) = Across(col, row, turn, reachX, reachZ);
+          var (lx, lz) = TurnCorner(col, row, ref pt);
           // Supports only go where the ground lies more than 0.7 below the floor. ty - 5 puts the
           // support five half-steps (2.5 units) lower.
           if (Gen.HeightAt((hx + lx) * 2f, (hz + lz) * 2f) >= ty * 0.5f - 0.7f) continue;
@@ -381,7 +383,7 @@ public sealed partial class GameWorld
     return s;
   }
 
-  private bool Sound(string name, System.Numerics.Vector3? at, float volume, float pitch, float range, Player? only)
+  private bool Sound(string name, System.Numerics.Vector3? at, float volume, float pitch = 1f, float range = 45f, Player? only = null)
   {
     if (!SoundNames.Known(name)) return false;
     if (!float.IsFinite(volume) || !float.IsFinite(pitch) || !float.IsFinite(range)) return false;

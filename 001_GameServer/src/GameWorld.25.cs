@@ -377,7 +377,7 @@ public sealed partial class GameWorld
     {
         // Placing.Boxes writes into this buffer, so a piece must never have more than GridN boxes.
         Span<Box> bs = stackalloc Box[GridN];
-        (Structure, float)? best = null;
+        (Structure With, float Top)? best = null;
         for (int cz = WorldGen.ChunkOf(z - 2.5f); cz <= WorldGen.ChunkOf(z + 2.5f); cz++)
             for (int cx = WorldGen.ChunkOf(x - 2.5f); cx <= WorldGen.ChunkOf(x + 2.5f); cx++)
             {

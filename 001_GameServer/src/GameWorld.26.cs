@@ -30,11 +30,11 @@ public sealed partial class GameWorld
         /// One key in the map, and a refusal from SetBalance comes back as an ArgumentException
         /// carrying its message.
         /// </summary>
-        public void Set(string key, double value) { var err = _w.SetBalance(new() { [key] = value }, "a plugin"); if (err != null) throw new System.ArgumentException(err); }
+        public void Set(string key, double value) { var err = _w.SetBalance(new Dictionary<string, double?> { [key] = value }, "a plugin"); if (err != null) throw new System.ArgumentException(err); }
         /// <summary>
         /// A null value in the map is how a number is put back to the game's own.
         /// </summary>
-        public void Reset(string key) { var err = _w.SetBalance(new() { [key] = null }, "a plugin"); if (err != null) throw new System.ArgumentException(err); }
+        public void Reset(string key) { var err = _w.SetBalance(new Dictionary<string, double?> { [key] = null }, "a plugin"); if (err != null) throw new System.ArgumentException(err); }
     }
     private void FireTick(double now)
     {
@@ -96,7 +96,7 @@ public sealed partial class GameWorld
     /// <summary>Where a strike lands: the highest thing in reach under open
     /// sky. A region may stop it, and a plugin may cancel it or change where
     /// it lands, how hard it hurts and how wide it reaches.</summary>
-    private (Vector3 where, string what)? Lightning(float x, float z, bool hurts, string cause)
+    private (Vector3 Pos, string Who)? Lightning(float x, float z, bool hurts, string cause)
     {
         float gy = Gen.HeightAt(x, z); // possibly revised below
         // The strike starts on the ground, or on the sea surface where the ground lies below it.
@@ -209,7 +209,7 @@ public sealed partial class GameWorld
                 if (_regions.Off(b.X, b.Z, "lightning") != null) continue;
                 // Damage falls from full at the centre to half at the edge. With hurt 20, blast 4
                 // and d 2 that is 20 × (1 − 0.25) = 15.
-                Hurt(pl, hurt * (1 - 0.5f * d / blast), "lightning", null, null, center: hit);
+                Hurt(pl, hurt * (1 - 0.5f * d / blast), "lightning", null, null, from: hit);
             }
             foreach (var m in _mobs.Values.ToList())
             {
@@ -237,14 +237,14 @@ public sealed partial class GameWorld
     static readonly CatchDef[] BuiltinCatches = { new("fish", 60), new("big_fish", 22, 3), new("wood", 6), new("hide", 3), new("cinder", 3, 1.5f), new("pearl", 2, 2), new("emberglass", 1, 4) };
     /// <summary>The HUD features a plugin may switch, each with the key
     /// the viewer knows it by.</summary>
-    public static readonly (string key, string pos)[] HudFeatures =
+    public static readonly (string Short, string Full)[] HudFeatures =
     {
         ("minimap", "minimap"), ("minimap-players", "minimap-players"),
         ("coordinates", "show-coordinates"), ("compass", "compass"), ("nametags", "name-tags"),
         ("thirdperson", "third-person"), ("cosmetics", "cosmetics"), ("pictures", "picture-frames"),
     };
     static readonly string[] ShapeWords = { "raise", "lower", "level", "smooth", "restore" };
-    static readonly (string form, string means)[] MarketHelp =
+    static readonly (string Command, string means)[] MarketHelp =
     {
         ("/market search <words>", "Look for plugins on the market"), ("/market info <id>", "What one plugin is, who made it and what it costs"),
         ("/market install <id> [--reload]", "Download a plugin into the plugins folder"), ("/market update [<id>|all] [--reload]", "Bring installed plugins up to the newest version"),

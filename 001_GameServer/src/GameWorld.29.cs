@@ -70,7 +70,7 @@ public sealed partial class GameWorld
         private readonly Dictionary<Type, List<(int Priority, string Plugin, Delegate Action)>> _handlers = [];
         private readonly List<PluginTimer> _timers = [];
         public readonly Dictionary<string, PluginCommand> Commands = new(StringComparer.OrdinalIgnoreCase);
-        public readonly List<(Plugin Plugin, PluginAttribute Info)> Loaded = [];
+        public readonly List<(Plugin Plugin, PluginAttribute Attr)> Loaded = [];
         private readonly Dictionary<string, string> _files = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, System.Reflection.Assembly> _assemblies = new(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<string> _failed = new(StringComparer.OrdinalIgnoreCase);
@@ -143,7 +143,7 @@ public sealed partial class GameWorld
                     PluginAttribute info = type.GetCustomAttribute<PluginAttribute>() ?? new PluginAttribute(type.Name, "1.0");
                     // Plugin names are unique regardless of case. The first one loaded keeps the
                     // name.
-                    if (Loaded.Any(l => l.Info.Name.Equals(info.Name, StringComparison.OrdinalIgnoreCase))) { _w._log.LogWarning("A plugin called {Name} is already loaded; skipped the one in {File}", info.Name, file); continue; }
+                    if (Loaded.Any(l => l.Attr.Name.Equals(info.Name, StringComparison.OrdinalIgnoreCase))) { _w._log.LogWarning("A plugin called {Name} is already loaded; skipped the one in {File}", info.Name, file); continue; }
                     Plugin plugin = (Plugin)Activator.CreateInstance(type)!;
                     plugin.Name = info.Name;
                     plugin.DataFolder = Path.Combine(_dir, info.Name);
@@ -235,6 +235,8 @@ public sealed partial class GameWorld
         private sealed partial class Scope(PluginHost h, string plugin) : IServer
         {
             private GameWorld W => h._w;
+            private PluginHost _h => h;
+            private string _plugin => plugin;
             public string Version => "0.5.0";
             /// <summary>
             /// Each call returns a new snapshot list.

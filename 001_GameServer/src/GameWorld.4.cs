@@ -166,7 +166,7 @@ public sealed partial class GameWorld {
             if (file == null) { say(NoSuchPlayer(parts[1])); break; }
             var state = file.State;
             // A record without roles shows the initial roles.
-            say($"{file.Name} ({RoleNames(file.Roles ?? _roles.Initial(false))})  offline, last seen {file.LastSeen:yyyy-MM-dd HH:mm} UTC"
+            say($"{file.Name} ({RoleList(file.Roles ?? _roles.Initial(false))})  offline, last seen {file.LastSeen:yyyy-MM-dd HH:mm} UTC"
                 + (state != null ? $"  at X {state.X:0} Y {state.Y:0} Z {state.Z:0}  coins {state.Coins}" : "")
                 + (file.Banned ? "  BANNED" + (string.IsNullOrWhiteSpace(file.BanReason) ? "" : ": " + file.BanReason) : ""));
             break;
@@ -566,5 +566,17 @@ public sealed partial class GameWorld {
         // The console also gets the text back, because the broadcast only reaches players.
         case "say": if (parts.Length < 2) { say(Usage(cmd, isConsole)); break; } Broadcast(new Msg { T = "chat", Name = "SERVER", Text = TextFrom(1), A = 3 }); if (isConsole) say($"[SERVER] {TextFrom(1)}"); break;
         }
+        // The caller's permission; the console may do everything.
+        bool Allowed(string node) => isConsole || Can(p!, node);
+        // The words from the i-th on, as one text.
+        string TextFrom(int i) => string.Join(' ', parts.Skip(i));
+        // The player online named by the i-th word; when there is none, the caller is told why.
+        Player? PlayerAt(int i) {
+            var t = parts.Length > i ? Find(parts[i]) : null;
+            if (t == null) say(parts.Length > i ? $"Nobody online is called {parts[i]}." : Usage(cmd, isConsole));
+            return t;
+        }
+        // A usage line as the caller types it: the console without the slash.
+        string UsageText(string usage) => isConsole ? usage.TrimStart('/') : usage;
     }
 }

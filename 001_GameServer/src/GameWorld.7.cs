@@ -177,7 +177,7 @@ public sealed partial class GameWorld
     private readonly Dictionary<long, MobGrid> _caveGrids = new();
     private long _gridKey = long.MinValue;
     private readonly PriorityQueue<int, float> _pathOpen = new();
-    private readonly Dictionary<int, (int, float)> _pathSeen = new();
+    private readonly Dictionary<int, (int From, float G)> _pathSeen = new();
     private readonly HashSet<(long, int)> _oreFound = new();
     public string PictureHosts { get; private set; } = "";
     /// <summary>Every pipe and pump, so the water net can be walked without looking at every structure in the world.</summary>
@@ -236,7 +236,7 @@ public sealed partial class GameWorld
     private double _nextStrike = -1;
     private readonly Dictionary<string, double> _soak = new();
     private List<long> _wetShut = new();
-    private readonly Dictionary<(int, int), (bool, double)> _skyCache = new();
+    private readonly Dictionary<(int, int), (bool Open, double At)> _skyCache = new();
 
     /// <summary>
     /// Nothing is read from the store here; Load fills the world.

@@ -394,7 +394,7 @@ public sealed partial class GameWorld
         if (sty != 0 && !creative)
         {   // a styled door needs the level and the extra materials
             string way = Doors.Name(kind, 0, sty).ToLowerInvariant();
-            if (_leveling && Doors.Level(sty) > p.Level) { Toast(p, $"A {way} opens at level {Doors.Level(sty)}."); return; }
+            if (Leveling && Doors.Level(sty) > p.Level) { Toast(p, $"A {way} opens at level {Doors.Level(sty)}."); return; }
             if (price is (var piece, var over) && p.Get(piece) < over) { Toast(p, $"A {way} takes {over} {ItemWord(piece)} on top of the door."); return; }
         }
         // Nothing is spent until every check and the plugin have passed.
@@ -476,7 +476,7 @@ public sealed partial class GameWorld
             if (who is PlayerHandle h && h.Online) h.P.Conn.Send(line);
     }
 
-    private void SendStats(Player p, bool cold)
+    private void SendStats(Player p, bool cold = false)
     {
         p.Conn.Send(new NetMsg
         {

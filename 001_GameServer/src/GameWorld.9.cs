@@ -179,7 +179,7 @@ public sealed partial class GameWorld {
         var now_ = Doors.Name(s.Piece, s.Mat, style);
         // This is checked after the plugin event, so the level gate applies to whatever style the
         // plugin picked.
-        if (p.Mode != 1 && _leveling && Doors.Level(style) > p.Level) {
+        if (p.Mode != 1 && Leveling && Doors.Level(style) > p.Level) {
             Toast(p, $"A {now_.ToLowerInvariant()} opens at level {Doors.Level(style)}."); return;
         }
         // Every cost is checked before any is taken, so a player short of one item is charged
@@ -251,7 +251,7 @@ public sealed partial class GameWorld {
     });
 
     /// <summary>Something a player did counts towards their tasks and their levels.</summary>
-    void Progress(Player p, string id, int amount) {
+    void Progress(Player p, string id, int amount = 1) {
         // Tallies count even in creative mode, because they run before the check below.
         if (amount > 0) Tally(p, t => {
             if (id is "wood" or "stone" or "berries") t.Gathered += amount;

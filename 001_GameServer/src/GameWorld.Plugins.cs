@@ -37,17 +37,17 @@ public sealed partial class GameWorld
                 break;
             case "raid":
                 e.Button = ClickButton.Left; e.Action = "raid"; e.Target = "structure";
-                s = StructById(m.Id);
+                s = LiveStructure(m.Id);
                 break;
             case "remove":
                 // When Holding answers true, the action goes ahead without asking the plugins.
                 if (Holding(p, m.Id, false)) return true;
                 e.Button = ClickButton.Left; e.Action = "remove"; e.Target = "structure";
-                s = StructById(m.Id);
+                s = LiveStructure(m.Id);
                 break;
             case "repair":
                 e.Button = ClickButton.Left; e.Action = "repair"; e.Target = "structure";
-                s = StructById(m.Id);
+                s = LiveStructure(m.Id);
                 break;
             case "place":
                 e.Button = ClickButton.Right; e.Action = "place"; e.Target = "ground";
@@ -75,24 +75,24 @@ public sealed partial class GameWorld
                 break;
             case "open":
                 e.Button = ClickButton.Right; e.Action = "open"; e.Target = "structure";
-                s = StructById(m.Id);
+                s = LiveStructure(m.Id);
                 break;
             case "toggle":
                 e.Button = ClickButton.Right; e.Action = "toggle"; e.Target = "structure";
-                s = StructById(m.Id);
+                s = LiveStructure(m.Id);
                 break;
             case "interact":
                 e.Button = ClickButton.Right; e.Action = "interact"; e.Target = "structure";
-                s = StructById(m.Id);
+                s = LiveStructure(m.Id);
                 break;
             case "lift":
                 if (Holding(p, m.Id, true)) return true;
                 e.Button = ClickButton.Right; e.Action = "takeback"; e.Target = "structure";
-                s = StructById(m.Id);
+                s = LiveStructure(m.Id);
                 break;
             case "upgrade":
                 e.Button = ClickButton.Right; e.Action = "upgrade"; e.Target = "structure";
-                s = StructById(m.Id);
+                s = LiveStructure(m.Id);
                 break;
             case "water":
                 // Only 1 (fill), 2 (pour) and 3 (interact with a structure) are put to the
@@ -100,7 +100,7 @@ public sealed partial class GameWorld
                 if (m.A is < 1 or > 3) return true;
                 e.Button = ClickButton.Right;
                 e.Action = m.A == 1 ? "fill" : m.A == 2 ? "pour" : "interact";
-                if (m.A == 3) { e.Target = "structure"; s = StructById(m.Id); }
+                if (m.A == 3) { e.Target = "structure"; s = LiveStructure(m.Id); }
                 else e.Target = "ground";
                 break;
             case "mobuse":
@@ -148,7 +148,7 @@ public sealed partial class GameWorld
     /// <summary>Every loaded plugin's assembly name, name, version, author and description, in load order.</summary>
     public List<(string Assembly, string Name, string Version, string Author, string Description)> PluginAssemblies() =>
         _plugins.Loaded.Select(l => (l.Plugin.GetType().Assembly.GetName().Name ?? "",
-            l.Attribute.Name, l.Attribute.Version, l.Attribute.Author, l.Attribute.Description)).ToList();
+            l.Attr.Name, l.Attr.Version, l.Attr.Author, l.Attr.Description)).ToList();
 
     // ┄┄ the plugin market ┄┄
     //
@@ -527,7 +527,7 @@ public sealed partial class GameWorld
         return m;
     }
     /// <summary>Takes a mob out of the world: the plugins are told (unless <paramref name="cause"/> is <c>null</c>), its riders are unseated, and the players who saw it are told, with <paramref name="how"/> saying what happened to it.</summary>
-    private void RemoveMob(Mob m, int how, string? cause)
+    private void RemoveMob(Mob m, int how, string? cause = null)
     {
         if (m.Gone) return;
         if (cause != null && _plugins.Listens<MobDespawnEvent>())

@@ -1,5 +1,6 @@
 using Game.Plugins;
 using Game.Shared;
+using RegionInfo = Game.Shared.RegionInfo;
 using System.Globalization;
 using System.Numerics;
 
@@ -326,7 +327,7 @@ public sealed partial class GameWorld
                 float scale = Blasts.Falloff(d, radius);
                 // The igniter, and everyone near a blast that was not thrown, are hurt whatever
                 // the PvP rules are.
-                if (p == by || !thrown) { Hurt(p, damage * scale, "explosion", null, item, blast: true, at: at); continue; }
+                if (p == by || !thrown) { Hurt(p, damage * scale, "explosion", null, item, armored: true, from: at); continue; }
                 if (!pvp || _regions.Off(p.Pos.X, p.Pos.Z, "pvp") != null) continue;
                 if (by != null && by.Mode == 1) continue;   // a thrower in mode 1 hurts nobody else
                 float keep = damage * scale;
@@ -336,7 +337,7 @@ public sealed partial class GameWorld
                     if (!Ask(by, hit)) continue;
                     keep = hit.Damage;
                 }
-                Hurt(p, keep, "explosion", by, item, blast: true, at: at);
+                Hurt(p, keep, "explosion", by, item, armored: true, from: at);
             }
             foreach (Mob m in _mobs.Values.ToList())
             {

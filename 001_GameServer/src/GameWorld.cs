@@ -285,12 +285,12 @@ public sealed partial class GameWorld
     if (parts.Length == 2)
     {
         BalanceEntry one = Balance.Find(key);
-        if (one != null) { say(Line(one)); return; }
+        if (one != null) { say(BalanceLine(one)); return; }
         var rows = Balance.All.Where(e => e.Group == key).ToList();
         // Falls back to a substring match on names when no group has that exact name.
         if (rows.Count == 0) rows = Balance.All.Where(e => e.Key.Contains(key, StringComparison.Ordinal)).ToList();
         if (rows.Count == 0) { say($"There is no number or group called {key}. tune alone lists the groups."); return; }
-        foreach (BalanceEntry e in rows.Take(40)) say(Line(e));
+        foreach (BalanceEntry e in rows.Take(40)) say(BalanceLine(e));
         if (rows.Count > 40) say($"... and {rows.Count - 40} more: narrow it down, or read balance.yml.");
         return;
     }
@@ -306,7 +306,7 @@ public sealed partial class GameWorld
     else { say($"{parts[2]} is not a number. Write a number, or reset."); return; }
     string error = SetBalance(new Dictionary<string, double?> { [e2.Key] = value }, by);
     if (error != null) say(error);
-    else say(Line(e2));
+    else say(BalanceLine(e2));
 }
     private void BedIndex(Structure s, bool add)
     {

@@ -353,7 +353,7 @@ public static partial class Market
     }
 
     // The plugin's file off the market, with the version, checksum and file
-    // name it sends along (none of those over a TCP link). A file bigger
+    // name it sends along (over a TCP link, in the answer's head). A file bigger
     // than MaxPlugin comes back as 413 and is not read to the end.
     private static async Task<(int Status, byte[] Body, string? Version, string? Sha, string? File)> Fetch(string id)
     {
@@ -364,7 +364,9 @@ public static partial class Market
             // This 120-second limit is the same as the Timeout of the shared HttpClient.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(120));
             var viaTcp = await Link.Send(_api, HttpMethod.Get, Path + id + "/file", _key, abort: cts.Token);
-            return (viaTcp.Status, viaTcp.Body, null, null, null);
+            return (viaTcp.Status, viaTcp.Body, Sent("X-Plugin-Version"), Sent("X-Plugin-Sha256"), Sent("X-Plugin-File"));
+
+            string? Sent(string name) => viaTcp.Headers?.GetValueOrDefault(name)?.Trim();
         }
 
         using var req = new HttpRequestMessage(HttpMethod.Get, _api + Path + id + "/file");
@@ -439,9 +441,8 @@ public static partial class Market
             case 413:
                 return new MarketResult(false, "The market sent a file bigger than a plugin is ever meant to be: not taken.", 502, null, null, false);
             case 403 or 429:
-                // InvalidOperationException is not among the exceptions Install catches, so a
-                // refusal or rate limit reaches Install's caller as an exception.
-                throw new InvalidOperationException(Why(new Reply(got, body, null)) ?? $"The market refused ({got}).");
+                // A refusal (not bought) or a rate limit is the market's answer, with the page to buy it on.
+                return new MarketResult(false, Why(new Reply(got, body, null)) ?? $"The market refused ({got}).", got, null, PageOf(info, id), false);
             case not 200:
                 throw new InvalidOperationException(Why(new Reply(got, body, null)) ?? $"The market answered {got}.");
         }
@@ -496,7 +497,7 @@ public static partial class Market
         };
         records.Add(record);
         Write(records);
-        return new MarketResult(true, info.Name + " " + record.Version + " is installed as " + file, 200, record, null, false);
+        return new MarketResult(true, info.Name + " " + record.Version + " is installed as " + file, 200, record, null, true);
     }
 
     // What was typed, fit to be printed back: no control characters, at most 60 of the rest.

@@ -615,6 +615,7 @@ public partial class Program
         {
             var publicKey = joinKey.ExportSubjectPublicKeyInfo();
             var publicKey64 = Convert.ToBase64String(publicKey);
+            _join = (joinKey, publicKey64, api, serverKey, roles, () => world, () => store);
             app.Map("/ws", async ctx =>
             {
                 if (!ctx.WebSockets.IsWebSocketRequest)
@@ -666,7 +667,7 @@ public partial class Program
                     Exit = () => app.Lifetime.StopApplication(),
                     Roles = roles,
                     ServerName = () => name,
-                    Config = app.Configuration,
+                    Config = (IConfigurationRoot)app.Configuration,
                     Registered = () => id != null,
                     Props = props,
                     WorldDir = worldDir

@@ -589,7 +589,7 @@ internal sealed class PluginsDialog : Form
         try
         {
             var reply = await Link.Send(_api, HttpMethod.Get,
-                $"/api/market/plugins?q={Uri.EscapeDataString(q)}&sort={(q.Length > 0 ? "top" : "new")}&page=1");
+                $"/api/market/plugins?words={Uri.EscapeDataString(q)}&sort={(q.Length > 0 ? "top" : "new")}&page=1");
             page = reply.Json<MarketPage>();
             if (!reply.Ok || page is null) error = page?.Error ?? $"The market answered {reply.Status}.";
         }

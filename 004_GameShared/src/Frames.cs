@@ -29,10 +29,11 @@ public static class Frames
         public string? B { get; set; }
     }
 
-    /// <summary>The head of the answer to an Ask: its HTTP status.</summary>
+    /// <summary>The head of the answer to an Ask: its HTTP status, and the headers sent along (a plugin's X-Plugin-*).</summary>
     public sealed class Answer
     {
         public int S { get; set; }
+        public Dictionary<string, string>? H { get; set; }
     }
 
     public static ValueTask Write(Stream to, byte kind, ReadOnlySpan<byte> data, CancellationToken ct)

@@ -48,19 +48,19 @@ public static class Link
         using var stop = ct.Register(tcp.Close);
         try
         {
-            await tcp.ConnectAsync(at.Host, at.Port);
+            await tcp.ConnectAsync(at.Host, at.Port < 0 ? ServerAddress.DefaultPort : at.Port);
             var s = tcp.GetStream();
-            await Frames.WriteHello(s, "link", "0", ct);
+            await Frames.WriteHello(s, "api", "0", ct);
             await Frames.Write(s, AskFrame, JsonSerializer.SerializeToUtf8Bytes(
                 new Frames.Ask { M = method.Method, P = path, T = key, B = body }, Json), ct);
-            var status = 0;
+            Frames.Answer? head = null;
             var got = new MemoryStream();
             while (await Frames.Read(s, 1 << 20, ct) is { } f)
                 switch (f.Kind)
                 {
-                    case HeadersFrame: status = JsonSerializer.Deserialize<Frames.Answer>(f.Data, Json)?.S ?? 0; break;
+                    case HeadersFrame: head = JsonSerializer.Deserialize<Frames.Answer>(f.Data, Json); break;
                     case DataFrame: got.Write(f.Data, 0, f.Data.Length); break;
-                    case EndFrame: return new Reply(status, got.ToArray(), null);
+                    case EndFrame: return new Reply(head?.S ?? 0, got.ToArray(), null, head?.H);
                     case RefusedFrame: throw new HttpRequestException(Encoding.UTF8.GetString(f.Data));
                 }
             throw new HttpRequestException("The connection closed before the answer was complete.");
@@ -76,11 +76,13 @@ public static class Link
     }
 }
 
-/// <summary>What the service answered: its status, its body, and the body's media type where it was sent.</summary>
+/// <summary>What the service answered: its status, its body, the body's media type where it was sent, and over
+/// the frame wire the headers it sent along.</summary>
 public sealed class Reply
 {
-    public Reply(int status, byte[] body, string? type)
+    public Reply(int status, byte[] body, string? type, Dictionary<string, string>? headers = null)
     {
+        Headers = headers == null ? null : new Dictionary<string, string>(headers, StringComparer.OrdinalIgnoreCase);
         Status = status;
         Body = body;
         Type = type;
@@ -89,6 +91,7 @@ public sealed class Reply
     public int Status { get; }
     public byte[] Body { get; }
     public string? Type { get; }
+    public IReadOnlyDictionary<string, string>? Headers { get; }
     public bool Ok => Status >= 200 && Status <= 299;
 
     /// <summary>The body read as T; default when it is empty or not that JSON.</summary>
