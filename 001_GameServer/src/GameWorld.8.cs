@@ -175,6 +175,7 @@ public sealed partial class GameWorld
                 Diving = (p.Anim & 128) != 0,
             });
         p.Dirty = true;
+        TellMove(p);
         // Only correct the client when the server changed its height.
         if (map) Fix(p);        // server vertical authority: client gets nudged
         // The peak resets wherever you stand, glide or are held; otherwise it tracks your highest point.

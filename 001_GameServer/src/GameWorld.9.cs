@@ -415,6 +415,7 @@ public sealed partial class GameWorld {
         // Height tracking restarts at the arrival point.
         p.AirSince = 0; p.GroundY = p.Peak = to.Y; p.Dirty = true;
         Fix(p);
+        TellMove(p);
         UpdateChunks(p);
         SyncCave(p);
         return true;

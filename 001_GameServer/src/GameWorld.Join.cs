@@ -64,8 +64,21 @@ public sealed partial class GameWorld
         BedsJoin(p);
         SendRole(p);
         PushNames();
+        foreach (var o in _players.Values) if (o != p) c.Send(MoveMsg(o));
+        TellMove(p);
         OnCosmetics(p);
         _log.LogInformation("{Name} joined", c.Name);
+    }
+
+    /// <summary>Where a player stands, which way they face and how they move (the A bits of their move).</summary>
+    private static NetMsg MoveMsg(Player p) => new() { T = "move", Pid = p.Pid, X = p.Pos.X, Y = p.Pos.Y, Z = p.Pos.Z, Yaw = p.Yaw, A = p.Anim };
+
+    /// <summary>Shows the others who have the player's chunk in view where the player is now.</summary>
+    private void TellMove(Player p)
+    {
+        long key = WorldGen.Key(WorldGen.ChunkOf(p.Pos.X), WorldGen.ChunkOf(p.Pos.Z));
+        var m = MoveMsg(p);
+        foreach (var o in _players.Values) if (o != p && o.Chunks.Contains(key)) o.Conn.Send(m);
     }
 
     /// <summary>A player goes: a fight left behind costs them their bag, whatever they had going is

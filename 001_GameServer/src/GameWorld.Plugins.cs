@@ -195,11 +195,11 @@ public sealed partial class GameWorld
                 return;
             case "update":
                 say("Asking the market for newer versions...");
-                Later(() => MarketUpdate(reload, say, p));
+                Later(() => MarketUpdate(arg, reload, say, p));
                 return;
             case "remove":
                 if (arg.Length == 0) { say($"Usage: {Green(MarketHelp[4].Command)}"); return; }
-                Later(() => MarketRemove(arg, say, p));
+                Later(() => MarketRemove(arg, reload, say, p));
                 return;
             case "list":
                 // The loaded list is read now, before the deferred work runs.

@@ -45,6 +45,8 @@ public partial class Program
         var who = await Central.Account(api, serverKey, token);
         if (who == null) return $"Can't reach {Central.Display(api)} to check your account. Try again in a moment.";
         if (who.Error != null) return who.Error;
+        // The id names the player's file, so only one of the store's own shape is let in.
+        if (!Store.IsId(who.Id)) return "Your account could not be checked.";
         var file = files.Player(who.Id);
         if (file is { Banned: true }) return file.BanText;
         if (world.Online >= world.MaxPlayers && !roles.Can(file?.Roles ?? roles.Initial(false), "server.joinfull"))

@@ -319,6 +319,8 @@ internal sealed class PanelForm : Form
         _log.SelectionLength = 0;
         _log.SelectionColor = color;
         _log.AppendText(text);
+        // The test mode also writes what it shows to its own output, each piece after its colour.
+        if (_shot is not null) Console.Write(ColorTranslator.ToHtml(color) + " " + text);
     }
 
     /// <summary>
@@ -609,9 +611,10 @@ internal sealed class PanelForm : Form
         _pluginsWin.Show(this);
     }
 
-    private static void Open(string url)
+    /// <summary>Opens an address or a folder with the desktop's own program; Mono finds none for them, so outside Windows xdg-open is named.</summary>
+    internal static void Open(string url)
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        try { Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") : new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch (Exception) { }
     }
 

@@ -168,7 +168,7 @@ internal sealed class PluginsDialog : Form
         {
             // The folder is made first so there is always something to open; failing to open it is
             // ignored.
-            try { Directory.CreateDirectory(_dir); Process.Start(new ProcessStartInfo(_dir) { UseShellExecute = true }); }
+            try { Directory.CreateDirectory(_dir); PanelForm.Open(_dir); }
             catch (Exception) { }
         };
         _refresh.Click += (_, _) => LoadInstalled();
@@ -646,8 +646,7 @@ internal sealed class PluginsDialog : Form
     {
         if (url is null || !Uri.TryCreate(url, UriKind.Absolute, out var address) ||
             address.Scheme is not ("http" or "https")) return;
-        try { Process.Start(new ProcessStartInfo(address.AbsoluteUri) { UseShellExecute = true }); }
-        catch (Exception) { }
+        PanelForm.Open(address.AbsoluteUri);
     }
 
     // ------------------------------------------------------------------ install

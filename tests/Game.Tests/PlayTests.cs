@@ -1,0 +1,332 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Game.Shared;
+using Xunit;
+
+namespace Game.Tests;
+
+/// <summary>A player's game as these tests play it: joins over /ws or the frame protocol, says hello with a
+/// secret sealed to the server's key, signs in, and keeps every message that comes back.</summary>
+internal sealed class Game : IDisposable
+{
+    private readonly ClientWebSocket? _ws;
+    private readonly TcpClient? _tcp;
+    private Seal? _seal;
+    private readonly List<NetMsg> _got = [];
+    private int _at;
+    private Task _reading = Task.CompletedTask;
+    /// <summary>Why the server turned the game away or sent it off: the close reason, the refused frame, or the kick.</summary>
+    public string? Why;
+
+    private Game(ClientWebSocket? ws, TcpClient? tcp) { _ws = ws; _tcp = tcp; }
+
+    public static Game Ws(Server s, string token)
+    {
+        var ws = new ClientWebSocket();
+        ws.Options.SetRequestHeader("X-Game-Version", "0.5.0");
+        ws.ConnectAsync(new Uri(s.Url.Replace("http", "ws") + "/ws"), default).Wait();
+        return new Game(ws, null).Start(token);
+    }
+
+    public static Game Tcp(Server s, string token, string version = "0.5.0")
+    {
+        var u = new Uri(s.Url);
+        var g = new Game(null, new TcpClient(u.Host, u.Port));
+        Frames.WriteHello(g._tcp!.GetStream(), "client", version, default).Wait();
+        Frames.Write(g._tcp.GetStream(), 5, [], default).AsTask().Wait();
+        return g.Start(token);
+    }
+
+    private Game Start(string token)
+    {
+        if (Raw().Result is not { } k) return this;
+        using var rsa = RSA.Create();
+        rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(Wire.Decode(k).Text!), out _);
+        var secret = RandomNumberGenerator.GetBytes(32);
+        Put(Wire.Encode(new NetMsg { T = "hello", Text = Convert.ToBase64String(rsa.Encrypt(secret, RSAEncryptionPadding.OaepSHA256)) }));
+        _seal = new Seal(secret, false);
+        Send(new NetMsg { T = "login", Text = token });
+        _reading = Task.Run(async () =>
+        {
+            var buf = new byte[1 << 22];
+            try
+            {
+                while (await Raw() is { } raw)
+                {
+                    var m = Wire.Decode(buf.AsSpan(0, _seal.Open(raw, buf)));
+                    if (m.T == "kick") Why = m.Text;
+                    lock (_got) _got.Add(m);
+                }
+            }
+            catch (Exception) { }
+        });
+        return this;
+    }
+
+    private async Task<byte[]?> Raw()
+    {
+        if (_tcp != null)
+        {
+            if (await Frames.Read(_tcp.GetStream(), 1 << 22, default) is not { } f) return null;
+            if (f.Kind == 7) { Why = Encoding.UTF8.GetString(f.Data); return null; }
+            return f.Data;
+        }
+        var buf = new byte[1 << 22];
+        int n = 0;
+        WebSocketReceiveResult r;
+        do r = await _ws!.ReceiveAsync(new ArraySegment<byte>(buf, n, buf.Length - n), default); while (!(n += r.Count, r.EndOfMessage).Item2);
+        if (r.MessageType == WebSocketMessageType.Close) { Why ??= _ws.CloseStatusDescription; return null; }
+        return buf[..n];
+    }
+
+    private void Put(byte[] data)
+    {
+        if (_tcp != null) Frames.Write(_tcp.GetStream(), 6, data, default).AsTask().Wait();
+        else _ws!.SendAsync(data, WebSocketMessageType.Binary, true, default).Wait();
+    }
+
+    /// <summary>Sends a message; what came before it is no longer waited for.</summary>
+    public Game Send(NetMsg m) { Mark(); Put(_seal!.Close(Wire.Encode(m))); return this; }
+
+    public Game Chat(string text) => Send(new NetMsg { T = "chat", Text = text });
+
+    /// <summary>From now on only what comes after counts.</summary>
+    public void Mark() { lock (_got) _at = _got.Count; }
+
+    /// <summary>The next message of this type (that passes <paramref name="ok"/>) since the mark; fails with what came instead.</summary>
+    public NetMsg Wait(string t, Func<NetMsg, bool>? ok = null, int seconds = 10)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        NetMsg? m;
+        while ((m = Find(t, ok)) == null)
+        {
+            if (DateTime.UtcNow > end || _reading.IsCompleted && _seal != null && Ended())
+                lock (_got) throw new Xunit.Sdk.XunitException($"No \"{t}\" came (why: {Why}). Came: " + string.Join(" ", _got.Skip(_at).Select(x => x.T + (x.Text != null ? $"({x.Text})" : ""))));
+            Thread.Sleep(30);
+        }
+        return m;
+    }
+
+    /// <summary>The first such message since the mark, if one came; the mark moves past it.</summary>
+    public NetMsg? Find(string t, Func<NetMsg, bool>? ok = null)
+    {
+        lock (_got)
+            for (int i = _at; i < _got.Count; i++)
+                if (_got[i].T == t && (ok?.Invoke(_got[i]) ?? true)) { _at = i + 1; return _got[i]; }
+        return null;
+    }
+
+    private bool Ended() { Thread.Sleep(200); return _reading.IsCompleted; }
+
+    /// <summary>Why the game was turned away or sent off, once its link has ended.</summary>
+    public string Gone(int seconds = 10)
+    {
+        if (_seal != null) _reading.Wait(seconds * 1000);
+        return Why ?? "(none)";
+    }
+
+    /// <summary>A toast, a hint or a chat reply that holds the text.</summary>
+    public NetMsg Says(string text)
+    {
+        var end = DateTime.UtcNow.AddSeconds(10);
+        while (true)
+        {
+            lock (_got)
+                for (int i = _at; i < _got.Count; i++)
+                    if (_got[i].T is "toast" or "hint" or "chat" && _got[i].Text?.Contains(text) == true) { _at = i + 1; return _got[i]; }
+            if (DateTime.UtcNow > end) lock (_got) throw new Xunit.Sdk.XunitException($"Nothing said \"{text}\". Said: " + string.Join(" | ", _got.Skip(_at).Where(m => m.Text != null).Select(m => m.T + ": " + m.Text)));
+            Thread.Sleep(30);
+        }
+    }
+
+    public void Dispose()
+    {
+        try { _ws?.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, new CancellationTokenSource(2000).Token).Wait(); } catch (Exception) { }
+        _ws?.Dispose();
+        _tcp?.Dispose();
+        _seal?.Dispose();
+    }
+}
+
+public class PlayTests
+{
+    [Fact]
+    public void JoinsOverWebSocketAndTcpAndTurnsAwayWhoMayNot()
+    {
+        using var central = Central.Start();
+        using var server = Server.Start(central, central.Register()).Up();
+        using var bo = Game.Ws(server, "tok-bo");
+        Assert.Equal("Bo", bo.Wait("welcome").Name);
+        using (var ann = Game.Tcp(server, "tok-ann"))
+        {
+            Assert.Equal("Ann", ann.Wait("welcome").Name);
+            bo.Wait("players", m => m.Players!.Any(p => p.Name == "Ann"));
+            server.Ask("list", "Online (2): ");
+            server.Ask("who", "Ann (");
+            server.Ask("ban Ann griefing", "Banned Ann");
+            Assert.Contains("griefing", ann.Gone());
+        }
+        using (var ann = Game.Ws(server, "tok-ann")) Assert.Contains("griefing", ann.Gone());
+        using (var nobody = Game.Tcp(server, "tok-nobody")) Assert.Contains("not known", nobody.Gone());
+        server.Ask("unban Ann", "Unbanned Ann");
+        server.Ask("set max-players 1", "max-players is now 1");
+        using (var ann = Game.Tcp(server, "tok-ann")) Assert.Contains("full", ann.Gone());
+        using (var old = Game.Tcp(server, "tok-ann", "0.4.0")) Assert.Contains("out of date", old.Gone());
+        using var plain = new ClientWebSocket();
+        plain.Options.CollectHttpResponseDetails = true;
+        Assert.ThrowsAny<Exception>(() => plain.ConnectAsync(new Uri(server.Url.Replace("http", "ws") + "/ws"), default).Wait());
+        Assert.Equal(426, (int)plain.HttpStatusCode);
+    }
+
+    [Fact]
+    public void MovesAndChatsAndWhatAPlayerHasComesBackOnTheNextJoin()
+    {
+        using var central = Central.Start();
+        var (home, key) = (Server.NewHome(), central.Register());
+        float x;
+        using (var server = Server.Start(central, key, home).Up())
+        {
+            using var ann = Game.Ws(server, "tok-ann");
+            var me = ann.Wait("welcome");
+            using var bo = Game.Tcp(server, "tok-bo");
+            bo.Wait("welcome");
+            x = me.X + 1;
+            ann.Send(new NetMsg { T = "move", X = x, Y = me.Y, Z = me.Z, Yaw = 1 });
+            bo.Wait("move", m => m.Pid == me.Pid && m.X == x);
+            ann.Chat("hello there");
+            bo.Wait("chat", m => m.Name == "Ann" && m.Text == "hello there");
+            server.Ask("give Ann axe 1", "Gave Ann");
+            ann.Send(new NetMsg { T = "slot", I = 2, Id = "axe" }).Wait("inv", m => m.Hotbar![2] == "axe");
+            ann.Send(new NetMsg { T = "hold", I = 2 });
+            bo.Wait("gear", m => m.Pid == me.Pid && m.Id == "axe");
+            ann.Send(new NetMsg { T = "cosmetics" });
+            bo.Wait("cosmetics", m => m.Pid == me.Pid);
+            ann.Send(new NetMsg { T = "move", X = x + 13, Y = me.Y, Z = me.Z });
+            Assert.Equal(x, ann.Wait("pos").X);
+            server.Ask("setlevel Ann 7", "now level 7");
+            server.Ask("setcoins Ann 600", "now has 600");
+            ann.Send(new NetMsg { T = "buy", Id = "dash" }).Says("Unlocked Dash");
+            ann.Send(new NetMsg { T = "dash" }).Send(new NetMsg { T = "move", X = x += 13, Y = me.Y, Z = me.Z });
+            bo.Wait("move", m => m.Pid == me.Pid && m.X == x);
+            ann.Chat("/coins").Says("100");
+            server.Ask("give Ann wood 7", "Gave Ann");
+        }
+        using (var server = Server.Start(central, key, home).Up())
+        {
+            using var ann = Game.Ws(server, "tok-ann");
+            Assert.Equal(x, ann.Wait("welcome").X);
+            Assert.Equal(7, ann.Wait("inv").Inv!["wood"]);
+            Assert.Equal(100, ann.Wait("prog").Coins);
+        }
+    }
+
+    [Fact]
+    public void GatewayRelaysAsksAndTakesProxyHeadersOnlyFromTrustedRouters()
+    {
+        using var central = Central.Start();
+        var home = Server.NewHome();
+        File.WriteAllText(Path.Combine(home, "appsettings.Local.json"), """{"TrustedRouters":["127.0.0.2"]}""");
+        using var server = Server.Start(central, central.Register("Gate"), home).Up();
+        var port = new Uri(server.Url).Port;
+        TcpClient Dial(string from, bool proxy)
+        {
+            var c = new TcpClient(new IPEndPoint(IPAddress.Parse(from), 0));
+            c.Connect(IPAddress.Loopback, port);
+            if (proxy) c.GetStream().Write(Encoding.ASCII.GetBytes("PROXY TCP4 203.0.113.7 127.0.0.1 5555 80\r\n"));
+            Frames.WriteHello(c.GetStream(), "client", "0.5.0", default).Wait();
+            return c;
+        }
+        (int S, string Body) Ask(TcpClient c, string method, string path, string? body = null)
+        {
+            var st = c.GetStream();
+            Frames.Write(st, 1, JsonSerializer.SerializeToUtf8Bytes(new Frames.Ask { M = method, P = path, B = body }, Wire.Json), default).AsTask().Wait();
+            var head = JsonSerializer.Deserialize<Frames.Answer>(Frames.Read(st, 1 << 20, default).Result!.Value.Data, Wire.Json)!;
+            var text = new StringBuilder();
+            while (Frames.Read(st, 1 << 20, default).Result is { Kind: 3 } f) text.Append(Encoding.UTF8.GetString(f.Data));
+            return (head.S, text.ToString());
+        }
+        const string wrong = """{"username":"admin","password":"wrong"}""";
+        using (var direct = Dial("127.0.0.1", false))
+        {
+            var (status, info) = Ask(direct, "GET", "/api/info");
+            Assert.Equal(200, status);
+            Assert.Contains("\"name\":\"Gate\"", info);
+            Assert.Equal(400, Ask(direct, "GET", "/console").S);
+        }
+        using (var stranger = Dial("127.0.0.1", true))
+            Assert.ThrowsAny<Exception>(() => Ask(stranger, "GET", "/api/info"));
+        server.WaitFor("not in TrustedRouters");
+        // Through the router every try counts against the address its header names, not against the router's.
+        using (var router = Dial("127.0.0.2", true))
+            for (int i = 1; i <= 21; i++) Assert.Equal(i <= 20 ? 401 : 429, Ask(router, "POST", "/api/console/login", wrong).S);
+        using var http = new HttpClient();
+        Assert.Equal(401, (int)http.PostAsync(server.Url + "/api/console/login", new StringContent(wrong, Encoding.UTF8, "application/json")).Result.StatusCode);
+    }
+
+    /// <summary>The id of the structure a struct message shows, and one of its fields.</summary>
+    private static string Id(NetMsg m) => ((JsonElement)m.Struct!).GetProperty("id").GetString()!;
+    private static JsonElement Field(NetMsg m, string name) => ((JsonElement)m.Struct!).TryGetProperty(name, out var v) ? v : JsonDocument.Parse("0").RootElement;
+
+    /// <summary>Holds the button on a piece (the message again every fifth of a second) until the watcher sees it go.</summary>
+    private static void Hold(Game g, NetMsg m, Game watcher)
+    {
+        watcher.Mark();
+        for (int i = 0; i < 15; i++) { g.Send(m); Thread.Sleep(200); if (watcher.Find("unstruct", u => u.Id == m.Id) != null) return; }
+        Assert.Fail($"{m.T} did not take {m.Id} away.");
+    }
+
+    [Fact]
+    public void BuildsAndTheOthersSeeIt()
+    {
+        using var central = Central.Start();
+        using var server = Server.Start(central, central.Register()).Up();
+        using var ann = Game.Ws(server, "tok-ann");
+        ann.Wait("welcome");
+        using var bo = Game.Tcp(server, "tok-bo");
+        bo.Wait("welcome");
+        server.Ask("tp Ann 100 100", "Sent Ann");
+        var at = ann.Wait("pos");
+        server.Ask("tp Bo 101 100", "Sent Bo");
+        server.Ask("setlevel Ann 10", "now level 10");
+        foreach (var item in new[] { "wood_floor 1", "door 1", "sign 1", "lantern 1", "hammer 1", "wood 40", "stone 40" }) server.Ask("give Ann " + item, "Gave Ann");
+        int gx = (int)MathF.Floor(at.X / 2), gz = (int)MathF.Floor(at.Z / 2), y2 = (int)MathF.Round(at.Y * 2);
+        var seen = new HashSet<string>();
+        string Place(Piece piece, int dx, int dz)
+        {
+            ann.Send(new NetMsg { T = "place", Piece = (int)piece, Gx = gx + dx, Y2 = y2, Gz = gz + dz });
+            var id = Id(ann.Wait("struct", m => Field(m, "piece").GetInt32() == (int)piece && seen.Add(Id(m))));
+            return Id(bo.Wait("struct", m => Id(m) == id));
+        }
+        var floor = Place(Piece.Floor, 2, 0);
+        Assert.False(ann.Wait("inv").Inv!.ContainsKey("wood_floor"));
+        ann.Send(new NetMsg { T = "slot", I = 0, Id = "hammer" }).Send(new NetMsg { T = "hold", I = 0 });
+        ann.Send(new NetMsg { T = "upgrade", Id = floor });
+        Assert.Equal((int)Piece.StoneFloor, Field(bo.Wait("struct", m => Id(m) == floor), "piece").GetInt32());
+        bo.Send(new NetMsg { T = "raid", Id = floor });
+        ann.Wait("struct", m => Id(m) == floor && Field(m, "hit").GetDouble() > 0);
+        server.Ask("gamemode creative Ann", "reative");
+        ann.Send(new NetMsg { T = "repair", Id = floor }).Says("repaired");
+
+        var door = Place(Piece.Door, 0, 2);
+        ann.Send(new NetMsg { T = "toggle", Id = door });
+        Assert.Equal(JsonValueKind.True, Field(bo.Wait("struct", m => Id(m) == door), "open").ValueKind);
+        Thread.Sleep(500);
+        ann.Send(new NetMsg { T = "style", Id = door, A = 1 });
+        Assert.Equal(1, Field(bo.Wait("struct", m => Id(m) == door), "style").GetInt32());
+
+        var sign = Place(Piece.Sign, -2, 0);
+        ann.Wait("sign", m => m.Id == sign);
+        ann.Send(new NetMsg { T = "sign", Id = sign, Lines = ["Keep out"] });
+        Assert.EndsWith("Keep out", Field(bo.Wait("struct", m => Id(m) == sign), "lines")[0].GetString());
+        ann.Send(new NetMsg { T = "interact", Id = sign }).Wait("sign", m => m.Id == sign);
+
+        var lantern = Place(Piece.Lantern, 0, -2);
+        Hold(ann, new NetMsg { T = "lift", Id = lantern }, bo);
+        Hold(ann, new NetMsg { T = "remove", Id = floor }, bo);
+        Assert.Null(bo.Find("struct", m => Id(m) == floor));
+    }
+}
