@@ -10,7 +10,7 @@ namespace Game.ServerPanel;
 internal static class Native
 {
     [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
-    [DllImport("uxtheme.dll", CharSet = CharSet.Unicode)] private static extern int SetWindowTheme(nint hwnd, string app, string ids);
+    [DllImport("uxtheme.dll", CharSet = CharSet.Unicode)] private static extern int SetWindowTheme(nint hwnd, string app, string? ids);
 
     /// <summary>
     /// Reading Handle creates the window if it does not exist yet. Any failure is swallowed, so the

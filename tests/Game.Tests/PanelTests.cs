@@ -119,8 +119,10 @@ public class PanelTests
         panel.Click(40, 97, win);
         panel.Click(260, 484, win);                                          // REMOVE, then yes
         panel.Key("Return");
-        panel.WaitFor("> market remove hello", at);
+        at = panel.WaitFor("> market remove hello", at);
         Wait(() => !File.Exists(dll));
+        panel.Click(376, 484, win);                                          // RELOAD PLUGINS
+        panel.WaitFor("> reload", at);
     }
 
     [Fact]
@@ -189,7 +191,7 @@ internal sealed class Panel : IDisposable
     public Panel(string home, int seconds = 120)
     {
         foreach (var tool in new[] { "mono", "xvfb-run", "xdotool" })
-            if (!File.Exists("/usr/bin/" + tool))
+            if (!(Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Any(d => File.Exists(Path.Combine(d, tool))))
                 throw new Xunit.Sdk.XunitException($"The panel tests need {tool}: apt-get install mono-runtime libmono-system-windows-forms4.0-cil "
                     + "libmono-system-net-http4.0-cil libmono-system-runtime4.0-cil libgdiplus xvfb xauth xdotool fonts-dejavu-core");
         var config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);

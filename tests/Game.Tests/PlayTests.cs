@@ -17,6 +17,7 @@ internal sealed class Game : IDisposable
     private readonly TcpClient? _tcp;
     private Seal? _seal;
     private readonly List<NetMsg> _got = [];
+    private readonly HashSet<int> _taken = [];
     private int _at;
     private Task _reading = Task.CompletedTask;
     /// <summary>Why the server turned the game away or sent it off: the close reason, the refused frame, or the kick.</summary>
@@ -105,18 +106,20 @@ internal sealed class Game : IDisposable
         while ((m = Find(t, ok)) == null)
         {
             if (DateTime.UtcNow > end || _reading.IsCompleted && _seal != null && Ended())
-                lock (_got) throw new Xunit.Sdk.XunitException($"No \"{t}\" came (why: {Why}). Came: " + string.Join(" ", _got.Skip(_at).Select(x => x.T + (x.Text != null ? $"({x.Text})" : ""))));
+                lock (_got) throw new Xunit.Sdk.XunitException($"No \"{t}\" came (why: {Why}). Came: " + string.Join(" ", _got.Skip(_at).Where(x => x.T is not ("mobs" or "mob" or "stats" or "chunk")).Select(x => x.T + (x.Text != null ? $"({x.Text})" : ""))));
             Thread.Sleep(30);
         }
         return m;
     }
 
-    /// <summary>The first such message since the mark, if one came; the mark moves past it.</summary>
-    public NetMsg? Find(string t, Func<NetMsg, bool>? ok = null)
+    /// <summary>The first such message since the mark, if one came; it is not found again.</summary>
+    public NetMsg? Find(string t, Func<NetMsg, bool>? ok = null) => Find(m => m.T == t && (ok?.Invoke(m) ?? true));
+
+    private NetMsg? Find(Func<NetMsg, bool> ok)
     {
         lock (_got)
             for (int i = _at; i < _got.Count; i++)
-                if (_got[i].T == t && (ok?.Invoke(_got[i]) ?? true)) { _at = i + 1; return _got[i]; }
+                if (!_taken.Contains(i) && ok(_got[i])) { _taken.Add(i); return _got[i]; }
         return null;
     }
 
@@ -129,18 +132,17 @@ internal sealed class Game : IDisposable
         return Why ?? "(none)";
     }
 
-    /// <summary>A toast, a hint or a chat reply that holds the text.</summary>
+    /// <summary>A toast, a hint or a chat reply since the mark that holds the text.</summary>
     public NetMsg Says(string text)
     {
         var end = DateTime.UtcNow.AddSeconds(10);
-        while (true)
+        NetMsg? m;
+        while ((m = Find(x => x.T is "toast" or "hint" or "chat" && x.Text?.Contains(text) == true)) == null)
         {
-            lock (_got)
-                for (int i = _at; i < _got.Count; i++)
-                    if (_got[i].T is "toast" or "hint" or "chat" && _got[i].Text?.Contains(text) == true) { _at = i + 1; return _got[i]; }
-            if (DateTime.UtcNow > end) lock (_got) throw new Xunit.Sdk.XunitException($"Nothing said \"{text}\". Said: " + string.Join(" | ", _got.Skip(_at).Where(m => m.Text != null).Select(m => m.T + ": " + m.Text)));
+            if (DateTime.UtcNow > end) lock (_got) throw new Xunit.Sdk.XunitException($"Nothing said \"{text}\". Said: " + string.Join(" | ", _got.Skip(_at).Where(x => x.Text != null).Select(x => x.T + ": " + x.Text)));
             Thread.Sleep(30);
         }
+        return m;
     }
 
     public void Dispose()
@@ -284,23 +286,10 @@ public class PlayTests
     {
         using var central = Central.Start();
         using var server = Server.Start(central, central.Register()).Up();
-        using var ann = Game.Ws(server, "tok-ann");
-        ann.Wait("welcome");
-        using var bo = Game.Tcp(server, "tok-bo");
-        bo.Wait("welcome");
-        server.Ask("tp Ann 100 100", "Sent Ann");
-        var at = ann.Wait("pos");
-        server.Ask("tp Bo 101 100", "Sent Bo");
-        server.Ask("setlevel Ann 10", "now level 10");
-        foreach (var item in new[] { "wood_floor 1", "door 1", "sign 1", "lantern 1", "hammer 1", "wood 40", "stone 40" }) server.Ask("give Ann " + item, "Gave Ann");
-        int gx = (int)MathF.Floor(at.X / 2), gz = (int)MathF.Floor(at.Z / 2), y2 = (int)MathF.Round(at.Y * 2);
-        var seen = new HashSet<string>();
-        string Place(Piece piece, int dx, int dz)
-        {
-            ann.Send(new NetMsg { T = "place", Piece = (int)piece, Gx = gx + dx, Y2 = y2, Gz = gz + dz });
-            var id = Id(ann.Wait("struct", m => Field(m, "piece").GetInt32() == (int)piece && seen.Add(Id(m))));
-            return Id(bo.Wait("struct", m => Id(m) == id));
-        }
+        var (ann, bo, Place, _) = Site(server);
+        using var _ann = ann;
+        using var _bo = bo;
+        foreach (var item in new[] { "wood_floor 1", "door 1", "sign 1", "lantern 1", "claim 1", "hammer 1", "wood 40", "stone 40" }) server.Ask("give Ann " + item, "Gave Ann");
         var floor = Place(Piece.Floor, 2, 0);
         Assert.False(ann.Wait("inv").Inv!.ContainsKey("wood_floor"));
         ann.Send(new NetMsg { T = "slot", I = 0, Id = "hammer" }).Send(new NetMsg { T = "hold", I = 0 });
@@ -328,5 +317,176 @@ public class PlayTests
         Hold(ann, new NetMsg { T = "lift", Id = lantern }, bo);
         Hold(ann, new NetMsg { T = "remove", Id = floor }, bo);
         Assert.Null(bo.Find("struct", m => Id(m) == floor));
+
+        var claim = Place(Piece.Claim, 2, -2);
+        ann.Send(new NetMsg { T = "open", Id = claim }).Wait("box", m => m.Id == claim);
+        ann.Send(new NetMsg { T = "claimup", Id = claim, A = 1 });
+        bo.Wait("struct", m => Id(m) == claim && Field(m, "tier").GetInt32() + Field(m, "tierTo").GetInt32() > 0);
+    }
+
+    [Fact]
+    public void CraftsWearsUsesAndThrows()
+    {
+        using var central = Central.Start();
+        using var server = Server.Start(central, central.Register()).Up();
+        using var ann = Game.Ws(server, "tok-ann");
+        ann.Wait("welcome");
+        using var bo = Game.Tcp(server, "tok-bo");
+        bo.Wait("welcome");
+        server.Ask("setlevel Ann 10", "now level 10");
+        foreach (var item in new[] { "wood 10", "bark_vest 1", "fleet_tonic 1", "spear 2" }) server.Ask("give Ann " + item, "Gave Ann");
+        var axe = new List<string> { "wood", "wood", "wood", "" };
+        ann.Send(new NetMsg { T = "craft", Cells = axe, A = 1 }).Wait("crafting", m => m.Id == "axe");
+        Assert.Equal(7, ann.Wait("inv", m => m.Inv!.ContainsKey("axe")).Inv!["wood"]);
+        ann.Says("Crafted: Axe");
+        ann.Send(new NetMsg { T = "craft", Cells = axe, A = 1 }).Wait("crafting", m => m.Id == "axe");
+        ann.Send(new NetMsg { T = "craftstop" });
+        Assert.Equal(7, ann.Wait("inv").Inv!["wood"]);
+        ann.Says("Stopped.");
+        ann.Send(new NetMsg { T = "craft", Cells = ["wood", "spear", "", ""] }).Says("Nothing is made that way");
+
+        ann.Send(new NetMsg { T = "wear", Id = "bark_vest" });
+        Assert.Equal("bark_vest", ann.Wait("inv").Worn![1]);
+        bo.Wait("gear", m => m.Worn!.Contains("bark_vest"));
+        ann.Send(new NetMsg { T = "unwear", I = 2 });
+        Assert.Equal(1, ann.Wait("inv", m => m.Worn![1] == "").Inv!["bark_vest"]);
+
+        ann.Send(new NetMsg { T = "slot", I = 0, Id = "fleet_tonic" }).Send(new NetMsg { T = "hold", I = 0 });
+        ann.Send(new NetMsg { T = "use" }).Wait("effects", m => m.Effects!.Any(e => e.Id == "fleet"));
+        ann.Wait("inv", m => !m.Inv!.ContainsKey("fleet_tonic") && m.Inv.ContainsKey("flask"));
+
+        ann.Send(new NetMsg { T = "slot", I = 1, Id = "spear" }).Send(new NetMsg { T = "hold", I = 1 });
+        ann.Send(new NetMsg { T = "throw", A = 60, Yaw = 0, Y = 0.2f });
+        bo.Wait("shot", m => m.Id == "spear");
+        ann.Wait("inv", m => m.Inv!.GetValueOrDefault("spear") == 1);
+    }
+
+    /// <summary>Sends a player somewhere from the console.</summary>
+    private static void Tp(Server s, string who, float x, float z) => s.Ask(FormattableString.Invariant($"tp {who} {x:0.0} {z:0.0}"), "Sent " + who);
+
+    /// <summary>The world's seed, as the server wrote it down.</summary>
+    private static int Seed(Server s) => JsonDocument.Parse(File.ReadAllText(Path.Combine(s.Home, "world", "level.json"))).RootElement.GetProperty("seed").GetInt32();
+
+    [Fact]
+    public void HarvestsFightsAndTendsCreatures()
+    {
+        using var central = Central.Start();
+        using var server = Server.Start(central, central.Register()).Up();
+        using var ann = Game.Ws(server, "tok-ann");
+        var me = ann.Wait("welcome");
+        using var bo = Game.Tcp(server, "tok-bo");
+        bo.Wait("welcome");
+        var tree = new WorldGen(Seed(server)).NodesFor(2, 2).First(n => n.Kind == NodeKind.Tree);
+        Tp(server, "Ann", tree.X + 1.5f, tree.Z);
+        Tp(server, "Bo", tree.X + 2.5f, tree.Z);
+        ann.Send(new NetMsg { T = "hit", Cx = 2, Cz = 2, I = tree.Index });
+        var drop = bo.Wait("drop", m => m.Drop!.Item == "wood").Drop!;
+        bo.Send(new NetMsg { T = "pick", I = drop.Id }).Wait("inv", m => m.Inv!.GetValueOrDefault("wood") == drop.N);
+        ann.Wait("undrop", m => m.I == drop.Id);
+
+        bo.Send(new NetMsg { T = "attack", Pid = me.Pid });
+        var hurt = ann.Wait("hurt");
+        Assert.True(hurt.Health < 100);
+        server.Ask("give Ann woodcap 1", "Gave Ann");
+        ann.Send(new NetMsg { T = "eat", Id = "woodcap" }).Wait("stats", m => m.Health > hurt.Health);
+
+        foreach (var item in new[] { "shears 1", "saddle 1" }) server.Ask("give Ann " + item, "Gave Ann");
+        server.Ask("setlevel Ann 10", "now level 10");
+        server.Ask(FormattableString.Invariant($"mob spawn sheep {tree.X + 3:0.0} {tree.Z:0.0}"), "Spawned 1");
+        var sheep = ann.Wait("mob", m => m.Mob!.Type == "sheep").Mob!;
+        ann.Send(new NetMsg { T = "slot", I = 0, Id = "shears" }).Send(new NetMsg { T = "hold", I = 0 });
+        ann.Send(new NetMsg { T = "mobuse", I = sheep.I });
+        bo.Wait("drop", m => m.Drop!.Item == "wool");
+        ann.Send(new NetMsg { T = "attack", I = sheep.I });
+        bo.Wait("mobhit", m => m.I == sheep.I);
+
+        server.Ask(FormattableString.Invariant($"mob spawn horse {tree.X + 1.5f:0.0} {tree.Z + 1.5f:0.0}"), "Spawned 1");
+        var horse = ann.Wait("mob", m => m.Mob!.Type == "horse").Mob!;
+        ann.Send(new NetMsg { T = "slot", I = 1, Id = "saddle" }).Send(new NetMsg { T = "hold", I = 1 });
+        ann.Send(new NetMsg { T = "mobuse", I = horse.I });
+        Thread.Sleep(300);
+        ann.Send(new NetMsg { T = "mobuse", I = horse.I }).Wait("ride", m => m.I == horse.I);
+        Thread.Sleep(300);
+        ann.Send(new NetMsg { T = "mobuse", A = 2 }).Wait("ride", m => m.I == 0);
+
+        server.Ask("kill Ann", "Killed Ann");
+        ann.Wait("dead");
+        ann.Send(new NetMsg { T = "respawn" }).Wait("died");
+    }
+
+    /// <summary>Two players side by side away from the spawn, and a way for the first to build on the grid there;
+    /// placing waits for the second to see the piece and gives back its id.</summary>
+    private static (Game Ann, Game Bo, Func<Piece, int, int, string> Place, NetMsg At) Site(Server server)
+    {
+        var ann = Game.Ws(server, "tok-ann");
+        ann.Wait("welcome");
+        var bo = Game.Tcp(server, "tok-bo");
+        bo.Wait("welcome");
+        Tp(server, "Ann", 100, 100);
+        var at = ann.Wait("pos");
+        Tp(server, "Bo", 101, 100);
+        server.Ask("setlevel Ann 10", "now level 10");
+        int gx = (int)MathF.Floor(at.X / 2), gz = (int)MathF.Floor(at.Z / 2), y2 = (int)MathF.Round(at.Y * 2);
+        var seen = new HashSet<string>();
+        return (ann, bo, (piece, dx, dz) =>
+        {
+            ann.Send(new NetMsg { T = "place", Piece = (int)piece, Gx = gx + dx, Y2 = y2, Gz = gz + dz });
+            var id = Id(ann.Wait("struct", m => Field(m, "piece").GetInt32() == (int)piece && seen.Add(Id(m))));
+            return Id(bo.Wait("struct", m => Id(m) == id));
+        }, at);
+    }
+
+    [Fact]
+    public void OpensContainersAndMachinesAndPicksUpWhatIsDropped()
+    {
+        using var central = Central.Start();
+        using var server = Server.Start(central, central.Register()).Up();
+        var (ann, bo, place, me) = Site(server);
+        using (ann) using (bo)
+        {
+            foreach (var item in new[] { "chest 1", "furnace 1", "wood 5" }) server.Ask("give Ann " + item, "Gave Ann");
+            var chest = place(Piece.Chest, 2, 0);
+            ann.Send(new NetMsg { T = "open", Id = chest }).Wait("box", m => m.Id == chest);
+            ann.Send(new NetMsg { T = "close" });
+            var furnace = place(Piece.Furnace, -2, 0);
+            ann.Send(new NetMsg { T = "open", Id = furnace }).Wait("box", m => m.Id == furnace && m.Box != null);
+            ann.Send(new NetMsg { T = "toggle", Id = furnace });
+            Assert.Equal(JsonValueKind.True, Field(bo.Wait("struct", m => Id(m) == furnace), "off").ValueKind);
+
+            server.Ask("kill Ann", "Killed Ann");
+            var drop = bo.Wait("drop", m => m.Drop!.Item == "wood").Drop!;
+            bo.Send(new NetMsg { T = "pick", I = drop.Id }).Wait("inv", m => m.Inv!.GetValueOrDefault("wood") == drop.N);
+            ann.Wait("undrop", m => m.I == drop.Id && m.Pid != 0);
+        }
+    }
+
+    [Fact]
+    public void CarriesWaterPlantsAndShapesTheGround()
+    {
+        using var central = Central.Start();
+        using var server = Server.Start(central, central.Register()).Up();
+        var (ann, bo, place, me) = Site(server);
+        using (ann) using (bo)
+        {
+            foreach (var item in new[] { "water_tank 1", "garden_plot 1", "water_bucket 1", "berries 5" }) server.Ask("give Ann " + item, "Gave Ann");
+            var tank = place(Piece.WaterTank, 2, 0);
+            var plot = place(Piece.Plot, -2, 0);
+            ann.Send(new NetMsg { T = "slot", I = 0, Id = "water_bucket" }).Send(new NetMsg { T = "hold", I = 0 });
+            ann.Send(new NetMsg { T = "water", A = 3, Id = tank });
+            Assert.True(ann.Wait("peek", m => m.Id == tank).X > 0);
+            ann.Wait("inv", m => m.Inv!.ContainsKey("bucket") && !m.Inv.ContainsKey("water_bucket"));
+            Thread.Sleep(600);
+            ann.Send(new NetMsg { T = "water", A = 3, Id = tank });
+            ann.Wait("inv", m => m.Inv!.ContainsKey("water_bucket"));
+            ann.Send(new NetMsg { T = "water", A = 4, Id = tank }).Wait("peek", m => m.Id == tank && m.X == 0);
+
+            ann.Send(new NetMsg { T = "slot", I = 1, Id = "berries" }).Send(new NetMsg { T = "hold", I = 1 });
+            ann.Send(new NetMsg { T = "plant", Id = plot });
+            Assert.Equal("berries", Field(bo.Wait("struct", m => Id(m) == plot), "crop").GetString());
+
+            bo.Mark();
+            ann.Send(new NetMsg { T = "shape", A = (int)LandMode.Raise, X = me.X, Y = me.Y, Z = me.Z + 4 });
+            bo.Wait("chunk", m => m.Chunk!.Land != null);
+        }
     }
 }
