@@ -58,13 +58,12 @@ public sealed partial class GameWorld
         SendInv(p);
         SendProg(p);
         SendStats(p);
+        PushNames();
         UpdateChunks(p);
         UpdateRegions(p);
         SyncCave(p);
         BedsJoin(p);
         SendRole(p);
-        PushNames();
-        foreach (var o in _players.Values) if (o != p) c.Send(MoveMsg(o));
         TellMove(p);
         OnCosmetics(p);
         _log.LogInformation("{Name} joined", c.Name);

@@ -138,6 +138,7 @@ public sealed partial class GameWorld
         if (bed != null && BedCooldown > 0) SetBed(bed, BedName(bed), BedWakes(bed), UnixNow + BedCooldown);
         SendInv(p);
         UpdateChunks(p);
+        TellMove(p);
         UpdateRegions(p);
         SyncCave(p);
         SendStats(p);

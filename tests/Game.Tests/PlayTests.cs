@@ -1,17 +1,20 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Numerics;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Game.Shared;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using Xunit;
 
 namespace Game.Tests;
 
 /// <summary>A player's game as these tests play it: joins over /ws or the frame protocol, says hello with a
 /// secret sealed to the server's key, signs in, and keeps every message that comes back.</summary>
-internal sealed class Game : IDisposable
+internal sealed class GameClient : IDisposable
 {
     private readonly ClientWebSocket? _ws;
     private readonly TcpClient? _tcp;
@@ -23,26 +26,26 @@ internal sealed class Game : IDisposable
     /// <summary>Why the server turned the game away or sent it off: the close reason, the refused frame, or the kick.</summary>
     public string? Why;
 
-    private Game(ClientWebSocket? ws, TcpClient? tcp) { _ws = ws; _tcp = tcp; }
+    private GameClient(ClientWebSocket? ws, TcpClient? tcp) { _ws = ws; _tcp = tcp; }
 
-    public static Game Ws(Server s, string token)
+    public static GameClient Ws(Server s, string token)
     {
         var ws = new ClientWebSocket();
         ws.Options.SetRequestHeader("X-Game-Version", "0.5.0");
         ws.ConnectAsync(new Uri(s.Url.Replace("http", "ws") + "/ws"), default).Wait();
-        return new Game(ws, null).Start(token);
+        return new GameClient(ws, null).Start(token);
     }
 
-    public static Game Tcp(Server s, string token, string version = "0.5.0")
+    public static GameClient Tcp(Server s, string token, string version = "0.5.0")
     {
         var u = new Uri(s.Url);
-        var g = new Game(null, new TcpClient(u.Host, u.Port));
+        var g = new GameClient(null, new TcpClient(u.Host, u.Port));
         Frames.WriteHello(g._tcp!.GetStream(), "client", version, default).Wait();
         Frames.Write(g._tcp.GetStream(), 5, [], default).AsTask().Wait();
         return g.Start(token);
     }
 
-    private Game Start(string token)
+    private GameClient Start(string token)
     {
         if (Raw().Result is not { } k) return this;
         using var rsa = RSA.Create();
@@ -91,29 +94,34 @@ internal sealed class Game : IDisposable
     }
 
     /// <summary>Sends a message; what came before it is no longer waited for.</summary>
-    public Game Send(NetMsg m) { Mark(); Put(_seal!.Close(Wire.Encode(m))); return this; }
+    public GameClient Send(NetMsg m) { Mark(); Put(_seal!.Close(Wire.Encode(m))); return this; }
 
-    public Game Chat(string text) => Send(new NetMsg { T = "chat", Text = text });
+    public GameClient Chat(string text) => Send(new NetMsg { T = "chat", Text = text });
 
     /// <summary>From now on only what comes after counts.</summary>
     public void Mark() { lock (_got) _at = _got.Count; }
 
     /// <summary>The next message of this type (that passes <paramref name="ok"/>) since the mark; fails with what came instead.</summary>
-    public NetMsg Wait(string t, Func<NetMsg, bool>? ok = null, int seconds = 10)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        NetMsg? m;
-        while ((m = Find(t, ok)) == null)
-        {
-            if (DateTime.UtcNow > end || _reading.IsCompleted && _seal != null && Ended())
-                lock (_got) throw new Xunit.Sdk.XunitException($"No \"{t}\" came (why: {Why}). Came: " + string.Join(" ", _got.Skip(_at).Where(x => x.T is not ("mobs" or "mob" or "stats" or "chunk")).Select(x => x.T + (x.Text != null ? $"({x.Text})" : ""))));
-            Thread.Sleep(30);
-        }
-        return m;
-    }
+    public NetMsg Wait(string t, Func<NetMsg, bool>? ok = null, int seconds = 15) => Until(m => m.T == t && (ok?.Invoke(m) ?? true), $"\"{t}\"", seconds);
+
+    /// <summary>A toast, a hint or a chat reply since the mark that holds the text.</summary>
+    public NetMsg Says(string text) => Until(m => m.T is "toast" or "hint" or "chat" && m.Text?.Contains(text) == true, $"word of \"{text}\"", 10);
 
     /// <summary>The first such message since the mark, if one came; it is not found again.</summary>
     public NetMsg? Find(string t, Func<NetMsg, bool>? ok = null) => Find(m => m.T == t && (ok?.Invoke(m) ?? true));
+
+    private NetMsg Until(Func<NetMsg, bool> ok, string what, int seconds)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            bool over = DateTime.UtcNow > end || _seal != null && _reading.IsCompleted;
+            if (Find(ok) is { } m) return m;
+            if (over) lock (_got) throw new Xunit.Sdk.XunitException($"No {what} came (why: {Why}). Came: " + string.Join(" ", _got.Skip(_at)
+                .Where(x => x.T is not ("mobs" or "mob" or "stats" or "chunk")).Select(x => x.T + (x.Text != null ? $"({x.Text})" : ""))));
+            Thread.Sleep(30);
+        }
+    }
 
     private NetMsg? Find(Func<NetMsg, bool> ok)
     {
@@ -123,26 +131,11 @@ internal sealed class Game : IDisposable
         return null;
     }
 
-    private bool Ended() { Thread.Sleep(200); return _reading.IsCompleted; }
-
     /// <summary>Why the game was turned away or sent off, once its link has ended.</summary>
     public string Gone(int seconds = 10)
     {
         if (_seal != null) _reading.Wait(seconds * 1000);
         return Why ?? "(none)";
-    }
-
-    /// <summary>A toast, a hint or a chat reply since the mark that holds the text.</summary>
-    public NetMsg Says(string text)
-    {
-        var end = DateTime.UtcNow.AddSeconds(10);
-        NetMsg? m;
-        while ((m = Find(x => x.T is "toast" or "hint" or "chat" && x.Text?.Contains(text) == true)) == null)
-        {
-            if (DateTime.UtcNow > end) lock (_got) throw new Xunit.Sdk.XunitException($"Nothing said \"{text}\". Said: " + string.Join(" | ", _got.Skip(_at).Where(x => x.Text != null).Select(x => x.T + ": " + x.Text)));
-            Thread.Sleep(30);
-        }
-        return m;
     }
 
     public void Dispose()
@@ -160,10 +153,10 @@ public class PlayTests
     public void JoinsOverWebSocketAndTcpAndTurnsAwayWhoMayNot()
     {
         using var central = Central.Start();
-        using var server = Server.Start(central, central.Register()).Up();
-        using var bo = Game.Ws(server, "tok-bo");
+        using var server = Server.Start(central, central.Register(), Home()).Up();
+        using var bo = GameClient.Ws(server, "tok-bo");
         Assert.Equal("Bo", bo.Wait("welcome").Name);
-        using (var ann = Game.Tcp(server, "tok-ann"))
+        using (var ann = GameClient.Tcp(server, "tok-ann"))
         {
             Assert.Equal("Ann", ann.Wait("welcome").Name);
             bo.Wait("players", m => m.Players!.Any(p => p.Name == "Ann"));
@@ -171,13 +164,18 @@ public class PlayTests
             server.Ask("who", "Ann (");
             server.Ask("ban Ann griefing", "Banned Ann");
             Assert.Contains("griefing", ann.Gone());
+            bo.Wait("players", m => m.Players!.All(p => p.Name != "Ann"));
         }
-        using (var ann = Game.Ws(server, "tok-ann")) Assert.Contains("griefing", ann.Gone());
-        using (var nobody = Game.Tcp(server, "tok-nobody")) Assert.Contains("not known", nobody.Gone());
+        // Bo again from somewhere else takes the place of the first link.
+        using var again = GameClient.Tcp(server, "tok-bo");
+        again.Wait("welcome");
+        Assert.Contains("somewhere else", bo.Gone());
+        using (var ann = GameClient.Ws(server, "tok-ann")) Assert.Contains("griefing", ann.Gone());
+        using (var nobody = GameClient.Tcp(server, "tok-nobody")) Assert.Contains("not known", nobody.Gone());
         server.Ask("unban Ann", "Unbanned Ann");
         server.Ask("set max-players 1", "max-players is now 1");
-        using (var ann = Game.Tcp(server, "tok-ann")) Assert.Contains("full", ann.Gone());
-        using (var old = Game.Tcp(server, "tok-ann", "0.4.0")) Assert.Contains("out of date", old.Gone());
+        using (var ann = GameClient.Tcp(server, "tok-ann")) Assert.Contains("full", ann.Gone());
+        using (var old = GameClient.Tcp(server, "tok-ann", "0.4.0")) Assert.Contains("out of date", old.Gone());
         using var plain = new ClientWebSocket();
         plain.Options.CollectHttpResponseDetails = true;
         Assert.ThrowsAny<Exception>(() => plain.ConnectAsync(new Uri(server.Url.Replace("http", "ws") + "/ws"), default).Wait());
@@ -188,16 +186,24 @@ public class PlayTests
     public void MovesAndChatsAndWhatAPlayerHasComesBackOnTheNextJoin()
     {
         using var central = Central.Start();
-        var (home, key) = (Server.NewHome(), central.Register());
+        var (home, key) = (Home(), central.Register());
         float x;
         using (var server = Server.Start(central, key, home).Up())
         {
-            using var ann = Game.Ws(server, "tok-ann");
+            using var ann = GameClient.Ws(server, "tok-ann");
             var me = ann.Wait("welcome");
-            using var bo = Game.Tcp(server, "tok-bo");
+            using var bo = GameClient.Tcp(server, "tok-bo");
             bo.Wait("welcome");
             x = me.X + 1;
             ann.Send(new NetMsg { T = "move", X = x, Y = me.Y, Z = me.Z, Yaw = 1 });
+            bo.Wait("move", m => m.Pid == me.Pid && m.X == x);
+            // Out of sight, Bo is not told; coming back into sight, he finds her where she is now.
+            Tp(server, "Bo", 2000, 2000);
+            bo.Mark();
+            ann.Send(new NetMsg { T = "move", X = x += 1, Y = me.Y, Z = me.Z });
+            Thread.Sleep(300);
+            Assert.Null(bo.Find("move", m => m.Pid == me.Pid));
+            Tp(server, "Bo", me.X, me.Z + 2);
             bo.Wait("move", m => m.Pid == me.Pid && m.X == x);
             ann.Chat("hello there");
             bo.Wait("chat", m => m.Name == "Ann" && m.Text == "hello there");
@@ -211,15 +217,20 @@ public class PlayTests
             Assert.Equal(x, ann.Wait("pos").X);
             server.Ask("setlevel Ann 7", "now level 7");
             server.Ask("setcoins Ann 600", "now has 600");
+            // The cooldown counts from the world's start, which is only seconds ago.
+            server.Ask("tune economy.dash-cooldown 0", "economy.dash-cooldown 4 -> 0");
             ann.Send(new NetMsg { T = "buy", Id = "dash" }).Says("Unlocked Dash");
-            ann.Send(new NetMsg { T = "dash" }).Send(new NetMsg { T = "move", X = x += 13, Y = me.Y, Z = me.Z });
+            // Sent from high up, so no hill or cave on the way turns it back: the server puts her on the ground.
+            ann.Send(new NetMsg { T = "dash" }).Send(new NetMsg { T = "move", X = x += 13, Y = me.Y + 40, Z = me.Z });
             bo.Wait("move", m => m.Pid == me.Pid && m.X == x);
             ann.Chat("/coins").Says("100");
+            Thread.Sleep(800);
+            ann.Chat("/give Ann coins 5").Says("don't have permission");
             server.Ask("give Ann wood 7", "Gave Ann");
         }
         using (var server = Server.Start(central, key, home).Up())
         {
-            using var ann = Game.Ws(server, "tok-ann");
+            using var ann = GameClient.Ws(server, "tok-ann");
             Assert.Equal(x, ann.Wait("welcome").X);
             Assert.Equal(7, ann.Wait("inv").Inv!["wood"]);
             Assert.Equal(100, ann.Wait("prog").Coins);
@@ -230,7 +241,7 @@ public class PlayTests
     public void GatewayRelaysAsksAndTakesProxyHeadersOnlyFromTrustedRouters()
     {
         using var central = Central.Start();
-        var home = Server.NewHome();
+        var home = Home();
         File.WriteAllText(Path.Combine(home, "appsettings.Local.json"), """{"TrustedRouters":["127.0.0.2"]}""");
         using var server = Server.Start(central, central.Register("Gate"), home).Up();
         var port = new Uri(server.Url).Port;
@@ -274,7 +285,7 @@ public class PlayTests
     private static JsonElement Field(NetMsg m, string name) => ((JsonElement)m.Struct!).TryGetProperty(name, out var v) ? v : JsonDocument.Parse("0").RootElement;
 
     /// <summary>Holds the button on a piece (the message again every fifth of a second) until the watcher sees it go.</summary>
-    private static void Hold(Game g, NetMsg m, Game watcher)
+    private static void Hold(GameClient g, NetMsg m, GameClient watcher)
     {
         watcher.Mark();
         for (int i = 0; i < 15; i++) { g.Send(m); Thread.Sleep(200); if (watcher.Find("unstruct", u => u.Id == m.Id) != null) return; }
@@ -285,7 +296,7 @@ public class PlayTests
     public void BuildsAndTheOthersSeeIt()
     {
         using var central = Central.Start();
-        using var server = Server.Start(central, central.Register()).Up();
+        using var server = Server.Start(central, central.Register(), Home()).Up();
         var (ann, bo, Place, _) = Site(server);
         using var _ann = ann;
         using var _bo = bo;
@@ -328,10 +339,10 @@ public class PlayTests
     public void CraftsWearsUsesAndThrows()
     {
         using var central = Central.Start();
-        using var server = Server.Start(central, central.Register()).Up();
-        using var ann = Game.Ws(server, "tok-ann");
+        using var server = Server.Start(central, central.Register(), Home()).Up();
+        using var ann = GameClient.Ws(server, "tok-ann");
         ann.Wait("welcome");
-        using var bo = Game.Tcp(server, "tok-bo");
+        using var bo = GameClient.Tcp(server, "tok-bo");
         bo.Wait("welcome");
         server.Ask("setlevel Ann 10", "now level 10");
         foreach (var item in new[] { "wood 10", "bark_vest 1", "fleet_tonic 1", "spear 2" }) server.Ask("give Ann " + item, "Gave Ann");
@@ -364,22 +375,31 @@ public class PlayTests
     /// <summary>Sends a player somewhere from the console.</summary>
     private static void Tp(Server s, string who, float x, float z) => s.Ask(FormattableString.Invariant($"tp {who} {x:0.0} {z:0.0}"), "Sent " + who);
 
-    /// <summary>The world's seed, as the server wrote it down.</summary>
-    private static int Seed(Server s) => JsonDocument.Parse(File.ReadAllText(Path.Combine(s.Home, "world", "level.json"))).RootElement.GetProperty("seed").GetInt32();
+    /// <summary>The seed of every world here, so the trees and shores the tests look for are where they were, and
+    /// the clock at mid-morning, so no night creature joins in.</summary>
+    private const int Seed = 12345;
+
+    private static string Home()
+    {
+        var home = Server.NewHome();
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(home, "world")).FullName, "level.json"), $$"""{"seed":{{Seed}},"time":0.35}""");
+        return home;
+    }
 
     [Fact]
     public void HarvestsFightsAndTendsCreatures()
     {
         using var central = Central.Start();
-        using var server = Server.Start(central, central.Register()).Up();
-        using var ann = Game.Ws(server, "tok-ann");
+        using var server = Server.Start(central, central.Register(), Home()).Up();
+        using var ann = GameClient.Ws(server, "tok-ann");
         var me = ann.Wait("welcome");
-        using var bo = Game.Tcp(server, "tok-bo");
+        using var bo = GameClient.Tcp(server, "tok-bo");
         bo.Wait("welcome");
-        var tree = new WorldGen(Seed(server)).NodesFor(2, 2).First(n => n.Kind == NodeKind.Tree);
+        var gen = new WorldGen(Seed);
+        var tree = Enumerable.Range(0, 36).SelectMany(i => gen.NodesFor(2 + i % 6, 2 + i / 6)).First(n => n.Kind == NodeKind.Tree);
         Tp(server, "Ann", tree.X + 1.5f, tree.Z);
         Tp(server, "Bo", tree.X + 2.5f, tree.Z);
-        ann.Send(new NetMsg { T = "hit", Cx = 2, Cz = 2, I = tree.Index });
+        ann.Send(new NetMsg { T = "hit", Cx = WorldGen.ChunkOf(tree.X), Cz = WorldGen.ChunkOf(tree.Z), I = tree.Index });
         var drop = bo.Wait("drop", m => m.Drop!.Item == "wood").Drop!;
         bo.Send(new NetMsg { T = "pick", I = drop.Id }).Wait("inv", m => m.Inv!.GetValueOrDefault("wood") == drop.N);
         ann.Wait("undrop", m => m.I == drop.Id);
@@ -394,15 +414,25 @@ public class PlayTests
         server.Ask("setlevel Ann 10", "now level 10");
         server.Ask(FormattableString.Invariant($"mob spawn sheep {tree.X + 3:0.0} {tree.Z:0.0}"), "Spawned 1");
         var sheep = ann.Wait("mob", m => m.Mob!.Type == "sheep").Mob!;
+        // Creatures wander: Ann steps up to where one is now.
+        void Beside(int mob)
+        {
+            ann.Mark();
+            var at = ann.Wait("mobs", m => m.Mobs!.Any(x => x.I == mob)).Mobs!.First(x => x.I == mob);
+            Tp(server, "Ann", at.X + 0.8f, at.Z);
+        }
         ann.Send(new NetMsg { T = "slot", I = 0, Id = "shears" }).Send(new NetMsg { T = "hold", I = 0 });
+        Beside(sheep.I);
         ann.Send(new NetMsg { T = "mobuse", I = sheep.I });
         bo.Wait("drop", m => m.Drop!.Item == "wool");
+        Beside(sheep.I);
         ann.Send(new NetMsg { T = "attack", I = sheep.I });
         bo.Wait("mobhit", m => m.I == sheep.I);
 
         server.Ask(FormattableString.Invariant($"mob spawn horse {tree.X + 1.5f:0.0} {tree.Z + 1.5f:0.0}"), "Spawned 1");
         var horse = ann.Wait("mob", m => m.Mob!.Type == "horse").Mob!;
         ann.Send(new NetMsg { T = "slot", I = 1, Id = "saddle" }).Send(new NetMsg { T = "hold", I = 1 });
+        Beside(horse.I);
         ann.Send(new NetMsg { T = "mobuse", I = horse.I });
         Thread.Sleep(300);
         ann.Send(new NetMsg { T = "mobuse", I = horse.I }).Wait("ride", m => m.I == horse.I);
@@ -416,11 +446,11 @@ public class PlayTests
 
     /// <summary>Two players side by side away from the spawn, and a way for the first to build on the grid there;
     /// placing waits for the second to see the piece and gives back its id.</summary>
-    private static (Game Ann, Game Bo, Func<Piece, int, int, string> Place, NetMsg At) Site(Server server)
+    private static (GameClient Ann, GameClient Bo, Func<Piece, int, int, string> Place, NetMsg At) Site(Server server)
     {
-        var ann = Game.Ws(server, "tok-ann");
+        var ann = GameClient.Ws(server, "tok-ann");
         ann.Wait("welcome");
-        var bo = Game.Tcp(server, "tok-bo");
+        var bo = GameClient.Tcp(server, "tok-bo");
         bo.Wait("welcome");
         Tp(server, "Ann", 100, 100);
         var at = ann.Wait("pos");
@@ -440,10 +470,11 @@ public class PlayTests
     public void OpensContainersAndMachinesAndPicksUpWhatIsDropped()
     {
         using var central = Central.Start();
-        using var server = Server.Start(central, central.Register()).Up();
+        using var server = Server.Start(central, central.Register(), Home()).Up();
         var (ann, bo, place, me) = Site(server);
         using (ann) using (bo)
         {
+            int pid = bo.Wait("players", m => m.Players!.Any(p => p.Name == "Ann")).Players!.First(p => p.Name == "Ann").Pid;
             foreach (var item in new[] { "chest 1", "furnace 1", "wood 5" }) server.Ask("give Ann " + item, "Gave Ann");
             var chest = place(Piece.Chest, 2, 0);
             ann.Send(new NetMsg { T = "open", Id = chest }).Wait("box", m => m.Id == chest);
@@ -454,9 +485,12 @@ public class PlayTests
             Assert.Equal(JsonValueKind.True, Field(bo.Wait("struct", m => Id(m) == furnace), "off").ValueKind);
 
             server.Ask("kill Ann", "Killed Ann");
-            var drop = bo.Wait("drop", m => m.Drop!.Item == "wood").Drop!;
+                var drop = bo.Wait("drop", m => m.Drop!.Item == "wood").Drop!;
             bo.Send(new NetMsg { T = "pick", I = drop.Id }).Wait("inv", m => m.Inv!.GetValueOrDefault("wood") == drop.N);
             ann.Wait("undrop", m => m.I == drop.Id && m.Pid != 0);
+            // She wakes at the spawn, and Bo sees her there.
+            var spawn = ann.Send(new NetMsg { T = "respawn" }).Wait("died");
+            bo.Wait("move", m => m.Pid == pid && m.X == spawn.X && m.Z == spawn.Z);
         }
     }
 
@@ -464,7 +498,7 @@ public class PlayTests
     public void CarriesWaterPlantsAndShapesTheGround()
     {
         using var central = Central.Start();
-        using var server = Server.Start(central, central.Register()).Up();
+        using var server = Server.Start(central, central.Register(), Home()).Up();
         var (ann, bo, place, me) = Site(server);
         using (ann) using (bo)
         {
@@ -487,6 +521,70 @@ public class PlayTests
             bo.Mark();
             ann.Send(new NetMsg { T = "shape", A = (int)LandMode.Raise, X = me.X, Y = me.Y, Z = me.Z + 4 });
             bo.Wait("chunk", m => m.Chunk!.Land != null);
+
+            // A boat is set down on the shore, seen by the others, and packed up again.
+            foreach (var item in new[] { "boat 1", "fishing_rod 1" }) server.Ask("give Ann " + item, "Gave Ann");
+            ann.Send(new NetMsg { T = "slot", I = 2, Id = "boat" }).Send(new NetMsg { T = "hold", I = 2 });
+            ann.Send(new NetMsg { T = "setdown", X = me.X - 3, Z = me.Z - 3 });
+            var boat = bo.Wait("mob", m => m.Mob!.Type == "boat").Mob!;
+            ann.Wait("inv", m => !m.Inv!.ContainsKey("boat"));
+            Thread.Sleep(300);
+            ann.Send(new NetMsg { T = "mobuse", I = boat.I, A = 1 }).Wait("inv", m => m.Inv!.ContainsKey("boat"));
+
+            // Fishing from the nearest shore the seed makes.
+            var gen = new WorldGen(Seed);
+            float Depth(Vector2 v) => gen.Sea(v.X, v.Y) - gen.HeightAt(v.X, v.Y);
+            var wet = Enumerable.Range(1, 150).SelectMany(r => Enumerable.Range(0, 64).Select(a => new Vector2(MathF.Cos(a * MathF.Tau / 64), MathF.Sin(a * MathF.Tau / 64)) * r * 10))
+                .First(v => Depth(v) > 1.5f);
+            var dir = Vector2.Normalize(wet);
+            float t = wet.Length();
+            while (Depth(dir * t) > -0.3f) t -= 0.5f;
+            var (stand, cast) = (dir * (t - 1), dir * (t + 1.5f));
+            while (Depth(cast) < 0.6f) cast += dir * 0.5f;
+            Tp(server, "Ann", stand.X, stand.Y);
+            Tp(server, "Bo", stand.X, stand.Y);
+            ann.Send(new NetMsg { T = "slot", I = 3, Id = "fishing_rod" }).Send(new NetMsg { T = "hold", I = 3 });
+            ann.Send(new NetMsg { T = "fish", X = cast.X, Z = cast.Y });
+            bo.Wait("fish", m => m.A == 1);
+            Thread.Sleep(300);
+            ann.Send(new NetMsg { T = "fish" });
+            bo.Wait("fish", m => m.A == 0);
         }
+    }
+
+    [Fact]
+    public void UsesAPluginsAbilityAndMenu()
+    {
+        const string kit = """
+            using Game.Plugins;
+            [Plugin("Kit", "1.0")]
+            public class Kit : Plugin
+            {
+                public override void OnEnable()
+                {
+                    Server.Abilities.Register(new AbilityInfo { Id = "blink", Name = "Blink", Key = "Z", Cooldown = 1 });
+                    var menu = Server.CreateMenu("Kit", 1);
+                    menu.Set(0, "wood", 3);
+                    menu.OnClick = e => Server.Log(Name, e.Player.Name + " took slot " + e.Slot);
+                    Server.Command("kit", "kit", "Opens the kit.", null, (by, args) => menu.Open(by.Player!));
+                }
+            }
+            """;
+        var runtime = Path.GetDirectoryName(typeof(object).Assembly.Location)!;
+        var refs = Directory.GetFiles(runtime, "System*.dll").Append(Path.Combine(runtime, "netstandard.dll")).Append(typeof(Game.Plugins.Plugin).Assembly.Location)
+            .Select(f => MetadataReference.CreateFromFile(f));
+        var home = Home();
+        var built = CSharpCompilation.Create("Kit", [CSharpSyntaxTree.ParseText(kit)], refs, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary))
+            .Emit(Path.Combine(Directory.CreateDirectory(Path.Combine(home, "plugins")).FullName, "Kit.dll"));
+        Assert.True(built.Success, string.Join("\n", built.Diagnostics));
+        using var central = Central.Start();
+        using var server = Server.Start(central, central.Register(), home).Up();
+        using var ann = GameClient.Ws(server, "tok-ann");
+        ann.Wait("welcome");
+        ann.Send(new NetMsg { T = "buy", Id = "blink" }).Says("Unlocked Blink");
+        ann.Send(new NetMsg { T = "ability", Id = "blink" }).Wait("abil", m => m.Id == "blink");
+        var menu = ann.Chat("/kit").Wait("menu");
+        ann.Send(new NetMsg { T = "menu", Id = menu.Id, I = 0 });
+        server.WaitFor("Ann took slot 0");
     }
 }

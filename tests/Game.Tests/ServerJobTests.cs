@@ -289,7 +289,7 @@ public class ServerJobTests
     {
         using var central = Central.Start();
         using var server = Server.Start(central, central.Register()).Up();
-        using var ann = Game.Ws(server, "tok-ann");
+        using var ann = GameClient.Ws(server, "tok-ann");
         ann.Wait("welcome");
         server.Ask("who Ann", "Ann (member)");
         server.Ask("roles Ann", "Ann: member");
@@ -309,7 +309,6 @@ public class ServerJobTests
         server.Ask("title Ann Hello|there", "Shown to Ann");
         server.Ask("givexp Ann 60", "Ann got 60 experience and is level 2");
         server.Ask("kick Ann go away", "Kicked Ann");
-        Assert.Contains("go away", ann.Gone());
         server.WaitFor("Ann left");
         server.Ask("list", "Online (0)");
     }

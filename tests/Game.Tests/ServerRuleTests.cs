@@ -65,11 +65,14 @@ public class ServerRuleTests
     {
         using var central = Central.Start();
         using var server = Server.Start(central, central.Register()).Up();
-        using var ann = Game.Ws(server, "tok-ann");
+        using var ann = GameClient.Ws(server, "tok-ann");
         ann.Wait("welcome");
         // Chat takes one line in 0.7 s from each player.
         void Type(string line, string answer) { Thread.Sleep(750); ann.Chat(line).Says(answer); }
         Type("/coins", "You have");
+        // An alias is its command, with that command's permission.
+        Type("/money", "You have");
+        Type("/rg list", "You don't have permission");
         Type("/give Ann wood 1", "You don't have permission");
         Type("/help give", "There is no command called give that you can use");
         Type("/nosuch", "Unknown command /nosuch");
