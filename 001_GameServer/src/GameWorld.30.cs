@@ -107,8 +107,8 @@ public sealed class Conn
     public void Send(Game.Shared.NetMsg m)
     {
         // TryWrite fails when the queue is full or completed. A player 512 frames behind is then
-        // closed rather than stalling the game.
-        if (!this._out.Writer.TryWrite(Game.Shared.Wire.Encode(m)))
+        // closed rather than stalling the game; a kicked one is left to drain up to its kick frame.
+        if (!this._out.Writer.TryWrite(Game.Shared.Wire.Encode(m)) && !this.Kicked)
         {
             this.Close();
         }
