@@ -87,6 +87,8 @@ public sealed class Conn
 
     private readonly System.Threading.CancellationTokenSource _cts = new System.Threading.CancellationTokenSource();
 
+    private volatile bool _ending;
+
     public Conn(IPlayerLink link, string userId, string name, Game.Shared.Avatar avatar, PlayerDoc doc)
     {
         this.Link = link;
@@ -107,8 +109,8 @@ public sealed class Conn
     public void Send(Game.Shared.NetMsg m)
     {
         // TryWrite fails when the queue is full or completed. A player 512 frames behind is then
-        // closed rather than stalling the game; a kicked one is left to drain up to its kick frame.
-        if (!this._out.Writer.TryWrite(Game.Shared.Wire.Encode(m)) && !this.Kicked)
+        // closed rather than stalling the game; a kicked or leaving one is left to drain what it has.
+        if (!this._out.Writer.TryWrite(Game.Shared.Wire.Encode(m)) && !this._ending)
         {
             this.Close();
         }
@@ -134,8 +136,13 @@ public sealed class Conn
             T = "kick",
             Text = reason
         }));
-        // Completing after the kick frame lets the sender drain queued frames, kick included, and
-        // then call Finish.
+        this.End();
+    }
+
+    public void End()
+    {
+        this._ending = true;
+        // Completing lets the sender drain queued frames, a kick frame included, and then call Finish.
         this._out.Writer.TryComplete(null);
         // After 1500 ms the token is cancelled so a stalled send cannot hold the link open.
         System.Threading.Tasks.Task.Delay(1500).ContinueWith(delegate (System.Threading.Tasks.Task _)

@@ -42,7 +42,7 @@ public sealed partial class GameWorld
         c.Send(new NetMsg
         {
             T = "welcome", Pid = p.Pid, Name = c.Name, Text = Motd, X = p.Pos.X, Y = p.Pos.Y, Z = p.Pos.Z, Yaw = p.Yaw,
-            Mode = p.Mode, Time = _time, Sx = _spawn.X, Sz = _spawn.Y, Max = MaxPlayers
+            Mode = p.Mode, Time = _time, Sx = _spawn.X, Sz = _spawn.Y, Max = MaxPlayers, Seed = Gen.Seed
         });
         c.Send(ItemsMsg());
         c.Send(EconMsg());

@@ -55,12 +55,13 @@ public partial class Program
         var conn = new Conn(link, who.Id, who.Name, who.Avatar ?? new Avatar(), file?.State ?? new PlayerDoc());
         var sending = conn.RunSender();
         world.Post(new Ev(EvKind.Join, conn, null!));
+        bool ended = false;
         try
         {
             while (true)
             {
                 int n = await link.Receive(buf, conn.Token);
-                if (n < 0) break;
+                if (n < 0) { ended = true; break; }
                 // A message that is not one is skipped, not taken as the end.
                 NetMsg m;
                 try { m = Wire.Decode(buf.AsSpan(0, n)); }
@@ -71,7 +72,8 @@ public partial class Program
         // A link that breaks, or a kick that cuts it off, ends the visit the same way as a goodbye.
         catch (Exception) { }
         world.Post(new Ev(EvKind.Leave, conn, null!));
-        conn.Close();
+        // A player who ended the link gets what is queued and the close answered, as a kicked one does.
+        if (ended) conn.End(); else conn.Close();
         await sending;
         return null;
 

@@ -40,7 +40,8 @@ public sealed class WebSocketLink(WebSocket ws) : IPlayerLink
 
     public async ValueTask Finish(CancellationToken ct)
     {
-        if (ws.State == WebSocketState.Open) await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, ct);
+        // A close the player sent is answered too.
+        if (ws.State is WebSocketState.Open or WebSocketState.CloseReceived) await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, ct);
     }
 
     public void Abort() { try { ws.Abort(); } catch (Exception) { } }

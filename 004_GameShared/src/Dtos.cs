@@ -97,6 +97,11 @@ public sealed class ChunkInfo
     public List<int>? Flora { get; set; }
     /// <summary>Cleared ground: a 512-byte bitmask, as base64.</summary>
     public string? Bare { get; set; }
+    /// <summary>As the chunk comes into view: what is built on it (each as a "struct" message shows it), what lies
+    /// on it, and the indexes of the nodes taken from it.</summary>
+    public List<object>? Structs { get; set; }
+    public List<DropInfo>? Drops { get; set; }
+    public List<int>? Taken { get; set; }
 }
 
 /// <summary>The live part of an open container or machine: what it makes and how far along, its fuel

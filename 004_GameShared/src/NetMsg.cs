@@ -33,6 +33,8 @@ public sealed class NetMsg
     public int Grid { get; set; }
     public int Mode { get; set; }
     public int Weather { get; set; }
+    /// <summary>The world's seed, with "welcome": the ground, caves, water and nodes are worked out from it on both sides.</summary>
+    public int Seed { get; set; }
     public double Time { get; set; }
     public uint Color { get; set; }
     public float Health { get; set; }
