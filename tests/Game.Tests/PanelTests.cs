@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -70,6 +69,7 @@ public class PanelTests
         var home = Panel.Home(central, null);
         using var panel = new Panel(home);
         var at = panel.WaitFor("stopped unexpectedly");                     // no key yet: the server refuses to run
+        Assert.Contains("Run:  ./Game.Server setup", panel.Output);          // the program's own name
         panel.Click(SetupX, HeaderY);
         const string setup = "Server setup";
         panel.Click(250, 376, setup); panel.Type("Set up by the panel", setup, enter: false);
@@ -166,13 +166,10 @@ public class PanelTests
 /// ServerPanel.exe in its test mode (--shot) under xvfb-run, with the server at a home of its own. What the panel's log
 /// shows comes back on its output, each piece after its colour; clicks and keys go in through xdotool.
 /// </summary>
-internal sealed class Panel : IDisposable
+internal sealed class Panel : Run
 {
-    private readonly Process _p;
-    private readonly ConcurrentQueue<string> _lines = new();
     private readonly string _shot;
-    private string? _display, _auth;
-    public string Output => string.Join("\n", _lines);
+    private readonly string _display, _auth;
 
     /// <summary>A copy of the server's build with its settings file: the panel starts the server itself.</summary>
     public static string Home(Central central, string? key)
@@ -188,7 +185,15 @@ internal sealed class Panel : IDisposable
         return home;
     }
 
-    public Panel(string home, int seconds = 120)
+    public Panel(string home, int seconds = 120) : base(Info(home, seconds))
+    {
+        _shot = Path.Combine(home, "shot.png");
+        Expect("X :");
+        var first = _lines.First(l => l.StartsWith("X :")).Split(' ');
+        (_display, _auth) = (first[1], first[2]);
+    }
+
+    private static ProcessStartInfo Info(string home, int seconds)
     {
         foreach (var tool in new[] { "mono", "xvfb-run", "xdotool" })
             if (!(Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Any(d => File.Exists(Path.Combine(d, tool))))
@@ -196,33 +201,12 @@ internal sealed class Panel : IDisposable
                     + "libmono-system-net-http4.0-cil libmono-system-runtime4.0-cil libgdiplus xvfb xauth xdotool fonts-dejavu-core");
         var config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
         var exe = Path.Combine(Built.Root, "002_GameServerPanel", "bin", config, "net48", "ServerPanel.exe");
-        _shot = Path.Combine(home, "shot.png");
-        var info = new ProcessStartInfo("xvfb-run") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        var info = new ProcessStartInfo("xvfb-run") { WorkingDirectory = home, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { "-a", "-s", "-screen 0 1280x1024x24", "sh", "-c", "echo \"X $DISPLAY $XAUTHORITY\"; exec mono \"$0\" \"$@\"", exe,
-                     "--server", Path.Combine(home, "Game.Server"), "--shot", _shot, "--cmdat", "0", "--seconds", seconds.ToString() })
+                     "--server", Path.Combine(home, "Game.Server"), "--shot", Path.Combine(home, "shot.png"), "--cmdat", "0", "--seconds", seconds.ToString() })
             info.ArgumentList.Add(a);
         info.Environment["PATH"] = Path.Combine(home, "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
-        _p = Process.Start(info)!;
-        _p.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
-        _p.ErrorDataReceived += (_, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
-        _p.BeginOutputReadLine();
-        _p.BeginErrorReadLine();
-        var first = _lines.ElementAtOrDefault(WaitFor("X :") - 1)!.Split(' ');
-        (_display, _auth) = (first[1], first[2]);
-    }
-
-    /// <summary>Waits for a line holding the text, counting from the line after <paramref name="from"/>.</summary>
-    public int WaitFor(string text, int from = 0, int seconds = 60)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < end)
-        {
-            var all = _lines.ToArray();
-            for (var i = from; i < all.Length; i++) if (all[i].Contains(text)) return i + 1;
-            if (_p.HasExited && _lines.Count == all.Length) break;
-            Thread.Sleep(50);
-        }
-        throw new Xunit.Sdk.XunitException($"No line with \"{text}\" came. Output:\n{Output}");
+        return info;
     }
 
     private string Xdo(params string[] args)
@@ -275,14 +259,7 @@ internal sealed class Panel : IDisposable
     public void Finish()
     {
         WaitFor("The server has stopped.", _lines.Count, 90);
-        Assert.True(_p.WaitForExit(30000), "The panel did not close. Output:\n" + Output);
-        Assert.Equal(0, _p.ExitCode);
+        Assert.Equal(0, Exit());
         Assert.True(File.Exists(_shot));
-    }
-
-    public void Dispose()
-    {
-        try { if (!_p.HasExited) _p.Kill(true); } catch (InvalidOperationException) { }
-        _p.Dispose();
     }
 }

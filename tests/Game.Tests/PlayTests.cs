@@ -131,6 +131,9 @@ internal sealed class GameClient : IDisposable
         return null;
     }
 
+    /// <summary>Closes the game's side of a WebSocket link; how the server answered, once the link has ended.</summary>
+    public WebSocketCloseStatus? Leave() { _ws!.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, default).Wait(); Gone(); return _ws.CloseStatus; }
+
     /// <summary>Why the game was turned away or sent off, once its link has ended.</summary>
     public string Gone(int seconds = 10)
     {
@@ -153,13 +156,29 @@ public class PlayTests
     public void JoinsOverWebSocketAndTcpAndTurnsAwayWhoMayNot()
     {
         using var central = Central.Start();
-        using var server = Server.Start(central, central.Register(), Home()).Up();
+        // Ann comes back to where 1,024 pieces stand: a message a chunk, not a piece, brings them all without filling her link.
+        var home = Home();
+        Directory.CreateDirectory(Path.Combine(home, "world", "regions"));
+        File.WriteAllText(Path.Combine(home, "world", "regions", "r.0.0.json"), JsonSerializer.Serialize(Enumerable.Range(0, 1024).Select(i =>
+            new { id = "s" + i, owner = "someone", piece = (int)Piece.Floor, gx = 40 + i % 32, gz = 40 + i / 32, cx = (40 + i % 32) / 32, cz = (40 + i / 32) / 32 })));
+        Directory.CreateDirectory(Path.Combine(home, "world", "playerdata"));
+        File.WriteAllText(Path.Combine(home, "world", "playerdata", "aaaaaaaaaaaaaaaaaaaaaaa1.json"), """{"id":"aaaaaaaaaaaaaaaaaaaaaaa1","name":"Ann","state":{"x":100,"z":100}}""");
+        int Pieces(GameClient g) { int n = 0; while (n < 1024) n += g.Wait("chunk", m => m.Chunk!.Structs != null).Chunk!.Structs!.Count; return n; }
+        using var server = Server.Start(central, central.Register(), home).Up();
         using var bo = GameClient.Ws(server, "tok-bo");
-        Assert.Equal("Bo", bo.Wait("welcome").Name);
+        var hi = bo.Wait("welcome");
+        Assert.Equal("Bo", hi.Name);
+        // The seed gives a game the server's own ground: a newcomer stands on it at the spawn.
+        Assert.Equal(hi.Y, new WorldGen(hi.Seed).FloorAt(hi.Sx, hi.Sz));
         using (var ann = GameClient.Tcp(server, "tok-ann"))
         {
             Assert.Equal("Ann", ann.Wait("welcome").Name);
+            Assert.Equal(1024, Pieces(ann));
             bo.Wait("players", m => m.Players!.Any(p => p.Name == "Ann"));
+            bo.Mark();
+            Tp(server, "Bo", 2000, 2000);
+            Tp(server, "Bo", 100, 100);
+            Assert.Equal(1024, Pieces(bo));
             server.Ask("list", "Online (2): ");
             server.Ask("who", "Ann (");
             server.Ask("ban Ann griefing", "Banned Ann");
@@ -227,6 +246,8 @@ public class PlayTests
             Thread.Sleep(800);
             ann.Chat("/give Ann coins 5").Says("don't have permission");
             server.Ask("give Ann wood 7", "Gave Ann");
+            // Her game closes the link, and the server answers the close.
+            Assert.Equal(WebSocketCloseStatus.NormalClosure, ann.Leave());
         }
         using (var server = Server.Start(central, key, home).Up())
         {
@@ -276,7 +297,10 @@ public class PlayTests
         // Through the router every try counts against the address its header names, not against the router's.
         using (var router = Dial("127.0.0.2", true))
             for (int i = 1; i <= 21; i++) Assert.Equal(i <= 20 ? 401 : 429, Ask(router, "POST", "/api/console/login", wrong).S);
+        // Nor does a made-up gateway header name that address.
         using var http = new HttpClient();
+        http.DefaultRequestHeaders.Add("X-Gateway-Ip", "203.0.113.7");
+        http.DefaultRequestHeaders.Add("X-Gateway-Key", "guess");
         Assert.Equal(401, (int)http.PostAsync(server.Url + "/api/console/login", new StringContent(wrong, Encoding.UTF8, "application/json")).Result.StatusCode);
     }
 
@@ -400,9 +424,7 @@ public class PlayTests
         Tp(server, "Ann", tree.X + 1.5f, tree.Z);
         Tp(server, "Bo", tree.X + 2.5f, tree.Z);
         ann.Send(new NetMsg { T = "hit", Cx = WorldGen.ChunkOf(tree.X), Cz = WorldGen.ChunkOf(tree.Z), I = tree.Index });
-        var drop = bo.Wait("drop", m => m.Drop!.Item == "wood").Drop!;
-        bo.Send(new NetMsg { T = "pick", I = drop.Id }).Wait("inv", m => m.Inv!.GetValueOrDefault("wood") == drop.N);
-        ann.Wait("undrop", m => m.I == drop.Id);
+        bo.Wait("drop", m => m.Drop!.Item == "wood");
 
         bo.Send(new NetMsg { T = "attack", Pid = me.Pid });
         var hurt = ann.Wait("hurt");
@@ -438,10 +460,6 @@ public class PlayTests
         ann.Send(new NetMsg { T = "mobuse", I = horse.I }).Wait("ride", m => m.I == horse.I);
         Thread.Sleep(300);
         ann.Send(new NetMsg { T = "mobuse", A = 2 }).Wait("ride", m => m.I == 0);
-
-        server.Ask("kill Ann", "Killed Ann");
-        ann.Wait("dead");
-        ann.Send(new NetMsg { T = "respawn" }).Wait("died");
     }
 
     /// <summary>Two players side by side away from the spawn, and a way for the first to build on the grid there;
@@ -485,7 +503,7 @@ public class PlayTests
             Assert.Equal(JsonValueKind.True, Field(bo.Wait("struct", m => Id(m) == furnace), "off").ValueKind);
 
             server.Ask("kill Ann", "Killed Ann");
-                var drop = bo.Wait("drop", m => m.Drop!.Item == "wood").Drop!;
+            var drop = bo.Wait("drop", m => m.Drop!.Item == "wood").Drop!;
             bo.Send(new NetMsg { T = "pick", I = drop.Id }).Wait("inv", m => m.Inv!.GetValueOrDefault("wood") == drop.N);
             ann.Wait("undrop", m => m.I == drop.Id && m.Pid != 0);
             // She wakes at the spawn, and Bo sees her there.

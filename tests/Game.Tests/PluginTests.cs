@@ -59,14 +59,15 @@ public class PluginTests
         server.Ask("market install hello-gold", "Hello Gold is a paid plugin that this server's owner has not bought.");
         Assert.False(File.Exists(Path.Combine(plugins, "HelloGold.dll")));
 
-        server.Ask("market install hello --reload", "Reloaded. 1 plugin is on: Hello.");
+        var at = server.Ask("market install hello --reload", "Reloaded. 1 plugin is on: Hello.");
         server.Ask("market info hello", "Installed here: 1.0.");
         server.Ask("market update", "Hello 1.0 is the newest there is.");
         File.WriteAllBytes(Path.Combine(market, "HelloPlugin.dll"), newer.Result);
         Catalog("1.1");
         server.Ask("market update -r", "Reloaded. 1 plugin is on: Hello.");
         server.Ask("market list", "HelloPlugin.dll  -  hello 1.1 from the market, running as Hello 1.1");
-        server.Ask("market remove hello", "Hello is removed");
+        at = server.Ask("market remove hello --reload", "Hello is removed");
+        server.WaitFor("Reloaded. No plugins are on.", at);
         server.Ask("market list", "The plugins folder has no plugins.");
 
         using var http = new HttpClient();

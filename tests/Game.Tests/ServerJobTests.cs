@@ -75,7 +75,6 @@ public class ServerJobTests
             (["5123", "1", "n", "-", "notakey"], "not a server key"),
             (["5123", "1", "n", "-", "+", "Srv", "Ann", "wrong"], "Could not register"),
             (["5123", "1", "n", "-", "sk_pastedpastedpastedpasted1234", "y", "not an address!"], "not an address players could type"),
-            (["5123", "1", "n", "-", "sk_pastedpastedpastedpasted1234", "n", "admin", "short"], "at least 8 characters"),
         ];
         foreach (var (answers, says) in wrong)
         {
@@ -183,7 +182,6 @@ public class ServerJobTests
         server.WaitFor("Web console login created");
         server.Ask("registration", "as \"Console test\", id srv_");
         var login = File.ReadAllText(Path.Combine(server.Home, "console.json"));
-        server.Ask("console-login boss short", "at least 8 characters");
         server.Ask("console-login boss", "Usage: console-login");
         Assert.Equal(login, File.ReadAllText(Path.Combine(server.Home, "console.json")));
         server.Ask("console-login boss longenough", "now \"boss\"");

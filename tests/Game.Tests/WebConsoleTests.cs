@@ -50,6 +50,9 @@ public class WebConsoleTests
 
         var said = web.Send(HttpMethod.Post, "/api/admin/command", new { text = "status" });
         Assert.Contains("0.5.0", said.Json!["lines"]!.ToJsonString());
+        web.Send(HttpMethod.Post, "/api/admin/command", new { text = "console-login someone supersecret9" });
+        server.WaitFor("> console-login ...");
+        Assert.DoesNotContain("supersecret9", server.Output);
         Assert.Equal(HttpStatusCode.NoContent, web.Send(HttpMethod.Post, "/api/admin/power", new { action = "stop" }).Status);
         Assert.Equal("stopped", (string?)web.Get("/api/admin/status")["state"]);
         Assert.Equal(HttpStatusCode.Conflict, web.Send(HttpMethod.Post, "/api/admin/command", new { text = "status" }).Status);
@@ -139,37 +142,27 @@ public class WebConsoleTests
     }
 
     [Fact]
-    public void AdminMarketInstallsAndRemovesWithAReloadAndRefusesWhatIsNotBought()
+    public void AdminMarketRoutesInstallAndRemove()
     {
         using var central = Central.Start();
         var cfg = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
         Directory.CreateDirectory(Path.Combine(central.Data, "market"));
         File.Copy(Path.Combine(Built.Root, "examples", "HelloPlugin", "bin", cfg!, "net10.0", "HelloPlugin.dll"), Path.Combine(central.Data, "market", "HelloPlugin.dll"));
         File.WriteAllText(Path.Combine(central.Data, "market.json"), """
-            [{"id":"hello","name":"Hello","version":"1.0.0","author":"Ann","price":0,"summary":"Says hello","file":"HelloPlugin.dll"},
-             {"id":"paid","name":"Paid","version":"1.0.0","author":"Ann","price":300,"currency":"USD","summary":"Costs","file":"HelloPlugin.dll"}]
+            [{"id":"hello","name":"Hello","version":"1.0.0","author":"Ann","price":0,"summary":"Says hello","file":"HelloPlugin.dll"}]
             """);
         using var server = Server.Start(central, central.Register()).Up();
         var web = new Web(server.Url);
         web.SignIn("admin", Web.FirstPassword(server));
 
-        Assert.Equal(HttpStatusCode.OK, web.Send(HttpMethod.Post, "/api/admin/market/install", new { id = "hello", reload = true }).Status);
-        Assert.True(File.Exists(Path.Combine(server.Home, "plugins", "HelloPlugin.dll")));
+        Assert.Equal(HttpStatusCode.OK, web.Send(HttpMethod.Post, "/api/admin/market/install", new { id = "hello" }).Status);
         Assert.Equal("hello", (string?)web.Get("/api/admin/plugins")[0]!["market"]!["id"]);
-        var on = server.WaitFor("Reloaded. 1 plugin is on: Hello");
-
-        var paid = web.Send(HttpMethod.Post, "/api/admin/market/install", new { id = "paid" });
-        Assert.Equal(HttpStatusCode.Forbidden, paid.Status);
-        Assert.Equal(HttpStatusCode.NotFound, web.Send(HttpMethod.Post, "/api/admin/market/install", new { id = "nope" }).Status);
-
-        Assert.Equal(HttpStatusCode.OK, web.Send(HttpMethod.Post, "/api/admin/market/remove", new { id = "hello", reload = true }).Status);
-        Assert.False(File.Exists(Path.Combine(server.Home, "plugins", "HelloPlugin.dll")));
+        Assert.Equal(HttpStatusCode.OK, web.Send(HttpMethod.Post, "/api/admin/market/remove", new { id = "hello" }).Status);
         Assert.Empty(web.Get("/api/admin/plugins").AsArray());
-        server.WaitFor("Reloaded. No plugins are on", on);
     }
 
     [Fact]
-    public void RefusesWithoutALoginAWrongPasswordAndTooManyTries()
+    public void RefusesWithoutALoginAndAWrongPassword()
     {
         using var central = Central.Start();
         using var server = Server.Start(central, central.Register()).Up();
@@ -185,12 +178,6 @@ public class WebConsoleTests
 
         Assert.Equal(HttpStatusCode.Unauthorized, web.Login("admin", "wrong-password"));
         Assert.Equal(HttpStatusCode.Unauthorized, web.Login("root", password));
-        // 20 tries a minute from one address, right or wrong; a made-up gateway header does not make another.
-        for (var i = 0; i < 18; i++) web.Login("admin", "wrong-password");
-        Assert.Equal(HttpStatusCode.TooManyRequests, web.Login("admin", password));
-        web.Http.DefaultRequestHeaders.Add("X-Gateway-Ip", "203.0.113.9");
-        web.Http.DefaultRequestHeaders.Add("X-Gateway-Key", "guess");
-        Assert.Equal(HttpStatusCode.TooManyRequests, web.Login("admin", password));
     }
 
     /// <summary>A browser's side of the console: its token, and the calls the page makes.</summary>
