@@ -43,9 +43,7 @@ public static class AdminApi
         api.MapPost("/command", async (PanelText t) =>
         {
             if (hooks.World() is not { } w) return stopped;
-            // As from the web console: for console-login only the word is shown, so the password never lands in the log.
-            var head = AdminTools.Split((t.Text ?? "").Trim().TrimStart('/')).FirstOrDefault()?.ToLowerInvariant();
-            ConsoleHub.Write(LogLevel.Information, head == "console-login" ? "> console-login ..." : "> " + t.Text, "PANEL");
+            ConsoleHub.Write(LogLevel.Information, AdminTools.Echo(t.Text ?? ""), "PANEL");
             var said = new List<string>();
             w.RunConsole(t.Text ?? "", line => { lock (said) said.Add(line); });
             await w.OnLoop(() => 0);

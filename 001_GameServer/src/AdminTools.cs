@@ -34,4 +34,9 @@ public static class AdminTools {
         }
         return [.. args];
     }
+
+    /// <summary>How a command sent from the web console or the control panel is echoed to the log. For console-login
+    /// only the word is shown, so the password never lands there.</summary>
+    public static string Echo(string text) =>
+        Split(text.Trim().TrimStart('/')).FirstOrDefault()?.ToLowerInvariant() == "console-login" ? "> console-login ..." : "> " + text;
 }

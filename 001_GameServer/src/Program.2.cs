@@ -526,10 +526,9 @@ public partial class Program
             var parts = AdminTools.Split(text);
             if (parts.Length == 0) return;
             var head = parts[0].ToLowerInvariant();
-            // Web commands are echoed to the log. For console-login only the word is shown, so the
-            // password never lands there.
+            // Web commands are echoed to the log, a password left out.
             if (from == "web")
-                ConsoleHub.Write(LogLevel.Information, head == "console-login" ? "> console-login ..." : "> " + text, "WEB");
+                ConsoleHub.Write(LogLevel.Information, AdminTools.Echo(text), "WEB");
 
             switch (head)
             {

@@ -26,7 +26,8 @@ public static class Setup
         {
             // ProcessPath can be null, so "" falls back to the default name. So does running under
             // the dotnet host. Outside Windows the program has no extension: its whole name is kept.
-            var name = OperatingSystem.IsWindows() ? Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "") : Path.GetFileName(Environment.ProcessPath ?? "");
+            var path = Environment.ProcessPath ?? "";
+            var name = OperatingSystem.IsWindows() ? Path.GetFileNameWithoutExtension(path) : Path.GetFileName(path);
             var file = name is { Length: > 0 } && !name.Equals("dotnet", StringComparison.OrdinalIgnoreCase)
                 ? name : "Game.Server";
             // Outside Windows the current directory is not searched, so the example needs "./".
