@@ -122,8 +122,10 @@ public sealed partial class GameWorld
             s.Fill -= take;
             got = take + (s.Water.Intake is {} src ? TakeWater(src.X, src.Z, Waterworks.BucketLitres - take) : 0);
             Sound("pump", at, .7f, 1f, 28);
+            // On a shortfall the pump gets its fill back and the intake its water.
+            if (got < Waterworks.BucketLitres - .01f) { s.Fill += take; if (s.Water.Intake is {} back) PutWater(back.X, back.Z, got - take); }
         }
-        // Only water taken from open ground is put back on a shortfall.
+        // Water taken from open ground is put back on a shortfall.
         if (got < Waterworks.BucketLitres - .01f)
         {
             if (s == null) PutWater(at.X, at.Z, got);

@@ -219,11 +219,13 @@ public sealed partial class GameWorld
     {
         if (parts.Length > 1 && parts[1].Equals("finish", StringComparison.OrdinalIgnoreCase))
         {
-            var building = _claims.Where(c => c.TierTo > 0).ToList();
+            // Each claim with the tier it is building to, so a step a clash turned back is not counted.
+            var building = _claims.Where(c => c.TierTo > 0).ToDictionary(c => c, c => Claims.Of(c.TierTo));
             // Marking the step as due is what lets the tick finish it, clash check included.
-            foreach (var s in building) s.TierAt = Now;   // so the tick below finishes it
+            foreach (var s in building.Keys) s.TierAt = Now;   // so the tick below finishes it
             ClaimTick();
-            say(building.Count == 0 ? "No claim has a step in the building." : $"{building.Count} claim{(building.Count == 1 ? "" : "s")} finished building.");
+            var done = building.Count(b => b.Key.Tier == b.Value);
+            say(building.Count == 0 ? "No claim has a step in the building." : $"{done} claim{(done == 1 ? "" : "s")} finished building.");
             return;
         }
         if (_claims.Count == 0) { say("Nobody has claimed any ground."); return; }

@@ -214,8 +214,8 @@ public sealed partial class GameWorld
         // The chunk is the one the block's centre stands in.
         Vector3 wc = Placing.Center(t, gx, y2, gz, r, frameFr);
         // With no frame, gx * 2 is the world X of the piece.
-        int cx = frameFr is null ? (int)MathF.Floor(gx * 2f / LandLimitCreative) : WorldGen.ChunkOf(wc.X);
-        int cz = frameFr is null ? (int)MathF.Floor(gz * 2f / LandLimitCreative) : WorldGen.ChunkOf(wc.Z);
+        int cx = frameFr is null ? WorldGen.ChunkOf(gx * 2f) : WorldGen.ChunkOf(wc.X);
+        int cz = frameFr is null ? WorldGen.ChunkOf(gz * 2f) : WorldGen.ChunkOf(wc.Z);
 
         // A chunk already holding MobLimit pieces takes no more.
         if (_structs.TryGetValue(WorldGen.Key(cx, cz), out var list) && list.Count >= MobLimit) return null;

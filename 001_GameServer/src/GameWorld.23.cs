@@ -56,6 +56,7 @@ public sealed partial class GameWorld
                 if (!Name(parts, 2, say, out var name)) break;
                 // The default role must exist for new players, so it cannot be deleted.
                 if (name == _roles.Default) { say("That is the role new players get. Choose another first: role default <role>"); break; }
+                if (_roles.All[name].Priority >= rank) { say("You can only delete roles below your own."); break; }
                 _roles.Change(f => f.Remove(name));
                 // Written out now rather than left to the save loop: take a role away, then delete it before the minute is up, and a quit in that gap would put the role back on disk until the next save.
                 foreach (var o in _players.Values)
@@ -70,6 +71,7 @@ public sealed partial class GameWorld
             case "set":
             {
                 if (!Name(parts, 2, say, out var name)) break;
+                if (_roles.All[name].Priority >= rank) { say("You can only change roles below your own."); break; }
                 var field = Arg(parts, 3).ToLowerInvariant();
                 var value = string.Join(' ', parts.Skip(4)).Trim();
                 var none = value.Length == 0 || value.Equals("none", StringComparison.OrdinalIgnoreCase);
@@ -103,6 +105,7 @@ public sealed partial class GameWorld
             case "clear":
             {
                 if (!Name(parts, 2, say, out var name)) break;
+                if (_roles.All[name].Priority >= rank) { say("You can only change roles below your own."); break; }
                 // Leading dashes are dropped, so "-node" and "node" name the same permission.
                 var node = Arg(parts, 3).ToLowerInvariant().TrimStart('-');
                 if (node.Length == 0 || node.Length > 64 || node.Any(char.IsWhiteSpace)) { say("Usage: role " + sub + " <role> <permission>   (see: role permissions)"); break; }

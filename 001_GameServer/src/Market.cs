@@ -444,7 +444,7 @@ public static partial class Market
                 // A refusal (not bought) or a rate limit is the market's answer, with the page to buy it on.
                 return new MarketResult(false, Why(new Reply(got, body, null)) ?? $"The market refused ({got}).", got, null, PageOf(info, id), false);
             case not 200:
-                throw new InvalidOperationException(Why(new Reply(got, body, null)) ?? $"The market answered {got}.");
+                return new MarketResult(false, Why(new Reply(got, body, null)) ?? $"The market answered {got}.", 502, null, null, false);
         }
         if (!ValidFile(file))
         {
@@ -474,6 +474,11 @@ public static partial class Market
         {
             return new MarketResult(false, file + " belongs to " + owner.Name + " (" + owner.Id + ") and is not " + info.Name + ": installing would overwrite it. Remove it first.", 409, null, null, false);
         }
+        // A dll put there by hand has no record, and is no more ours to overwrite.
+        if (owner is null && File.Exists(Path.Combine(_dir, file!)))
+        {
+            return new MarketResult(false, file + " is already in the plugins folder and did not come from the market: installing would overwrite it. Remove it first.", 409, null, null, false);
+        }
 
         // through a temporary name and a move: nothing reading plugins/ ever
         // sees half a file
@@ -484,7 +489,9 @@ public static partial class Market
         // dll in one step.
         File.Move(tmp, path, overwrite: true);
 
-        // Dropping the old record first keeps exactly one record per id.
+        // Dropping the old record first keeps exactly one record per id; its file goes with it when the
+        // market now delivers the plugin under another name.
+        foreach (var old in records.Where(r => r.Id == info.Id && !r.File.Equals(file, StringComparison.OrdinalIgnoreCase))) File.Delete(Path.Combine(_dir, old.File));
         records.RemoveAll(r => r.Id == info.Id);
         var record = new MarketRecord
         {

@@ -131,7 +131,7 @@ internal sealed class PluginConfig : IConfig
 		string or bool or int or long or double or float or decimal => value,
 		IFormattable f when value.GetType().IsPrimitive => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
 		_ when depth > 16 => null,
-		System.Collections.IDictionary map => map.Cast<System.Collections.DictionaryEntry>().ToDictionary(e => Convert.ToString(e.Key, System.Globalization.CultureInfo.InvariantCulture) ?? "", e => Plain(e.Value, depth + 1)),
+		System.Collections.IDictionary map => map.Keys.Cast<object>().ToDictionary(k => Convert.ToString(k, System.Globalization.CultureInfo.InvariantCulture) ?? "", k => Plain(map[k], depth + 1)),
 		System.Collections.IEnumerable many => many.Cast<object?>().Select(v => Plain(v, depth + 1)).ToList(),
 		_ => value.ToString(),
 	};

@@ -304,7 +304,7 @@ public partial class Program
 
             var files = new Store(worldDir, log);
             try { files.Open(); }
-            catch (IOException why) { files.Dispose(); return why.Message; }
+            catch (Exception why) { files.Dispose(); return why.Message; }
 
             GameWorld made;
             try
@@ -473,7 +473,7 @@ public partial class Program
                     id = reg.Id;
                     name = reg.Name;
                     // With the world stopped, OpenWorld picks up the name when it starts again.
-                    if (world != null) world.ServerName = reg.Name ?? "";
+                    if (world is { } open) open.ServerName = reg.Name ?? "";
                 }
             }
             catch (OperationCanceledException) { }
@@ -583,9 +583,9 @@ public partial class Program
                     return;
             }
 
-            if (world != null)
+            if (world is { } open)
             {
-                world.RunConsole(text, Say);
+                open.RunConsole(text, Say);
                 return;
             }
             Say(head == "help"
@@ -680,8 +680,10 @@ public partial class Program
                 {
                     try
                     {
+                        // A command that fails is logged, and the next one is read all the same.
                         while (!stopping.IsCancellationRequested && Console.ReadLine() is string body)
-                            Command(body, "console");
+                            try { Command(body, "console"); }
+                            catch (Exception why) { log.LogError("That command failed: {Error}", why.Message); }
                     }
                     catch (Exception) { }
                 })

@@ -194,7 +194,7 @@ public sealed partial class GameWorld
             Fleece = ItemIdOrNull(d.Fleece), Packs = ItemIdOrNull(d.PacksAs),
             // A swimmer does not float, and only a swimmer lands; one that keeps to the shore neither swims nor floats.
             Swims = d.Swims && !d.Floats, Depth = Num(d.MinDepth, 0.4f, 40f),
-            Lands = d.Swims && d.Lands, Shore = d.Shore && !d.Swims && !d.Floats,
+            Lands = d.Swims && !d.Floats && d.Lands, Shore = d.Shore && !d.Swims && !d.Floats,
         };
         // A seatless mob rides at 0. A given ride speed is clamped to 0.5 to 30. Otherwise it
         // rides at its run speed but never below 1, so Run 0.6 rides at 1. A NaN ride speed fails

@@ -120,6 +120,8 @@ public sealed partial class Store : IDisposable
         if (meta is not null && meta.Seed > 0) Meta = meta;
         else
         {
+            // A level file that is there but unusable is set aside, so the new seed does not overwrite it.
+            SetAside(LevelFile);
             // Next(1, int.MaxValue) never returns 0, so a new seed always passes the check above
             // on the next start.
             Meta = new MetaDoc { Seed = Random.Shared.Next(1, int.MaxValue), Time = 0.30 };
@@ -290,8 +292,12 @@ public sealed partial class Store : IDisposable
     public void Put(StructureDoc s)
     {
         // The region of the structure as given is marked due, so its file is rewritten with the
-        // structure in it.
-        lock (_gate) { _structs[s.Id] = s; Ids(Region(s)).Add(s.Id); _dueRegions.Add(Region(s)); }
+        // structure in it; one it replaces leaves its own region, which is rewritten without it.
+        lock (_gate)
+        {
+            if (_structs.TryGetValue(s.Id, out var old)) { Ids(Region(old)).Remove(s.Id); _dueRegions.Add(Region(old)); }
+            _structs[s.Id] = s; Ids(Region(s)).Add(s.Id); _dueRegions.Add(Region(s));
+        }
     }
 
     public void Change(string structureId, Action<StructureDoc> change)
@@ -299,8 +305,10 @@ public sealed partial class Store : IDisposable
         lock (_gate)
         {
             if (!_structs.TryGetValue(structureId, out var s)) return;
-            // An unknown id does nothing. The region marked due is worked out after the change.
-            change(s); _dueRegions.Add(Region(s));
+            // An unknown id does nothing. A change that moves it to another region takes it out of
+            // the old one, and both are marked due.
+            var was = Region(s);
+            change(s); Ids(was).Remove(structureId); Ids(Region(s)).Add(structureId); _dueRegions.Add(was); _dueRegions.Add(Region(s));
         }
     }
 

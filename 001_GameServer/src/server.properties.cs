@@ -183,14 +183,17 @@ public sealed class ServerProperties
         var existed = File.Exists(_file);
         // An absent file is always written out, with every setting at its default or seeded value.
         var changed = !existed;
+        // A file that is there but could not be read is not written over with the defaults.
+        var unread = false;
         if (existed)
         {
             string[] lines;
             try { lines = File.ReadAllLines(_file); }
             catch (Exception ex)
             {
-                _log.LogError("server.properties could not be read ({Reason}); the usual settings are in force.", ex.Message);
+                _log.LogError("server.properties could not be read ({Reason}); the usual settings are in force and the file is left as it is.", ex.Message);
                 lines = [];
+                unread = true;
             }
             foreach (var raw in lines)
             {
@@ -237,7 +240,7 @@ public sealed class ServerProperties
             }
         // Save runs with _gate held. Its calls to Get take the same lock again, which the lock
         // statement allows on the same thread.
-        if (changed) Save();   // the file carries every setting and its note from now on
+        if (changed && !unread) Save();   // the file carries every setting and its note from now on
     }
 
     /// <summary>Checks a value against a setting, and returns what it is to be stored as (or why it
@@ -327,13 +330,20 @@ public sealed class ServerProperties
             cleaned[e.Key] = clean;
         }
         // The whole batch is written to the file once.
-        lock (_gate) { foreach (var (k, v) in cleaned) _values[k] = v; Save(); }
+        lock (_gate)
+        {
+            // A batch that can't be written is taken back, so what is in force is what the file says.
+            var before = cleaned.Keys.ToDictionary(k => k, k => _values[k]);
+            foreach (var (k, v) in cleaned) _values[k] = v;
+            if (Save() is string failed) { foreach (var (k, v) in before) _values[k] = v; return failed; }
+        }
         return null;
     }
 
     // Always the whole file: every setting and its note, then the settings this version does not know
-    // (a plugin's). Written beside and switched in at once, so a crash never leaves it half one.
-    private void Save()
+    // (a plugin's). Written beside and switched in at once, so a crash never leaves it half one. Returns null, or why it
+    // could not be written.
+    private string? Save()
     {
         var sb = new StringBuilder(Header);
         foreach (var e in All)
@@ -353,8 +363,9 @@ public sealed class ServerProperties
             // No byte-order mark is written, so the file begins with the '#' of the header.
             File.WriteAllText(tmp, sb.ToString(), new UTF8Encoding(false));
             File.Move(tmp, _file, overwrite: true);
+            return null;
         }
-        catch (Exception ex) { _log.LogError("Could not write server.properties: {Reason}", ex.Message); }
+        catch (Exception ex) { _log.LogError("Could not write server.properties: {Reason}", ex.Message); return "server.properties could not be written, so nothing changed: " + ex.Message; }
     }
 
     // word-wrap the notes so a setting does not need sideways scrolling to be read

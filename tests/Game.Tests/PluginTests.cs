@@ -43,7 +43,7 @@ public class PluginTests
         File.Copy(Hello, Path.Combine(market, "HelloGold.dll"));
         void Catalog(string version) => File.WriteAllText(Path.Combine(central.Data, "market.json"), $$"""
             [{"id":"hello","name":"Hello","version":"{{version}}","author":"Ann","price":0,"summary":"Says hello","file":"HelloPlugin.dll"},
-             {"id":"hello-gold","name":"Hello Gold","version":"1.0","author":"Ann","price":499,"currency":"eur","summary":"Says hello in gold","file":"HelloGold.dll"}]
+             {"id":"hello-gold","name":"Hello Gold","version":"{{version}}","author":"Ann","price":499,"currency":"eur","summary":"Says hello in gold","file":"HelloGold.dll"}]
             """);
         Catalog("1.0");
         // A newer Hello for the market, built while the server starts.
@@ -72,7 +72,15 @@ public class PluginTests
 
         using var http = new HttpClient();
         Assert.True(http.PostAsync($"{central.Url}/stub/bought?id=hello-gold&key={key}", null).Result.IsSuccessStatusCode);
-        server.Ask("market install hello-gold", "Hello Gold 1.0 is installed as HelloGold.dll");
+        server.Ask("market install hello-gold", "Hello Gold 1.1 is installed as HelloGold.dll");
+
+        // A plugin whose file the market no longer has leaves the others to update.
+        server.Ask("market install hello", "Hello 1.1 is installed as HelloPlugin.dll");
+        File.Delete(Path.Combine(market, "HelloPlugin.dll"));
+        File.AppendAllText(Path.Combine(market, "HelloGold.dll"), "1.2");
+        Catalog("1.2");
+        at = server.Ask("market update", "There is no plugin called hello.");
+        server.WaitFor("Hello Gold 1.2 is installed as HelloGold.dll", at - 2);
     }
 
     [Fact]
@@ -107,6 +115,9 @@ public class PluginTests
                 {
                     Server.Every(0.1, t => { Server.Log(Name, "tick " + t.Count); if (t.Count == 3) t.Cancel(); });
                     Server.Command("oops", "/oops", "Fails", null, (s, a) => throw new System.Exception("oops"));
+                    var config = Server.OpenConfig("plugins/ticker.yml");
+                    config.Set("limits", new System.Collections.Generic.Dictionary<string, int> { ["max"] = 5 });
+                    Server.Log(Name, "max " + config.GetInt("limits.max"));
                 }
             }
             """);
@@ -122,6 +133,7 @@ public class PluginTests
         server.Ask("plugins", "Plugins (4):");
         server.Ask("boom", "Unknown command \"boom\"");
         server.Ask("oops", "That command ran into a problem.");
+        server.WaitFor("[Ticker] max 5");
         server.WaitFor("[Ticker] tick 3");
         Thread.Sleep(1000);
         Assert.DoesNotContain("[Ticker] tick 4", server.Output);

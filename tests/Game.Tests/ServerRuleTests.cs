@@ -30,6 +30,7 @@ public class ServerRuleTests
         File.WriteAllText(Path.Combine(players, "aaaaaaaaaaaaaaaaaaaaaaaa.json"), "{not json");
         File.WriteAllText(Path.Combine(players, "bbbbbbbbbbbbbbbbbbbbbbbb.json"), """{"id":"cccccccccccccccccccccccc","name":"Cy"}""");
         File.WriteAllText(Path.Combine(players, "dddddddddddddddddddddddd.json"), """{"id":"dddddddddddddddddddddddd","name":"Dee","state":{"coins":4}}""");
+        File.WriteAllText(Path.Combine(home, "world", "level.json"), "{\"seed\":");
 
         using var server = Server.Start(central, central.Register(), home).Up();
         using var http = new HttpClient();
@@ -53,6 +54,13 @@ public class ServerRuleTests
         Assert.Contains(aside, f => f!.StartsWith("bbbbbbbbbbbbbbbbbbbbbbbb.json"));
         server.Ask("save", "Saved");
         Assert.False(File.Exists(Path.Combine(players, "aaaaaaaaaaaaaaaaaaaaaaaa.json")));
+        Assert.Equal("{\"seed\":", File.ReadAllText(Directory.GetFiles(Path.Combine(home, "world"), "level.json.unreadable-*").Single()));
+
+        // A settings file that can't be read as the world starts again is left as it is.
+        var properties = Path.Combine(home, "server.properties");
+        using (new FileStream(properties, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            server.Ask("restart", "The world is back up");
+        Assert.Contains("\nmotd=Hi there\n", File.ReadAllText(properties));
 
         // A roles.yml with nothing usable in it leaves the book as it was.
         File.WriteAllText(Path.Combine(home, "roles.yml"), "roles:\n  X:\n    priority: 1\n");
@@ -89,5 +97,12 @@ public class ServerRuleTests
         Type("/give Ann wood 1", "You don't have permission");
         // Opping is for those who outrank the admin role.
         Type("/op Ann", "You don't have permission");
+
+        // A player manages only the roles below their own.
+        server.Ask("role allow moderator command.role", "moderator now allows command.role");
+        server.Ask("role give Ann moderator", "moderator");
+        Type("/role delete admin", "You can only delete roles below your own.");
+        Type("/role set admin priority 1", "You can only change roles below your own.");
+        server.Ask("role info admin", "admin: priority 80");
     }
 }
