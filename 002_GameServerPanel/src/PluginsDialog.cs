@@ -469,8 +469,8 @@ internal sealed class PluginsDialog : Form
         }
         // A reply that touches plugins/ or reports a reload pulls the next read to two ticks away
         // at most, but never pushes back a read that is already due sooner.
-        if (line.Contains("plugins/") || line.Contains("Reloaded"))
-            _refreshAt = Math.Max(_refreshAt, 2);
+        if ((line.Contains("plugins/") || line.Contains("Reloaded")) && _refreshAt is 0 or > 2)
+            _refreshAt = 2;
     }
 
     // ------------------------------------------------------------------ installed
@@ -527,13 +527,18 @@ internal sealed class PluginsDialog : Form
         // the UI thread, so the dictionary is written by one at a time.
         await Task.WhenAll(rows.Where(r => r.Market is not null).Select(async r =>
         {
-            var reply = await Link.Send(_api, HttpMethod.Get,
-                $"/api/market/plugins/{Uri.EscapeDataString(r.Market!.Id)}");
-            var page = reply.Json<MarketPlugin>();
-            // Any non-empty market version that differs from the recorded one counts as newer;
-            // versions are not ordered.
-            if (reply.Ok && page?.Version.Length > 0 && page.Version != r.Market.Version)
-                newer[r.Market.Id] = page.Version;
+            try
+            {
+                var reply = await Link.Send(_api, HttpMethod.Get,
+                    $"/api/market/plugins/{Uri.EscapeDataString(r.Market!.Id)}");
+                var page = reply.Json<MarketPlugin>();
+                // Any non-empty market version that differs from the recorded one counts as newer;
+                // versions are not ordered.
+                if (reply.Ok && page?.Version.Length > 0 && page.Version != r.Market.Version)
+                    newer[r.Market.Id] = page.Version;
+            }
+            // A market that can't be reached leaves the version unchecked.
+            catch (Exception) { }
         }));
         // When nothing is newer, the first fill stands and no second one happens.
         if (IsDisposed || newer.Count == 0) return;

@@ -255,9 +255,10 @@ sealed class SetupDialog : Form
             input.Flush();
             // Closing input marks the end of the answers, so setup does not wait for more.
             p.StandardInput.Close();
-            // All output is read before waiting on the process, so a full output pipe cannot stall
-            // it.
-            var output = p.StandardOutput.ReadToEnd();
+            // Both outputs are read while waiting on the process, so neither a full pipe nor output
+            // that never closes can stall it past the time limit.
+            var output = p.StandardOutput.ReadToEndAsync();
+            p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(90_000))
             {
                 // Kill(true) also ends child processes. A failure here is ignored because an error
@@ -269,7 +270,7 @@ sealed class SetupDialog : Form
             if (p.ExitCode != 0)
             {
                 // The last non-empty output line is taken as the reason for the failure.
-                var line = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | Compat.TrimEntries);
+                var line = output.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries | Compat.TrimEntries);
                 var why = line.Length > 0 ? line[^1] : "Setup failed.";
                 _error.Text = why.Replace(" Nothing was saved.", "");
                 return;
