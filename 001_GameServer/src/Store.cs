@@ -308,7 +308,8 @@ public sealed partial class Store : IDisposable
             // An unknown id does nothing. A change that moves it to another region takes it out of
             // the old one, and both are marked due.
             var was = Region(s);
-            change(s); Ids(was).Remove(structureId); Ids(Region(s)).Add(structureId); _dueRegions.Add(was); _dueRegions.Add(Region(s));
+            change(s); _dueRegions.Add(Region(s));
+            if (Region(s) != was) { Ids(was).Remove(structureId); Ids(Region(s)).Add(structureId); _dueRegions.Add(was); }
         }
     }
 
