@@ -200,7 +200,7 @@ internal sealed class Panel : Run
                 throw new Xunit.Sdk.XunitException($"The panel tests need {tool}: apt-get install mono-runtime libmono-system-windows-forms4.0-cil "
                     + "libmono-system-net-http4.0-cil libmono-system-runtime4.0-cil libgdiplus xvfb xauth xdotool fonts-dejavu-core");
         var config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
-        var exe = Path.Combine(Built.Root, "002_GameServerPanel", "bin", config, "net48", "ServerPanel.exe");
+        var exe = Path.Combine(Built.Root, "Game.ServerPanel", "bin", config, "net48", "ServerPanel.exe");
         var info = new ProcessStartInfo("xvfb-run") { WorkingDirectory = home, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { "-a", "-s", "-screen 0 1280x1024x24", "sh", "-c", "echo \"X $DISPLAY $XAUTHORITY\"; exec mono \"$0\" \"$@\"", exe,
                      "--server", Path.Combine(home, "Game.Server"), "--shot", Path.Combine(home, "shot.png"), "--cmdat", "0", "--seconds", seconds.ToString() })
