@@ -47,7 +47,7 @@ internal static class ApiAddress
 
         // Then the value compiled into the Game.Server beside us, and a default.
         return Central.Normalize(Baked(Path.Combine(serverDir, "Game.Server.dll")))
-            ?? "http://localhost:5090";
+            ?? Central.Fallback;
     }
 
     /// <summary>

@@ -69,8 +69,8 @@ sealed class SetupDialog : Form
             Controls.Add(new Label { Text = text, Font = Look.Small, ForeColor = Look.Ember, Location = new Point(22, y), AutoSize = true });
             y += 24;
         }
-        // Field2 does not advance y. Its callers add 54 for the label and box.
-        void Field2(string label, TextBox box, string? hint, int left = 22, int width = 476)
+        // AddField does not advance y. Its callers add 54 for the label and box.
+        void AddField(string label, TextBox box, string? hint, int left = 22, int width = 476)
         {
             Controls.Add(new Label { Text = label, Location = new Point(left, y), AutoSize = true });
             box.SetBounds(left, y + 20, width, 24);
@@ -84,21 +84,21 @@ sealed class SetupDialog : Form
         }
         void Pair(string label1, TextBox box1, string? hint1, string label2, TextBox box2, string? hint2)
         {
-            Field2(label1, box1, hint1, 22, 232);
-            Field2(label2, box2, hint2, 266, 232);
+            AddField(label1, box1, hint1, 22, 232);
+            AddField(label2, box2, hint2, 266, 232);
             // Both columns share one row, so y advances once.
             y += 54;
         }
 
         Section("NETWORK");
         _port.Text = m.Success ? m.Groups[1].Value : "5080";
-        Field2("Port", _port, null); y += 54;
+        AddField("Port", _port, null); y += 54;
 
         Controls.Add(new Label { Text = "Who may connect to that port?", Location = new Point(22, y), AutoSize = true }); y += 22;
         _anyone.Location = new Point(26, y); y += 24;
         _local.Location = new Point(26, y); y += 28;
-        bool local2 = urls.Contains("127.0.0.1") || urls.Contains("localhost");
-        _local.Checked = local2; _anyone.Checked = !local2;
+        bool localOnly = urls.Contains("127.0.0.1") || urls.Contains("localhost");
+        _local.Checked = localOnly; _anyone.Checked = !localOnly;
 
         _proxy.Location = new Point(26, y); y += 36;
         _proxy.Checked = (bool?)local?["TrustProxy"] ?? false;
@@ -109,17 +109,17 @@ sealed class SetupDialog : Form
 
         // Null and empty router entries are dropped before joining.
         _routers.Text = string.Join(", ", (local?["TrustedRouters"] as JsonArray)?.Select(n => (string?)n ?? "").Where(n => n.Length > 0) ?? []);
-        Field2("TCP router in front (sends the PROXY protocol): its addresses", _routers, "None - or 203.0.113.10, 198.51.100.0/24"); y += 54;
+        AddField("TCP router in front (sends the PROXY protocol): its addresses", _routers, "None - or 203.0.113.10, 198.51.100.0/24"); y += 54;
 
         Section("REGISTRATION");
         Note(_hasKey
             ? "This server is registered with Untitled Survival. Leave these empty to keep it that way."
             : "Every server is registered with Untitled Survival: players' accounts live there, not here. Register this one now with your own game account, or paste a server key you already have.", _hasKey ? 20 : 54);
         _accountPass.UseSystemPasswordChar = true;
-        Field2("Server name, as players will see it", _serverName, _hasKey ? "Only to register it again as a new server" : "My Survival Server"); y += 54;
+        AddField("Server name, as players will see it", _serverName, _hasKey ? "Only to register it again as a new server" : "My Survival Server"); y += 54;
         Pair("Your Untitled Survival username", _account, null, "Your password (used once, not saved)", _accountPass, null);
         _key.UseSystemPasswordChar = true;
-        Field2("...or a server key you already have", _key, _hasKey ? "Saved - leave empty to keep it" : "sk_..."); y += 54;
+        AddField("...or a server key you already have", _key, _hasKey ? "Saved - leave empty to keep it" : "sk_..."); y += 54;
 
         Section("PUBLIC LIST");
         Note("A listed server shows its name, how many are playing and its address on Untitled Survival's website while it runs. Untick to keep it private.", 38);
@@ -128,7 +128,7 @@ sealed class SetupDialog : Form
         _listed.Checked = (bool?)local?["Server"]?["Listed"] != false;
         Controls.Add(_listed);
         _address.Text = (string?)local?["Server"]?["Address"] ?? "";
-        Field2("Address players type to join (empty: this PC's own internet address)", _address, "play.example.com"); y += 54;
+        AddField("Address players type to join (empty: this PC's own internet address)", _address, "play.example.com"); y += 54;
         _listed.CheckedChanged += (_, _) => _address.Enabled = _listed.Checked;
         _address.Enabled = _listed.Checked;
 
@@ -270,8 +270,8 @@ sealed class SetupDialog : Form
             if (p.ExitCode != 0)
             {
                 // The last non-empty output line is taken as the reason for the failure.
-                var line = output.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries | Compat.TrimEntries);
-                var why = line.Length > 0 ? line[^1] : "Setup failed.";
+                var lines = output.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries | Compat.TrimEntries);
+                var why = lines.Length > 0 ? lines[^1] : "Setup failed.";
                 _error.Text = why.Replace(" Nothing was saved.", "");
                 return;
             }
