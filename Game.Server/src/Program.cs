@@ -1,533 +1,746 @@
-using System.Collections.Concurrent;
-using System.Globalization;
-using System.Linq;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Buffers;
-using System.IO.Pipelines;
-using System.Numerics;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.RegularExpressions;
-using Microsoft.Extensions.Logging;
-using YamlDotNet.Serialization;
-using Game.Plugins;
+using System.Runtime.InteropServices;
 using Game.Server;
 using Game.Shared;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.Configuration.Memory;
 
-namespace Game.Server;
-
-/// <summary>
-/// The whole world, in the server: its creatures, the ore buried in its ground and the pieces built on it.
-/// </summary>
-public sealed partial class GameWorld
+public partial class Program
 {
     /// <summary>
-    /// Picks one of the things about a mob. The wolf is a shape at the back; this is the word on it (and on
-    /// <c>mob</c> in the chat), and a plugin may ask it too.
+    /// Returns the exit code: 0 when done, 1 on a failure or a usage message.
     /// </summary>
-    void MobCommand(Player p, string[] parts, Action<string> say)
+    private static async Task<int> Main(string[] args)
     {
-        // The console has no slash before commands, so the usage text shows one only in chat.
-        string head = p == null ? "" : "/";
-        string sub = parts.Length > 1 ? parts[1].ToLowerInvariant() : "";
+        const string gameName = "Untitled Survival";
+        const string versionName = "0.5.0";
 
-        switch (sub)
+        var home = AppContext.BaseDirectory;
+
+        if (args.Length == 1 && args[0] == "setup")
         {
-            case "types":
-            case "kinds":
-                say("Creatures this server has:");
-                foreach (MobType t in _mobTypes.Values.OrderBy(t => t.Kind).ThenBy(t => t.Id))
-                    say($"  {t.Id} - {Styled.Strip(t.Name)}, {t.Temper.ToString().ToLowerInvariant()}, "
-                      + $"{t.Health:0} health" + (t.Damage > 0 ? $", bites for {t.Damage:0}" : "")
-                      + (CaveKind(t) ? ", lives in caves" : t.Night ? ", night only" : "")
-                      + (t.Weight <= 0 ? ", never appears by itself" : ""));
-                return;
+            int done = await Setup.Run(home);
+            if (done == 0) Console.WriteLine("  Start the server to use the new settings.");
+            return done;
+        }
 
-            case "count":
-            case "list":
-            case "":
-                // The usage line appears only when a player types a bare mob command; the console,
-                // list and count go straight to the counts.
-                if (sub == "" && parts.Length <= 1 && p != null)
-                    say($"{head}mob spawn <kind> [how many]   {head}mob list   {head}mob clear [kind]   {head}mob types");
-                // Only creatures that came naturally count toward MobCap.
-                int wild = _mobs.Values.Count(m => m.Cause == "natural");
-                say($"{_mobs.Count} creature{(_mobs.Count == 1 ? "" : "s")} alive, {wild} of them wild (the cap for wild ones is {MobCap}).");
-                foreach (var g in _mobs.Values.GroupBy(m => m.Type.Id).OrderByDescending(g => g.Count()))
-                    say($"  {g.Count()} x {g.Key}");
-                return;
+        // This only runs with no arguments and a real keyboard, so a service or a piped panel
+        // never sits waiting at a prompt.
+        if (args.Length == 0 && Setup.Needed(home) && !Console.IsInputRedirected)
+            if (await Setup.Run(home) != 0) return 1;
 
-            case "spawn":
-            case "add":
-            case "summon":
-                // The console has no position, so it must give X and Z.
-                if (parts.Length < 3) { say(head + "mob spawn <kind> " + (p == null ? "<x> <z> [how many]" : "[how many]")
-                    + "   (kinds: " + head + "mob types)"); return; }
-                string kind = parts[2].ToLowerInvariant();
-                if (!_mobTypes.ContainsKey(kind)) { say($"There is no creature called {kind}. See: {head}mob types"); return; }
-                Vector3 foot;
-                int argFrom = 3;
-                if (p == null)
-                {
-                    if (parts.Length < 5
-                        || !float.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float ax)
-                        || !float.TryParse(parts[4], NumberStyles.Float, CultureInfo.InvariantCulture, out float az)
-                        || MathF.Abs(ax) > NoGround || MathF.Abs(az) > NoGround) { say("mob spawn <kind> <x> <z> [how many]"); return; }
-                    // The count argument moves from the fourth word to the sixth when X and Z are
-                    // given.
-                    foot = new Vector3(ax, 0, az); argFrom = 5;
-                }
-                else foot = p.Pos + Forward(p.Yaw) * 3f;
-                if (parts.Length > argFrom && (!int.TryParse(parts[argFrom], out int howMany) || howMany < 1 || howMany > 50))
-                { say("How many: 1 to 50."); return; }
-                // int.Parse here cannot throw: the check above has already returned for any count
-                // that does not parse or lies outside 1 to 50, and both calls read the number the
-                // same way.
-                int count = argFrom < parts.Length ? int.Parse(parts[argFrom]) : 1;
-                int spawned = 0;
-                for (int i = 0; i < count; i++)
-                {
-                    // A spread, so a hundred of them do not share one cell and stand on each other.
-                    Vector3 at = i == 0 ? foot : foot + new Vector3(Random.Shared.NextSingle() * 6 - 3, 0, Random.Shared.NextSingle() * 6 - 3);
-                    bool under = p != null && p.Under, keep = MobLayer(under);
-                    // The foot the voice stood on is where everyone gets the first one; ones after it are
-                    // only here if there is room for them. Standable reads the part of the world on that floor.
-                    if (!Standable(at.X, at.Z)) at = foot;
-                    // This sets MobLayer back to the value it returned, so the floor switch lasts
-                    // only for the Standable check. SpawnMob is told the floor through its own
-                    // argument.
-                    MobLayer(keep);
-                    if (SpawnMob(kind, at, "command", under) != null) spawned++;
-                }
-                say(spawned == 0 ? "Nothing appeared (a plugin said no, or the world is full of creatures)."
-                                 : $"Spawned {spawned} x {Styled.Strip(_mobTypes[kind].Name).ToLowerInvariant()} at X {foot.X:0} Z {foot.Z:0}.");
-                return;
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
+        {
+            Args = args,
+            ContentRootPath = home
+        });
 
-            case "clear":
-            case "kill":
-            case "remove":
-            case "butcher":
+        // Defaults: the settings files and GAME_ variables below override them.
+        builder.Configuration.Sources.Insert(0, new MemoryConfigurationSource
+        {
+            InitialData = new Dictionary<string, string?>
             {
-                // A missing kind and "all" both leave only as null, which matches every kind.
-                string only = parts.Length > 2 && parts[2].ToLowerInvariant() != "all" ? parts[2].ToLowerInvariant() : null;
-                if (only != null && !_mobTypes.ContainsKey(only)) { say($"There is no creature called {only}. See: {head}mob types"); return; }
-                // The list is copied before removing, since RemoveMob changes _mobs.
-                List<Mob> gone = _mobs.Values.Where(m => only == null || m.Type.Id == only).ToList();
-                foreach (Mob m in gone) RemoveMob(m, 2, "removed");
-                // The line about wild ones returning is added only when a cap is set and every
-                // kind was cleared.
-                say($"Removed {gone.Count} creature{(gone.Count == 1 ? "" : "s")}." + (MobCap > 0 && only == null ? " Wild ones come back by themselves." : ""));
-                return;
+                ["Urls"] = "http://localhost:5080",
+                ["Logging:LogLevel:Default"] = "Information",
+                ["Logging:LogLevel:Microsoft.AspNetCore"] = "Warning",
+                ["Logging:LogLevel:Microsoft.Hosting.Lifetime"] = "Warning"
+            }
+        });
+        // These come after the builder's own sources, so appsettings.Local.json and GAME_
+        // variables override even command-line arguments.
+        builder.Configuration.AddJsonFile("appsettings.Local.json", optional: true);
+        builder.Configuration.AddEnvironmentVariables("GAME_");
+
+        // The Windows panel reads the output through a UTF-8 pipe: without this,
+        // pound signs arrived as diamonds.
+        ConsoleHub.Panel = Environment.GetEnvironmentVariable("SURVIVAL_PANEL") == "1";
+        if (ConsoleHub.Panel)
+        {
+            // false leaves out the byte-order mark, so the pipe does not start with extra bytes.
+            Console.OutputEncoding = new System.Text.UTF8Encoding(false);
+            Console.InputEncoding = new System.Text.UTF8Encoding(false);
+        }
+
+        // Only the game's provider writes, so no line appears twice.
+        builder.Logging.ClearProviders();
+        builder.Logging.AddProvider(new GameLogProvider());
+        builder.Services.AddCors();
+
+        var gateway = new TcpGateway();
+        // Trust returns the entries it could not read. They are logged once a logger exists.
+        var trusted = gateway.Trust(builder.Configuration.GetSection("TrustedRouters").Get<string[]>() ?? []);
+
+        // Every connection on every endpoint passes through the gateway before HTTP. It gets
+        // `next` so it can hand the connection on.
+        builder.WebHost.ConfigureKestrel(o => o.ConfigureEndpointDefaults(listen =>
+            listen.Use(next => ctx => gateway.OnConnection(ctx, next))));
+
+        // Kestrel waiting 30 seconds for a chunk that never comes holds Stop up,
+        // and with it the Windows service. What is still running after 8 is
+        // simply cut off.
+        builder.Services.Configure<Microsoft.Extensions.Hosting.HostOptions>(o =>
+            o.ShutdownTimeout = TimeSpan.FromSeconds(8));
+
+        // This is empty only when a later source sets Urls to nothing, since the defaults above
+        // always provide one. In that case every interface is used.
+        if (String.IsNullOrEmpty(builder.Configuration["Urls"]))
+            builder.WebHost.UseUrls("http://0.0.0.0:5080");
+
+        var app = builder.Build();
+        var log = app.Logger;
+        // The gateway is made before the app exists, so it gets its logger only here.
+        gateway.Log = log;
+
+        foreach (var entry in trusted)
+            log.LogWarning("TrustedRouters: \"{Entry}\" is not an address or a range like 203.0.113.0/24 - ignored", entry);
+
+        // The world's files: the World setting, else world/ next to the program.
+        var worldSetting = app.Configuration["World"];
+        // A relative World setting is taken from the program's folder, not the current directory.
+        // An absolute one stays as it is.
+        var worldDir = Path.GetFullPath(!String.IsNullOrEmpty(worldSetting) ? worldSetting : "world", home);
+        var roles = new RoleBook(home, log);
+        roles.Load();
+
+        // ---------------- job: manage (stop on its own when it is done) -----------
+        string[] jobs = ["op", "deop", "ban", "unban", "grant", "purge-player"];
+
+        if (args.Length > 0 && jobs.Contains(args[0]))
+        {
+            // A running server holds the world, and two writers on the same files are not allowed.
+            if (Store.InUse(worldDir))
+            {
+                Console.WriteLine("The server is running. Type the command into its console instead.");
+                return 1;
             }
 
-            default:
-                say($"{head}mob spawn <kind> [how many]   {head}mob list   {head}mob clear [kind]   {head}mob types");
-                return;
+            var files = new Store(worldDir, null);
+            try
+            {
+                files.Open();
+                switch (args[0])
+                {
+                    case "purge-player" when args.Length == 2:
+                        var victim = Player(args[1]);
+                        // An unknown name prints a note from Player and still exits 0.
+                        if (victim == null) return 0;
+                        int blocks = files.RemoveStructuresOf(victim.Id);
+                        files.RemovePlayer(victim.Id);
+                        Console.WriteLine($"Removed {victim.Name} and {blocks} structures from this world.");
+                        return 0;
+
+                    case "grant" when args.Length == 4:
+                        string item = args[2].ToLowerInvariant();
+                        // && binds tighter than ||, so this breaks to the usage text when the item
+                        // is neither coins nor a built-in id, or when the amount is not a whole
+                        // number. A negative amount takes that many away.
+                        if (item != "coins" && !Array.Exists(Items.Builtin, i => i.Id == item)
+                            || !int.TryParse(args[3], out int amount)) break;
+                        var owner = Player(args[1]);
+                        if (owner == null) return 0;
+                        files.Change(owner, f =>
+                        {
+                            f.State ??= new PlayerDoc();
+                            if (item == "coins") f.State.Coins += amount;
+                            else f.State.Inv[item] = f.State.Inv.GetValueOrDefault(item) + amount;
+                        });
+                        Console.WriteLine($"Gave {owner.Name} {amount} {item}.");
+                        return 0;
+
+                    // The `when` applies to both "op" and "deop".
+                    case "op" or "deop" when args.Length == 2:
+                        var changed = Player(args[1]);
+                        if (changed == null) return 0;
+                        if (!roles.All.ContainsKey("admin"))
+                        {
+                            Console.WriteLine("roles.yml has no role called admin.");
+                            return 0;
+                        }
+                        // A player with no roles of their own starts from roles.Initial(false).
+                        // Removing first means `op` never adds admin twice.
+                        var held = new List<string>(changed.Roles ?? roles.Initial(false));
+                        held.Remove("admin");
+                        if (args[0] == "op") held.Add("admin");
+                        files.Change(changed, f => f.Roles = held);
+                        Console.WriteLine(args[0] == "op"
+                            ? $"{changed.Name} now has the admin role."
+                            : $"{changed.Name} no longer has the admin role.");
+                        return 0;
+
+                    case "ban" when args.Length >= 2:
+                        var muted = Player(args[1]);
+                        if (muted == null) return 0;
+                        // All words after the name form the reason. No words means no reason is
+                        // stored.
+                        string reason = String.Join(' ', args.Skip(2));
+                        files.Change(muted, f => { f.Banned = true; f.BanReason = reason.Length > 0 ? reason : null; });
+                        Console.WriteLine($"Banned {muted.Name} from this server.");
+                        return 0;
+
+                    case "unban" when args.Length == 2:
+                        var freed = Player(args[1]);
+                        if (freed == null) return 0;
+                        files.Change(freed, f => { f.Banned = false; f.BanReason = null; });
+                        Console.WriteLine($"Unbanned {freed.Name}.");
+                        return 0;
+                }
+                // This is reached by `break` or by wrong arguments that match no case, and it
+                // exits 1.
+                Console.WriteLine(
+                    "Usage (with the server stopped; while it runs, type these into its console):\n" +
+                    "  op <name> | deop <name>\n" +
+                    "  ban <name> [reason] | unban <name>\n" +
+                    "  grant <name> <item|coins> <amount>   (built-in items only)\n" +
+                    "  purge-player <name>                  (forget a player and remove what they built)\n" +
+                    "  setup                                (port, registration and web console login)");
+                return 1;
+            }
+            finally { files.Dispose(); }
+
+            PlayerFile? Player(string name)
+            {
+                var f = files.PlayerByName(name);
+                if (f == null)
+                    Console.WriteLine($"Nobody called {name} has played on this server yet. (A player is known here from the first time they join.)");
+                return f;
+            }
         }
-    }
 
-    // ------------------------------------------------------------------ mobs: local servers add their own kinds
+        // ---------------- the game server --------------------------------------
 
-    /// <summary>
-    /// A mob's handle, kept with it so it holds its data and any lead tied to it: the engine's object, not a
-    /// copy. Made when someone reaches for it, so a world nobody scripts never allocates one.
-    /// </summary>
-    IMob Handle(Mob m) => m.Handle ??= new MobHandle(this, m);
-
-    /// <summary>
-    /// A kind with no body is drawn as a wolf, and a scale of 0 or below draws at 1.
-    /// </summary>
-    static MobDef ToDef(MobType t) => new(t.Id, t.Name)
-    {
-        Temper = (MobTemper)t.Kind, Body = t.Body ?? "wolf", Scale = t.Scale <= 0 ? 1f : t.Scale,
-        Color = Hex(t.Color), Color2 = Hex(t.Color2),
-        // A kind offers its own shape only if it has one; the old ones never did, and a wolf is one anyway.
-        Model = (t.Boxes ?? new List<ItemBox>()).Select(b => new ItemShape(b.X, b.Y, b.Z, b.W, b.H, b.D, Hex(b.C))
-        { Material = ItemBox.MaterialName(b.M), Round = b.R }).ToList(),
-        Health = t.Health, WalkSpeed = t.Walk, RunSpeed = t.Run, Damage = t.Damage, Reach = t.Reach, Cooldown = t.Cooldown,
-        Sight = t.Sight, NightOnly = t.Night, LivesInCaves = t.Cave, Group = t.Group, SpawnWeight = t.Weight, Coins = t.Coins,
-        Drops = t.Drops.Select(d => (d.Item, d.Min, d.Max)).ToList(),
-        // A drop that is certain is not in the map, so what is here is only what falls less often than that.
-        DropChance = t.Drops.Where(d => d.Chance < 1f).GroupBy(d => d.Item).ToDictionary(g => g.Key, g => g.First().Chance),
-        // Riding: a sitting place makes a mob mountable, and the rest ride with it.
-        Seats = t.Seats, NeedsSaddle = t.Saddle, Floats = t.Floats, RideSpeed = t.Speed,
-        Fleece = t.Fleece, PacksAs = t.Packs,
-        Swims = t.Swims, MinDepth = t.Depth, Lands = t.Lands, Shore = t.Shore,
-    };
-
-    /// <summary>
-    /// Takes in a mob of this server's own, from the console (<c>mob kind ...</c>) or from a plugin through
-    /// <see cref="IMobs"/>. It is kept until it is unregistered, so a plugin's kind outlives the frame it was
-    /// made in. A mob already alive of the same id is changed, and so are the ones still to come.
-    /// </summary>
-    void RegisterMob(MobDef d)
-    {
-        // Everything is checked, clamped or cut down here, once, so nothing downstream needs to. A plugin is
-        // not to be trusted about a number that draws a world.
-        float Num(float v, float lo, float hi) => !float.IsFinite(v) ? lo : Math.Clamp(v, lo, hi);
-        // A null id becomes empty and fails the rule below.
-        string id = (d.Id ?? "").Trim().ToLowerInvariant();
-        if (!ItemIdRule().IsMatch(id))
-            throw new ArgumentException($"\"{d.Id}\" is not a creature id: use 2 to 32 of a-z, 0-9 and _.");
-        if (string.IsNullOrWhiteSpace(d.Name)) throw new ArgumentException($"Creature {id} needs a name.");
-        string body = (d.Body ?? "").Trim().ToLowerInvariant();
-        // The body is trimmed and lowered before it is looked up, so a null body fails here.
-        if (Array.IndexOf(Mobs.Bodies, body) < 0)
-            throw new ArgumentException($"Creature {id}: \"{d.Body}\" is not a body. Use one of: {string.Join(", ", Mobs.Bodies)}.");
-
-        // Num turns NaN or infinity into the low bound and clamps the rest. For example, Num(NaN,
-        // 0.3, 4) is 0.3 and Num(10, 0.3, 4) is 4.
-        var t = new MobType
+        // Who the server is and who has to vouch for it. Key and Api live in
+        // the settings written by setup.
+        var api = Central.Find(app.Configuration["Api"], typeof(Setup).Assembly);
+        var apiName = Central.Display(api);
+        var serverKey = (app.Configuration["Server:Key"] ?? "").Trim();
+        // The key is checked before anything goes over the network. An empty key means setup never
+        // ran.
+        if (!Central.LooksLikeKey(serverKey))
         {
-            Id = id, Name = Clip(d.Name, HN), Kind = Math.Clamp((int)d.Temper, 0, 2),
-            // The body it is drawn with, and however big it is made.
-            Body = body, Scale = Num(d.Scale, 0.3f, 4f), Custom = true, Color = Rgb(d.Color),
-            Color2 = Rgb(d.Color2),
-            Health = Num(d.Health, 1, 100000), Walk = Num(d.WalkSpeed, 0, 12),
-            Run = Num(d.RunSpeed, 0, 14), Damage = Num(d.Damage, 0, 10000), Reach = Num(d.Reach, 0.5f, 8),
-            Cooldown = Num(d.Cooldown, 0.3f, 60), Sight = Num(d.Sight, 0, 60), Night = d.NightOnly, Cave = d.LivesInCaves,
-            Group = Math.Clamp(d.Group, 1, 8), Weight = Math.Clamp(d.SpawnWeight, 0, 100),
-            Coins = Math.Clamp(d.Coins, 0, 1000000),
-            // Sitting places and the rest: a mob with none is not mountable, so it needs no saddle either.
-            Seats = Math.Clamp(d.Seats, 0, 4), Saddle = d.NeedsSaddle && d.Seats > 0, Floats = d.Floats,
-            Fleece = ItemIdOrNull(d.Fleece), Packs = ItemIdOrNull(d.PacksAs),
-            // A swimmer does not float, and only a swimmer lands; one that keeps to the shore neither swims nor floats.
-            Swims = d.Swims && !d.Floats, Depth = Num(d.MinDepth, 0.4f, 40f),
-            Lands = d.Swims && !d.Floats && d.Lands, Shore = d.Shore && !d.Swims && !d.Floats,
+            log.LogCritical(serverKey.Length == 0
+                ? $"This server has not been set up yet. Run:  {Setup.Self} setup   (or use Setup in the Windows panel)."
+                : $"The server key in the settings is not a server key. Run:  {Setup.Self} setup");
+            return 1;
+        }
+
+        Market.Setup(api, serverKey, home);
+
+        var match = System.Text.RegularExpressions.Regex.Match(app.Configuration["Urls"] ?? "", @":(\d+)\s*$");
+        var port = match.Success ? int.Parse(match.Groups[1].Value) : 5080;
+
+        // Empty until there is a world.
+        GameWorld? world = null;
+
+        // server.properties holds world settings like the player limit.
+        var props = new ServerProperties(home, log);
+        props.Load(new Dictionary<string, string?>
+        {
+            ["motd"] = app.Configuration["Motd"],
+            ["decay-scale"] = app.Configuration["DecayScale"]
+        }!);
+
+        // The name central gave this server, and the id it registered under.
+        string? id = null;
+        string? name = null;
+
+        // A running world's message comes first. Otherwise server.properties is used, cut to 120.
+        string? MotdText() => world?.Motd ?? Styled.Limit(props.Get("motd"), 120);
+
+        ServerBeat Report(int online, List<BeatPlayer>? players) => new()
+        {
+            Online = online,
+            Port = port,
+            Motd = MotdText() is { Length: > 0 } motd ? motd : null,
+            Listed = app.Configuration.GetValue("Server:Listed", false),
+            Max = world?.MaxPlayers ?? props.Int("max-players"),
+            Address = (app.Configuration["Server:Address"] ?? "").Trim() is { Length: > 0 } a ? a : null,
+            Players = players
         };
-        // A seatless mob rides at 0. A given ride speed is clamped to 0.5 to 30. Otherwise it
-        // rides at its run speed but never below 1, so Run 0.6 rides at 1. A NaN ride speed fails
-        // the > 0 test and also falls back to the run speed.
-        t.Speed = t.Seats <= 0 ? 0 : d.RideSpeed > 0 ? Num(d.RideSpeed, 0.5f, 30f) : MathF.Max(t.Run, 1f);
-        // The creature's own shape, clamped piece by piece; a plugin that offers none leaves its body drawn as it is.
-        foreach (ItemShape b in (d.Model ?? new List<ItemShape>()).Take(HN))
-            (t.Boxes ??= new List<ItemBox>()).Add(new ItemBox(
-                Num(b.X, -6f, 6f), Num(b.Y, -1f, 8f), Num(b.Z, -6f, 6f), Num(b.Width, 0.01f, 6f), Num(b.Height, 0.01f, 6f),
-                Num(b.Depth, 0.01f, 6f), Rgb(b.Color), ItemBox.MaterialId(b.Material), b.Round < 0 ? -1f : Num(b.Round, 0, 1)));
-        // At most 16 drops are read. A chance that is missing or not finite means a certain drop,
-        // and max is raised to min, so (bone, 3, 1) drops exactly 3. A drop whose id does not pass
-        // the rule is left out without an error.
-        foreach ((string item, int min, int max) in (d.Drops ?? new()).Take(16))
+
+        // Says no when central refuses the server key or has blocked the
+        // server, with a sentence the owner can read in the log. Null while it is fine.
+        string? Trouble(ServerReg reg)
         {
-            string what = (item ?? "").Trim().ToLowerInvariant();
-            float fall = d.DropChance != null && item != null && d.DropChance.TryGetValue(item, out float f) && float.IsFinite(f)
-                ? Math.Clamp(f, 0f, 1f) : 1f;
-            if (ItemIdRule().IsMatch(what))
-                t.Drops.Add(new MobDrop(what, Math.Clamp(min, 0, 10000), Math.Clamp(Math.Max(min, max), 0, 10000), fall));
+            if (reg.Error != null)
+                return $"{gameName} ({apiName}) does not accept this server's key: {reg.Error} Run setup to register it again.";
+            return reg.Blocked ? $"This server has been blocked by {gameName}" + (String.IsNullOrWhiteSpace(reg.Reason) ? "." : ": " + reg.Reason) : null;
         }
-        // A mob currently alive that stays this kind by their id is the one that was registered at the time;
-        // changing an entry would otherwise leave those still at the shape they came in by.
-        foreach (Mob m in _mobs.Values)
-            if (m.Type.Id == id) { m.Type = t; m.Health = MathF.Min(m.Health, t.Health); m.Fresh = true; }
-        // The order matters. The new kind is in the table before MobTypesChanged and ReviveLost
-        // run, so owned creatures remembered as lost come back as this kind and not as one that is
-        // gone.
-        _mobTypes[id] = t; MobTypesChanged(); ReviveLost(id);
-    }
 
-    /// <summary>An item id as a plugin gave it, or null if it is empty or not a valid id.</summary>
-    static string ItemIdOrNull(string id)
-    {
-        id = id?.Trim().ToLowerInvariant();
-        return !string.IsNullOrEmpty(id) && ItemIdRule().IsMatch(id) ? id : null;
-    }
-
-    /// <summary>Takes a local kind back out; the fixed ones are the game's and stay. Mobs of it already out are
-    /// put back into what it was, or gone.</summary>
-    bool UnregisterMob(string id)
-    {
-        id = (id ?? "").Trim().ToLowerInvariant();
-        // Unknown ids and built-in kinds return false, so the game's own kinds can never be taken
-        // out.
-        if (!_mobTypes.TryGetValue(id, out MobType old) || !old.Custom) return false;
-        // A custom kind may share its id with a built-in one. Its mobs then go back to the
-        // built-in kind instead of being removed.
-        MobType fixedOne = Array.Find(Mobs.Builtin, b => b.Id == id);
-        // The mobs are copied to a list because RemoveMob changes _mobs during the loop.
-        foreach (Mob m in _mobs.Values.Where(m => m.Type.Id == id).ToList())
-            if (fixedOne != null) { m.Type = fixedOne; m.Health = MathF.Min(m.Health, fixedOne.Health); m.Fresh = true; }
-            else
+        // Null means central could not be reached. The server starts anyway and the beat loop
+        // keeps trying.
+        if (await Central.Beat(api, serverKey, Report(0, null)) is ServerReg first)
+        {
+            var trouble = Trouble(first);
+            if (trouble != null)
             {
-                // An owned creature is remembered as lost, so it can come back when its kind does.
-                if (m.Owner != null) _herdLost.Add(Doc(m, Now));
-                RemoveMob(m, 0, "removed");
+                log.LogCritical("{Trouble}", trouble);
+                return 1;
             }
-        // The built-in entry goes back into the table; a kind with no built-in of its id is
-        // dropped.
-        if (fixedOne != null) _mobTypes[id] = fixedOne;
-        else _mobTypes.Remove(id);
-        MobTypesChanged();
-        return true;
-    }
-
-    /// <summary>
-    /// The plugins stopped: the creatures they made and the kinds they registered go with them, and no
-    /// handle or data of theirs is kept on the creatures that stay.
-    /// </summary>
-    void DropPluginMobs()
-    {
-        // Plugin-made creatures go first, then the kinds. Unregistering a kind may revert its mobs
-        // to a built-in or remove them, and only what survives both has its handle and data
-        // cleared.
-        foreach (Mob m in _mobs.Values.Where(m => m.Cause == "plugin").ToList()) RemoveMob(m, 0, "stopped");
-        // The ids are copied out first because UnregisterMob changes _mobTypes while this loops.
-        foreach (string id in _mobTypes.Values.Where(t => t.Custom).Select(t => t.Id).ToList()) UnregisterMob(id);
-        foreach (Mob m in _mobs.Values) { m.Handle = null; m.Data = null; }
-        ResetCatches();
-    }
-
-    // ------------------------------------------------------------------ buried ore
-
-    /// <summary>
-    /// Reads whether ore lies buried and how deep a spade reaches (server.properties), and says in the log
-    /// when that cuts the deepest deposits short.
-    /// </summary>
-    void LoadOre()
-    {
-        bool on = Props?.Bool("buried-ore") ?? true;
-        // The spade's reach is terraform-depth clamped to 0 to 64, less half a metre. For example,
-        // 20 gives 19.5. With no properties file, LandLimit is used instead.
-        float limit = (Props != null ? (float)Math.Clamp(Props.Number("terraform-depth"), 0d, 64d) : LandLimit) - 0.5f;
-        Gen.SetBuried(on, limit);
-        // LoadOre can run again, and this flag keeps the cache-clearing handler from being added
-        // more than once.
-        if (!_oreWatch)
-        {
-            _oreWatch = true;
-            Balance.Changed += () => _nodeCache.Clear();
+            id = first.Id;
+            name = first.Name;
         }
-        if (!on)
-        {
-            _log.LogInformation("Buried ore is switched off (server.properties: buried-ore=false): the better " +
-                                "ore is where it used to be, in the caves, or on the surface of a world without them");
-            return;
-        }
-        if (limit < OreRules.EmberglassDepthMax)
-            _log.LogInformation("Buried ore: a spade digs {Reach:0.#} m here (terraform-depth), so no deposit lies deeper than that; set terraform-depth to {Full:0} or more for the full depths",
-                limit, MathF.Ceiling(OreRules.EmberglassDepthMax + 0.5f));
-    }
+        else
+            log.LogWarning("Can't reach {Api} right now. Nobody can join until it answers; trying again every minute.", apiName);
 
-    /// <summary>
-    /// The deposits one shift covers: lying over it, or too near to dig cleanly, and not one a guard keeps.
-    /// Read before the shift, because going away is what puts a seam into the open.
-    /// </summary>
-    List<Deposit> OreCovered(float x, float z, float radius)
-    {
-        // The extra 4 m takes in deposits near the edge of the shift. Variant 0 asks for every
-        // kind.
-        var covered = Gen.DepositsNear(x, z, radius + 4, 0);
-        covered.RemoveAll(d => Protected(d.X, d.Z));
-        return covered;
-    }
+        // `stop`, `start` and `restart` at the console switch the world off and
+        // on while the program keeps running.
 
-    /// <summary>
-    /// Of what a shift covered, the ones it put in the open, which are taken through <see cref="Fire{T}()"/> and a plugin
-    /// can refuse. False if one said no.
-    /// </summary>
-    bool OreAsk(Player p, List<Deposit> covered, out List<Deposit> struck)
-    {
-        struck = new List<Deposit>();
-        foreach (Deposit d in covered)
+        var stopping = app.Lifetime.ApplicationStopping;
+        CancellationTokenSource? run = null;
+        Store? store = null;
+        Task saver = Task.CompletedTask, loop = Task.CompletedTask;
+
+        // `stop`, `start` and `restart` answer at once and finish in the
+        // background; this makes sure a second one waits its turn.
+        var power = new SemaphoreSlim(1, 1);
+
+        // Reads the world from its folder and opens it for the players.
+        // Used at the first start and again on `start` after a `stop`.
+        // Null when all is well, otherwise what is wrong - and then nothing
+        // was left open behind.
+        string? OpenWorld()
         {
-            // Uncovered takes its deposit by ref, so it is given a copy and the covered list is
-            // left as read.
-            Deposit now = d;
-            if (!Gen.Uncovered(ref now)) continue;
-            struck.Add(now);
-            // With no listener no event is built, but the deposit still counts as struck.
-            if (!_plugins.Listens<OreUncoverEvent>()) continue;
-            var e = Fire(new OreUncoverEvent
+            // Settings changed since the program started count from here on.
+            ((IConfigurationRoot)app.Configuration).Reload();
+
+            var files = new Store(worldDir, log);
+            try { files.Open(); }
+            catch (Exception why) { files.Dispose(); return why.Message; }
+
+            GameWorld made;
+            try
             {
-                Player = p == null ? null : Handle(p), Kind = now.Item, Name = now.Name,
-                X = now.X, Y = now.Y, Z = now.Z, Depth = now.Depth, MinedOut = OreEmpty(now),
-            });
-            // One refusal stops the whole shift. At that point struck holds only the deposits
-            // checked before it.
-            if (e.Cancelled) { if (p != null && !string.IsNullOrWhiteSpace(e.Reason)) Hint(p, e.Reason); return false; }
-        }
-        return true;
-    }
-
-    /// <summary>True if this deposit's ore was already dug out: nothing is left to give.</summary>
-    bool OreEmpty(in Deposit d) =>
-        _gone.TryGetValue(WorldGen.Key(WorldGen.ChunkOf(d.X), WorldGen.ChunkOf(d.Z)), out Dictionary<int, DateTime> g)
-        && g.ContainsKey(d.Index);
-
-    /// <summary>
-    /// What the shift brought to light: a sound where it was struck, the one who struck it told so, and the
-    /// first to strike a deposit paid for it, once.
-    /// </summary>
-    void OreFound(Player p, List<Deposit> struck)
-    {
-        foreach (Deposit d in struck)
-        {
-            // A dug-out deposit only gets a hint: no sound, no toast and no reward.
-            if (OreEmpty(d))
-            {
-                if (p != null) Hint(p, $"There was {d.Name} here. Somebody dug it out; it will be a while before the ground gives more.");
-                continue;
+                // Roles and server.properties are read again, so edits made while stopped count
+                // from this start.
+                roles.Load();
+                props.Load(null);
+                made = new GameWorld(files, log, roles) { ServerName = name ?? "", PowerHook = Power, Props = props };
+                made.Load();
+                made.LoadFiles(home);
+                made.ApplyProps();
+                made.LoadPlugins(home);
+                made.RefreshRoles();
             }
-            var spot = new Vector3(d.X, Gen.HeightAt(d.X, d.Z), d.Z);
-            Sound("hitore" + (d.Variant + 1), spot, 1f, 0.8f);
-            // A shift with no player, from the console, still makes the sound but stops there.
-            if (p == null) continue;
-            Toast(p, $"You struck {d.Name}, {d.Depth:0.#} m down.");
-            long my = WorldGen.Key(WorldGen.ChunkOf(d.X), WorldGen.ChunkOf(d.Z));
-            // Add returns false for a chunk key and deposit index already seen, so each deposit
-            // pays only its first finder. The XP is round(OreWorth × UncoverXp), with UncoverXp
-            // clamped to 0 to 100.
-            if (_oreFound.Add((my, d.Index)) && OreRules.UncoverXp > 0)
-                Earn(p, (int)MathF.Round(Levels.OreWorth(d.Variant) * Math.Clamp(OreRules.UncoverXp, 0, 100)), "uncover");
-            _log.LogInformation("{Player} dug out {Ore} at {X:0},{Z:0}, {Depth:0.#} m down", p.Conn.Name, d.Name, d.X, d.Z, d.Depth);
-        }
-    }
-
-    /// <summary>
-    /// How much a dig counts for: 1 is all of it. The deeper the ground is already dug below its natural
-    /// height, the less each dig gives.
-    /// </summary>
-    float DigShare(float x, float z)
-    {
-        if (!Gen.Buried) return 1f;
-        // How far the ground here lies below where it was made.
-        float ground = Gen.HeightAt(x, z);
-        // Ground above its natural height gives 0 here, so building up never makes digging harder.
-        // For example, natural 10, ground 7 and DigHarder 0.5 gives 1 / (1 + 3 × 0.5) = 0.4.
-        float below = MathF.Max(0f, Gen.NaturalAt(x, z) - ground);
-        return 1f / (1f + below * Math.Clamp(OreRules.DigHarder, 0f, 10f));
-    }
-
-    /// <summary>Buried ore as a plugin may see it: what it is, where it lies, whether worked out.</summary>
-    DepositInfo DepositFace(in Deposit d)
-    {
-        // A copy is needed because d is passed by in and Uncovered takes it by ref.
-        Deposit seen = d;
-        return new DepositInfo(
-            d.Item, d.Name, d.X, d.Y, d.Z, d.Depth,
-            MathF.Max(0f, Gen.HeightAt(d.X, d.Z) - d.Y), Gen.Uncovered(ref seen), OreEmpty(d));
-    }
-
-    /// <summary>
-    /// The buried ore of one kind near a point, for the server's own plugins. Empty for a kind that is not
-    /// one, and for a point or radius that is not a number.
-    /// </summary>
-    IReadOnlyList<DepositInfo> PluginDeposits(float x, float z, float radius, string kind)
-    {
-        // One test covers all three values, because NaN or infinity in any of them makes the sum
-        // non-finite.
-        if (!float.IsFinite(x + z + radius)) return Array.Empty<DepositInfo>();
-        int wanted = OreVariant(kind);
-        // An unknown kind gives -1 and an empty list. An empty kind gives 0 and asks for deposits
-        // of every kind.
-        if (wanted < 0) return Array.Empty<DepositInfo>();
-        return Gen.DepositsNear(x, z, radius, wanted).Select(d => DepositFace(d)).ToList();
-    }
-
-    /// <summary>
-    /// The ore kind an id means, 1 to 3; no id at all means every kind (0), and any other id is not a kind
-    /// of ore (<c>-1</c>).
-    /// </summary>
-    static int OreVariant(string kind) => (kind?.Trim().ToLowerInvariant()) switch
-    {
-        null or "" => 0, "tawnite" or "tawnite_ore" => 1, "veldrite" or "veldrite_ore" => 2, "emberglass" => 3,
-        _ => -1,
-    };
-
-    /// <summary>
-    /// The deposits round the player who typed <c>/deposits</c>.
-    /// </summary>
-    void DepositsCommand(Player p, string[] parts, Action<string> say)
-    {
-        if (!Gen.Buried) { say("This world keeps no ore buried (server.properties: buried-ore=false)."); return; }
-        if (p == null) { say("deposits is typed in the game: it lists what lies buried round where you stand."); return; }
-        // A radius that does not parse falls back to LandLimitCreative. A given one is clamped to
-        // 8 to 256.
-        float r = parts.Length > 1 && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float v)
-            ? Math.Clamp(v, 8, 256) : LandLimitCreative;
-        List<Deposit> found = Gen.DepositsNear(p.Pos.X, p.Pos.Z, r, 0);
-        if (found.Count == 0) { say($"Nothing lies buried within {r:0} m of here."); return; }
-        say($"{found.Count} deposit{(found.Count == 1 ? "" : "s")} within {r:0} m:");
-        // The heading counts every deposit found, but only the first 12 are listed.
-        foreach (Deposit d in found.Take(12))
-        {
-            DepositInfo info = DepositFace(d);
-            say($"  {d.Name} at {d.X:0.0},{d.Z:0.0}: {d.Depth:0.0} m under the ground (lies at {d.Y:0.0})"
-                + (info.MinedOut ? ", dug out" : info.Uncovered ? ", in the open" : $", {info.ToDig:0.0} m still over it"));
-        }
-    }
-
-    // ------------------------------------------------------------------ picture frames
-
-    /// <summary>
-    /// A player typed a link into a frame: checked against who owns it, the hosts this server takes pictures
-    /// from and the plugins, then hung. An empty link empties the frame.
-    /// </summary>
-    void OnPicture(Player p, Structure s, string typed)
-    {
-        if (!MayEdit(p, s)) { Toast(p, "That frame belongs to " + s.OwnerName + "."); return; }
-        // Clean returns null with a reason for a link it refuses, and an empty string for an empty
-        // frame.
-        string url = PictureLinks.Clean(typed, out string why);
-        if (url == null) { Toast(p, why); return; }
-        // Emptying a frame skips the switch and host checks, so it works even with pictures
-        // switched off.
-        if (url.Length > 0)
-        {
-            if (_hudOff.Contains("pictures")) { Toast(p, "Pictures are switched off on this server."); return; }
-            // A player with build.anypicture may hang a picture from any host.
-            if (!PictureLinks.Allowed(url, PictureHosts) && !Can(p, "build.anypicture"))
+            catch (Exception why)
             {
-                Toast(p, PictureHosts.Length == 0 ? "This server takes no pictures from the web."
-                                                  : "Not from there. This server takes pictures from: " + PictureHosts);
+                files.Dispose();
+                return "The world could not be started: " + why.Message;
+            }
+
+            // It is linked to `stopping`, so shutting the program down also ends the loop and the
+            // saver.
+            var life = CancellationTokenSource.CreateLinkedTokenSource(stopping);
+            // These are set only once everything above succeeded, so a failed start leaves the
+            // world null with nothing open.
+            run = life;
+            store = files;
+            saver = Task.Run(() => files.RunAsync(life.Token));
+            loop = Task.Run(() => made.RunAsync(life.Token));
+            world = made;
+            ConsoleHub.SetState("running");
+            return null;
+        }
+
+        // Brings the world down and waits until it is really done: every
+        // change is down in its file by then, so this can be reversed with
+        // OpenWorld at any time without losing anything.
+        async Task CloseWorld(bool restarting)
+        {
+            // Nothing to close when already stopped, so `restart` on a stopped world simply opens
+            // it.
+            if (world == null) return;
+            ConsoleHub.SetState(restarting ? "restarting" : "stopping");
+            world.Restarting = restarting;
+            run?.Cancel();
+            // Errors are logged rather than thrown, so the flush and the dispose below still
+            // happen.
+            try { await Task.WhenAll(loop, saver); }
+            catch (Exception why) { log.LogError("The world did not stop cleanly: {Error}", why.Message); }
+            world.MarkStopped();
+            world = null;
+            // This runs after the saver has ended and writes down whatever it had not got to.
+            try { store?.Flush(); }
+            catch (Exception why) { log.LogError("The last save failed: {Error}", why.Message); }
+            store?.Dispose();
+            store = null;
+            run?.Dispose();
+            run = null;
+            ConsoleHub.SetState("stopped");
+        }
+
+        // Switches the world off or on from the console. The result comes back
+        // to the console: null when all went well.
+        async Task<string?> Power(string action)
+        {
+            await power.WaitAsync();
+            try
+            {
+                // Once the program is closing, nothing may open or close the world any more.
+                if (stopping.IsCancellationRequested) return "The program is closing.";
+
+                switch (action)
+                {
+                    case "start":
+                        if (world != null) return "The world is already running.";
+                        ConsoleHub.SetState("starting");
+                        log.LogInformation("Starting the world...");
+                        string? down = OpenWorld();
+                        if (down != null)
+                        {
+                            ConsoleHub.SetState("stopped");
+                            log.LogError("{Problem}", down);
+                            return down;
+                        }
+                        log.LogInformation("The world is up: players can join.");
+                        return null;
+
+                    case "stop":
+                        if (world == null) return "The world is already stopped.";
+                        log.LogInformation("Saving and stopping the world...");
+                        await CloseWorld(false);
+                        log.LogInformation("The world has stopped. This console stays open: start brings it back, exit closes the program.");
+                        return null;
+
+                    // Any action other than start or stop counts as restart.
+                    default: // restart
+                        log.LogInformation(world == null ? "Starting the world..." : "Restarting: saving and stopping the world...");
+                        await CloseWorld(true);
+                        ConsoleHub.SetState("starting");
+                        string? bad = OpenWorld();
+                        if (bad != null)
+                        {
+                            ConsoleHub.SetState("stopped");
+                            log.LogError("{Problem}", bad);
+                            return bad;
+                        }
+                        log.LogInformation("The world is back up: players can join.");
+                        return null;
+                }
+            }
+            finally { power.Release(); }
+        }
+
+        // Keeps telling central that the server is up - and how many are on it -
+        // until the program stops or central refuses the key.
+        async Task BeatLoop()
+        {
+            try
+            {
+                int told = 0;
+                long toldAt = Environment.TickCount64;
+                while (true)
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(5), stopping);
+                    var gap = Environment.TickCount64 - toldAt;
+                    // Read once, so a stop during this pass cannot turn the world null between the
+                    // count and the tally.
+                    var now = world;
+                    int count = now?.Online ?? 0;
+
+                    // True means no report is due yet.
+                    var quiet = gap < (id == null ? 20_000 : count != told ? 10_000 : told > 0 ? 15_000 : 60_000);
+                    // Reports go out every 20 s while unregistered, 10 s after the count changed,
+                    // 15 s while anyone is on, and 60 s when empty and unchanged. The 5 s delay
+                    // makes the real gap round up: a count that changes 7 s after a report goes
+                    // out at the 10 s tick.
+                    if (quiet) continue;
+
+                    // These are updated before the send, so a lost report is retried on the same
+                    // schedule and not sooner.
+                    told = count;
+                    toldAt = Environment.TickCount64;
+
+                    // If this report is lost, the names taken from the world
+                    // are given back so the next one carries them.
+                    var tally = now?.TakeTally();
+                    if (await Central.Beat(api, serverKey, Report(told, tally)) is not { } reg)
+                    {
+                        if (tally != null) now?.ReturnTally(tally);
+                        continue;
+                    }
+                    if (Trouble(reg) is string trouble)
+                    {
+                        log.LogCritical("{Trouble}", trouble);
+                        log.LogCritical("The server is shutting down.");
+                        // Returning here ends the beat loop. StopApplication lets the normal
+                        // shutdown save the world.
+                        app.Lifetime.StopApplication();
+                        return;
+                    }
+
+                    // This logs once, when a server that could not reach central at start gets
+                    // registered.
+                    if (id == null) log.LogInformation("Reached {Api}: registered as \"{Name}\"", apiName, reg.Name);
+                    id = reg.Id;
+                    name = reg.Name;
+                    // With the world stopped, OpenWorld picks up the name when it starts again.
+                    if (world is { } open) open.ServerName = reg.Name ?? "";
+                }
+            }
+            catch (OperationCanceledException) { }
+        }
+
+        // Whether the address can be taken from a proxy's headers.
+        var TrustProxy = app.Configuration.GetValue("TrustProxy", false);
+
+        // Which address a visitor came from: the gateway's own header when it
+        // carries the gateway's key, the proxy's headers when TrustProxy is on,
+        // else the connection itself.
+        string Source(HttpContext ctx)
+        {
+            if (ctx.Request.Headers["X-Gateway-Key"].ToString() == gateway.Key
+                && ctx.Request.Headers["X-Gateway-Ip"].ToString() is { Length: > 0 } ip) return ip;
+            if (TrustProxy)
+            {
+                var cloudflare = ctx.Request.Headers["CF-Connecting-IP"].ToString();
+                if (cloudflare.Length == 0) cloudflare = ctx.Request.Headers["X-Forwarded-For"].ToString().Split(',')[0].Trim();
+                if (cloudflare.Length > 0) return cloudflare;
+            }
+            // "?" stands for a connection with no known remote address.
+            return ctx.Connection.RemoteIpAddress?.ToString() ?? "?";
+        }
+
+        // Answers /api/info.
+        IResult ServerInfo() => Results.Json(new ServerInfo
+        {
+            Title = gameName, Version = versionName,
+            Online = world?.Online ?? 0,
+            Structures = world?.StructureCount ?? 0,
+            Max = world?.MaxPlayers ?? props.Int("max-players"),
+            Motd = MotdText() is { Length: > 0 } motd ? motd : null,
+            Id = id, Name = name
+        }, Wire.Json);
+
+        string Self()
+        {
+            var url = new Uri((app.Urls.FirstOrDefault() ?? "http://127.0.0.1:5080").Replace("://+", "://0.0.0.0").Replace("://*", "://0.0.0.0"));
+            var host = url.Host is "0.0.0.0" or "[::]" or "::" ? "127.0.0.1" : url.Host;
+            return $"{url.Scheme}://{host}:{url.Port}";
+        }
+
+        // A line typed at the console or sent from the web console.
+        void Command(string raw, string from)
+        {
+            // "/stop " becomes "stop".
+            var text = raw.Trim().TrimStart('/').Trim();
+            if (text.Length == 0) return;
+            var parts = AdminTools.Split(text);
+            if (parts.Length == 0) return;
+            var head = parts[0].ToLowerInvariant();
+            // Web commands are echoed to the log, a password left out.
+            if (from == "web")
+                ConsoleHub.Write(LogLevel.Information, AdminTools.Echo(text), "WEB");
+
+            switch (head)
+            {
+                case "exit" or "quit" or "shutdown" or "end":
+                    Say("Saving and closing the program...");
+                    app.Lifetime.StopApplication();
+                    return;
+
+                case "stop" or "start" or "restart":
+                    // It runs off the console thread, so reading commands carries on while the
+                    // world saves. Failures are logged because nobody awaits this task.
+                    _ = Task.Run(async () =>
+                    {
+                        try
+                        {
+                            if (await Power(head) is string problem) Say(problem);
+                        }
+                        catch (Exception why) { log.LogError("{Action} failed: {Error}", head, why.Message); }
+                    });
+                    return;
+
+                case "status":
+                    if (world == null)
+                    {
+                        Say("The world is stopped. Type start to bring it back, or exit to close the program.");
+                        return;
+                    }
+                    // With the world running, status falls through to the world's own commands.
+                    break;
+
+                case "registration":
+                    Say(id == null
+                        ? $"Waiting for {apiName} to answer. Nobody can join until it does."
+                        : $"Registered with {gameName} ({apiName}) as \"{name}\", id {id}.");
+                    return;
+
+                case "console-login":
+                    if (parts.Length != 3)
+                    {
+                        Say("Usage: console-login <username> <password>");
+                        return;
+                    }
+                    if (ConsoleLogin.Problem(parts[1], parts[2]) is string wrong)
+                    {
+                        Say(wrong);
+                        return;
+                    }
+                    ConsoleLogin.Save(home, parts[1], parts[2]);
+                    // Sessions opened with the old password end here.
+                    WebConsole.SignEveryoneOut();
+                    Say($"The web console login is now \"{parts[1]}\" with the new password. Open web consoles have been signed out.");
+                    return;
+            }
+
+            if (world is { } open)
+            {
+                open.RunConsole(text, Say);
                 return;
             }
+            Say(head == "help"
+                ? "The world is stopped. start  -  bring it back     exit  -  close the program     console-login <username> <password>"
+                : "The world is stopped, so there is nothing to run that on. Type start first.");
         }
-        if (_plugins.Listens<PictureChangeEvent>())
+
+        // A failed first start ends the program with 1, while a failed `start` only reports back.
+        if (OpenWorld() is string openTrouble)
         {
-            // Plugins see an empty frame as a null Url.
-            var e = new PictureChangeEvent { Structure = Handle(s), Url = url.Length == 0 ? null : url };
-            if (!Ask(p, e)) return;
-            // Whatever a plugin put in Url goes through Clean again. If Clean refuses it, nothing
-            // changes and the player gets no toast.
-            string changed = PictureLinks.Clean(e.Url, out _);
-            if (changed == null) return;
-            url = changed;
+            log.LogCritical("{Message}", openTrouble);
+            return 1;
         }
-        SetPicture(s, url);
-        Toast(p, url.Length == 0 ? "The frame is empty." : "Picture hung.");
+
+        // Reporting begins only once a world is open.
+        var serving = Task.Run(BeatLoop);
+
+        // port and websocket
+        app.UseCors(p => p.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod());
+        app.UseWebSockets(new() { KeepAliveInterval = TimeSpan.FromSeconds(20) });
+
+        app.MapGet("/api/info", ServerInfo);
+
+        var joinKey = System.Security.Cryptography.RSA.Create(2048);
+        using (joinKey)
+        {
+            var publicKey = joinKey.ExportSubjectPublicKeyInfo();
+            var publicKey64 = Convert.ToBase64String(publicKey);
+            _join = (joinKey, publicKey64, api, serverKey, roles, () => world, () => store);
+            app.Map("/ws", async ctx =>
+            {
+                if (!ctx.WebSockets.IsWebSocketRequest)
+                {
+                    ctx.Response.StatusCode = 400;
+                    return;
+                }
+                // Only an exact version match may play. Any other gets 426 before the socket is
+                // accepted.
+                if (ctx.Request.Headers["X-Game-Version"].ToString() != versionName)
+                {
+                    ctx.Response.StatusCode = 426; // upgrade required
+                    return;
+                }
+                using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
+                var link = new WebSocketLink(ws);
+                // A string back is the reason the player is turned away.
+                if (await Play(link) is string why)
+                    await link.Refuse(why);
+            });
+            // Players over TCP come in through the same Play.
+            gateway.Play = raw => Play(raw);
+            gateway.Self = Self;
+
+            // Set once the program is done, so a closing console window waits
+            // for the world to save itself.
+            var finished = new ManualResetEventSlim();
+
+            // On by default; GAME_WEBCONSOLE=false switches the page off.
+            bool webConsole = app.Configuration.GetValue("WebConsole", true);
+
+            if (webConsole)
+            {
+                // With no login yet, one is made: admin and a random password,
+                // shown once in this log.
+                if (!ConsoleLogin.Exists(home))
+                {
+                    var opening = ConsoleLogin.RandomPassword();
+                    ConsoleLogin.Save(home, "admin", opening);
+                    log.LogWarning("Web console login created - username: admin  password: {Password}", opening);
+                    log.LogWarning("It is shown this once. Change it with:  console-login <username> <password>");
+                }
+                WebConsole.Map(app, home, new Throttle(20).Allow, Source, Command);
+                AdminApi.Map(app, new PanelHooks
+                {
+                    Home = home,
+                    World = () => world,
+                    Power = Power,
+                    Exit = () => app.Lifetime.StopApplication(),
+                    Roles = roles,
+                    ServerName = () => name,
+                    Config = (IConfigurationRoot)app.Configuration,
+                    Registered = () => id != null,
+                    Props = props,
+                    WorldDir = worldDir
+                });
+            }
+
+            // Being a background thread, it never holds the program open. ReadLine returns null at
+            // the end of input, which ends the loop.
+            if (app.Configuration.GetValue("Console", true))
+                new Thread(() =>
+                {
+                    try
+                    {
+                        // A command that fails is logged, and the next one is read all the same.
+                        while (!stopping.IsCancellationRequested && Console.ReadLine() is string body)
+                            try { Command(body, "console"); }
+                            catch (Exception why) { log.LogError("That command failed: {Error}", why.Message); }
+                    }
+                    catch (Exception) { }
+                })
+                { IsBackground = true, Name = "console" }.Start();
+
+            // ------------- a request to stop ---------------------------------
+
+            // Closing the console window stops the program, and gives the world
+            // up to four seconds to write its last changes down.
+            using PosixSignalRegistration? posix = OperatingSystem.IsWindows()
+                ? PosixSignalRegistration.Create(PosixSignal.SIGHUP, _ =>
+                {
+                    // .NET raises SIGHUP on Windows when the console window is closed.
+                    app.Lifetime.StopApplication();
+                    finished.Wait(4000);
+                })
+                : null;
+
+            using var title = new Timer(_ =>
+            {
+                // A title is only set on Windows with a console that is really shown.
+                if (!OperatingSystem.IsWindows() || Console.IsOutputRedirected) return;
+                try { Console.Title = $"{gameName} server {versionName} - {(world != null ? world.Online + " online" : "stopped")}"; }
+                catch (Exception) { }
+            });
+            // The first tick fires at once, then one every 2 s.
+            title.Change(0, 2000);
+
+            app.Lifetime.ApplicationStarted.Register(() =>
+            {
+                var urls = String.Join(", ", app.Urls);
+                log.LogInformation("{Title} server {Version} is up on {Urls}", gameName, versionName, urls);
+                if (id != null)
+                    log.LogInformation("Registered with {Title} ({Api}) as \"{Name}\": players' accounts are checked there", gameName, apiName, name);
+                log.LogInformation("Players connect to this port by host name or IP (TCP); websites and https proxies use the same port (HTTP)");
+                if (gateway.Trusted.Count > 0)
+                    log.LogInformation("PROXY protocol accepted from: {Routers}", String.Join(", ", gateway.Trusted));
+                if (webConsole) log.LogInformation("Web console: {Url}/console", app.Urls.FirstOrDefault()?.Replace("0.0.0.0", "<this server>").Replace("[::]", "<this server>"));
+                log.LogInformation("Type help for commands. stop / start / restart work on the world; exit closes the program.");
+            });
+
+            await app.RunAsync();
+
+            // Holds the power switch from here on, so nothing opens the world again.
+            await power.WaitAsync();
+            // The power switch is held by now, so no console action can reopen the world behind
+            // this close. The beat loop ends on its own because `stopping` is already cancelled.
+            await CloseWorld(false);
+            await serving;
+            // This releases a SIGHUP handler that may be waiting, once the last save is done.
+            finished.Set();
+            return 0;
+        }
     }
 
-    void SetPicture(Structure s, string url)
+    internal static void Say(string text)
     {
-        // An empty link is stored as null Lines rather than as an empty line.
-        s.Lines = url.Length == 0 ? null : new List<string> { url };
-        // The frame is saved before it is sent.
-        SaveStruct(s);
-        SendStruct(s);
+        ConsoleHub.Write(LogLevel.Information, text, null);
     }
-
-    // ------------------------------------------------------------------ waterworks
-
-    /// <summary>How much a piece holds: its own figure, or the one for its kind.</summary>
-    static float Holds(Structure s) => s.Cap > 0 ? s.Cap : Waterworks.Holds(s.Piece);
-
-    /// <summary>How fast a piece moves water: its own figure, or the one for its kind.</summary>
-    static float RateOf(Structure s) => s.Rate > 0 ? s.Rate : s.Piece switch
-    {
-        Piece.Pump => 5f,
-        Piece.Crank => Waterworks.CrankLitres,
-        Piece.Sprinkler => Waterworks.SprinklerFlow,
-        Piece.Spout => Waterworks.SpoutFlow,
-        Piece.Battery => Waterworks.BatteryIn,
-        _ => 0f,
-    };
-
-    static Vector3 PortOf(Structure s) => Placing.At(s.Fr, Waterworks.Port(s.Gx, s.Y2, s.Gz));
-
-    /// <summary>
-    /// Each grid cell is 2 units wide and Y2 counts half units. For example, Gx 3 gives X 7, and Y2
-    /// 4 gives a height of 2.
-    /// </summary>
-    static Vector3 FootOf(Structure s) => Placing.At(s.Fr, new Vector3(s.Gx * 2f + 1f, s.Y2 * 0.5f, s.Gz * 2f + 1f));
 }
