@@ -315,7 +315,7 @@ public sealed partial class GameWorld
 
     NetMsg HammerMsg() => new() { T = "hammer", A = Upgrading ? 1 : 0, X = (float)UpgradeScale, Y = (float)RepairScale };
 
-    bool HoldsHammer(Player p) => p.Mode == 1 || Item(HeldId(p))?.Acts == "hammer";
+    bool HoldsHammer(Player p) => p.Mode == GameMode.Creative || Item(HeldId(p))?.Acts == "hammer";
 
     int UpgradeLevel(Piece piece, int material)
     {
@@ -347,7 +347,7 @@ public sealed partial class GameWorld
         var name = Materials.Name(s.Piece, s.Mat);
         if (!MayEdit(p, s)) { Hint(p, "Only " + s.OwnerName + ", or someone who builds on their claim, can repair that."); return; }
         // Mode 1 skips the recent-hit wait and, below, the cost.
-        if (p.Mode != 1 && now - s.HitAt < Materials.MendAfterHit)
+        if (p.Mode != GameMode.Creative && now - s.HitAt < Materials.MendAfterHit)
         {
             Hint(p, $"The {name.ToLowerInvariant()} was just hit: it can be mended in {Math.Ceiling(Materials.MendAfterHit - (now - s.HitAt)):0} s.");
             return;
@@ -356,7 +356,7 @@ public sealed partial class GameWorld
         // Hit is damage taken. One blow mends at most MendPerBlow and never more than there is.
         var mend = Math.Min(s.Hit, (double)Materials.MendPerBlow);
         var cost = new Dictionary<string, int>();
-        if (p.Mode != 1)
+        if (p.Mode != GameMode.Creative)
             foreach (var (item, n) in Materials.RepairCost(s.Piece, s.Mat, mend, RepairScale)) cost[item] = n;
 
         if (_plugins.Listens<StructureRepairEvent>())
@@ -402,20 +402,20 @@ public sealed partial class GameWorld
                 : Materials.All[^1].Name + " is the best there is.");
             return;
         }
-        if (!Upgrading && p.Mode != 1) { Hint(p, "Upgrading is off on this server."); return; }
+        if (!Upgrading && p.Mode != GameMode.Creative) { Hint(p, "Upgrading is off on this server."); return; }
         if (!Can(p, "build.place")) { Toast(p, "You don't have permission to build."); return; }
         if (BlockedBy(p, at) is { } claim) { Toast(p, "This area is claimed by " + claim.OwnerName + "."); return; }
         if (!Can(p, "build.spawn") && Vector2.DistanceSquared(new Vector2(at.X, at.Z), _spawn) < LandLimitCreative) { Toast(p, "You can't build on the spawn point."); return; }
         if (_regions.Off(at.X, at.Z, "build") is { } region && !Can(p, "build.regions")) { Toast(p, "Building is off in " + region.Name + "."); return; }
         if (!MayEdit(p, s)) { Toast(p, s.Wild ? "Claim the ground it stands on before you upgrade it." : "That belongs to " + s.OwnerName + "."); return; }
-        if (p.Mode != 1 && now - s.HitAt < Materials.MendAfterHit)
+        if (p.Mode != GameMode.Creative && now - s.HitAt < Materials.MendAfterHit)
         {
             Hint(p, $"The {name.ToLowerInvariant()} was just hit: it can be upgraded in {Math.Ceiling(Materials.MendAfterHit - (now - s.HitAt)):0} s.");
             return;
         }
 
         var cost = new Dictionary<string, int>();
-        if (p.Mode != 1 && Materials.UpgradeCost(s.Piece, s.Mat, UpgradeScale) is { } price && price.Item2 > 0) cost[price.Item1] = price.Item2;
+        if (p.Mode != GameMode.Creative && Materials.UpgradeCost(s.Piece, s.Mat, UpgradeScale) is { } price && price.Item2 > 0) cost[price.Item1] = price.Item2;
 
         var mat = next.Item3;
         var level = UpgradeLevel(next.Item1, mat);
@@ -436,7 +436,7 @@ public sealed partial class GameWorld
         }
 
         var title = Doors.Name(next.Item1, next.Item2, s.Style);
-        if (p.Mode != 1 && level > p.Level) { Toast(p, $"{title} opens at level {level}."); return; }
+        if (p.Mode != GameMode.Creative && level > p.Level) { Toast(p, $"{title} opens at level {level}."); return; }
         if (cost.Any(c => p.Get(c.Key) < c.Value)) { Toast(p, $"Upgrading to a {title.ToLowerInvariant()} takes {CostText(cost, ItemWord)}."); return; }
         if (cost.Count > 0)
         {

@@ -68,7 +68,7 @@ public sealed partial class GameWorld
     void SwapHeld(Player p, string from, string to)
     {
         // In creative mode nothing is taken when none is held, so the count cannot go negative.
-        if (p.Mode != Gm.Creative || p.Get(from) > 0) p.Add(from, -1);
+        if (p.Mode != GameMode.Creative || p.Get(from) > 0) p.Add(from, -1);
         p.Add(to, 1);
         // The hotbar slot changes only when the last one is gone and the new item is not already
         // on the hotbar, so it is never listed twice.
@@ -181,7 +181,7 @@ public sealed partial class GameWorld
         if (!MayWork(p, tank) || Item("water_flask") == null) return;
         // The count is capped at 32 flasks, at the flasks held (any number in creative) and at
         // whole flasks in the tank. A tank with 2.5 flasks' worth fills 2.
-        var n = Math.Min(Math.Min(p.Mode == Gm.Creative ? 32 : p.Get(flask.Id), 32),
+        var n = Math.Min(Math.Min(p.Mode == GameMode.Creative ? 32 : p.Get(flask.Id), 32),
                          (int)(tank.Fill / Waterworks.FlaskLitres));
         if (n <= 0) { Hint(p, "The tank is empty."); return; }
         var out_ = new FlaskFillEvent {Item=flask.Id, Amount=n, Output = "water_flask"};
@@ -194,7 +194,7 @@ public sealed partial class GameWorld
         if (n <= 0 || Item(into) == null) return;
         // Max(0) keeps float rounding from taking the tank below empty.
         tank.Fill = MathF.Max(0, tank.Fill - n * Waterworks.FlaskLitres); LevelNews(tank, Now - 2, "water");
-        if (p.Mode != Gm.Creative) p.Add(flask.Id, -n);
+        if (p.Mode != GameMode.Creative) p.Add(flask.Id, -n);
         p.Add(into, n);
         if (p.Get(flask.Id) <= 0 && p.Hotbar[p.Sel] == flask.Id && !p.Hotbar.Contains(into))
         { p.Hotbar[p.Sel] = into; p.Fresh.Remove(into); }

@@ -29,8 +29,8 @@ public sealed partial class GameWorld
         if (refused != null) { Toast(p, refused); return; }
 
         // Creative players pay nothing and wait nothing.
-        var cost = p.Mode == 1 ? new Dictionary<string, int>() : Claims.Cost(to, ClaimCostScale * 100);
-        double secs = p.Mode == 1 ? 0 : Claims.Seconds(to, ClaimTimeScale * 100);
+        var cost = p.Mode == GameMode.Creative ? new Dictionary<string, int>() : Claims.Cost(to, ClaimCostScale * 100);
+        double secs = p.Mode == GameMode.Creative ? 0 : Claims.Seconds(to, ClaimTimeScale * 100);
 
         // A plugin may change what the step costs and how long it takes, or refuse it.
         if (_plugins.Listens<Plugins.ClaimUpgradeStartEvent>())
@@ -195,12 +195,12 @@ public sealed partial class GameWorld
         info.TierLeft = s.TierTo > 0 ? Math.Max(0, s.TierAt - Now) : 0;
         info.TierSecs = s.TierSecs;
         // Shown to creative players even where upgrades are off.
-        info.TierOn = ClaimUpgrades || p.Mode == 1;
+        info.TierOn = ClaimUpgrades || p.Mode == GameMode.Creative;
         // While building or at the top tier, the offer fields are left unfilled.
         if (s.TierTo > 0 || s.Tier >= Claims.Top) return;
         int next = s.Tier + 1;
-        info.UpCost = p.Mode == 1 ? new Dictionary<string, int>() : Claims.Cost(next, ClaimCostScale * 100);
-        info.UpSecs = p.Mode == 1 ? 0 : Claims.Seconds(next, ClaimTimeScale * 100);
+        info.UpCost = p.Mode == GameMode.Creative ? new Dictionary<string, int>() : Claims.Cost(next, ClaimCostScale * 100);
+        info.UpSecs = p.Mode == GameMode.Creative ? 0 : Claims.Seconds(next, ClaimTimeScale * 100);
         info.UpLevel = ClaimLevel(next);
         info.UpWhy = ClaimStepRefused(p, s, next);
     }
@@ -300,8 +300,8 @@ public sealed partial class GameWorld
 
         Swung(a, weapon, t, null);
 
-        if (a.Mode == 1 || t.Mode == 1)
-        { Hint(a, t.Mode == 1 ? t.Conn.Name + " is in creative mode." : "You can't fight in creative mode."); return; }
+        if (a.Mode == GameMode.Creative || t.Mode == GameMode.Creative)
+        { Hint(a, t.Mode == GameMode.Creative ? t.Conn.Name + " is in creative mode." : "You can't fight in creative mode."); return; }
         if (!_rules.Data.Pvp) { Hint(a, "PvP is off on this server."); return; }
 
         // Either party standing where PvP is off settles it.
@@ -343,7 +343,7 @@ public sealed partial class GameWorld
     {
         // Returns true only when the blow killed. Creative or dead targets, and blows that are
         // non-finite, zero or negative, do nothing.
-        if (p.Mode == 1 || p.Dead || !float.IsFinite(amount) || amount <= 0) return false;
+        if (p.Mode == GameMode.Creative || p.Dead || !float.IsFinite(amount) || amount <= 0) return false;
 
         // Effects on the player change the blow first.
         amount = FxTaken(p, amount, cause);
@@ -507,7 +507,7 @@ public sealed partial class GameWorld
 
     private void Landed(Player p, float height)
     {
-        if (height <= Defs.SafeFall || p.Mode == 1 || !_rules.Data.FallDamage) return;
+        if (height <= Defs.SafeFall || p.Mode == GameMode.Creative || !_rules.Data.FallDamage) return;
 
         // Landing in water is not a fall.
         if (Gen.HeightAt(p.Pos.X, p.Pos.Z) < Gen.Sea(p.Pos.X, p.Pos.Z) - 0.4f && p.Pos.Y <= Gen.Sea(p.Pos.X, p.Pos.Z) + 0.5f) return;

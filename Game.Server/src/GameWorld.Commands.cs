@@ -397,8 +397,8 @@ public sealed partial class GameWorld {
         case "kill": {
             Player? t = parts.Length >= 2 ? PlayerAt(1) : p;
             if (t == null) { if (p == null && parts.Length < 2) say("Usage: kill <player>"); break; }
-            // A player in mode 1 cannot be killed with this command.
-            if (t.Mode == 1) { say(t.Conn.Name + " is in creative mode."); break; }
+            // A player in creative mode cannot be killed with this command.
+            if (t.Mode == GameMode.Creative) { say(t.Conn.Name + " is in creative mode."); break; }
             Die(t, "command");
             // A player killing themselves gets no reply from here.
             if (isConsole || t != p) say("Killed " + t.Conn.Name + ".");

@@ -162,7 +162,7 @@ public sealed partial class GameWorld
             cells[i] = id;
         }
 
-        var editing = p.Mode == 1;
+        var editing = p.Mode == GameMode.Creative;
         var bench = BenchNear(p.Pos);
         // The full grid comes with creative mode, with unstaged crafting, or with a workbench of
         // level 1 or more nearby.
@@ -236,7 +236,7 @@ public sealed partial class GameWorld
     /// <summary>Why a recipe cannot be made here, for want of the station it needs, or null.</summary>
     private string CraftBlock(Player p, RecipeInfo recipe, ItemInfo item, int bench)
     {
-        if (p.Mode == 1)
+        if (p.Mode == GameMode.Creative)
         {
             return null;  // Creative mode needs no station.
         }
@@ -287,7 +287,7 @@ public sealed partial class GameWorld
                 jobs.RemoveAt(0);  // The recipe went while it waited, or it was all used up.
                 continue;
             }
-            var editing = p.Mode == 1;
+            var editing = p.Mode == GameMode.Creative;
             var bench = BenchNear(p.Pos);
             // A layout needing the biggest grid needs somewhere to set it out. In a creative world the whole grid is always at hand.
             if (!editing && StagedCrafting && bench < 1 && job.Size > 2)
@@ -411,7 +411,7 @@ public sealed partial class GameWorld
                 continue;
             }
             var job = jobs[0];
-            if (p.Mode != 1)
+            if (p.Mode != GameMode.Creative)
             {
                 var station = Items.StationFor(job.Recipe);
                 // The same station test as CraftBlock. Creative mode is never stopped for walking

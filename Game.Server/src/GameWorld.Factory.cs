@@ -91,7 +91,7 @@ public sealed partial class GameWorld
             }
         }
 
-        var creative = p.Mode == PlayerMode.Creative;
+        var creative = p.Mode == GameMode.Creative;
         var count = creative ? int.MaxValue : p.Get(def.Id);
         if (!creative && count <= 0)
         {

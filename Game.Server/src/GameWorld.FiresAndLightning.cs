@@ -139,7 +139,7 @@ public sealed partial class GameWorld
         }
         foreach (var pl in _players.Values)
         {
-            if (pl.Mode == PlayerMode.Dev) continue;       // in noclip nothing is under him
+            if (pl.Mode == GameMode.Creative) continue;       // in noclip nothing is under him
             Vector3 b = Body(pl); float dx = b.X - x, dz = b.Z - z, top = b.Y + 1.8f;
             // A body counts as 1.8 tall. Anyone more than 1 below the sea surface is passed over.
             if (dx * dx + dz * dz > range * range || top <= hit.Y || b.Y < Gen.Sea(b.X, b.Z) - 1 || !OpenSky(b.X, b.Y, b.Z)) continue;
@@ -200,7 +200,7 @@ public sealed partial class GameWorld
             // damage is dealt.
             foreach (var pl in _players.Values.ToList())
             {
-                if (pl.Mode == PlayerMode.Dev) continue;
+                if (pl.Mode == GameMode.Creative) continue;
                 var b = Body(pl); float d = MathF.Sqrt((b.X - hit.X) * (b.X - hit.X) + (b.Z - hit.Z) * (b.Z - hit.Z));
                 // Only those no more than 0.5 above the strike point and no more than 14 below it,
                 // under open sky, are hurt.

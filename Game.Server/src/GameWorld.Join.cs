@@ -229,7 +229,7 @@ public sealed partial class GameWorld
         if (now - p.LastUse < 0.25) return;
         p.LastUse = now;
         if (m.A < 0 || m.A >= ShapeWords.Length || !float.IsFinite(m.X + m.Y + m.Z)) return;
-        if (!Terraforming && p.Mode != 1) { Hint(p, "Shaping the ground is switched off on this server."); return; }
+        if (!Terraforming && p.Mode != GameMode.Creative) { Hint(p, "Shaping the ground is switched off on this server."); return; }
         var at = new Vector3(m.X, Gen.HeightAt(m.X, m.Z), m.Z);
         if (Vector3.Distance(at, p.Pos + new Vector3(0f, 1.0f, 0f)) > 8f) return;
         if (!Can(p, "build.place")) { Toast(p, "You don't have permission to build."); return; }
@@ -269,7 +269,7 @@ public sealed partial class GameWorld
         if (float.IsFinite(m.Y)) p.Pitch = Math.Clamp(m.Y, -1.6f, 1.6f);
         if (Item(HeldId(p)) is not { } item || TonicUse(p, item)) return;
         if (item.Fuse <= 0 || _charges.Count >= Blasts.MaxCharges || !MayLight(p, item) || !LightFuse(p, item, out var fuse)) return;
-        if (p.Mode != 1) { p.Add(item.Id, -1); SendInv(p); }
+        if (p.Mode != GameMode.Creative) { p.Add(item.Id, -1); SendInv(p); }
         var at = p.Pos + Forward(p.Yaw) * 0.8f;
         at.Y = RestY(at + new Vector3(0, 0.4f, 0));
         var c = new Charge { Id = _nextCharge++, Item = item.Id, Pos = at, By = p, At = Now + fuse };

@@ -113,7 +113,7 @@ public sealed partial class GameWorld
                         // mob whose anger has run out gives up sooner, once the player is past
                         // plain Sight.
                         var far = mt.Sight * 2.2f + 8;
-                        if (!touch || m.Target.Mode == GameMode.Spectator || m.Target.Dead
+                        if (!touch || m.Target.Mode == GameMode.Creative || m.Target.Dead
                             || m.Target.Under != _under
                             || Vector3.DistanceSquared(m.Target.Pos, m.Pos) > far * far
                             || (mt.Temper == Temper.Neutral && now > m.AngryUntil
@@ -124,7 +124,7 @@ public sealed partial class GameWorld
                     {
                         // Looks happen every .4–.6 s; the jitter spreads mobs across ticks.
                         m.NextLook = now + .4 + Random.Shared.NextDouble() * .2;
-                        if (to != null && to.Mode != GameMode.Spectator && !to.Dead && dist < mt.Sight * mt.Sight)
+                        if (to != null && to.Mode != GameMode.Creative && !to.Dead && dist < mt.Sight * mt.Sight)
                         {
                             // Hostile mobs chase anyone who comes close — but a region or the spawn can keep its hands off.
                             if (mt.Temper == Temper.Hostile && m.Target == null && Difficulty > 0
@@ -640,7 +640,7 @@ public sealed partial class GameWorld
             Flee(m, by.Pos, 7);
             return false;
         }
-        if (by.Mode == GameMode.Spectator) return false;
+        if (by.Mode == GameMode.Creative) return false;
         // 25 s of anger keeps a neutral mob chasing past its Sight.
         m.AngryUntil = now + 25;
         m.CalmUntil = 0;

@@ -89,7 +89,7 @@ public sealed partial class GameWorld
         // Anything up to DropStep above the floor counts as descending, so small step-ups take the
         // free path and rebase GroundY.
         bool descend = y <= floor + DropStep && boat == null;   // a boat takes you where it's going, up or down, and counts none of it as a fall
-        bool hold = p.Mode == 1 || boat != null;                // creative, and a boat, don't take falls
+        bool hold = p.Mode == GameMode.Creative || boat != null;                // creative, and a boat, don't take falls
         float fell = 0f;
         float spear = 0f;
         if (descend)
@@ -252,7 +252,7 @@ public sealed partial class GameWorld
         }
         // Rock needs a good enough pickaxe, unless you're in creative.
         int need = Items.PickNeeded(node.Kind, node.Tier);
-        if (need > have && p.Mode != 1)
+        if (need > have && p.Mode != GameMode.Creative)
         {
             Hint(p, need <= 1 ? "You need a pickaxe to break rock. A wooden one will do." : "You need " + Items.PickName(need) + " to break that.");
             return;
@@ -347,7 +347,7 @@ public sealed partial class GameWorld
         if (!Can(p, "build.spawn") && Vector2.DistanceSquared(new Vector2(c.X, c.Z), _spawn) < LandLimitCreative) { Toast(p, "You can't build on the spawn point."); return; }
         var off = _regions.Off(c.X, c.Z, "build");
         if (off != null && !Can(p, "build.regions")) { Toast(p, "Building is off in " + off.Name + "."); return; }
-        bool creative = p.Mode == 1;
+        bool creative = p.Mode == GameMode.Creative;
         float foot = y2 * 0.5f + (frame?[2] ?? 0f);     // the piece's own height
         float ground = Gen.GroundAt(c.X, foot + 0.2f, c.Z);
         // Not far below the ground or the sea, nor far above them.

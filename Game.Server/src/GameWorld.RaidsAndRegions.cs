@@ -279,7 +279,7 @@ public sealed partial class GameWorld
 
     // ---------- game modes ----------
 
-    private static string ModeName(int mode) => mode == 1 ? "creative" : "survival";
+    private static string ModeName(int mode) => mode == GameMode.Creative ? "creative" : "survival";
 
     /// <summary>
     /// Sets a player's mode, for whoever asked; a plugin may stop it with
@@ -294,7 +294,7 @@ public sealed partial class GameWorld
         p.Dirty = true;
         // Only going creative heals and ends combat. Going back to survival keeps health and
         // hunger as they are.
-        if (mode == 1) { p.Health = 100f; p.Hunger = 100f; EndCombat(p, true); }
+        if (mode == GameMode.Creative) { p.Health = 100f; p.Hunger = 100f; EndCombat(p, true); }
         // a survivor who steps into creative is standing where they had only drifted: no fall is
         // charged, from up there or down
         p.Peak = p.GroundY = p.Pos.Y;
@@ -309,8 +309,8 @@ public sealed partial class GameWorld
         var console = p == null;
         var mode = parts.Length < 2 ? (int?)null : parts[1].ToLowerInvariant() switch
         {
-            "creative" or "c" or "1" => 1,
-            "survival" or "s" or "0" => 0,
+            "creative" or "c" or "1" => GameMode.Creative,
+            "survival" or "s" or "0" => GameMode.Survival,
             _ => null,
         };
         if (mode == null) { say(Usage("gamemode", console)); return; }

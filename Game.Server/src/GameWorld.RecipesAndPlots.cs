@@ -264,8 +264,8 @@ public sealed partial class GameWorld
         }
 
         if (Crops.Find(held) is not { } pick) { Hint(p, "Hold berries or woodcap to plant it."); return; }
-        // In mode 1 planting costs nothing.
-        var free = p.Mode == 1;
+        // In creative mode planting costs nothing.
+        var free = p.Mode == GameMode.Creative;
         // Checked before asking plugins; seeds are taken only once the plant is allowed.
         if (!free && p.Get(pick.Seed) < pick.SeedCount) { Hint(p, $"Planting takes {pick.SeedCount} {Item(pick.Seed)?.Name.ToLowerInvariant() ?? pick.Seed}."); return; }
         if (!Ask(p, new Game.Plugins.CropPlantEvent { Structure = Handle(s), Crop = pick.Seed })) return;

@@ -191,7 +191,7 @@ public sealed partial class GameWorld
         if (!Explosives) { Hint(p, "Explosives are off on this server: the " + named + " can't be lit."); return false; }
         RegionInfo pen = _regions.Off(p.Pos.X, p.Pos.Z, "explosions");
         if (pen != null) { Hint(p, "Nothing can be lit in " + pen.Name + "."); return false; }
-        if (p.Mode != 1 && item.Lighter is { Length: > 0 } needs && p.Get(needs) <= 0)
+        if (p.Mode != GameMode.Creative && item.Lighter is { Length: > 0 } needs && p.Get(needs) <= 0)
         {
             Hint(p, $"You need a {Styled.Strip(ItemName(needs))} in your bag to light the {named}.");
             return false;
@@ -203,7 +203,7 @@ public sealed partial class GameWorld
     private bool LightFuse(Player p, ItemInfo item, out double seconds)
     {
         seconds = item.Fuse;
-        var ev = new FuseLitEvent { Item = item.Id, Lighter = p.Mode != 1 && item.Lighter is { Length: > 0 } lighter ? lighter : null, Seconds = item.Fuse };
+        var ev = new FuseLitEvent { Item = item.Id, Lighter = p.Mode != GameMode.Creative && item.Lighter is { Length: > 0 } lighter ? lighter : null, Seconds = item.Fuse };
         if (!Ask(p, ev)) return false;
         // The plugin's fuse is kept to between 0.2 and 60 seconds, and NaN falls back to the
         // item's fuse.
@@ -321,7 +321,7 @@ public sealed partial class GameWorld
             // removed during the loop.
             foreach (Player p in _players.Values.ToList())
             {
-                if (p.Mode == 1 || !_players.ContainsKey(p.Conn.UserId)) continue;
+                if (p.Mode == GameMode.Creative || !_players.ContainsKey(p.Conn.UserId)) continue;
                 Vector3 mid = Body(p) + new Vector3(0, 0.9f, 0);
                 float d = Vector3.Distance(at, mid);
                 if (d >= radius || !Sees(at, mid, 0.7f) || _regions.Off(p.Pos.X, p.Pos.Z, "explosions") != null) continue;
@@ -330,7 +330,7 @@ public sealed partial class GameWorld
                 // the PvP rules are.
                 if (p == by || !thrown) { Hurt(p, damage * scale, "explosion", null, item, armored: true, from: at); continue; }
                 if (!pvp || _regions.Off(p.Pos.X, p.Pos.Z, "pvp") != null) continue;
-                if (by != null && by.Mode == 1) continue;   // a thrower in mode 1 hurts nobody else
+                if (by != null && by.Mode == GameMode.Creative) continue;   // a creative thrower hurts nobody else
                 float keep = damage * scale;
                 if (by != null)
                 {

@@ -15,12 +15,12 @@ public sealed partial class GameWorld
     {
         var owner = p.Conn.Name;
         if (m.Owner != null && !Owns(p, m)) { Hint(p, $"This is {m.Owner}'s {Plain(m)}."); return; }
-        if (p.Mode != Build.Admin && OwnedCount(owner) >= Mobs.MaxOwned)
+        if (p.Mode != GameMode.Creative && OwnedCount(owner) >= Mobs.MaxOwned)
         { Hint(p, "You have enough animals and boats out already."); return; }
         // Checked again after Ask, so a mob removed or saddled by then is left alone and no saddle
         // is spent.
         if (!Ask(p, new MobSaddleEvent { Mob = Handle(m) }) || m.Gone || m.Saddled) return;
-        if (p.Mode != Build.Admin) { p.Add(saddle.Id, -1); SendInv(p); }
+        if (p.Mode != GameMode.Creative) { p.Add(saddle.Id, -1); SendInv(p); }
         m.Saddled = true; m.SaddleItem = saddle.Id; m.Owner = owner; m.Persistent = true;
         m.Target = null; m.State = MobState.Idle; m.Path = null; m.Fresh = true; // stop walking mid-step
         Toast(p, "Saddled. This " + Plain(m) + " is yours now.");
@@ -30,7 +30,7 @@ public sealed partial class GameWorld
     private void TakeMob(Player p, Mob m)
     {
         if (m.Owner == null) return;
-        if (!Owns(p, m) && p.Mode != Build.Admin) { Hint(p, $"This is {m.Owner}'s {Plain(m)}."); return; }
+        if (!Owns(p, m) && p.Mode != GameMode.Creative) { Hint(p, $"This is {m.Owner}'s {Plain(m)}."); return; }
         if (m.Riders?.Any(r => r != null) == true) { Hint(p, m.Type.Floats ? "Somebody is in it." : "Somebody is on it."); return; }
         if (m.Type.Packs is { } pack && Item(pack) != null)
         {
@@ -143,7 +143,7 @@ public sealed partial class GameWorld
         if (Now - p.LastMobUse < 0.3) return; // held button; one per press
         var it = Item(HeldId(p));
         // Admins may place without holding the item; the && binds before ||.
-        if (it?.Sets == null || p.Get(it.Id) <= 0 && p.Mode != Build.Admin) return;
+        if (it?.Sets == null || p.Get(it.Id) <= 0 && p.Mode != GameMode.Creative) return;
         // Stamped before the type lookup, so a failed press still waits out the 0.3 seconds.
         p.LastMobUse = Now;
         if (!_mobTypes.TryGetValue(it.Sets, out var type)) return;
@@ -160,7 +160,7 @@ public sealed partial class GameWorld
         }
         else if (!Standable(at.X, at.Z)) { Hint(p, "Not there."); return; }
         if (BlockedBy(p, at) is { } blockedBy) { Hint(p, "This area is claimed by " + blockedBy.OwnerName + "."); return; }
-        if (p.Mode != Build.Admin && OwnedCount(p.Conn.Name) >= Mobs.MaxOwned) { Hint(p, "You have enough animals and boats out already."); return; }
+        if (p.Mode != GameMode.Creative && OwnedCount(p.Conn.Name) >= Mobs.MaxOwned) { Hint(p, "You have enough animals and boats out already."); return; }
         if (!Ask(p, new MobSetDownEvent { Type = type.Id, Item = it.Id, X = at.X, Y = at.Y, Z = at.Z })) return;
         if (SpawnMob(type.Id, at, "player") is not { } mob) return;
         // The spawn may move the mob, so its float height is worked out again.
@@ -170,7 +170,7 @@ public sealed partial class GameWorld
         mob.Persistent = true;
         mob.Fresh = true;
         // The item is taken only after the spawn succeeded.
-        if (p.Mode != Build.Admin) { p.Add(it.Id, -1); SendInv(p); }
+        if (p.Mode != GameMode.Creative) { p.Add(it.Id, -1); SendInv(p); }
     }
 
     // ---- breathing --------------------------------------------------------------------------------------

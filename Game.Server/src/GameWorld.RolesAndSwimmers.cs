@@ -274,7 +274,7 @@ public sealed partial class GameWorld
             var p = m.Target;
             // The target must still be the very object registered under its user id, as well as
             // not building and not dead.
-            bool seen = _players.TryGetValue(p.Conn.UserId, out var gp) && ReferenceEquals(gp, p) && p.Mode != PlayerMode.Builder && !p.Dead;
+            bool seen = _players.TryGetValue(p.Conn.UserId, out var gp) && ReferenceEquals(gp, p) && p.Mode != GameMode.Creative && !p.Dead;
             // A swimmer can only reach a target that is swimming over water the swimmer itself can
             // enter.
             bool into = seen && (!t.Swims || Swimming(p) && SeaOpen(t, p.Pos.X, p.Pos.Z));
@@ -291,7 +291,7 @@ public sealed partial class GameWorld
         {
             // Looks every 0.4 to 0.6 s, so mobs do not all look on the same tick.
             m.NextLook = now + 0.4 + Random.Shared.NextDouble() * 0.2;
-            if (nearest != null && nearest.Mode != PlayerMode.Builder && !nearest.Dead && nearSq < t.Sight * t.Sight)
+            if (nearest != null && nearest.Mode != GameMode.Creative && !nearest.Dead && nearSq < t.Sight * t.Sight)
             {
                 if (t.Temper == Temper.Hostile && m.Target == null && Difficulty > 0 && now >= m.CalmUntil && t.Damage > 0
                     && (!t.Swims || Swimming(nearest) && SeaOpen(t, nearest.Pos.X, nearest.Pos.Z))

@@ -18,10 +18,10 @@ public sealed partial class GameWorld
         if (_lastThrow.TryGetValue(p.Pid, out double last) && now - last < 0.35) return;
         string slot = HeldId(p); Game.Shared.ItemInfo it;
         // Creative players may throw an item they hold none of; everyone else needs at least one.
-        if (slot == null || (it = Item(slot)) == null || (p.Get(slot) <= 0 && p.Mode != PlayerMode.Creative)) return;
+        if (slot == null || (it = Item(slot)) == null || (p.Get(slot) <= 0 && p.Mode != GameMode.Creative)) return;
         if (!float.IsFinite(m.Yaw) || !float.IsFinite(m.Y)) return;
         _lastThrow[p.Pid] = now;
-        if (!Throwing && p.Mode != PlayerMode.Creative)
+        if (!Throwing && p.Mode != GameMode.Creative)
         {
             Hint(p, "Throwing is off on this server.");
             return;
@@ -53,7 +53,7 @@ public sealed partial class GameWorld
         float speed = float.IsFinite(e.Speed) ? Math.Clamp(e.Speed, 2f, 60f) : Game.Shared.Items.ThrowSpeed(it, power);
         // A non-finite damage from a plugin becomes zero rather than the original.
         float damage = float.IsFinite(e.Damage) ? Math.Clamp(e.Damage, 0f, 10000f) : 0f;
-        bool thrown = p.Mode != PlayerMode.Creative; // creative flings cost nothing
+        bool thrown = p.Mode != GameMode.Creative; // creative flings cost nothing
         if (thrown)
         {
             p.Add(slot, -1);
@@ -143,7 +143,7 @@ public sealed partial class GameWorld
             // distance a later body wins, so a creature beats a player.
             foreach (Player pl in _players.Values)
                 if (pl != s.By || now - s.Born >= 0.3)
-                    if (pl.Mode != PlayerMode.Creative && Vector3.DistanceSquared(pl.Pos, from) <= 6f * 6f
+                    if (pl.Mode != GameMode.Creative && Vector3.DistanceSquared(pl.Pos, from) <= 6f * 6f
                         && Game.Shared.Hit.Ray(Game.Shared.Hit.Player, Body(pl), pl.Yaw, 1f, from, dir, out float d, out _)
                         && d <= tHit) { tHit = d; hitP = pl; hitM = null; }
             // The creature the thrower rides is immune for the first 0.5 s.
@@ -418,7 +418,7 @@ public sealed partial class GameWorld
     private void ThrownAt(Player by, Player t, float damage, string item)
     {
         // Creative players take no thrown damage from anyone.
-        if (t.Mode == PlayerMode.Creative) return;
+        if (t.Mode == GameMode.Creative) return;
         // With no living thrower the hit is not PvP, so the PvP and region rules are not applied.
         if (by == null)
         {
@@ -427,7 +427,7 @@ public sealed partial class GameWorld
         }
         // A player's own shot never hurts them.
         if (by == t) return;
-        if (by.Mode == PlayerMode.Creative)
+        if (by.Mode == GameMode.Creative)
         {
             Hint(by, "You can't fight in creative mode.");
             return;

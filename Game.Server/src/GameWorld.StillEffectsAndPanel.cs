@@ -28,7 +28,7 @@ public sealed partial class GameWorld
 	private bool StillLets(Player p, Structure s, string item)
 	{
 		// Creative players pass even when tonics are off.
-		if (!Potions && p.Mode != Mode.Creative) { Toast(p, "Tonics are switched off on this server."); return false; }
+		if (!Potions && p.Mode != GameMode.Creative) { Toast(p, "Tonics are switched off on this server."); return false; }
 		BrewInfo? gated = null;
 		bool open = false;
 		foreach (BrewInfo g in _brews)
@@ -46,7 +46,7 @@ public sealed partial class GameWorld
 		}
 		// Creative sets the skill to int.MaxValue; otherwise the skill only ever rises, to the
 		// highest level of anyone who loaded it.
-		s.Skill = p.Mode == Mode.Creative ? int.MaxValue : Math.Max(s.Skill, p.Level);
+		s.Skill = p.Mode == GameMode.Creative ? int.MaxValue : Math.Max(s.Skill, p.Level);
 		return true;
 	}
 
@@ -149,7 +149,7 @@ public sealed partial class GameWorld
 			if (!AddEffect(who, id, seconds, level, "command", null, null, true))
 			{
 				// fx is set here, because the TryGetValue above succeeded.
-				say(who.Mode == Mode.Creative && fx!.Bad
+				say(who.Mode == GameMode.Creative && fx!.Bad
 					? who.Conn.Name + " is in creative mode: nothing harms them."
 					: "That did not take.");
 				return;

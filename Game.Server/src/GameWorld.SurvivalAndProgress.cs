@@ -23,7 +23,7 @@ public sealed partial class GameWorld {
         // This loops over a snapshot, so players joining or leaving during the tick do not break
         // the loop.
         foreach (var p in _players.Values.ToList()) {
-            if (p.Mode == 1) {
+            if (p.Mode == GameMode.Creative) {
                 p.Health = 100; p.Hunger = 100; p.Air = 100;
                 SendStats(p, false); continue;  // spared hunger, the cold and the wounds
             }
@@ -148,12 +148,12 @@ public sealed partial class GameWorld {
         var was = Doors.Name(s.Piece, s.Mat, from);
         // Creative players are not held back by a recent hit. The wait shown is rounded up to
         // whole seconds.
-        if (p.Mode != 1 && now - s.HitAt < Materials.MendAfterHit) {
+        if (p.Mode != GameMode.Creative && now - s.HitAt < Materials.MendAfterHit) {
             Hint(p, $"The {was.ToLowerInvariant()} was just hit: it can be changed in {Math.Ceiling(Materials.MendAfterHit - (now - s.HitAt)):0} s."); return;
         }
         var cost = new Dictionary<string, int>();   // what the styling takes off them
         var back = new Dictionary<string, int>();   // what comes back with the old style
-        if (p.Mode != 1) {
+        if (p.Mode != GameMode.Creative) {
             if (Doors.Cost(s.Piece, style, Doors.ChangeCost) is (var have, var shards)) cost[have] = shards;
             // A free structure gives nothing back.
             if (!s.Free && Doors.Cost(s.Piece, from, Doors.ChangeBack) is (var giveBack, var returned))
@@ -179,7 +179,7 @@ public sealed partial class GameWorld {
         var now_ = Doors.Name(s.Piece, s.Mat, style);
         // This is checked after the plugin event, so the level gate applies to whatever style the
         // plugin picked.
-        if (p.Mode != 1 && Leveling && Doors.Level(style) > p.Level) {
+        if (p.Mode != GameMode.Creative && Leveling && Doors.Level(style) > p.Level) {
             Toast(p, $"A {now_.ToLowerInvariant()} opens at level {Doors.Level(style)}."); return;
         }
         // Every cost is checked before any is taken, so a player short of one item is charged
@@ -258,7 +258,7 @@ public sealed partial class GameWorld {
             else if (id == "build") t.Built += amount;
             else if (id == "walk") t.Walked += amount;
         });
-        if (amount <= 0 || p.Mode == 1) return;
+        if (amount <= 0 || p.Mode == GameMode.Creative) return;
         if (id == "build") {
             // Owed builds are settled first. With 3 owed and 5 built, the debt clears and 2 builds
             // earn XP. If the debt uses up every build, the build task does not advance either.
@@ -299,7 +299,7 @@ public sealed partial class GameWorld {
 
     /// <summary>One more build the player owes back before building earns again.</summary>
     void OweBuild(Player p) {
-        if (p.Mode == 1) return;
+        if (p.Mode == GameMode.Creative) return;
         // Owed builds are capped at 100000.
         p.Tasks[BuildDebt] = Math.Min(p.Tasks.GetValueOrDefault(BuildDebt) + 1, 100000);
         p.Dirty = true;
@@ -309,7 +309,7 @@ public sealed partial class GameWorld {
         var a = Ability(m.Id);
         if (a == null) return;
         if (p.Has(a.Id)) { Toast(p, $"You already have {a.Name}."); return; }
-        if (Leveling && a.Level > p.Level && p.Mode != 1) {
+        if (Leveling && a.Level > p.Level && p.Mode != GameMode.Creative) {
             Toast(p, $"{a.Name} opens at level {a.Level}."); return;
         }
         var deal = new AbilityBuyEvent { Ability = a.Id, Price = PriceOf(a) };

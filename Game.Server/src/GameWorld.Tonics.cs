@@ -44,7 +44,7 @@ public sealed partial class GameWorld
         id = id?.Trim().ToLowerInvariant();
         if (id == null || !_effects.TryGetValue(id, out var def) || !float.IsFinite(seconds) || seconds <= 0f) return false;
         // Harmful effects never land on a creative player; mobs have no such check.
-        if (def.Bad && p.Mode == (byte)Mode.Creative) return false;
+        if (def.Bad && p.Mode == GameMode.Creative) return false;
         // Clamped again after the plugin, which may return any level or time; 24 * 3600 caps an
         // effect at one day.
         level = Math.Clamp(level, 1, 10);
@@ -317,7 +317,7 @@ public sealed partial class GameWorld
     void Mend(Player p, int level)
     {
         // No healing in creative, at full health, or for the dead.
-        if (p.Mode == (byte)Mode.Creative || p.Health >= 100 || p.Health <= 0) return;
+        if (p.Mode == GameMode.Creative || p.Health >= 100 || p.Health <= 0) return;
         float add = Effects.At(Effects.RenewPerSecond, level, 1);
         if (_plugins.Listens<PlayerHealEvent>())
         {
@@ -370,11 +370,11 @@ public sealed partial class GameWorld
         if (item.Effect == null) return false;
 
         if (item.Bursts) { Hint(p, "Hold the right button, or C, and let go to throw it."); return true; }
-        if (!Potions && p.Mode != (byte)Mode.Creative) { Hint(p, "Tonics are switched off on this server."); return true; }
+        if (!Potions && p.Mode != GameMode.Creative) { Hint(p, "Tonics are switched off on this server."); return true; }
         double now = Now;
         // Shares the eating cooldown, with 0.2 s of slack; outside creative at least one of the
         // item must be held.
-        if (now - p.LastEat < Effects.DrinkSeconds - 0.2f || (p.Get(item.Id) <= 0 && p.Mode != (byte)Mode.Creative)) return true;
+        if (now - p.LastEat < Effects.DrinkSeconds - 0.2f || (p.Get(item.Id) <= 0 && p.Mode != GameMode.Creative)) return true;
         var ev = new PotionDrinkEvent { Item = item.Id, Effect = item.Effect, Seconds = item.EffectSecs, Level = Math.Max(1, item.EffectLevel) };
         // Refused before the plugin is asked and before a flask is used, so a drink that could not
         // take effect costs nothing.
@@ -386,7 +386,7 @@ public sealed partial class GameWorld
         // what is applied below, and a null effect still uses the flask.
         if (!Ask(p, ev)) return true;
         p.LastEat = now;
-        if (p.Mode != (byte)Mode.Creative)
+        if (p.Mode != GameMode.Creative)
         {
             p.Add(item.Id, -1);
             string leaves = item.Leaves;
@@ -425,7 +425,7 @@ public sealed partial class GameWorld
         if (Item("water_flask") == null) return;
         if (p.Under || !WaterNear(p.Pos, 4)) { Hint(p, "Stand at the water to fill it."); return; }
         // Never more than 32 at once; in creative 32 whatever is held.
-        int want = Math.Min(p.Mode == (byte)Mode.Creative ? 32 : p.Get(flask.Id), 32);
+        int want = Math.Min(p.Mode == GameMode.Creative ? 32 : p.Get(flask.Id), 32);
         if (want <= 0) return;
         var ev = new FlaskFillEvent { Item = flask.Id, Amount = want, Output = "water_flask" };
         if (!Ask(p, ev)) return;
@@ -436,7 +436,7 @@ public sealed partial class GameWorld
         // Whole flasks only; the 0.001 lets 2.9995 flasks' worth count as 3.
         int got = (int)MathF.Floor(TakeWater(_nearWater.X, _nearWater.Y, want * Waterworks.FlaskLitres) / Waterworks.FlaskLitres + 0.001f);
         if (got <= 0) { Hint(p, "There is not enough water left here."); return; }
-        if (p.Mode != (byte)Mode.Creative) p.Add(flask.Id, -got);
+        if (p.Mode != GameMode.Creative) p.Add(flask.Id, -got);
         p.Add(full, got);
         // When the selected slot's last empty flask was filled, the slot switches to the filled
         // flask and any other slot holding it is cleared, so it is not on the bar twice.
@@ -457,7 +457,7 @@ public sealed partial class GameWorld
     /// flask comes back whole and unfilled.</summary>
     bool BurstTonic(Player by, Vector3 at, ItemInfo item, Player hitP, Mob hitM)
     {
-        if (!Potions && by?.Mode != (byte)Mode.Creative) return false;
+        if (!Potions && by?.Mode != GameMode.Creative) return false;
         var burst = new PotionBurstEvent
         {
             Thrower = by == null ? null : Handle(by), Item = item.Id, Effect = item.Effect,
@@ -516,7 +516,7 @@ public sealed partial class GameWorld
             float share = ReferenceEquals(m, hitM) ? 1 : Share(Vector3.Distance(m.Pos + new Vector3(0, MobTop(m) * 0.5f, 0), at));
             // A mob is provoked only by a harmful effect that landed, from a known thrower who is
             // not in creative.
-            if (share <= 0 || !AddEffect(m, def.Id, burst.Seconds * share, burst.Level, "burst", item.Id, by) || !def.Bad || by == null || by.Mode == (byte)Mode.Creative) continue;
+            if (share <= 0 || !AddEffect(m, def.Id, burst.Seconds * share, burst.Level, "burst", item.Id, by) || !def.Bad || by == null || by.Mode == GameMode.Creative) continue;
             Provoke(m, by);
         }
         return true;
@@ -525,7 +525,7 @@ public sealed partial class GameWorld
     bool MayHarm(Player by, Player t)
     {
         // Creative on either side is never harmed, and no hint is given for it.
-        if (t.Mode == (byte)Mode.Creative || by.Mode == (byte)Mode.Creative) return false;
+        if (t.Mode == GameMode.Creative || by.Mode == GameMode.Creative) return false;
         if (!_rules.Data.Pvp) { Hint(by, "PvP is off on this server."); return false; }
         // PvP off at either player's position blocks it.
         var reg = _regions.Off(by.Pos.X, by.Pos.Z, "pvp") ?? _regions.Off(t.Pos.X, t.Pos.Z, "pvp");

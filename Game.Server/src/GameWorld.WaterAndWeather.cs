@@ -28,7 +28,7 @@ public sealed partial class GameWorld
 
             var sp = Gen.WaterOver(drop.Pos.X, drop.Pos.Z);
             // A squared length of 0.01 means a current slower than 0.1.
-            if (sp.Kind != WaterKind.River || sp.Flow.LengthSquared() < 0.01f) { _adrift.RemoveAt(d); continue; }
+            if (sp.Kind != Water.River || sp.Flow.LengthSquared() < 0.01f) { _adrift.RemoveAt(d); continue; }
 
             var np = new Vector3(drop.Pos.X + sp.Flow.X * carry * dt, drop.Pos.Y,
                                  drop.Pos.Z + sp.Flow.Y * carry * dt);
@@ -179,7 +179,7 @@ public sealed partial class GameWorld
                 {
                     var at = b.Span is { Count: 6 } bs ? Defs.SpanMid(bs)
                         : Placing.Center(b.Piece, b.Gx, b.Y2, b.Gz, b.Rot, b.Fr);
-                    if (Gen.WaterOver(at.X, at.Z).Kind is WaterKind.Lake or WaterKind.River) wet++;
+                    if (Gen.WaterOver(at.X, at.Z).Kind is Water.Lake or Water.River) wet++;
                     // A gap of more than 0.001 between raw and base height means the waters
                     // reshaped the ground there.
                     if (MathF.Abs(Gen.RawHeight(at.X, at.Z) - Gen.BaseRaw(at.X, at.Z)) > 1e-3f) cut++;

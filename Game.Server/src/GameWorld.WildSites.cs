@@ -46,7 +46,7 @@ public sealed partial class GameWorld
     { Toast(p, "Empty the " + label + " before you pick it up."); return; }
     if (s.Hit > 0) { Toast(p, "The " + label + " is damaged. Mend it before you pick it up."); return; }
     // Free pieces and creative mode need no bag space and give nothing back.
-    var wanted = !s.Free && p.Mode != Game.Shared.Mode.Creative;
+    var wanted = !s.Free && p.Mode != GameMode.Creative;
     if (wanted && p.Get(def.Id) >= p.Room(def.Id))
     { Hint(p, "Your bag is full: no slot has room for it."); return; }
     if (!HeldLong(p, s, true, at)) return;

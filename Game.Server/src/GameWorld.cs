@@ -342,7 +342,7 @@ public sealed partial class GameWorld
     private string BedRefused(Player p)
 {
     // There is no limit when beds are off, for creative players, or when MaxBeds is 0 or less.
-    if (!BedsOn || p.Mode == Mode.Creative || MaxBeds <= 0) return null;
+    if (!BedsOn || p.Mode == GameMode.Creative || MaxBeds <= 0) return null;
     var have = BedsOf(p.Conn.UserId);
     if (MaxBeds > 0 && have.Count >= MaxBeds)
         return $"You already have {have.Count} bed{(have.Count == 1 ? "" : "s")} ({string.Join(", ", have.Select(BedName))}): that is as many as anyone may have here. Take one down first.";

@@ -54,23 +54,8 @@ public enum LandMode { Raise, Lower, Level, Smooth, Restore }
 /// <summary>What water a spot is, as the int kind of a water spot.</summary>
 public static class Water { public const int None = 0, Sea = 1, Lake = 2, River = 3, Loose = 4; }
 
-/// <summary>The same kinds as <see cref="Water"/>.</summary>
-public static class WaterKind { public const int Lake = Water.Lake, River = Water.River; }
-
 /// <summary>Why a creature left, as sent with it: out of range, killed, or gone with the day.</summary>
 public static class RemoveReason { public const int Far = 0, Death = 1, Day = 2; }
 
-/// <summary>
-/// The player's mode, compared with an int: survival is 0 and creative 1. Builders, devs, spectators and
-/// admins are creative players.
-/// </summary>
-public static class GameMode { public const int Survival = 0, Creative = 1, Spectator = Creative, Builder = Creative, Dev = Creative, Admin = Creative; }
-
-/// <summary>Other names for <see cref="GameMode"/>.</summary>
-public static class PlayerMode { public const int Creative = GameMode.Creative, Builder = GameMode.Builder, Dev = GameMode.Dev; }
-/// <inheritdoc cref="PlayerMode"/>
-public static class Mode { public const int Creative = GameMode.Creative; }
-/// <inheritdoc cref="PlayerMode"/>
-public static class Gm { public const int Creative = GameMode.Creative; }
-/// <inheritdoc cref="PlayerMode"/>
-public static class Build { public const int Admin = GameMode.Admin; }
+/// <summary>The player's mode, compared with an int: survival is 0 and creative 1.</summary>
+public static class GameMode { public const int Survival = 0, Creative = 1; }
