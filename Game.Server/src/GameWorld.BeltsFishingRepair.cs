@@ -23,8 +23,8 @@ public sealed partial class GameWorld
     {
         var to = b.To ?? b.ToBelt;
         // A machine that won't take this item counts as nothing ahead, so the load spills instead
-        // of waiting. Splitters and storage boxes skip that check.
-        if (to != null && to.Piece != Piece.BeltSplitter && to.Piece != Piece.WoodStorageBox && !MachineTakes(to, Item(load.Item))) to = null;
+        // of waiting. Belts and chests skip that check.
+        if (to != null && to.Piece != Piece.Belt && to.Piece != Piece.Chest && !MachineTakes(to, Item(load.Item))) to = null;
 
         // Plugins are asked before room is checked, so the event fires on every try, and a refusal
         // keeps the load on the belt.
@@ -37,9 +37,9 @@ public sealed partial class GameWorld
             SpawnDrop(load.Item, load.N, bb + new Vector3(d.X, 0, d.Z) * 0.75f + new Vector3(0, 0.3f, 0), null, "belt");
             return true;
         }
-        if (to.Piece == Piece.BeltSplitter)
+        if (to.Piece == Piece.Belt)
         {
-            // A splitter takes the whole load or none of it.
+            // A belt takes the whole load or none of it.
             if (to.Span == null || !RoomAt(to, b.ToAt)) return false;
             PutOn(to, load.Item, load.N, b.ToAt);
             return true;
@@ -48,7 +48,7 @@ public sealed partial class GameWorld
         // A box has room for what RoomFor allows minus what it already holds of this item. A
         // machine shares one capacity over all items, so capacity 100 holding 70 of anything
         // leaves 30.
-        var free = to.Piece == Piece.WoodStorageBox ? Items.RoomFor(store, load.Item, Defs.ChestSlots) - store.GetValueOrDefault(load.Item)
+        var free = to.Piece == Piece.Chest ? Items.RoomFor(store, load.Item, Defs.ChestSlots) - store.GetValueOrDefault(load.Item)
                  : Defs.MachineCapacity - store.Values.Sum();
         var take = (int)Math.Min((long)load.N, free);
         // When the target is full, free is zero or below; nothing moves and the load waits.

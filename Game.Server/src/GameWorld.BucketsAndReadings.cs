@@ -40,16 +40,16 @@ public sealed partial class GameWorld
             case 2 when held == "water_bucket": Pour(p, st, m); break;
             case 3:
                 if (st == null || !Interacted(p, st)) return;
-                if (held == "bucket" && (st.Piece == Game.Shared.Piece.WATER_TANK
-                                         || st.Piece == Game.Shared.Piece.HAND_PUMP)) Scoop(p, st, m);
+                if (held == "bucket" && (st.Piece == Game.Shared.Piece.WaterTank
+                                         || st.Piece == Game.Shared.Piece.Crank)) Scoop(p, st, m);
                 else if (held == "water_bucket"
-                         && (st.Piece == Game.Shared.Piece.WATER_TANK || st.Piece == Game.Shared.Piece.WATER_PLOT)) Pour(p, st, m);
+                         && (st.Piece == Game.Shared.Piece.WaterTank || st.Piece == Game.Shared.Piece.Plot)) Pour(p, st, m);
                 else
                 {
-                    if (st.Piece == Game.Shared.Piece.WATER_TANK && Item(held) is {Acts: "fill"} flask)
+                    if (st.Piece == Game.Shared.Piece.WaterTank && Item(held) is {Acts: "fill"} flask)
                         FlasksAtTank(p, st, flask);
-                    else if (st.Piece == Game.Shared.Piece.WATER_PLOT) UsePlot(p, st, held);
-                    else if (st.Piece == Game.Shared.Piece.HAND_PUMP) Crank(p, st, now);
+                    else if (st.Piece == Game.Shared.Piece.Plot) UsePlot(p, st, held);
+                    else if (st.Piece == Game.Shared.Piece.Crank) Crank(p, st, now);
                     else if (Waterworks.Switches(st.Piece)) Switch(p, st);
                 }
                 // The reading is resent after every use, including a refused one.
@@ -85,12 +85,12 @@ public sealed partial class GameWorld
         {
             if (!MayWork(p, s)) return;
             at = FootOf(s);
-            if (s.Piece == Game.Shared.Piece.WATER_TANK)
+            if (s.Piece == Game.Shared.Piece.WaterTank)
             {
                 if (s.Fill < Waterworks.BucketLitres)
                 { Hint(p, "There is not a bucketful left in the tank."); return; }
             }
-            else if (s.Piece == Game.Shared.Piece.HAND_PUMP)
+            else if (s.Piece == Game.Shared.Piece.Crank)
             {
                 if (Intake(s, Now) == null && s.Fill < Waterworks.BucketLitres)
                 { Hint(p, "The pump finds no water. Stand it within three metres of some."); return; }
@@ -112,7 +112,7 @@ public sealed partial class GameWorld
         if (!Ask(p, new BucketFillEvent {X = at.X, Y = at.Y, Z = at.Z, Structure = s==null ? null : Handle(s), Litres = Waterworks.BucketLitres})) return;
 
         if (s == null) got = TakeWater(at.X, at.Z, Waterworks.BucketLitres);
-        else if (s.Piece == Game.Shared.Piece.WATER_TANK)
+        else if (s.Piece == Game.Shared.Piece.WaterTank)
         { got = Waterworks.BucketLitres; s.Fill -= got; LevelNews(s, Now - 2, "water"); }
         else
         {
@@ -140,10 +140,10 @@ public sealed partial class GameWorld
         Vector3 at;
         if (s != null)
         {
-            if (s.Piece is not (Game.Shared.Piece.WATER_TANK or Game.Shared.Piece.WATER_PLOT)) return;
+            if (s.Piece is not (Game.Shared.Piece.WaterTank or Game.Shared.Piece.Plot)) return;
             if (!MayWork(p, s)) return;
             at = FootOf(s);
-            if (s.Piece == Game.Shared.Piece.WATER_TANK && s.Fill > Holds(s) - .5f)
+            if (s.Piece == Game.Shared.Piece.WaterTank && s.Fill > Holds(s) - .5f)
             { Hint(p, "The tank is full."); return; }
         }
         else
@@ -156,11 +156,11 @@ public sealed partial class GameWorld
 
         // A tank gets no soaking radius, so pouring into it wets no plots.
         var e = new BucketPourEvent {X = at.X, Y = at.Y, Z = at.Z, Structure = s==null ? null : Handle(s),
-            Litres = Waterworks.BucketLitres, Wets = s!=null && s.Piece==Game.Shared.Piece.WATER_TANK ? 0f : Waterworks.PourRadius,
+            Litres = Waterworks.BucketLitres, Wets = s!=null && s.Piece==Game.Shared.Piece.WaterTank ? 0f : Waterworks.PourRadius,
             Seconds = Waterworks.PourWet};
         if (!Ask(p, e)) return;
 
-        if (s != null && s.Piece == Game.Shared.Piece.WATER_TANK)
+        if (s != null && s.Piece == Game.Shared.Piece.WaterTank)
         { s.Fill = MathF.Min(Holds(s), s.Fill + Waterworks.BucketLitres); LevelNews(s, Now - 2, "water"); }
         else
         {
@@ -294,7 +294,7 @@ public sealed partial class GameWorld
         var w = s.Water;
         switch (s.Piece)
         {
-            case Game.Shared.Piece.WATER_TANK:
+            case Game.Shared.Piece.WaterTank:
                 lines.Add($"{name}  {Litres(s.Fill)} / {Litres(Holds(s))} L");
                 // With several lines, only the first four are listed.
                 if (w?.Lines is {Count: >1} l) lines.Add(string.Join("   ", l.Take(4).Select(
@@ -305,14 +305,14 @@ public sealed partial class GameWorld
                     : held == "water_bucket" ? "POUR IT IN"
                     : Item(held)?.Acts == "fill" ? "FILL THE FLASKS" : null;
                 break;
-            case Game.Shared.Piece.HAND_PUMP:
+            case Game.Shared.Piece.Crank:
                 lines.Add(name + (s.Fill > .5f ? "  HOLDS " + Litres(s.Fill) + " L" : ""));
                 lines.Add(Intake(s, Now) is not null
                     ? (w?.Net?.Pipes is {Count: >0} ? PipeLine(w.Net) : "NO PIPE: IT RUNS OUT AT ITS FOOT")
                     : "NO WATER WITHIN REACH");
                 act = held == "bucket" ? "FILL THE BUCKET" : "PUMP";
                 break;
-            case Game.Shared.Piece.WATER_PUMP:
+            case Game.Shared.Piece.Pump:
                 lines.Add(name + (s.Off ? "  OFF" : s.Flow > .001f ? "  " + Litres(s.Flow) + " L/S" : "  ON"));
                 lines.Add(s.Off ? "SWITCHED OFF"
                     : Intake(s, Now) is null ? "NO WATER WITHIN REACH"
@@ -321,27 +321,27 @@ public sealed partial class GameWorld
                     : "NOTHING ASKS FOR WATER");
                 act = s.Off ? "SWITCH IT ON" : "SWITCH IT OFF";
                 break;
-            case Game.Shared.Piece.WATER_VALVE:
-            case Game.Shared.Piece.WATER_SPRINKLER:
+            case Game.Shared.Piece.Sprinkler:
+            case Game.Shared.Piece.Spout:
                 lines.Add(name + (s.Off ? "  OFF" : s.Flow > .001f ? "  " + Litres(s.Flow) + " L/S" : "  ON"));
                 lines.Add(s.Off ? "SWITCHED OFF"
-                    : s.Piece == Game.Shared.Piece.WATER_VALVE && w?.Plots is not {Count: >0} ? "NO CROP PLOT IN REACH"
-                    : s.Piece == Game.Shared.Piece.WATER_VALVE && w!.Ask <= 0 ? $"{w.Plots.Count} PLOTS, ALL WET"
+                    : s.Piece == Game.Shared.Piece.Sprinkler && w?.Plots is not {Count: >0} ? "NO CROP PLOT IN REACH"
+                    : s.Piece == Game.Shared.Piece.Sprinkler && w!.Ask <= 0 ? $"{w.Plots.Count} PLOTS, ALL WET"
                     : s.Flow <= .001f ? "NO WATER REACHES IT"
-                    : s.Piece == Game.Shared.Piece.WATER_VALVE ? $"WATERING {w!.Plots.Count} PLOTS"
+                    : s.Piece == Game.Shared.Piece.Sprinkler ? $"WATERING {w!.Plots.Count} PLOTS"
                     : PipeLine(w?.Net));
                 act = s.Off ? "SWITCH IT ON" : "SWITCH IT OFF";
                 break;
-            case Game.Shared.Piece.WATER_BARREL:
-            case Game.Shared.Piece.WATER_WHEEL:
+            case Game.Shared.Piece.Pipe:
+            case Game.Shared.Piece.Pipe2:
                 lines.Add(name + (MathF.Abs(s.Flow) > .001f ? "  " + Litres(MathF.Abs(s.Flow)) + " L/S"
                     : w is {Wet: true} ? "  FULL, STANDING" : "  EMPTY"));
                 lines.Add(PipeLine(w?.Net));
                 break;
-            case Game.Shared.Piece.WATER_PLOT:
+            case Game.Shared.Piece.Plot:
                 PlotLines(s, held, lines, out act, out frac);
                 break;
-            case Game.Shared.Piece.POWER_WHEEL:
+            case Game.Shared.Piece.Turbine:
                 WheelLines(s, name, lines);
                 break;
             default:
@@ -351,7 +351,7 @@ public sealed partial class GameWorld
                 if (n == null) { if (Defs.Electric(s.Piece) || Waterworks.IsWire(s.Piece)) { lines.Add(name); lines.Add("NOT WIRED TO ANYTHING"); } }   // a lamp in the air has nothing to say
                 else
                 {
-                    if (s.Piece == Game.Shared.Piece.POWER_BATTERY)
+                    if (s.Piece == Game.Shared.Piece.Battery)
                     { lines.Add($"{name}  {s.Fill:0.#} / {Holds(s):0} WM");
                       lines.Add(s.Flow > .05f ? $"CHARGING {s.Flow:0.#} OF {RateOf(s):0.#} W"
                           : s.Flow < -.05f ? $"GIVING {-s.Flow:0.#} OF {BatteryGives(s):0.#} W"

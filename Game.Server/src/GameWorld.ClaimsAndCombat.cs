@@ -16,7 +16,7 @@ public sealed partial class GameWorld
     private void OnClaimUp(Player p, NetMsg m)
     {
         Structure? s = OpenBox(p, m.Id);
-        if (s == null || s.Piece != Piece.ClaimPole) return;
+        if (s == null || s.Piece != Piece.Claim) return;
         double now = Now;
         // At most one claim action per 0.2 s, counted on the same clock as other uses.
         if (now - p.LastUse < 0.2) return;
@@ -246,7 +246,7 @@ public sealed partial class GameWorld
     /// to the claim's store. False when it is no claim or no such tier.</summary>
     private bool TierByPlugin(Structure s, string tier)
     {
-        if (s.Piece != Piece.ClaimPole) return false;
+        if (s.Piece != Piece.Claim) return false;
         int to = Claims.Index(tier);
         // The structure must still be registered.
         if (to < 0 || !_structById.ContainsKey(s.Id)) return false;

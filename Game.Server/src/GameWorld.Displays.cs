@@ -490,7 +490,7 @@ public sealed partial class GameWorld
         WaterIndex(s, add);
         var list = s.Piece switch
         {
-            Piece.Smelter or Piece.Assembler or Piece.Crusher => _machines,
+            Piece.Furnace or Piece.ElectricFurnace or Piece.Still => _machines,
             Piece.Belt when s.Span != null => _belts,
             Piece.Wire or Piece.Cable when s.Span != null => _wires,
             _ => _powerSources.ContainsKey(s.Piece) ? _panels : null,

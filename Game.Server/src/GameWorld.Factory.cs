@@ -76,7 +76,7 @@ public sealed partial class GameWorld
             }
         }
 
-        foreach (var wire in piece == Piece.BeltFloor ? _belts
+        foreach (var wire in piece == Piece.Belt ? _belts
                      : Waterworks.IsPipe(piece) ? _pipes : (IEnumerable<Structure>)_wires)
         {
             var wa = SpanA(wire);
@@ -235,7 +235,7 @@ public sealed partial class GameWorld
         foreach (var s in _machines)
             if (s.Piece == Piece.ElectricFurnace) ends.Add((PlugOf(s), s));
         foreach (var s in _pumps)
-            if (s.Piece == Piece.ElectricPump) ends.Add((PlugOf(s), s));
+            if (s.Piece == Piece.Pump) ends.Add((PlugOf(s), s));
         foreach (var s in _batteries) ends.Add((PlugOf(s), s));
         var firstWire = ends.Count;
         foreach (var w in _wires)
@@ -628,18 +628,18 @@ public sealed partial class GameWorld
                 if (dd < best) { best = dd; b.To = m; }
             }
 
-            // Or a hopper in the chunks around the end.
+            // Or a chest in the chunks around the end.
             if (b.To == null)
             {
                 var hcx = WorldGen.ChunkOf(wall.X);
                 var hcz = WorldGen.ChunkOf(wall.Z);
-                // The first hopper found in the nine chunks around the end is taken, not the
+                // The first chest found in the nine chunks around the end is taken, not the
                 // nearest.
                 for (var dz = -1; dz <= 1 && b.To == null; dz++)
                     for (var dx = -1; dx <= 1 && b.To == null; dx++)
                         if (_structs.TryGetValue(WorldGen.Key(hcx + dx, hcz + dz), out var held))
                             foreach (var h in held)
-                                if (h.Piece == Piece.Hopper && Feeds(wall, h)) { b.To = h; break; }
+                                if (h.Piece == Piece.Chest && Feeds(wall, h)) { b.To = h; break; }
             }
 
             // Or the nearest belt the end reaches, if it isn't at a machine.

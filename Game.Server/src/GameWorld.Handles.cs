@@ -234,13 +234,13 @@ public sealed partial class GameWorld
             get
             {
                 // A picture keeps its link as the first entry of Lines.
-                if (_s.Piece == Game.Shared.Piece.Picture && _s.Lines is { Count: > 0 } lines)
+                if (_s.Piece == Game.Shared.Piece.PictureFrame && _s.Lines is { Count: > 0 } lines)
                     return lines[0];
                 return null;
             }
             set
             {
-                if (!Exists || _s.Piece != Game.Shared.Piece.Picture)
+                if (!Exists || _s.Piece != Game.Shared.Piece.PictureFrame)
                     return;
                 var url = PictureLinks.Clean(value, out _);
                 // When Clean returns null the current picture stays and no error is raised.

@@ -412,7 +412,7 @@ public sealed partial class GameWorld
         Progress(p, "build", 1);
         if (kind == Piece.Bed) BedPlaced(p, s);
         if (kind == Piece.Sign) p.Conn.Send(new NetMsg { T = "sign", Id = id });   // they may write on what they just placed
-        if (kind == Piece.Photo) p.Conn.Send(new NetMsg { T = "sign", Id = id, Text = PictureHosts });   // so may they give it a picture
+        if (kind == Piece.PictureFrame) p.Conn.Send(new NetMsg { T = "sign", Id = id, Text = PictureHosts });   // so may they give it a picture
         if (_plugins.Listens<StructurePlacedEvent>()) Fire(new StructurePlacedEvent { Player = Handle(p), Structure = Handle(s) });
     }
 

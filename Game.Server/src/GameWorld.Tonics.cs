@@ -206,13 +206,13 @@ public sealed partial class GameWorld
         A = Potions ? 1 : 0,
     };
 
-    /// <summary>The recipe book changed: every cauldron is scanned again, and the players get the
+    /// <summary>The recipe book changed: every still is scanned again, and the players get the
     /// new book.</summary>
     void BrewsChanged()
     {
         _brewsMsg = null;
-        // Every cauldron scans again against the new book.
-        foreach (var s in _machines) if (s.Piece == Piece.Cauldron) s.Scan = true;
+        // Every still scans again against the new book.
+        foreach (var s in _machines) if (s.Piece == Piece.Still) s.Scan = true;
         if (_players.Count > 0) Broadcast(BrewsMsg());
     }
 

@@ -253,7 +253,7 @@ public sealed partial class GameWorld
         if (FlowRules.WheelSpoutWatts > 0)
             foreach (var u in _waterUsers)
             {
-                if (u.Piece != Piece.WaterSpout || u.Flow <= 0.001f) continue;
+                if (u.Piece != Piece.Spout || u.Flow <= 0.001f) continue;
                 // Squared distances are compared, so the reach is 3.2 m.
                 if (Vector3.DistanceSquared(Placing.Center(u.Piece, u.Gx, u.Y2, u.Gz, u.Rot, u.Fr), c)
                     >= 3.2f * 3.2f) continue;

@@ -14,11 +14,11 @@ public sealed partial class GameWorld
         List<Structure>? list = s.Piece switch
         {
             Piece.Pipe or Piece.Pipe2 => s.Span == null ? null : _pipes,
-            Piece.Hydrant or Piece.Toaster => _pumps,
+            Piece.Crank or Piece.Pump => _pumps,
             Piece.WaterTank => _tanks,
-            Piece.KitchenSink or Piece.Spout => _waterUsers,
-            Piece.FuseBox => _batteries,
-            Piece.GardenPlot => _plots,
+            Piece.Sprinkler or Piece.Spout => _waterUsers,
+            Piece.Battery => _batteries,
+            Piece.Plot => _plots,
             _ => null
         };
         if (list == null) return;
@@ -28,9 +28,9 @@ public sealed partial class GameWorld
             s.Water ??= new();
         }
         else list.Remove(s);
-        if (s.Piece is Piece.Toaster or Piece.FuseBox) _powerDirty = true;
-        // Fuse boxes and plots leave the pipe nets alone, but every change still redoes reach.
-        if (s.Piece != Piece.FuseBox && s.Piece != Piece.GardenPlot) _waterDirty = true;
+        if (s.Piece is Piece.Pump or Piece.Battery) _powerDirty = true;
+        // Batteries and plots leave the pipe nets alone, but every change still redoes reach.
+        if (s.Piece != Piece.Battery && s.Piece != Piece.Plot) _waterDirty = true;
         _reachDirty = true;
     }
 
@@ -154,7 +154,7 @@ public sealed partial class GameWorld
             }
             st.Net = net;
             st.NodeA = node;
-            (owner.Piece is Piece.KitchenSink or Piece.Spout ? net.Users : net.Pumps).Add(owner);
+            (owner.Piece is Piece.Sprinkler or Piece.Spout ? net.Users : net.Pumps).Add(owner);
         }
         // A tank that no pipe reaches gets a net of its own.
         foreach (Structure tk in _tanks)
@@ -174,10 +174,10 @@ public sealed partial class GameWorld
     void RebuildReach()
     {
         _reachDirty = false;
-        // A kitchen sink reaches 6. Spouts and hydrants reach SpoutRadius, and toasters water no
+        // A sprinkler reaches 6. Spouts and cranks reach SpoutRadius, and pumps water no
         // plots.
-        foreach (Structure u in _waterUsers) Reach(u, u.Piece == Piece.KitchenSink ? 6 : Waterworks.SpoutRadius);
-        foreach (Structure p in _pumps) if (p.Piece == Piece.Hydrant) Reach(p, Waterworks.SpoutRadius);
+        foreach (Structure u in _waterUsers) Reach(u, u.Piece == Piece.Sprinkler ? 6 : Waterworks.SpoutRadius);
+        foreach (Structure p in _pumps) if (p.Piece == Piece.Crank) Reach(p, Waterworks.SpoutRadius);
     }
 
     void Reach(Structure s, float radius)
@@ -290,13 +290,13 @@ public sealed partial class GameWorld
             if (pressed) Route(net, now, standpipe + feedable > 0.0001f, feedRoom > 0.0001f, feedable > 0.0001f, equalize > 0.0001f && delivered + feedable <= 0.0001f);
         }
 
-        // A hydrant holding water that its net has no use for runs over where it stands.
+        // A crank holding water that its net has no use for runs over where it stands.
         foreach (Structure p in _pumps)
         {
-            if (p.Piece != Piece.Hydrant || p.Fill <= 0.001f) continue;
+            if (p.Piece != Piece.Crank || p.Fill <= 0.001f) continue;
             WaterNet? net = p.Water!.Net;
             bool pipes = net != null && net.Pipes is { Count: > 0 };
-            // The hydrant empties in full when it has no pipes, or when its net has neither tank
+            // The crank empties in full when it has no pipes, or when its net has neither tank
             // room nor a tap asking.
             if (!pipes || (!(net!.Room > 0.01f) && !net.Users.Exists(u => u.Water!.Ask > 0f))) RunOver(p, p.Fill);
         }
@@ -346,8 +346,8 @@ public sealed partial class GameWorld
     float PumpCan(Structure p, float dt, double now, bool wanted)
     {
         WaterState st = p.Water!;
-        // A hydrant gives what it holds.
-        if (p.Piece == Piece.Hydrant)
+        // A crank gives what it holds.
+        if (p.Piece == Piece.Crank)
         {
             if (!wanted) return 0;
             return p.Fill;
@@ -359,10 +359,10 @@ public sealed partial class GameWorld
         return RateOf(p) * PumpScale * p.Power / 100 * dt;
     }
 
-    /// <summary>Raise up to <paramref name="litres"/> and return what was actually moved; a hydrant gives from what it holds.</summary>
+    /// <summary>Raise up to <paramref name="litres"/> and return what was actually moved; a crank gives from what it holds.</summary>
     float Raise(Structure p, float litres, float dt)
     {
-        if (p.Piece == Piece.Hydrant)
+        if (p.Piece == Piece.Crank)
         {
             litres = MathF.Min(litres, p.Fill);
             p.Fill -= litres;
@@ -416,7 +416,7 @@ public sealed partial class GameWorld
         return null;
     }
 
-    /// <summary>Pour what a hydrant holds out where it stands, over the plots it reaches.</summary>
+    /// <summary>Pour what a crank holds out where it stands, over the plots it reaches.</summary>
     void RunOver(Structure p, float litres)
     {
         litres = MathF.Min(litres, p.Fill);

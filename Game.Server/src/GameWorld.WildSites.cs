@@ -61,21 +61,21 @@ public sealed partial class GameWorld
   private static Plan Blueprint(string kind, bool stone, ref Rng rng)
   {
     var plan = new Plan { Kind = kind };
-    var F = stone ? Piece.stonefloor : Piece.floor;
-    var W = stone ? Piece.stonewall : Piece.wall;
-    var LW = stone ? Piece.lowstone : Piece.low;
+    var F = stone ? Piece.StoneFloor : Piece.Floor;
+    var W = stone ? Piece.StoneWall : Piece.Wall;
+    var LW = stone ? Piece.LowStoneWall : Piece.LowWall;
     var kit = new RuinKit { wall = W, low = LW };
-    var Bm = stone ? Piece.stonebeam : Piece.beam;
-    var Rf = stone ? Piece.stoneroof : Piece.roof;
-    var Ba = stone ? Piece.brace : Piece.brace2;
+    var Bm = stone ? Piece.StoneBeam : Piece.Beam;
+    var Rf = stone ? Piece.StoneRoof : Piece.Roof;
+    var Ba = stone ? Piece.StoneBrace : Piece.Brace;
     if (kind == "cabin")
     {
       plan.W = 2; plan.D = 3;
       for (var row = 1; row <= 2; row++)
         for (var c = 0; c < 2; c++)
           plan.Add(F, c, row, 0, 0, false);
-      plan.Add(stone ? Piece.stoneedge : Piece.edge, 0, 1, 0, 0, false);
-      plan.Add(stone ? Piece.stonecorner : Piece.corner, 1, 1, 0, 0, false);
+      plan.Add(stone ? Piece.StoneEdge : Piece.Edge, 0, 1, 0, 0, false);
+      plan.Add(stone ? Piece.StoneCorner : Piece.Corner, 1, 1, 0, 0, false);
       var perim = (new (int x, int z, int rot)[]
       { (0, 2, 2), (1, 2, 2), (0, 1, 3), (0, 2, 3), (1, 1, 1), (1, 2, 1) });
       foreach (var (x, z, rot) in perim)
@@ -85,9 +85,9 @@ public sealed partial class GameWorld
         if (rng.Next() > 0.12) plan.Add(Rf, x, 1, 5, 2, false);
         if (rng.Next() > 0.12) plan.Add(Rf, x, 2, 5, 0, false);
       }
-      plan.Add(Piece.chest, 1, 2, 0, 0, true);
-      plan.Ground(Piece.firepit, 0, 0, 0, false);
-      plan.Ground(Piece.biscuitsmall, 1, 0, 0, false);
+      plan.Add(Piece.Chest, 1, 2, 0, 0, true);
+      plan.Ground(Piece.Campfire, 0, 0, 0, false);
+      plan.Ground(Piece.BiscuitSmall, 1, 0, 0, false);
     }
     else if (kind == "tower")
     {
@@ -100,11 +100,11 @@ public sealed partial class GameWorld
         }
       plan.Add(F, 0, 0, 5, 0, false);
       plan.Add(F, 0, 0, 10, 0, false);
-      plan.Add(stone ? Piece.lanternstone : Piece.lantern, 0, 1, 0, 0, false);
+      plan.Add(stone ? Piece.StoneLantern : Piece.Lantern, 0, 1, 0, 0, false);
       plan.Add(Ba, 0, 0, 5, 0, false);
       plan.Add(Ba, 0, 0, 5, 1, false);
       plan.Add(Ba, 0, 0, 5, 3, false);
-      plan.Add(Piece.chest, 0, 0, 5, 0, true);
+      plan.Add(Piece.Chest, 0, 0, 5, 0, true);
     }
     else if (kind == "outpost")
     {
@@ -114,7 +114,7 @@ public sealed partial class GameWorld
           if (rng.Next() > 0.15 || (c == 1 && row == 1)) plan.Add(F, c, row, 0, 0, false);
       for (var c = 0; c < 3; c++)
       {
-        var a = c == 1 ? (stone ? Piece.stoneblock : Piece.block) : RuinPiece(ref rng, ref kit);
+        var a = c == 1 ? (stone ? Piece.StoneBlock : Piece.Block) : RuinPiece(ref rng, ref kit);
         var b = RuinPiece(ref rng, ref kit);
         var d = RuinPiece(ref rng, ref kit);
         var e2 = RuinPiece(ref rng, ref kit);
@@ -128,10 +128,10 @@ public sealed partial class GameWorld
       plan.Corner(Bm, 3, 0, 0, false);
       plan.Corner(Bm, 0, 3, 0, false);
       plan.Corner(Bm, 3, 3, 0, false);
-      plan.Add(Piece.chest, 1, 1, 0, 0, true);
-      plan.Add(Piece.biscuitsmall, 2, 0, 0, 0, false);
-      plan.Add(Piece.firepit, 0, 2, 0, 0, false);
-      plan.Add(Piece.campticket, 2, 2, 0, 0, false);
+      plan.Add(Piece.Chest, 1, 1, 0, 0, true);
+      plan.Add(Piece.BiscuitSmall, 2, 0, 0, 0, false);
+      plan.Add(Piece.Campfire, 0, 2, 0, 0, false);
+      plan.Add(Piece.CampTicket, 2, 2, 0, 0, false);
     }
     else if (kind == "circle")
     {
@@ -141,22 +141,22 @@ public sealed partial class GameWorld
       var stones = (new (int x, int z)[]
       { (1, 0), (2, 0), (0, 1), (0, 2), (3, 1), (3, 2), (1, 3), (2, 3) });
       foreach (var (x, z) in stones)
-        if (rng.Next() > 0.08) plan.Corner(Piece.stonebeam, x, z, 0, true);
-      plan.Ground(Piece.firepit, 1, 1, 0, false);
-      plan.Ground(Piece.chest, 1, 2, 0, true);
+        if (rng.Next() > 0.08) plan.Corner(Piece.StoneBeam, x, z, 0, true);
+      plan.Ground(Piece.Campfire, 1, 1, 0, false);
+      plan.Ground(Piece.Chest, 1, 2, 0, true);
     }
     else
     {
       plan.Kind = "camp";
       plan.W = 3; plan.D = 2;
       plan.Flat = 0.9f;
-      plan.Add(Piece.roof, 0, 0, 0, 1, false);
-      plan.Add(Piece.roof, 1, 0, 0, 3, false);
-      plan.Ground(Piece.firepit, 2, 1, 0, false);
-      plan.Ground(Piece.chest, 0, 1, 0, true);
-      plan.Ground(Piece.biscuitsmall, 2, 0, 0, false);
+      plan.Add(Piece.Roof, 0, 0, 0, 1, false);
+      plan.Add(Piece.Roof, 1, 0, 0, 3, false);
+      plan.Ground(Piece.Campfire, 2, 1, 0, false);
+      plan.Ground(Piece.Chest, 0, 1, 0, true);
+      plan.Ground(Piece.BiscuitSmall, 2, 0, 0, false);
       // The modulo keeps the index in range even if the product reaches the array length.
-      plan.Ground(Piece.notice, 1, 1, 2, false,
+      plan.Ground(Piece.Sign, 1, 1, 2, false,
         CampNotes[(int)(rng.Next() * CampNotes.Length) % CampNotes.Length]);
     }
     return plan;
@@ -328,7 +328,7 @@ public sealed partial class GameWorld
     // balks so a steep spot cannot topple what the plan put there.
     if (kind == "cabin" || kind == "outpost")
     {
-      var reinforcement = plan.Parts.Any(p => p.Item1 == Game.Shared.Piece.stonefloor) ? Game.Shared.Piece.stonebeam : Game.Shared.Piece.beam;
+      var reinforcement = plan.Parts.Any(p => p.Item1 == Game.Shared.Piece.StoneFloor) ? Game.Shared.Piece.StoneBeam : Game.Shared.Piece.Beam;
       // Cabin floors start at row 1, so its row 0 gets no support.
       for (int row = kind == "cabin" ? 1 : 0; row <= plan.D; row++)
         for (int col = 0; col <= plan.W; col++)

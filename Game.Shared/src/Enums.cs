@@ -2,8 +2,8 @@ namespace Game.Shared;
 
 /// <summary>
 /// What a structure is. The value indexes <see cref="Defs.Pieces"/>, so pieces run from 0 without gaps;
-/// None lies below them all. Some pieces go by more than one name: the ruin builder writes them in lower
-/// case and the water readings in capitals, and those names share the value of the piece they mean.
+/// None lies below them all. Some pieces go by more than one name, as a plugin may give it; those names
+/// share the value of the piece they mean.
 /// </summary>
 public enum Piece
 {
