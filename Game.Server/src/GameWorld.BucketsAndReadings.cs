@@ -258,7 +258,7 @@ public sealed partial class GameWorld
         Sound("switch", FootOf(s), .5f, s.Off ? .9f : 1.1f, 16);
     }
 
-    void SaveWater()
+    void SaveWaterStates()
     {
         foreach (var list in new[] { _tanks, _batteries, _plots, _pumps })
             foreach (var s in list)

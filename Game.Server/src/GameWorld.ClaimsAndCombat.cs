@@ -434,7 +434,7 @@ public sealed partial class GameWorld
         // Any drop mode other than "half" or "none" is treated as "all".
         if (!ko.KeepItems) DropLoot(p, ko.Drop is "half" or "none" ? ko.Drop : "all");
         EndCombat(p, false);
-        p.Health = 100; p.Hunger = HavenRadius; ClearEffects(p, "death");
+        p.Health = 100; p.Hunger = 70; ClearEffects(p, "death");
         // Back at spawn when they return.
         p.Pos = SpawnPoint();   // back at spawn when they return
         // Sent to everyone but the player who left.
@@ -477,7 +477,7 @@ public sealed partial class GameWorld
         EndCombat(p, true);
 
         // Back to full health and air.
-        p.Health = 100; p.Hunger = HavenRadius; p.Air = 100;
+        p.Health = 100; p.Hunger = 70; p.Air = 100;
         ClearEffects(p, "death");
         p.NightSecs = 0;
         p.Dirty = true;

@@ -313,12 +313,12 @@ public sealed partial class GameWorld
     /// Path halving: each step points a node at its grandparent, so later finds are shorter. There
     /// is no rank, so union only links one root to the other.
     /// </summary>
-    static int FindRoot(int i, ref BeltSets a) { int r; for (; a.parent[i] != i; i = r) a.parent[i] = r = a.parent[a.parent[i]]; return i; }
-    static void Union(int i, int j, ref BeltSets a) { i = FindRoot(i, ref a); j = FindRoot(j, ref a); if (i != j) a.parent[i] = j; }
+    static int FindRoot(int i, ref PipeSets a) { int r; for (; a.parent[i] != i; i = r) a.parent[i] = r = a.parent[a.parent[i]]; return i; }
+    static void Union(int i, int j, ref PipeSets a) { i = FindRoot(i, ref a); j = FindRoot(j, ref a); if (i != j) a.parent[i] = j; }
     /// <summary>
     /// The same halving over lineOf, which is kept apart from parent.
     /// </summary>
-    static int FindLine(int i, ref BeltSets a) { int r; for (; a.lineOf[i] != i; i = r) a.lineOf[i] = r = a.lineOf[a.lineOf[i]]; return i; }
+    static int FindLine(int i, ref PipeSets a) { int r; for (; a.lineOf[i] != i; i = r) a.lineOf[i] = r = a.lineOf[a.lineOf[i]]; return i; }
 
     /// <summary>What a tank can also be read as, while it has a pipe with it:
     /// one supply shared out. "No pipe joins it" when there is none attached.</summary>

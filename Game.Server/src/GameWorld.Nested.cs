@@ -108,7 +108,7 @@ public sealed partial class GameWorld
     /// <summary>A command's words, where its answers go, and what goes before a command ("/" in the world).</summary>
     private struct CommandArgs { public string[] parts; public Action<string> say; public string sl; }
     /// <summary>The two union-find tables of a pipe network: ports joined at a place, and ports on one line.</summary>
-    private struct BeltSets { public int[] parent, lineOf; }
+    private struct PipeSets { public int[] parent, lineOf; }
     /// <summary>The walls a ruin is built of.</summary>
     private struct RuinKit { public Piece wall, low; }
     /// <summary>What a ruin's chest gets.</summary>

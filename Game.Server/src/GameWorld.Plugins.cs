@@ -611,7 +611,7 @@ public sealed partial class GameWorld
             var kind = PickWild(night);
             if (kind == null) continue;
             // no hostiles near spawn
-            if (kind.Temper == Temper.Hostile && Vector2.DistanceSquared(new Vector2(x, z), _spawn) < 70 * 70) continue;
+            if (kind.Temper == Temper.Hostile && Vector2.DistanceSquared(new Vector2(x, z), _spawn) < HavenRadius * HavenRadius) continue;
             // Next(max) gives 0 to max - 1, so the group is 1 to Group. Example: Group 4 gives 1
             // to 4.
             int group = 1 + Random.Shared.Next(Math.Max(1, kind.Group));

@@ -53,7 +53,7 @@ public sealed partial class GameWorld
 
             case "delete":
             {
-                if (!Name(parts, 2, say, out var name)) break;
+                if (!RoleName(parts, 2, say, out var name)) break;
                 // The default role must exist for new players, so it cannot be deleted.
                 if (name == _roles.Default) { say("That is the role new players get. Choose another first: role default <role>"); break; }
                 if (_roles.All[name].Priority >= rank) { say("You can only delete roles below your own."); break; }
@@ -70,7 +70,7 @@ public sealed partial class GameWorld
 
             case "set":
             {
-                if (!Name(parts, 2, say, out var name)) break;
+                if (!RoleName(parts, 2, say, out var name)) break;
                 if (_roles.All[name].Priority >= rank) { say("You can only change roles below your own."); break; }
                 var field = Arg(parts, 3).ToLowerInvariant();
                 var value = string.Join(' ', parts.Skip(4)).Trim();
@@ -104,7 +104,7 @@ public sealed partial class GameWorld
             case "allow":
             case "clear":
             {
-                if (!Name(parts, 2, say, out var name)) break;
+                if (!RoleName(parts, 2, say, out var name)) break;
                 if (_roles.All[name].Priority >= rank) { say("You can only change roles below your own."); break; }
                 // Leading dashes are dropped, so "-node" and "node" name the same permission.
                 var node = Arg(parts, 3).ToLowerInvariant().TrimStart('-');
@@ -410,7 +410,7 @@ public sealed partial class GameWorld
                 }
                 if (pick == null) continue;
                 // No hostile kind is put within 70 m of the world spawn.
-                if (pick.Temper == Temper.Hostile && Vector2.DistanceSquared(new Vector2(x, z), _spawn) < 70 * 70) continue;
+                if (pick.Temper == Temper.Hostile && Vector2.DistanceSquared(new Vector2(x, z), _spawn) < HavenRadius * HavenRadius) continue;
                 int same = 0;
                 foreach (var m in _mobs.Values) if (ReferenceEquals(m.Type, pick) && Vector3.DistanceSquared(m.Pos, p.Pos) < 80 * 80) same++;
                 // This kind's part of the per-player target, by weight. With near 8, weight 2 and

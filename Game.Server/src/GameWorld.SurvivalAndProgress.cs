@@ -107,7 +107,7 @@ public sealed partial class GameWorld {
         _store.ChangeMeta(m => { m.Time = t; m.Weather = sky; m.WeatherLeft = left; });
         if (_displaysDirty) SaveDisplays();
         SaveLoads();
-        SaveWater();
+        SaveWaterStates();
         if (_watersDirty) { _watersDirty = false; SaveWaters(); }
         SaveHerd();
         if (_plugins.Listens<WorldSaveEvent>()) Fire(new WorldSaveEvent());

@@ -86,7 +86,7 @@ public sealed partial class GameWorld
             }
 
         // Union–find, joining ports at the same place (a joint or a pump on a run).
-        var sets = new BeltSets { parent = new int[total] }; int[] parent = sets.parent;
+        var sets = new PipeSets { parent = new int[total] }; int[] parent = sets.parent;
         for (int i = 0; i < total; i++) parent[i] = i;
         var endGrid = new Dictionary<(int, int, int), List<int>>();
         for (int i = 0; i < total; i++)
