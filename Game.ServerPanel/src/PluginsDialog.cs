@@ -53,7 +53,7 @@ internal sealed class PluginsDialog : Form
 
     private readonly Panel _findPage = new();
     private readonly ListView _found = List();
-    private readonly TextBox _q = new();
+    private readonly TextBox _query = new();
     private readonly Button _search;
     private readonly Button _install;
     private readonly Button _page;
@@ -200,13 +200,13 @@ internal sealed class PluginsDialog : Form
         _found.SelectedIndexChanged += (_, _) => Buttons();
         _found.DoubleClick += (_, _) => { if (_install.Enabled) Install(); };
 
-        _q.BorderStyle = BorderStyle.FixedSingle;
-        _q.BackColor = Look.Ink2;
-        _q.ForeColor = Look.Cream;
-        _q.Font = Look.Mono;
-        _q.PlaceholderText = "Search the plugin market: wolves, homes, economy...";
-        _q.MaxLength = 80;
-        _q.KeyDown += (_, e) =>
+        _query.BorderStyle = BorderStyle.FixedSingle;
+        _query.BackColor = Look.Ink2;
+        _query.ForeColor = Look.Cream;
+        _query.Font = Look.Mono;
+        _query.PlaceholderText = "Search the plugin market: wolves, homes, economy...";
+        _query.MaxLength = 80;
+        _query.KeyDown += (_, e) =>
         {
             // Suppressing the key keeps a single-line box from beeping on Enter.
             if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Search(); }
@@ -224,17 +224,17 @@ internal sealed class PluginsDialog : Form
         Page(_findPage, _found, _foundNote, [_install, _page], [92, 124]);
 
         var bar = new Panel { Dock = DockStyle.Top, Height = 44, BackColor = Look.Ink };
-        _q.SetBounds(14, 10, 420, 24);
-        _q.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+        _query.SetBounds(14, 10, 420, 24);
+        _query.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
         _search.SetBounds(444, 8, 88, 28);
         _search.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-        bar.Controls.Add(_q);
+        bar.Controls.Add(_query);
         bar.Controls.Add(_search);
         bar.Resize += (_, _) =>
         {
             // The box takes the width left after both margins, the button and a 10-pixel gap,
             // never less than 120. A 912-wide bar gives 786.
-            _q.Width = Math.Max(120, bar.Width - 14 - 14 - 88 - 10);
+            _query.Width = Math.Max(120, bar.Width - 14 - 14 - 88 - 10);
             _search.Left = bar.Width - 14 - 88;
         };
         _findPage.Controls.Add(bar);
@@ -384,7 +384,7 @@ internal sealed class PluginsDialog : Form
         }
         if (find)
         {
-            _q.Focus();
+            _query.Focus();
             // The market is asked on its own only the first time this page opens, before any
             // search.
             if (_results.Count == 0 && _asked == 0) Search();
@@ -585,7 +585,7 @@ internal sealed class PluginsDialog : Form
         // Each search takes a new number; the answer is only shown if no later search has started
         // since.
         int asked = ++_asked;
-        string q = _q.Text.Trim();
+        string q = _query.Text.Trim();
         _foundNote.ForeColor = Look.Dim;
         _foundNote.Text = "Asking " + Central.Display(_api) + "...";
 
