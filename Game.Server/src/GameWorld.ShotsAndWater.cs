@@ -152,11 +152,11 @@ public sealed partial class GameWorld
                     && Vector3.DistanceSquared(m.Pos, from) <= 7f * 7f
                     && Game.Shared.Hit.Ray(Game.Shared.Mobs.Boxes(m.Type), m.Pos, m.Yaw, Game.Shared.Mobs.Scale(m.Type), from, dir, out float dm, out _)
                     && dm <= tHit) { tHit = dm; hitM = m; hitP = null; }
-            Vector3 nat = from + dir * tHit;
+            Vector3 reached = from + dir * tHit;
             // Something stands in the line: close in on the contact point.
-            if (!SightClear(from, nat))
+            if (!SightClear(from, reached))
             {
-                Vector3 lo = from, hi = nat;
+                Vector3 lo = from, hi = reached;
                 // Five halvings narrow the contact to 1/32 of the step; lo is always the last
                 // clear point.
                 for (int k = 0; k < 5; k++) { var m = (lo + hi) / 2; if (SightClear(from, m)) lo = m; else hi = m; }
@@ -166,9 +166,9 @@ public sealed partial class GameWorld
                 return true;
             }
             // The world's own solids
-            if (Gen.Solid(nat.X, nat.Y, nat.Z))
+            if (Gen.Solid(reached.X, reached.Y, reached.Z))
             {
-                Vector3 lo = from, hi = nat;
+                Vector3 lo = from, hi = reached;
                 for (int k = 0; k < 5; k++) { var m = (lo + hi) / 2; if (!Gen.Solid(m.X, m.Y, m.Z)) lo = m; else hi = m; }
                 // A shot already under water counts as a water landing even when it ends on the
                 // bed.
@@ -176,7 +176,7 @@ public sealed partial class GameWorld
                 return true;
             }
             if (hitP != null || hitM != null)
-            { EndShot(s, nat, hitP != null ? "player" : "creature", hitP, hitM); return true; }
+            { EndShot(s, reached, hitP != null ? "player" : "creature", hitP, hitM); return true; }
             // Crossing the sea surface: a splash, and only a sticking one goes on under it.
             float waterLevel = Gen.Sea(to.X, to.Z);
             // Checked only when nothing was hit, and only on the way down through the surface.
@@ -239,7 +239,7 @@ public sealed partial class GameWorld
         // Only a hit on a player or creature carries damage.
         float damage = hitP != null || hitM != null ? s.Damage : 0;
         bool keep = true;
-        bool noBounce = false;
+        bool cancelled = false;
         if (_plugins.Listens<ProjectileHitEvent>())
         {
             ProjectileHitEvent e = Fire(new ProjectileHitEvent
@@ -254,8 +254,8 @@ public sealed partial class GameWorld
             });
             // Keep false means nothing lands. Cancelled zeroes the damage and also stops bursting
             // and warping below.
-            keep = e.Keep; noBounce = e.Cancelled;
-            damage = noBounce || !float.IsFinite(e.Damage) ? 0 : Math.Clamp(e.Damage, 0, 10000);
+            keep = e.Keep; cancelled = e.Cancelled;
+            damage = cancelled || !float.IsFinite(e.Damage) ? 0 : Math.Clamp(e.Damage, 0, 10000);
         }
         // which way it arrived, as the client draws a dropped one
         float ground = MathF.Sqrt(s.Vel.X * s.Vel.X + s.Vel.Z * s.Vel.Z);
@@ -278,9 +278,9 @@ public sealed partial class GameWorld
         if (!keep) return;
         Game.Shared.ItemInfo kind = Item(s.Item);
         if (kind == null) return;
-        if (kind.Bursts && !noBounce && BurstTonic(by, at, kind, hitP, hitM)) return; // shattered, not landed
+        if (kind.Bursts && !cancelled && BurstTonic(by, at, kind, hitP, hitM)) return; // shattered, not landed
 
-        if (kind.Teleports && !noBounce && Warp(s, by, at, kind)) return;
+        if (kind.Teleports && !cancelled && Warp(s, by, at, kind)) return;
 
         // A burner with a lit fuse settles where it stopped instead of dropping.
         if (s.FuseAt > 0) { Settle(s, at); return; }

@@ -209,12 +209,12 @@ public static partial class Market
             foreach (var path in Directory.GetFiles(_dir, "*.dll").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
             {
                 var info = new FileInfo(path);
-                string? version = null;
+                string? assembly = null;
                 try
                 {
                     // The value stored is the assembly's simple name. It stays null for any file
                     // that GetAssemblyName cannot read.
-                    version = AssemblyName.GetAssemblyName(path).Name;
+                    assembly = AssemblyName.GetAssemblyName(path).Name;
                 }
                 catch (Exception)
                 {
@@ -224,7 +224,7 @@ public static partial class Market
                     info.Name,
                     info.Length,
                     info.LastWriteTimeUtc,
-                    version,
+                    assembly,
                     records.FirstOrDefault(r => r.File.Equals(info.Name, StringComparison.OrdinalIgnoreCase))));
             }
 

@@ -167,13 +167,13 @@ public partial class Program
                         return 0;
 
                     case "ban" when args.Length >= 2:
-                        var muted = Player(args[1]);
-                        if (muted == null) return 0;
+                        var banned = Player(args[1]);
+                        if (banned == null) return 0;
                         // All words after the name form the reason. No words means no reason is
                         // stored.
                         string reason = String.Join(' ', args.Skip(2));
-                        files.Change(muted, f => { f.Banned = true; f.BanReason = reason.Length > 0 ? reason : null; });
-                        Console.WriteLine($"Banned {muted.Name} from this server.");
+                        files.Change(banned, f => { f.Banned = true; f.BanReason = reason.Length > 0 ? reason : null; });
+                        Console.WriteLine($"Banned {banned.Name} from this server.");
                         return 0;
 
                     case "unban" when args.Length == 2:
@@ -480,7 +480,7 @@ public partial class Program
         }
 
         // Whether the address can be taken from a proxy's headers.
-        var TrustProxy = app.Configuration.GetValue("TrustProxy", false);
+        var trustProxy = app.Configuration.GetValue("TrustProxy", false);
 
         // Which address a visitor came from: the gateway's own header when it
         // carries the gateway's key, the proxy's headers when TrustProxy is on,
@@ -489,11 +489,11 @@ public partial class Program
         {
             if (ctx.Request.Headers["X-Gateway-Key"].ToString() == gateway.Key
                 && ctx.Request.Headers["X-Gateway-Ip"].ToString() is { Length: > 0 } ip) return ip;
-            if (TrustProxy)
+            if (trustProxy)
             {
-                var cloudflare = ctx.Request.Headers["CF-Connecting-IP"].ToString();
-                if (cloudflare.Length == 0) cloudflare = ctx.Request.Headers["X-Forwarded-For"].ToString().Split(',')[0].Trim();
-                if (cloudflare.Length > 0) return cloudflare;
+                var forwarded = ctx.Request.Headers["CF-Connecting-IP"].ToString();
+                if (forwarded.Length == 0) forwarded = ctx.Request.Headers["X-Forwarded-For"].ToString().Split(',')[0].Trim();
+                if (forwarded.Length > 0) return forwarded;
             }
             // "?" stands for a connection with no known remote address.
             return ctx.Connection.RemoteIpAddress?.ToString() ?? "?";

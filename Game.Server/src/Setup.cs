@@ -41,10 +41,10 @@ public static class Setup
         // With redirected input nothing is echoed, so this newline keeps the next prompt on its
         // own line.
         if (Console.IsInputRedirected) Console.WriteLine();
-        var piped = Console.ReadLine()?.Trim() ?? "";
+        var typed = Console.ReadLine()?.Trim() ?? "";
         // A blank answer, or end of input (ReadLine gives null), takes the fallback. A null
         // fallback gives "".
-        return piped.Length > 0 ? piped : (fallback ?? "");
+        return typed.Length > 0 ? typed : (fallback ?? "");
     }
 
     /// As Ask, but the answer is not echoed to the terminal.
@@ -122,11 +122,11 @@ public static class Setup
         Console.WriteLine("  player's address behind its own, and passes the real one on with the PROXY protocol.");
         var routers = (old?["TrustedRouters"] as JsonArray)
             ?.Select(n => (string?)n ?? "").Where(n => n.Length > 0).ToArray() ?? [];
-        var rin = Ask("Addresses of such a router, separated by commas (- for none)",
+        var routersIn = Ask("Addresses of such a router, separated by commas (- for none)",
             routers.Length > 0 ? string.Join(",", routers) : "-");
         // Commas and spaces both separate entries, and "-" entries are dropped, so "-" alone saves
         // an empty list.
-        var routerList = rin.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+        var routerList = routersIn.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
             .Where(r => r != "-").ToArray();
         // Any rejected entry stops here, before anything is written.
         var badRouters = new TcpGateway().Trust(routerList);
@@ -187,10 +187,10 @@ public static class Setup
         var address = "";
         if (listed)
         {
-            var address0 = (string?)old?["Server"]?["Address"] ?? "";
+            var savedAddress = (string?)old?["Server"]?["Address"] ?? "";
             Console.WriteLine($"  The address players type to join it: a domain such as play.example.com, with :port if it is not");
             Console.WriteLine($"  5080. Answer - to list this machine's own internet address with port {port}.");
-            address = Ask("Public address (- for this machine's own)", address0.Length > 0 ? address0 : "-");
+            address = Ask("Public address (- for this machine's own)", savedAddress.Length > 0 ? savedAddress : "-");
             // "-" is saved as empty, which stands for this machine's own address.
             if (address == "-") address = "";
             if (address.Length > 0 && Game.Shared.ServerAddress.Normalize(address) == null)

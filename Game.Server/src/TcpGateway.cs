@@ -157,8 +157,8 @@ public sealed class TcpGateway
             if (first == ProxyV2[0] || first == ProxyV1[0])
             {
                 var bytes = first == ProxyV2[0] ? ProxyV2.Length : ProxyV1.Length;
-                var (live2, head) = await Peek(input, bytes, ct);
-                if (!live2)
+                var (headLive, head) = await Peek(input, bytes, ct);
+                if (!headLive)
                     return;
                 // A first byte that is not followed by the full signature is not treated as PROXY.
                 // It goes on to the ordinary frame check.
@@ -234,8 +234,8 @@ public sealed class TcpGateway
                 return false;
             // Waits for the whole declared block, which can be up to 16 + 65535 bytes. That block
             // is consumed even when the address is not used.
-            var (live2, body) = await Peek(input, 16 + len, ct);
-            if (!live2)
+            var (bodyLive, body) = await Peek(input, 16 + len, ct);
+            if (!bodyLive)
                 return false;
             var data = new byte[len];
             body.Slice(16, len).CopyTo(data);
@@ -261,8 +261,8 @@ public sealed class TcpGateway
             int want = 8;
             while (true)
             {
-                var (live3, line) = await Peek(input, want, ct);
-                if (!live3)
+                var (live, line) = await Peek(input, want, ct);
+                if (!live)
                     return false;
                 var nl = line.PositionOf((byte)'\n');
                 if (nl == null)
