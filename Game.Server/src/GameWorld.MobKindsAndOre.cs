@@ -114,7 +114,7 @@ public sealed partial class GameWorld
                 if (only != null && !_mobTypes.ContainsKey(only)) { say($"There is no creature called {only}. See: {head}mob types"); return; }
                 // The list is copied before removing, since RemoveMob changes _mobs.
                 List<Mob> gone = _mobs.Values.Where(m => only == null || m.Type.Id == only).ToList();
-                foreach (Mob m in gone) RemoveMob(m, 2, "removed");
+                foreach (Mob m in gone) RemoveMob(m, RemoveReason.Day, "removed");
                 // The line about wild ones returning is added only when a cap is set and every
                 // kind was cleared.
                 say($"Removed {gone.Count} creature{(gone.Count == 1 ? "" : "s")}." + (MobCap > 0 && only == null ? " Wild ones come back by themselves." : ""));
@@ -180,7 +180,7 @@ public sealed partial class GameWorld
         // 0.3, 4) is 0.3 and Num(10, 0.3, 4) is 4.
         var t = new MobType
         {
-            Id = id, Name = Clip(d.Name, HN), Kind = Math.Clamp((int)d.Temper, 0, 2),
+            Id = id, Name = Clip(d.Name, 32), Kind = Math.Clamp((int)d.Temper, 0, 2),
             // The body it is drawn with, and however big it is made.
             Body = body, Scale = Num(d.Scale, 0.3f, 4f), Custom = true, Color = Rgb(d.Color),
             Color2 = Rgb(d.Color2),
@@ -201,7 +201,7 @@ public sealed partial class GameWorld
         // the > 0 test and also falls back to the run speed.
         t.Speed = t.Seats <= 0 ? 0 : d.RideSpeed > 0 ? Num(d.RideSpeed, 0.5f, 30f) : MathF.Max(t.Run, 1f);
         // The creature's own shape, clamped piece by piece; a plugin that offers none leaves its body drawn as it is.
-        foreach (ItemShape b in (d.Model ?? new List<ItemShape>()).Take(HN))
+        foreach (ItemShape b in (d.Model ?? new List<ItemShape>()).Take(32))
             (t.Boxes ??= new List<ItemBox>()).Add(new ItemBox(
                 Num(b.X, -6f, 6f), Num(b.Y, -1f, 8f), Num(b.Z, -6f, 6f), Num(b.Width, 0.01f, 6f), Num(b.Height, 0.01f, 6f),
                 Num(b.Depth, 0.01f, 6f), Rgb(b.Color), ItemBox.MaterialId(b.Material), b.Round < 0 ? -1f : Num(b.Round, 0, 1)));
@@ -251,7 +251,7 @@ public sealed partial class GameWorld
             {
                 // An owned creature is remembered as lost, so it can come back when its kind does.
                 if (m.Owner != null) _herdLost.Add(Doc(m, Now));
-                RemoveMob(m, 0, "removed");
+                RemoveMob(m, RemoveReason.Far, "removed");
             }
         // The built-in entry goes back into the table; a kind with no built-in of its id is
         // dropped.
@@ -270,7 +270,7 @@ public sealed partial class GameWorld
         // Plugin-made creatures go first, then the kinds. Unregistering a kind may revert its mobs
         // to a built-in or remove them, and only what survives both has its handle and data
         // cleared.
-        foreach (Mob m in _mobs.Values.Where(m => m.Cause == "plugin").ToList()) RemoveMob(m, 0, "stopped");
+        foreach (Mob m in _mobs.Values.Where(m => m.Cause == "plugin").ToList()) RemoveMob(m, RemoveReason.Far, "stopped");
         // The ids are copied out first because UnregisterMob changes _mobTypes while this loops.
         foreach (string id in _mobTypes.Values.Where(t => t.Custom).Select(t => t.Id).ToList()) UnregisterMob(id);
         foreach (Mob m in _mobs.Values) { m.Handle = null; m.Data = null; }
@@ -441,10 +441,10 @@ public sealed partial class GameWorld
     {
         if (!Gen.Buried) { say("This world keeps no ore buried (server.properties: buried-ore=false)."); return; }
         if (p == null) { say("deposits is typed in the game: it lists what lies buried round where you stand."); return; }
-        // A radius that does not parse falls back to LandLimitCreative. A given one is clamped to
+        // A radius that does not parse falls back to 64. A given one is clamped to
         // 8 to 256.
         float r = parts.Length > 1 && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float v)
-            ? Math.Clamp(v, 8, 256) : LandLimitCreative;
+            ? Math.Clamp(v, 8, 256) : 64f;
         List<Deposit> found = Gen.DepositsNear(p.Pos.X, p.Pos.Z, r, 0);
         if (found.Count == 0) { say($"Nothing lies buried within {r:0} m of here."); return; }
         say($"{found.Count} deposit{(found.Count == 1 ? "" : "s")} within {r:0} m:");

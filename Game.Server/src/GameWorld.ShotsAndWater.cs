@@ -60,7 +60,7 @@ public sealed partial class GameWorld
             SendInv(p);
         }
         p.LastAttack = now; // the swing you threw it with
-        Vector3 dir = AimDir(m.Yaw, Math.Clamp(m.Y, -1.5f, BrushMin));
+        Vector3 dir = AimDir(m.Yaw, Math.Clamp(m.Y, -1.5f, 1.5f));
         // Launch appends the new shot, so [^1] is it. Only a shot that really took an item is
         // marked Spent; a failed launch gives the item back.
         if (Launch(it, ThrowFrom(p, dir), dir * speed, p, damage, fuse)) _shots[^1].Spent = thrown;
@@ -80,7 +80,7 @@ public sealed partial class GameWorld
         Shot s = new()
         {
             Id = _nextShot++, Item = item.Id, Pos = from, Vel = vel, By = by,
-            Damage = damage, Born = Now, Sticks = item.Sticks, WetLeft = 7f,
+            Damage = damage, Born = Now, Sticks = item.Sticks, WetLeft = WetReach,
             FuseAt = fuse > 0 ? Now + fuse : 0, Thrown = by != null,
         };
         _shots.Add(s);
@@ -91,7 +91,7 @@ public sealed partial class GameWorld
             Span = [from.X, from.Y, from.Z, vel.X, vel.Y, vel.Z],
         };
         foreach (Player pl in _players.Values)
-            if (Vector3.DistanceSquared(pl.Pos, from) < 170f * 170f) pl.Conn.Send(sm);
+            if (Vector3.DistanceSquared(pl.Pos, from) < ShotView * ShotView) pl.Conn.Send(sm);
         return true;
     }
 
@@ -119,7 +119,7 @@ public sealed partial class GameWorld
         // A fuse going off in the air ends the shot before anything else is checked.
         if (AirBurst(s, now)) return true;
         // Nothing flies longer than 9 s; it ends where it is, as a ground hit.
-        if (now - s.Born > 9) { EndShot(s, s.Pos, "ground", null, null); return true; }
+        if (now - s.Born > ShotLife) { EndShot(s, s.Pos, "ground", null, null); return true; }
         // sub-steps so a fast dart never hops over a two-cube block
         float left = dt;
         while (left > 5e-4f)
@@ -294,7 +294,7 @@ public sealed partial class GameWorld
         if (what == "water" || what == "player" || what == "creature") return;
         // Lie is never left exactly zero.
         d.Lie = yaw == 0 ? 0.0001f : yaw;
-        d.Tip = Math.Clamp(tip, DropStep, 1.45f);
+        d.Tip = Math.Clamp(tip, 0.6f, 1.45f);
         // Driven into a structure, it stays at the contact point and may tip up to -0.9.
         if (what == "structure") { d.Pos = at; d.Tip = Math.Clamp(tip, -0.9f, 1.45f); } // driven into it
         SendNear(d.Cx, d.Cz, new NetMsg { T = "drop", Drop = d.Info() });

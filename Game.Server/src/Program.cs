@@ -225,7 +225,7 @@ public partial class Program
         Market.Setup(api, serverKey, home);
 
         var match = System.Text.RegularExpressions.Regex.Match(app.Configuration["Urls"] ?? "", @":(\d+)\s*$");
-        var port = match.Success ? int.Parse(match.Groups[1].Value) : 5080;
+        var port = match.Success ? int.Parse(match.Groups[1].Value) : ServerAddress.DefaultPort;
 
         // Empty until there is a world.
         GameWorld? world = null;
