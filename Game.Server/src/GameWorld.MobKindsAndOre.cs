@@ -373,11 +373,10 @@ public sealed partial class GameWorld
             // A shift with no player, from the console, still makes the sound but stops there.
             if (p == null) continue;
             Toast(p, $"You struck {d.Name}, {d.Depth:0.#} m down.");
-            long my = WorldGen.Key(WorldGen.ChunkOf(d.X), WorldGen.ChunkOf(d.Z));
             // Add returns false for a chunk key and deposit index already seen, so each deposit
             // pays only its first finder. The XP is round(OreWorth × UncoverXp), with UncoverXp
             // clamped to 0 to 100.
-            if (_oreFound.Add((my, d.Index)) && OreRules.UncoverXp > 0)
+            if (_oreFound.Add((WorldGen.Key(WorldGen.ChunkOf(d.X), WorldGen.ChunkOf(d.Z)), d.Index)) && OreRules.UncoverXp > 0)
                 Earn(p, (int)MathF.Round(Levels.OreWorth(d.Variant) * Math.Clamp(OreRules.UncoverXp, 0, 100)), "uncover");
             _log.LogInformation("{Player} dug out {Ore} at {X:0},{Z:0}, {Depth:0.#} m down", p.Conn.Name, d.Name, d.X, d.Z, d.Depth);
         }

@@ -108,8 +108,7 @@ public sealed partial class GameWorld
         // Walking backwards lets RemoveAt drop a shot without skipping the next one.
         for (int i = _shots.Count - 1; i >= 0; i--)
         {
-            Shot s = _shots[i];
-            if (StepShot(s, dt, now)) _shots.RemoveAt(i);
+            if (StepShot(_shots[i], dt, now)) _shots.RemoveAt(i);
         }
     }
 

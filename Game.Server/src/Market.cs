@@ -609,8 +609,7 @@ public static partial class Market
             }
             if (record is not null)
             {
-                var gone = record.Id;
-                records.RemoveAll(r => r.Id == gone);
+                records.RemoveAll(r => r.Id == record.Id);
                 Write(records);
             }
             var name = record?.Name ?? file;

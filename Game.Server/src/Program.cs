@@ -612,8 +612,7 @@ public partial class Program
         var joinKey = System.Security.Cryptography.RSA.Create(2048);
         using (joinKey)
         {
-            var publicKey = joinKey.ExportSubjectPublicKeyInfo();
-            var publicKey64 = Convert.ToBase64String(publicKey);
+            var publicKey64 = Convert.ToBase64String(joinKey.ExportSubjectPublicKeyInfo());
             _join = (joinKey, publicKey64, api, serverKey, roles, () => world, () => store);
             app.Map("/ws", async ctx =>
             {
@@ -714,8 +713,7 @@ public partial class Program
 
             app.Lifetime.ApplicationStarted.Register(() =>
             {
-                var urls = String.Join(", ", app.Urls);
-                log.LogInformation("{Title} server {Version} is up on {Urls}", gameName, versionName, urls);
+                log.LogInformation("{Title} server {Version} is up on {Urls}", gameName, versionName, String.Join(", ", app.Urls));
                 if (id != null)
                     log.LogInformation("Registered with {Title} ({Api}) as \"{Name}\": players' accounts are checked there", gameName, apiName, name);
                 log.LogInformation("Players connect to this port by host name or IP (TCP); websites and https proxies use the same port (HTTP)");

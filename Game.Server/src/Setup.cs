@@ -109,8 +109,7 @@ public static class Setup
         Console.WriteLine("    1  Anyone (players connect straight to this machine)");
         Console.WriteLine("    2  Only this machine (a proxy such as nginx or a Cloudflare tunnel sits in front)");
         // Any answer starting with 2 means local. Anything else, including a typo, means anyone.
-        var answer = Ask("Choose 1 or 2", urls.Contains("127.0.0.1") || urls.Contains("localhost") ? "2" : "1");
-        var local = answer.StartsWith('2');
+        var local = Ask("Choose 1 or 2", urls.Contains("127.0.0.1") || urls.Contains("localhost") ? "2" : "1").StartsWith('2');
 
         var proxy = Ask("Is there a proxy (Cloudflare, nginx) in front of this server? y/n",
             local || old?["TrustProxy"]?.GetValue<bool>() == true ? "y" : "n").StartsWith("y", StringComparison.OrdinalIgnoreCase);
