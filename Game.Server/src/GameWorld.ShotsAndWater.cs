@@ -13,7 +13,7 @@ public sealed partial class GameWorld
     private void OnThrow(Player p, NetMsg m)
     {
         double now = Now;
-        // Repeats closer than 0.35 s apart are dropped, but the time is only recorded at 24, so a
+        // Repeats closer than 0.35 s apart are dropped, but the time is only recorded later, so a
         // throw that fails the slot or aim checks does not reset the wait.
         if (_lastThrow.TryGetValue(p.Pid, out double last) && now - last < 0.35) return;
         string slot = HeldId(p); Game.Shared.ItemInfo it;
