@@ -16,7 +16,7 @@ public sealed partial class GameWorld
         // Repeats closer than 0.35 s apart are dropped, but the time is only recorded later, so a
         // throw that fails the slot or aim checks does not reset the wait.
         if (_lastThrow.TryGetValue(p.Pid, out double last) && now - last < 0.35) return;
-        string slot = HeldId(p); Game.Shared.ItemInfo it;
+        string slot = HeldId(p); ItemInfo it;
         // Creative players may throw an item they hold none of; everyone else needs at least one.
         if (slot == null || (it = Item(slot)) == null || (p.Get(slot) <= 0 && p.Mode != GameMode.Creative)) return;
         if (!float.IsFinite(m.Yaw) || !float.IsFinite(m.Y)) return;
@@ -36,8 +36,8 @@ public sealed partial class GameWorld
         {
             Item = slot,
             Power = power,
-            Speed = Game.Shared.Items.ThrowSpeed(it, power),
-            Damage = Game.Shared.Items.ThrownDamage(it) * (0.35f + 0.65f * power) * FxBlow(p),
+            Speed = Items.ThrowSpeed(it, power),
+            Damage = Items.ThrownDamage(it) * (0.35f + 0.65f * power) * FxBlow(p),
         };
         // Plugins see the speed and damage before any clamping, and their values are clamped
         // below.
@@ -50,7 +50,7 @@ public sealed partial class GameWorld
         if (it.Fuse > 0 && !LightFuse(p, it, out fuse)) return;
         // A plugin's speed is held to 2..60, and a non-finite one falls back to the unmodified
         // speed.
-        float speed = float.IsFinite(e.Speed) ? Math.Clamp(e.Speed, 2f, 60f) : Game.Shared.Items.ThrowSpeed(it, power);
+        float speed = float.IsFinite(e.Speed) ? Math.Clamp(e.Speed, 2f, 60f) : Items.ThrowSpeed(it, power);
         // A non-finite damage from a plugin becomes zero rather than the original.
         float damage = float.IsFinite(e.Damage) ? Math.Clamp(e.Damage, 0f, 10000f) : 0f;
         bool thrown = p.Mode != GameMode.Creative; // creative flings cost nothing
@@ -69,7 +69,7 @@ public sealed partial class GameWorld
 
     /// <summary>Put a shot on the wire; false when its numbers are not finite
     /// or the world is full.</summary>
-    private bool Launch(Game.Shared.ItemInfo item, Vector3 from, Vector3 vel, Player by, float damage, double fuse = 0)
+    private bool Launch(ItemInfo item, Vector3 from, Vector3 vel, Player by, float damage, double fuse = 0)
     {
         // Any NaN or infinity in position or velocity makes the sum non-finite and rejects the
         // shot.
@@ -143,13 +143,13 @@ public sealed partial class GameWorld
             foreach (Player pl in _players.Values)
                 if (pl != s.By || now - s.Born >= 0.3)
                     if (pl.Mode != GameMode.Creative && Vector3.DistanceSquared(pl.Pos, from) <= 6f * 6f
-                        && Game.Shared.Hit.Ray(Game.Shared.Hit.Player, Body(pl), pl.Yaw, 1f, from, dir, out float d, out _)
+                        && Hit.Ray(Hit.Player, Body(pl), pl.Yaw, 1f, from, dir, out float d, out _)
                         && d <= tHit) { tHit = d; hitP = pl; hitM = null; }
             // The creature the thrower rides is immune for the first 0.5 s.
             foreach (Mob m in _mobs.Values)
                 if (!m.Gone && (s.By == null || s.By.Riding != m || now - s.Born >= 0.5)
                     && Vector3.DistanceSquared(m.Pos, from) <= 7f * 7f
-                    && Game.Shared.Hit.Ray(Game.Shared.Mobs.Boxes(m.Type), m.Pos, m.Yaw, Game.Shared.Mobs.Scale(m.Type), from, dir, out float dm, out _)
+                    && Hit.Ray(Mobs.Boxes(m.Type), m.Pos, m.Yaw, Mobs.Scale(m.Type), from, dir, out float dm, out _)
                     && dm <= tHit) { tHit = dm; hitM = m; hitP = null; }
             Vector3 reached = from + dir * tHit;
             // Something stands in the line: close in on the contact point.
@@ -214,7 +214,7 @@ public sealed partial class GameWorld
     private string ShotBlocker(Vector3 a, Vector3 b)
     {
         Vector3 dir = b - a;
-        Span<Game.Shared.Box> solids = stackalloc Game.Shared.Box[GridN];
+        Span<Box> solids = stackalloc Box[GridN];
         // The chunk range is padded 2.5 units on each side so a structure whose boxes reach over a
         // chunk edge is still found.
         for (int cz = WorldGen.ChunkOf(MathF.Min(a.Z, b.Z) - 2.5f); cz <= WorldGen.ChunkOf(MathF.Max(a.Z, b.Z) + 2.5f); cz++)
@@ -275,7 +275,7 @@ public sealed partial class GameWorld
             ThrownAt(by, hitP, damage, s.Item);
         // Damage has already been dealt even when the plugin says not to keep the item.
         if (!keep) return;
-        Game.Shared.ItemInfo kind = Item(s.Item);
+        ItemInfo kind = Item(s.Item);
         if (kind == null) return;
         if (kind.Bursts && !cancelled && BurstTonic(by, at, kind, hitP, hitM)) return; // shattered, not landed
 
@@ -311,7 +311,7 @@ public sealed partial class GameWorld
     {
         Vector3 lo = feet + new Vector3(-0.32f, 0.08f, -0.32f);
         Vector3 hi = feet + new Vector3(0.32f, 1.78f, 0.32f);
-        Span<Game.Shared.Box> solids = stackalloc Game.Shared.Box[GridN];
+        Span<Box> solids = stackalloc Box[GridN];
         for (int cz = WorldGen.ChunkOf(lo.Z - 2.5f); cz <= WorldGen.ChunkOf(hi.Z + 2.5f); cz++)
             for (int cx = WorldGen.ChunkOf(lo.X - 2.5f); cx <= WorldGen.ChunkOf(hi.X + 2.5f); cx++)
                 if (_structs.TryGetValue(WorldGen.Key(cx, cz), out var list))
@@ -320,7 +320,7 @@ public sealed partial class GameWorld
                         int n = Placing.Boxes(s.Piece, s.Gx, s.Y2, s.Gz, s.Rot, s.Fr, solids, s.Open);
                         for (int k = 0; k < n; k++)
                         {
-                            ref Game.Shared.Box b = ref solids[k];
+                            ref Box b = ref solids[k];
                             // Strict comparisons, so a body merely touching a box still counts as
                             // free.
                             if (lo.X < b.Max.X && hi.X > b.Min.X && lo.Y < b.Max.Y && hi.Y > b.Min.Y && lo.Z < b.Max.Z && hi.Z > b.Min.Z)
@@ -335,7 +335,7 @@ public sealed partial class GameWorld
     {
         // The floor search starts 0.95 below the given height.
         float y = Gen.FloorAt(x, below - 0.95f, z);
-        Span<Game.Shared.Box> solids = stackalloc Game.Shared.Box[GridN];
+        Span<Box> solids = stackalloc Box[GridN];
         for (int cz = WorldGen.ChunkOf(z - 2.5f); cz <= WorldGen.ChunkOf(z + 2.5f); cz++)
             for (int cx = WorldGen.ChunkOf(x - 2.5f); cx <= WorldGen.ChunkOf(x + 2.5f); cx++)
                 if (_structs.TryGetValue(WorldGen.Key(cx, cz), out var list))
@@ -344,7 +344,7 @@ public sealed partial class GameWorld
                         int n = Placing.Boxes(s.Piece, s.Gx, s.Y2, s.Gz, s.Rot, s.Fr, solids, s.Open);
                         for (int k = 0; k < n; k++)
                         {
-                            ref Game.Shared.Box b = ref solids[k];
+                            ref Box b = ref solids[k];
                             // Only box tops at or below the limit, under a 0.6-wide footprint, can
                             // raise the stand height.
                             if (x + 0.3f > b.Min.X && x - 0.3f < b.Max.X && z + 0.3f > b.Min.Z && z - 0.3f < b.Max.Z
@@ -377,7 +377,7 @@ public sealed partial class GameWorld
 
     /// <summary>Move the thrower to where a teleporting item landed. True when
     /// the item is used up by it, whether or not the move happened.</summary>
-    private bool Warp(Shot s, Player by, Vector3 at, Game.Shared.ItemInfo item)
+    private bool Warp(Shot s, Player by, Vector3 at, ItemInfo item)
     {
         // Returning false lets the item land as a normal throw.
         if (by == null || s.NoWarp) return false;
@@ -452,24 +452,24 @@ public sealed partial class GameWorld
     /// <summary>A plugin launches an item from a point with a velocity of its own.</summary>
     private bool PluginThrow(string item, Vector3 from, Vector3 vel, Player by)
     {
-        Game.Shared.ItemInfo it = Item((item ?? "").Trim().ToLowerInvariant());
+        ItemInfo it = Item((item ?? "").Trim().ToLowerInvariant());
         if (it == null) return false;
         // Power comes from speed, with sticking items divided by 1.2 first. For example,
         // non-sticking speed 16.5 gives 0.5 and 24 gives 1.
         float power = Math.Clamp((vel.Length() / (it.Sticks ? 1.2f : 1f) - 9f) / 15f, 0f, 1f);
-        return Launch(it, from, vel, by, Game.Shared.Items.ThrownDamage(it) * (0.35f + 0.65f * power), it.Fuse);
+        return Launch(it, from, vel, by, Items.ThrownDamage(it) * (0.35f + 0.65f * power), it.Fuse);
     }
 
     /// <summary>A plugin makes a player throw an item where they look.</summary>
     private bool PluginThrow(Player p, string item, float power)
     {
-        Game.Shared.ItemInfo it = Item((item ?? "").Trim().ToLowerInvariant());
+        ItemInfo it = Item((item ?? "").Trim().ToLowerInvariant());
         if (it == null) return false;
         // A non-finite power becomes a full-power throw.
         power = float.IsFinite(power) ? Math.Clamp(power, 0f, 1f) : 1f;
         Vector3 dir = AimDir(p.Yaw, p.Pitch);
-        return Launch(it, ThrowFrom(p, dir), dir * Game.Shared.Items.ThrowSpeed(it, power), p,
-            Game.Shared.Items.ThrownDamage(it) * (0.35f + 0.65f * power), it.Fuse);
+        return Launch(it, ThrowFrom(p, dir), dir * Items.ThrowSpeed(it, power), p,
+            Items.ThrownDamage(it) * (0.35f + 0.65f * power), it.Fuse);
     }
 
     private float WaterTop(float x, float z)

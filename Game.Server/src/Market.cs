@@ -58,7 +58,7 @@ public static partial class Market
     /// <summary>
     /// Web defaults write camelCase names and read property names without regard to case.
     /// </summary>
-    private static readonly System.Text.Json.JsonSerializerOptions FileJson = new(JsonSerializerDefaults.Web)
+    private static readonly JsonSerializerOptions FileJson = new(JsonSerializerDefaults.Web)
     {
         WriteIndented = true,
     };

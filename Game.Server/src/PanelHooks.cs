@@ -9,7 +9,7 @@ public sealed class PanelHooks {
   /// These three stay null until assigned.
   /// </summary>
   public RoleBook                           Roles;
-  public Microsoft.Extensions.Configuration.IConfigurationRoot Config;
+  public IConfigurationRoot Config;
   public ServerProperties                   Props;
   public string Home = "";
   /// <summary>

@@ -1,8 +1,3 @@
-using Microsoft.Extensions.Logging;
-using System.Text.Json;
-using YamlDotNet.Serialization;
-using YamlDotNet.Serialization.NamingConventions;
-
 namespace Game.Server;
 
 // A role file: the offered roles, the default role, and each role's definition.

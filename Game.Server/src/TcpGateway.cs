@@ -208,7 +208,7 @@ public sealed class TcpGateway
         catch (IOException) { }                 // the client left
         catch (OperationCanceledException) { }  // the connection closed or timed out
         catch (InvalidDataException) { }
-        catch (System.Text.Json.JsonException) { } // a malformed frame from the client
+        catch (JsonException) { } // a malformed frame from the client
         catch (Exception e)
         {
             Log?.LogWarning("A TCP connection ended badly: {Message}", e.Message);
@@ -308,7 +308,7 @@ public sealed class TcpGateway
     private volatile string? _self;
     public Func<string?>? Self;
     public Func<IPlayerLink, Task<string?>>? Play;
-    public Microsoft.Extensions.Logging.ILogger? Log;
+    public ILogger? Log;
 
     private async Task Serve(ConnectionContext ctx)
     {
@@ -333,7 +333,7 @@ public sealed class TcpGateway
         }
         // Once a trusted PROXY header has been read, this is the relayed address. It is "?" when
         // the endpoint is not an IP endpoint.
-        var ip = ctx.RemoteEndPoint is System.Net.IPEndPoint peer
+        var ip = ctx.RemoteEndPoint is IPEndPoint peer
             ? (peer.Address.IsIPv4MappedToIPv6 ? peer.Address.MapToIPv4() : peer.Address).ToString()
             : "?";
 
