@@ -546,7 +546,7 @@ public sealed partial class GameWorld
     private static float LakeLitres(Lake l) => l.Cubes * MathF.Max(0.5f, FlowRules.LitresPerCube);
 
     /// <summary>Whether loose water is on.</summary>
-    private bool FlowOn => Props == null ? true : Props.Bool("loose-water");
+    private bool FlowOn => Props == null || Props.Bool("loose-water");
 
     // --- lakes -------------------------------------------------------------
 
