@@ -408,24 +408,24 @@ public sealed partial class GameWorld
         // never counts.
         if (!CellOpen(tx, tz, out _)) // where it was going is nothing to stand on: end the way at the nearest open cell around it
         {
-            bool fixedd = false;
-            for (int r = 1; r <= 3 && !fixedd; r++)
-                for (int z = -r; z <= r && !fixedd; z++)
-                    for (int x = -r; x <= r && !fixedd; x++)
+            bool moved = false;
+            for (int r = 1; r <= 3 && !moved; r++)
+                for (int z = -r; z <= r && !moved; z++)
+                    for (int x = -r; x <= r && !moved; x++)
                         if (Math.Max(Math.Abs(x), Math.Abs(z)) == r)
                         {
                             int x2 = tx + x, z2 = tz + z;
                             if (Math.Abs(x2 - sx) <= PathWindow && Math.Abs(z2 - sz) <= PathWindow && CellOpen(x2, z2, out _))
-                            { tx = x2; tz = z2; fixedd = true; }
+                            { tx = x2; tz = z2; moved = true; }
                         }
-            if (!fixedd) return null;
+            if (!moved) return null;
         }
         _pathOpen.Clear();
         _pathSeen.Clear();
         // stop starts at the start cell. If nothing closer is ever found, the way back is empty
         // and the method returns null.
         int start = Key(sx, sz), goal = Key(tx, tz), stop = start;
-        float best = Guess(sx, sz), bestAll = best;
+        float best = Guess(sx, sz), startGuess = best;
         _pathSeen[start] = (-1, 0);
         _pathOpen.Enqueue(start, best);
         // Counts dequeues, duplicates included. The window holds 57 * 57 = 3249 cells, so a
@@ -461,7 +461,7 @@ public sealed partial class GameWorld
         // Without reaching the goal, a way is only kept if its closest cell guesses at least 1.5
         // nearer than the start. Example: start guess 10, best 9 gives null; best 8.4 gives a way
         // to that closest cell.
-        if (!reached && best > bestAll - 1.5f) return null; // not reached, and not much closer than where it started
+        if (!reached && best > startGuess - 1.5f) return null; // not reached, and not much closer than where it started
         var path = new List<Vector3>();
         // Walks back along From links. The start cell is left out because the mob already stands
         // there; its From of -1 also ends the walk.
