@@ -184,12 +184,12 @@ public sealed partial class GameWorld
         var n = Math.Min(Math.Min(p.Mode == GameMode.Creative ? 32 : p.Get(flask.Id), 32),
                          (int)(tank.Fill / Waterworks.FlaskLitres));
         if (n <= 0) { Hint(p, "The tank is empty."); return; }
-        var out_ = new FlaskFillEvent {Item=flask.Id, Amount=n, Output = "water_flask"};
-        if (!Ask(p, out_)) return;
+        var ev = new FlaskFillEvent {Item=flask.Id, Amount=n, Output = "water_flask"};
+        if (!Ask(p, ev)) return;
         // A plugin may lower the amount but never raise it past what the tank and the player
         // allow.
-        n = Math.Clamp(out_.Amount, 0, n);
-        var into = (out_.Output ?? "").Trim().ToLowerInvariant();
+        n = Math.Clamp(ev.Amount, 0, n);
+        var into = (ev.Output ?? "").Trim().ToLowerInvariant();
         // An unknown output item cancels the fill before any water is taken.
         if (n <= 0 || Item(into) == null) return;
         // Max(0) keeps float rounding from taking the tank below empty.

@@ -75,7 +75,7 @@ public sealed partial class GameWorld
 
         // What goes: what was reached from the gone piece and is no longer anchored. Then what was set into
         // any piece that came down is checked in turn.
-        var gone2 = new List<Structure>();
+        var fell = new List<Structure>();
         // While this is set, any other call here returns at once, so pieces broken below cannot
         // start a collapse of their own; the finally clears it even if a break throws.
         _collapsing = true;
@@ -90,15 +90,15 @@ public sealed partial class GameWorld
                 if (!under[i] || anchored[i] || !_structById.ContainsKey(n.Id)) continue;
                 if (!Breaking(n, null, "unsupported")) continue;
                 BreakOpen(n, null);
-                gone2.Add(n);
+                fell.Add(n);
             }
 
             int showers = 0;
             // The foundation goes first in the list so that whatever was set into it is checked
             // too; it is taken out again afterwards so that the counts name only the parts that
             // fell.
-            gone2.Insert(0, gone);
-            foreach (var first in gone2)
+            fell.Insert(0, gone);
+            foreach (var first in fell)
                 foreach (var d in PiecesNear(CenterOf(first), 6f).ToList())
                 {
                     if (!Placing.Anywhere(d.Piece) || !_structById.ContainsKey(d.Id)) continue;
@@ -115,13 +115,13 @@ public sealed partial class GameWorld
                     BreakOpen(d, null);
                     showers++;
                 }
-            gone2.RemoveAt(0);
-            if (gone2.Count + showers > 0)
+            fell.RemoveAt(0);
+            if (fell.Count + showers > 0)
             {
                 _log.LogInformation("A foundation of {Owner} went at X {X:0} Z {Z:0}: {N} parts and {T} things it held came down",
-                    gone.OwnerName, at.X, at.Z, gone2.Count, showers);
+                    gone.OwnerName, at.X, at.Z, fell.Count, showers);
                 // Only the foundation's owner is told.
-                if (_players.TryGetValue(gone.OwnerId, out var owner)) Toast(owner, $"A foundation is gone: {gone2.Count} part{(gone2.Count == 1 ? "" : "s")}" +
+                if (_players.TryGetValue(gone.OwnerId, out var owner)) Toast(owner, $"A foundation is gone: {fell.Count} part{(fell.Count == 1 ? "" : "s")}" +
                     (showers > 0 ? $" and {showers} thing{(showers == 1 ? "" : "s")}" : "") + " it held came down.");
             }
         }
@@ -171,30 +171,30 @@ public sealed partial class GameWorld
     {
         // Only a structure that still stands and is not a span can be snapped to. With nothing to snap to
         // and no turn, this is an ordinary build.
-        Structure field = snapTo != null && _structById.TryGetValue(snapTo.Id, out var src) && src.Span is null ? src : null;
+        Structure host = snapTo != null && _structById.TryGetValue(snapTo.Id, out var src) && src.Span is null ? src : null;
         // IEEERemainder brings the turn into -180..180, so 720 or -360 count as no turn and go
         // through the plain build.
-        if (field is null && MathF.Abs(MathF.IEEERemainder(yaw, 360)) < 0.01f) return BuildFor(piece, x, y, z, 0, owner);
+        if (host is null && MathF.Abs(MathF.IEEERemainder(yaw, 360)) < 0.01f) return BuildFor(piece, x, y, z, 0, owner);
         piece = (piece ?? "").Trim();
-        int ti = Array.FindIndex(Defs.Pieces, d => d.Id.Equals(piece, StringComparison.OrdinalIgnoreCase));
+        int id = Array.FindIndex(Defs.Pieces, d => d.Id.Equals(piece, StringComparison.OrdinalIgnoreCase));
         // Item ids are tried before piece names. IsDefined turns away a number that names no
         // piece.
-        if (ti < 0 && Enum.TryParse<Piece>(piece, ignoreCase: true, out var named) && Enum.IsDefined(named)) ti = (int)named;
-        if (ti < 0) throw new ArgumentException($"Unknown piece \"{piece}\". Use a piece name (Wall, StoneFloor, Chest) or its item id (wood_wall).");
+        if (id < 0 && Enum.TryParse<Piece>(piece, ignoreCase: true, out var named) && Enum.IsDefined(named)) id = (int)named;
+        if (id < 0) throw new ArgumentException($"Unknown piece \"{piece}\". Use a piece name (Wall, StoneFloor, Chest) or its item id (wood_wall).");
         // Any NaN or infinity makes the sum non-finite, so one test covers all four. A position
         // out of range yields null rather than an exception.
         if (!float.IsFinite(x + y + z + yaw) || MathF.Abs(x) > 3e6f || MathF.Abs(z) > 3e6f || MathF.Abs(y) > 900) return null;
 
-        Piece t = (Piece)ti;
-        PieceDef def = Defs.Pieces[ti];
+        Piece t = (Piece)id;
+        PieceDef def = Defs.Pieces[id];
         if (def.Span) throw new ArgumentException($"A {def.Name.ToLowerInvariant()} runs between two points: use Link, not Build.");
         // The block's spot. On a structure it answers to that structure's grid; otherwise the block gets a
         // loose frame at the spot and turn asked for. A slot some other block holds is refused.
         int gx = 0, y2 = 0, gz = 0, r = 0;
         List<float> frameFr;
-        if (field != null)
+        if (host != null)
         {
-            frameFr = field.Fr;
+            frameFr = host.Fr;
             Vector3 al = Placing.Local(frameFr, new Vector3(x, y, z));
             // Cells are 2 wide. A strip piece snaps to the nearest line and any other piece to the
             // cell it falls in: al.X 3.4 gives 2 for a strip and 1 otherwise.
@@ -520,23 +520,23 @@ public sealed partial class GameWorld
             say($"Change one with: {slash}set <name> <value>     What one does: {slash}set <name>");
             return;
         }
-        var e0 = ServerProperties.Find(parts[1]);
-        if (e0 is null) { say($"There is no setting called {parts[1]}. Type {slash}set to see them all."); return; }
+        var entry = ServerProperties.Find(parts[1]);
+        if (entry is null) { say($"There is no setting called {parts[1]}. Type {slash}set to see them all."); return; }
         if (parts.Length < 3)
         {
-            say($"{e0.Key} = {(props.Get(e0.Key).Length == 0 ? "(nothing)" : props.Get(e0.Key))}   (usually {(e0.Default.Length == 0 ? "nothing" : e0.Default)})");
-            say("  " + e0.Help);
+            say($"{entry.Key} = {(props.Get(entry.Key).Length == 0 ? "(nothing)" : props.Get(entry.Key))}   (usually {(entry.Default.Length == 0 ? "nothing" : entry.Default)})");
+            say("  " + entry.Help);
             return;
         }
         string value = string.Join(' ', parts.Skip(2));
         // For the motd, "off", "none" and "clear" empty it.
-        if (e0.Key == "motd" && value is "off" or "none" or "clear") value = "";
+        if (entry.Key == "motd" && value is "off" or "none" or "clear") value = "";
         // Set gives back the error text, or null when it worked. On an error nothing is applied.
-        string error = props.Set(e0.Key, value);
+        string error = props.Set(entry.Key, value);
         if (error is not null) { say(error); return; }
         ApplyProps();
         // The value is read back as stored rather than as typed.
-        say($"{e0.Key} is now " + (props.Get(e0.Key).Length == 0 ? "(nothing)" : props.Get(e0.Key)) + ". Saved to server.properties.");
+        say($"{entry.Key} is now " + (props.Get(entry.Key).Length == 0 ? "(nothing)" : props.Get(entry.Key)) + ". Saved to server.properties.");
     }
 
     /// <summary>

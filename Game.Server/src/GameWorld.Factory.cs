@@ -47,9 +47,9 @@ public sealed partial class GameWorld
 
         foreach (var x in new[] { a, mid, b })
         {
-            if (BlockedBy(p, x) is { } hut)
+            if (BlockedBy(p, x) is { } claim)
             {
-                Toast(p, "This area is claimed by " + hut.OwnerName + ".");
+                Toast(p, "This area is claimed by " + claim.OwnerName + ".");
                 return;
             }
 
@@ -109,15 +109,15 @@ public sealed partial class GameWorld
     /// <summary>Runs the place-a-belt / place-a-wire path to completion, returning the link - or null if a plugin stopped it, or the limits said no.</summary>
     private Structure? LinkUp(Piece piece, Vector3 a, Vector3 b, Player? owner, bool free, bool ask = true)
     {
-        // Cells are 2 units across and heights snap to half units. mob and mcz scale the cell back
-        // to world units, so with a.X = 5, cx is 2 and mob is floor(4 / LandLimitCreative).
+        // Cells are 2 units across and heights snap to half units. chunkX and chunkZ scale the cell back
+        // to world units, so with a.X = 5, cx is 2 and chunkX is floor(4 / LandLimitCreative).
         var cx = (int)MathF.Floor(a.X / 2f);
         var cz = (int)MathF.Floor(a.Z / 2f);
         var snap = (int)MathF.Round(a.Y / 0.5f);
-        var mob = (int)MathF.Floor(cx * 2f / LandLimitCreative);
-        var mcz = (int)MathF.Floor(cz * 2f / LandLimitCreative);
+        var chunkX = (int)MathF.Floor(cx * 2f / LandLimitCreative);
+        var chunkZ = (int)MathF.Floor(cz * 2f / LandLimitCreative);
         // An area holds at most 600 structures. Any more and the link is refused.
-        if (_structs.TryGetValue(WorldGen.Key(mob, mcz), out var nearby) && nearby.Count >= 600)
+        if (_structs.TryGetValue(WorldGen.Key(chunkX, chunkZ), out var nearby) && nearby.Count >= 600)
         {
             if (owner != null) Toast(owner, "This area is full.");
             return null;
@@ -131,18 +131,18 @@ public sealed partial class GameWorld
         var span = new List<float> { a.X, a.Y, a.Z, b.X, b.Y, b.Z };
         var s = new Structure
         {
-            Id = Store.NewId(), Piece = piece, Gx = cx, Y2 = snap, Gz = cz, Cx = mob, Cz = mcz,
+            Id = Store.NewId(), Piece = piece, Gx = cx, Y2 = snap, Gz = cz, Cx = chunkX, Cz = chunkZ,
             Span = span, OwnerId = owner?.Conn.UserId ?? "", OwnerName = owner?.Conn.Name ?? "Server",
             Free = free
         };
         Index(s);
         _store.Put(new StructureDoc
         {
-            Id = s.Id, Piece = (int)piece, Gx = cx, Y2 = snap, Gz = cz, Cx = mob, Cz = mcz,
+            Id = s.Id, Piece = (int)piece, Gx = cx, Y2 = snap, Gz = cz, Cx = chunkX, Cz = chunkZ,
             Span = new List<float>(span), Owner = s.OwnerId, OwnerName = s.OwnerName,
             At = DateTime.UtcNow, Free = free
         });
-        SendNear(mob, mcz, new NetMsg { T = "struct", Struct = s.Info(Now) });
+        SendNear(chunkX, chunkZ, new NetMsg { T = "struct", Struct = s.Info(Now) });
         if (owner != null && _plugins.Listens<StructurePlacedEvent>())
             Fire(new StructurePlacedEvent { Player = Handle(owner), Structure = Handle(s) });
         return s;
@@ -341,7 +341,7 @@ public sealed partial class GameWorld
             // A plugin can change what the network makes; the lists it gets are copies.
             if (listening)
             {
-                var at = Fire(new PowerEvent
+                var ev = Fire(new PowerEvent
                 {
                     Supply = made, Demand = due, Stored = stored, Capacity = holds,
                     Limit = n.Limit < 1e9f ? n.Limit : 0,
@@ -351,7 +351,7 @@ public sealed partial class GameWorld
                 });
                 // A non-finite plugin supply counts as 0, and a finite one is clamped to
                 // 0..1,000,000.
-                made = float.IsFinite(at.Supply) ? Math.Clamp(at.Supply, 0, 1_000_000f) : 0;
+                made = float.IsFinite(ev.Supply) ? Math.Clamp(ev.Supply, 0, 1_000_000f) : 0;
             }
 
             // The wires' Limit is what they can carry between them, so it caps what gets here in the first
@@ -612,8 +612,8 @@ public sealed partial class GameWorld
         _portsDirty = false;
         foreach (var b in _belts)
         {
-            var na = SpanA(b);
-            var wall = SpanB(b);
+            var start = SpanA(b);
+            var end = SpanB(b);
             b.From = b.To = b.ToBelt = null;
 
             // The machine at the start feeds the belt; the nearest one at the end takes from it.
@@ -622,24 +622,24 @@ public sealed partial class GameWorld
             {
                 // The feeding machine is the last match in the list, while the taking machine is
                 // the nearest.
-                if (Feeds(na, m)) b.From = m;
-                if (!Feeds(wall, m)) continue;
-                var dd = Vector3.DistanceSquared(CenterOf(m), wall);
+                if (Feeds(start, m)) b.From = m;
+                if (!Feeds(end, m)) continue;
+                var dd = Vector3.DistanceSquared(CenterOf(m), end);
                 if (dd < best) { best = dd; b.To = m; }
             }
 
             // Or a chest in the chunks around the end.
             if (b.To == null)
             {
-                var hcx = WorldGen.ChunkOf(wall.X);
-                var hcz = WorldGen.ChunkOf(wall.Z);
+                var hcx = WorldGen.ChunkOf(end.X);
+                var hcz = WorldGen.ChunkOf(end.Z);
                 // The first chest found in the nine chunks around the end is taken, not the
                 // nearest.
                 for (var dz = -1; dz <= 1 && b.To == null; dz++)
                     for (var dx = -1; dx <= 1 && b.To == null; dx++)
                         if (_structs.TryGetValue(WorldGen.Key(hcx + dx, hcz + dz), out var held))
                             foreach (var h in held)
-                                if (h.Piece == Piece.Chest && Feeds(wall, h)) { b.To = h; break; }
+                                if (h.Piece == Piece.Chest && Feeds(end, h)) { b.To = h; break; }
             }
 
             // Or the nearest belt the end reaches, if it isn't at a machine.
@@ -650,13 +650,13 @@ public sealed partial class GameWorld
                 foreach (var next in _belts)
                 {
                     if (ReferenceEquals(next, b)) continue;
-                    var okA = SpanA(next);
-                    var dir = SpanB(next) - okA;
+                    var nextA = SpanA(next);
+                    var dir = SpanB(next) - nextA;
                     var len0 = dir.Length();
                     // at0 is how far along the next belt, as a fraction, the end lands when
                     // projected onto it.
-                    var at0 = Math.Clamp(Vector3.Dot(wall - okA, dir) / (len0 * len0), 0, 1);
-                    var d0 = Vector3.Distance(okA + dir * at0, wall);
+                    var at0 = Math.Clamp(Vector3.Dot(end - nextA, dir) / (len0 * len0), 0, 1);
+                    var d0 = Vector3.Distance(nextA + dir * at0, end);
                     if (d0 > best || at0 * len0 > len0 - DropEdge) continue;   // at the end, and short of coming off it
                     best = d0;
                     b.ToBelt = next;

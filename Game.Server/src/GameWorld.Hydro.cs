@@ -28,14 +28,14 @@ public sealed partial class GameWorld
     /// when it comes back (decided here, the moment settings load or /game sets a switch).</summary>
     private void ApplyHud(ServerProperties s)
     {
-        var now = HudFeatures.Where(f => !s.Bool(f.Full)).Select(f => f.Short).ToHashSet();
-        if (now.SetEquals(_hudOff)) return;                 // nothing changed
+        var off = HudFeatures.Where(f => !s.Bool(f.Full)).Select(f => f.Short).ToHashSet();
+        if (off.SetEquals(_hudOff)) return;                 // nothing changed
         // True whenever cosmetics changes state, in either direction. It must be read before
         // _hudOff is overwritten below.
-        bool chatAppeared = !now.Contains("cosmetics") == _hudOff.Contains("cosmetics");
-        _hudOff.Clear(); _hudOff.UnionWith(now);
+        bool cosmeticsChanged = !off.Contains("cosmetics") == _hudOff.Contains("cosmetics");
+        _hudOff.Clear(); _hudOff.UnionWith(off);
         foreach (var q in _players.Values) SendHud(q);
-        if (chatAppeared) foreach (var q in _players.Values) TellCosmetics(q);
+        if (cosmeticsChanged) foreach (var q in _players.Values) TellCosmetics(q);
     }
 
     /// <summary>Whether a player's own switch lets a feature be drawn: nobody switched (null or
@@ -455,16 +455,16 @@ public sealed partial class GameWorld
             }
         foreach (var sq in _hs.Values) Publish(sq);
         // The spring stands at the river's first spline point.
-        var sp2 = new Spring { R = r, Full = r.Carries, Ix = (int)MathF.Floor(r.P[0].X / 2f), Iz = (int)MathF.Floor(r.P[0].Y / 2f) };
-        _springs[r.Id] = sp2;
+        var spring = new Spring { R = r, Full = r.Carries, Ix = (int)MathF.Floor(r.P[0].X / 2f), Iz = (int)MathF.Floor(r.P[0].Y / 2f) };
+        _springs[r.Id] = spring;
         // This can build nothing once the square limit is reached; Step then skips the spring
         // because its square is absent.
-        HNeed(sp2.Ix >> 5, sp2.Iz >> 5);        // its spring's own square runs from its first flow
-        Choke(sp2);
+        HNeed(spring.Ix >> 5, spring.Iz >> 5);        // its spring's own square runs from its first flow
+        Choke(spring);
         _liveDirty = true;
         _watersDirty = true;
         _log.LogInformation("River {Id} runs by itself now ({Why}): {Squares} squares of its water taken over, its spring gives {Q:0.00} m3/s",
-            r.Id, why, took, sp2.Q);
+            r.Id, why, took, spring.Q);
     }
 
     // ---- the water simulation ----------------------------------------------

@@ -23,7 +23,7 @@ public sealed partial class GameWorld
             if (_mobTick % 10 == 0) ForgetMobs();
             return;
         }
-        var day = Defs.IsNight(_time);
+        var night = Defs.IsNight(_time);
         // At most 6 FindPath calls per tick, shared by every mob; Walk spends them through the ref
         // parameter.
         var paths = 6;
@@ -89,7 +89,7 @@ public sealed partial class GameWorld
                         }
                     }
                     else m.AloneSince = -1;
-                    if (mt.Night && !day && !_under && Random.Shared.Next(40) == 0)
+                    if (mt.Night && !night && !_under && Random.Shared.Next(40) == 0)
                     {
                         // A negative health marks this mob for the removal pass after the loop,
                         // which reads it as RemoveReason.Day rather than Far.
@@ -107,13 +107,13 @@ public sealed partial class GameWorld
                     {
                         // Lookup by UserId must give back this very Player object, so a player who
                         // left or rejoined no longer counts as the target.
-                        var touch = _players.TryGetValue(m.Target.Conn.UserId, out var cur)
+                        var live = _players.TryGetValue(m.Target.Conn.UserId, out var cur)
                                     && ReferenceEquals(cur, m.Target);
                         // Leash length, for example Sight 16 gives 16 * 2.2 + 8 = 43.2. A neutral
                         // mob whose anger has run out gives up sooner, once the player is past
                         // plain Sight.
                         var far = mt.Sight * 2.2f + 8;
-                        if (!touch || m.Target.Mode == GameMode.Creative || m.Target.Dead
+                        if (!live || m.Target.Mode == GameMode.Creative || m.Target.Dead
                             || m.Target.Under != _under
                             || Vector3.DistanceSquared(m.Target.Pos, m.Pos) > far * far
                             || (mt.Temper == Temper.Neutral && now > m.AngryUntil
@@ -145,10 +145,10 @@ public sealed partial class GameWorld
                             if (tg is null) { m.State = MobState.Idle; break; }
                             var ddx = tg.Pos.X - m.Pos.X;
                             var ddz = tg.Pos.Z - m.Pos.Z;
-                            var ddd = MathF.Sqrt(ddx * ddx + ddz * ddz);
+                            var flat = MathF.Sqrt(ddx * ddx + ddz * ddz);
                             // Horizontal reach is shortened, for example Reach 2 gives 1.9, and
                             // the vertical gap must be under 2.4.
-                            var near = ddd <= mt.Reach * .8f + .3f && MathF.Abs(tg.Pos.Y - m.Pos.Y) < 2.4f;
+                            var near = flat <= mt.Reach * .8f + .3f && MathF.Abs(tg.Pos.Y - m.Pos.Y) < 2.4f;
                             if (near && !SightClear(MobEye(m), tg.Pos + new Vector3(0, 1.2f, 0), true))
                             {
                                 // Reach done, eyes not: stops pressing at a face it can't see (but waits a while first).
@@ -163,7 +163,7 @@ public sealed partial class GameWorld
                             {
                                 // No turn when nearly on top of the target, where the angle to it
                                 // is unstable.
-                                if (ddd > .05f) m.Yaw = Turn(m.Yaw, MathF.Atan2(ddx, ddz), 12 * dt);
+                                if (flat > .05f) m.Yaw = Turn(m.Yaw, MathF.Atan2(ddx, ddz), 12 * dt);
                                 m.Anim = 4;
                                 if (now >= m.NextBite) Bite(m, tg, now);
                             }

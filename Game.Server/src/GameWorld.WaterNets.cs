@@ -66,9 +66,9 @@ public sealed partial class GameWorld
             s.Water.Net = null; s.Water.NodeA = -1;
             s.Water.Lines?.Clear();
             Vector3 at = PortOf(k);
-            var cell3 = ((int)MathF.Floor(at.X / cell), (int)MathF.Floor(at.Y / cell), (int)MathF.Floor(at.Z / cell));
-            if (!grid.TryGetValue(cell3, out List<Structure>? at3)) grid[cell3] = at3 = [];
-            at3.Add(k);
+            var key = ((int)MathF.Floor(at.X / cell), (int)MathF.Floor(at.Y / cell), (int)MathF.Floor(at.Z / cell));
+            if (!grid.TryGetValue(key, out List<Structure>? inCell)) grid[key] = inCell = [];
+            inCell.Add(k);
         }
         Structure?[] tankAt = new Structure?[total];
         // A room with no tanks at all has nothing for a pipe to meet.
@@ -80,8 +80,8 @@ public sealed partial class GameWorld
                 for (int dx = -1; dx <= 1 && tankAt[i] == null; dx++)
                 for (int dy = -1; dy <= 1 && tankAt[i] == null; dy++)
                 for (int dz = -1; dz <= 1 && tankAt[i] == null; dz++)
-                    if (grid.TryGetValue((ix + dx, iy + dy, iz + dz), out List<Structure>? at2))
-                        foreach (Structure tk in at2)
+                    if (grid.TryGetValue((ix + dx, iy + dy, iz + dz), out List<Structure>? near))
+                        foreach (Structure tk in near)
                             if (Vector3.DistanceSquared(PortOf(tk), p) <= reach2) { tankAt[i] = tk; break; }
             }
 
@@ -100,13 +100,13 @@ public sealed partial class GameWorld
             for (int dx = -1; dx <= 1; dx++)
             for (int dy = -1; dy <= 1; dy++)
             for (int dz = -1; dz <= 1; dz++)
-                if (endGrid.TryGetValue((ix + dx, iy + dy, iz + dz), out List<int>? at3))
-                    foreach (int j in at3)
+                if (endGrid.TryGetValue((ix + dx, iy + dy, iz + dz), out List<int>? near))
+                    foreach (int j in near)
                         if (Vector3.DistanceSquared(nodes[j].at, p) <= reach2) Union(i, j, ref sets);
             // A port is filed only after it has been compared, so each pair is tested once, later
             // against earlier.
-            if (!endGrid.TryGetValue((ix, iy, iz), out List<int>? at4)) endGrid[(ix, iy, iz)] = at4 = [];
-            at4.Add(i);
+            if (!endGrid.TryGetValue((ix, iy, iz), out List<int>? here)) endGrid[(ix, iy, iz)] = here = [];
+            here.Add(i);
         }
         int[] rootOf = new int[total];
         for (int i = 0; i < total; i++) rootOf[i] = FindRoot(i, ref sets);
@@ -222,14 +222,14 @@ public sealed partial class GameWorld
             float line = pressed ? net.Limit * dt : 0;
             float toWant = MathF.Min(want, line);
             float standpipe = MathF.Min(can, toWant);
-            float feedRoom = MathF.Min(stored, toWant - standpipe);
-            // At most one of feedRoom and feedable is above zero. feedRoom needs the pumps to fall
+            float fromTanks = MathF.Min(stored, toWant - standpipe);
+            // At most one of fromTanks and feedable is above zero. fromTanks needs the pumps to fall
             // short of toWant, and that leaves them nothing over for feedable.
-            float feedable = MathF.Max(0, MathF.Min(MathF.Min(can - standpipe, room), line - standpipe - feedRoom));
+            float feedable = MathF.Max(0, MathF.Min(MathF.Min(can - standpipe, room), line - standpipe - fromTanks));
             float tankable = standpipe + feedable;
             float raised = 0;
             foreach (Structure p in net.Pumps) raised += Raise(p, can > 0 && tankable > 0 ? tankable * p.Water!.Can / can : 0, dt);
-            // A shortfall comes off the tank share first and only then off the taps. feedRoom is
+            // A shortfall comes off the tank share first and only then off the taps. fromTanks is
             // not raised to cover it.
             if (raised < tankable - 1e-4f)
             {
@@ -238,11 +238,11 @@ public sealed partial class GameWorld
                 feedable -= drop;
                 standpipe = MathF.Max(0, standpipe - (excess - drop));
             }
-            float delivered = standpipe + feedRoom;
+            float delivered = standpipe + fromTanks;
             foreach (Structure u in net.Users) Deliver(u, want > 0 ? delivered * u.Water!.Ask / want : 0, dt);
             // A surplus goes into the tanks by their room, a shortfall is drawn
             // from them by their fill.
-            float moved = feedable - feedRoom;
+            float moved = feedable - fromTanks;
             if (net.Tanks.Count > 0 && MathF.Abs(moved) > 1e-6f)
                 foreach (Structure k in net.Tanks)
                 {
@@ -287,7 +287,7 @@ public sealed partial class GameWorld
             net.Rate = (delivered + feedable + equalize) / dt;
             if (pressed && (net.Rate > 0.001f || net.Stored > 0.5f)) net.WetUntil = now + Waterworks.PipeDrain;
             // levelling counts only when equalizing was the only thing the net moved this tick.
-            if (pressed) Route(net, now, standpipe + feedable > 0.0001f, feedRoom > 0.0001f, feedable > 0.0001f, equalize > 0.0001f && delivered + feedable <= 0.0001f);
+            if (pressed) Route(net, now, standpipe + feedable > 0.0001f, fromTanks > 0.0001f, feedable > 0.0001f, equalize > 0.0001f && delivered + feedable <= 0.0001f);
         }
 
         // A crank holding water that its net has no use for runs over where it stands.
@@ -371,7 +371,7 @@ public sealed partial class GameWorld
         }
         WaterState st = p.Water!;
         float took = 0;
-        if (litres > 0.0001f && st.Intake is { } fromReal)
+        if (litres > 0.0001f && st.Intake is { } intake)
         {
             if (_plugins.Listens<PumpEvent>())
             {
@@ -382,7 +382,7 @@ public sealed partial class GameWorld
             }
             // An emptied source clears the intake.
             if (litres > 0)
-                took = TakeWater(fromReal.X, fromReal.Z, litres);
+                took = TakeWater(intake.X, intake.Z, litres);
             // An empty draw clears the intake. Intake then returns null until IntakeAt passes, so
             // the pump idles until the next four-second search.
             if (litres > 0 && took <= 0) st.Intake = null;
@@ -537,9 +537,9 @@ public sealed partial class GameWorld
             }
             // A pipe is resent only when its flow moves by at least 0.04, its wet state flips, or
             // its along offset changes.
-            bool cut = MathF.Abs(f - p.Flow) < .04f;
+            bool sameFlow = MathF.Abs(f - p.Flow) < .04f;
             bool stays = standing == s.Wet;
-            if (cut && stays && along == s.Along) continue;
+            if (sameFlow && stays && along == s.Along) continue;
             p.Flow = f; s.Wet = standing; s.Along = along;
             SendStruct(p);
         }
