@@ -498,7 +498,7 @@ public sealed partial class GameWorld
         // other way stay.
         foreach (var m in _mobs.Values.Where(m => m.Cause == "natural").ToList())
             if (!(MobCap > 0 && (m.Type.Temper == Temper.Passive ? SpawnPassive : m.Type.Temper == Temper.Neutral ? SpawnNeutral : SpawnHostile && Difficulty > 0)))
-                RemoveMob(m, 2, "removed");
+                RemoveMob(m, RemoveReason.Day, "removed");
         // The limit is sent on every apply, whether or not it changed.
         if (_players.Count > 0) Broadcast(new NetMsg { T = "max", Max = MaxPlayers });
     }

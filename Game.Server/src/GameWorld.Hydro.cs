@@ -115,7 +115,7 @@ public sealed partial class GameWorld
         {
             if (b.Awake) awake++;
             for (int i = 0; i < HNN; i++)
-                if (b.Fx[i] == 0)
+                if (b.Fx[i] == FxNone)
                 {
                     if (b.H[i] > HydroRules.WetDepth) wet++;
                     // Each point is 2 m by 2 m, so depth times 4 gives m3; only plain points
@@ -223,7 +223,7 @@ public sealed partial class GameWorld
                 // This must be read before the bed is replaced: old bed plus depth is the surface
                 // to keep. A point with bed 10 and 0.5 m of water that is dug to 9.8 holds 0.7 m;
                 // raised to 11 it holds none.
-                bool dug = sq.Fx[i] == 0 && sq.H[i] > 0;
+                bool dug = sq.Fx[i] == FxNone && sq.H[i] > 0;
                 sq.G[i] = nb;
                 if (dug) sq.H[i] = MathF.Max(0, old + sq.H[i] - nb);
                 Classify(sq, i);
@@ -236,18 +236,18 @@ public sealed partial class GameWorld
     {
         var mid = CellMid(sq, i);
         float g = sq.G[i];
-        byte fx = 0;
+        byte fx = FxNone;
         // The lake reference is cleared first, so a point that stops being lake keeps none.
         if (sq.Lakes != null) sq.Lakes[i] = null;
-        if (Gen.Caves && Gen.CaveGroundAt(mid.X, mid.Y, 1f)) fx = 4;   // shrink matches the mesh's wall allowance
-        else if (g < 0) fx = 1;
+        if (Gen.Caves && Gen.CaveGroundAt(mid.X, mid.Y, 1f)) fx = FxWall;   // shrink matches the mesh's wall allowance
+        else if (g < 0) fx = FxSea;
         else
         {
             // A lake that reaches the point owns it.
             var lake = Gen.Rivers ? Gen.LakeAt(mid.X, mid.Y, 0.5f) : null;
             if (lake != null)
             {
-                fx = 2;
+                fx = FxLake;
                 (sq.Lakes ??= new Lake[HNN])[i] = lake;
                 if (!_lakeSquares.TryGetValue(lake.Id, out var set)) _lakeSquares[lake.Id] = set = [];
                 set.Add(sq);
@@ -256,20 +256,20 @@ public sealed partial class GameWorld
             {
                 var sp = Gen.SeedWater(mid.X, mid.Y, g);     // a river's own run
                 // A river owns the point only where its level stands above the bed.
-                if (sp.Kind == 3 && sp.Level > g) { fx = 3; sq.Lv[i] = sp.Level; }
+                if (sp.Kind == Water.River && sp.Level > g) { fx = FxRiver; sq.Lv[i] = sp.Level; }
             }
         }
         sq.Fx[i] = fx;
-        if (fx != 0) sq.H[i] = 0;        // lake, river and cave points hold no depth of their own
+        if (fx != FxNone) sq.H[i] = 0;        // lake, river and cave points hold no depth of their own
     }
 
     /// <summary>The water surface of a point, whatever its kind holds.</summary>
     private static float Eta(HSquare s, int i) => s.Fx[i] switch
     {
-        0 => s.G[i] + s.H[i],
-        1 => MathF.Max(0, s.G[i]),
-        2 => MathF.Max(s.Lakes![i].Level, s.G[i]),
-        3 => MathF.Max(s.Lv[i], s.G[i]),
+        FxNone => s.G[i] + s.H[i],
+        FxSea => MathF.Max(0, s.G[i]),
+        FxLake => MathF.Max(s.Lakes![i].Level, s.G[i]),
+        FxRiver => MathF.Max(s.Lv[i], s.G[i]),
         _ => s.G[i],
     };
 
@@ -285,7 +285,7 @@ public sealed partial class GameWorld
         if (sq == null) return;
         int i = Cell(ix, iz);
         // Sea, lake, river and cave points take no depth.
-        if (sq.Fx[i] != 0) return;
+        if (sq.Fx[i] != FxNone) return;
         sq.H[i] += MathF.Min(depth, 30);
         WakeAround(sq);
         Publish(sq);
@@ -307,7 +307,7 @@ public sealed partial class GameWorld
             var sq = Sq(qx >> 5, qz >> 5);
             if (sq == null) continue;
             int c = Cell(qx, qz);
-            if (sq.Fx[c] != 0 || sq.H[c] <= 0) continue;
+            if (sq.Fx[c] != FxNone || sq.H[c] <= 0) continue;
             float part = MathF.Min(sq.H[c], want - got);
             sq.H[c] -= part; got += part;
             WakeAround(sq); Publish(sq);
@@ -346,7 +346,7 @@ public sealed partial class GameWorld
             {
                 if (!float.IsNaN(Gen.HydroTop(qx, qz))) { seeded = true; break; }     // a well's mark
                 var s = new Vector2((qx + 0.5f) * 2f, (qz + 0.5f) * 2f);
-                if (Gen.SeedWater(s.X, s.Y, Gen.HeightAt(s.X, s.Y)).Kind != 0) { seeded = true; break; }
+                if (Gen.SeedWater(s.X, s.Y, Gen.HeightAt(s.X, s.Y)).Kind != Water.None) { seeded = true; break; }
             }
         for (int qz = z0 >> 5; qz <= z1 >> 5; qz++)
             for (int qx = x0 >> 5; qx <= x1 >> 5; qx++)
@@ -434,7 +434,7 @@ public sealed partial class GameWorld
                     float g0 = Gen.HeightAt(cx, cz);
                     var sp = Gen.SeedWater(cx, cz, g0);
                     // the river's own level where its bed lies below it
-                    seen[k] = sp.Kind == 3 && sp.Id == r.Id && sp.Level > g0 ? sp.Level : float.NaN;
+                    seen[k] = sp.Kind == Water.River && sp.Id == r.Id && sp.Level > g0 ? sp.Level : float.NaN;
                 }
         }
         // Points are classified again only after the river is marked live; those that come out
@@ -451,7 +451,7 @@ public sealed partial class GameWorld
                 int i = Cell(qx, qz);
                 Classify(sq, i);
                 // Max keeps any deeper water already standing there.
-                if (sq.Fx[i] == 0) { sq.H[i] = MathF.Max(sq.H[i], lv - sq.G[i]); WakeAround(sq); took++; }
+                if (sq.Fx[i] == FxNone) { sq.H[i] = MathF.Max(sq.H[i], lv - sq.G[i]); WakeAround(sq); took++; }
             }
         foreach (var sq in _hs.Values) Publish(sq);
         // The spring stands at the river's first spline point.
@@ -545,7 +545,7 @@ public sealed partial class GameWorld
                 // than it holds. A face moves q*dt/2 m of depth, so the cap is H*2/(o*dt). With
                 // 0.1 m held, 0.4 of outflow and dt 1, the factor is 0.5 and every outgoing face
                 // is halved. Points with no outflow, and non-plain points, keep 1.
-                sq.Out[i] = o <= 0 || sq.Fx[i] != 0 ? 1f
+                sq.Out[i] = o <= 0 || sq.Fx[i] != FxNone ? 1f
                           : MathF.Min(1f, sq.H[i] * 2f / (o * dt));
             }
         Faces(2, dt);
@@ -558,7 +558,7 @@ public sealed partial class GameWorld
             int i = Cell(sp.Ix, sp.Iz);
             // Q m3/s spread over a 4 m2 point gives Q*dt/4 m of depth. A spring gives only while
             // its square is queued and its point is plain.
-            if (sq.Fx[i] == 0) sq.D[i] += sp.Q * dt / 4;
+            if (sq.Fx[i] == FxNone) sq.D[i] += sp.Q * dt / 4;
         }
         // queued flood offers become cancellable events
         foreach (var (sq, c, from, lake) in _floods)
@@ -571,7 +571,7 @@ public sealed partial class GameWorld
             // A cancelled flood is recorded in _floodHeld, and any gain the point had this step is
             // dropped.
             if (Fire(new FloodEvent { X = mid.X, Y = sq.G[c], Z = mid.Y,
-                From = from == 2 ? "lake" : from == 1 ? "sea" : "river",
+                From = from == FxLake ? "lake" : from == FxSea ? "sea" : "river",
                 Lake = lake != null ? LakeFace(lake) : null }).Cancelled)
             { _floodHeld.Add(k); sq.D[c] = MathF.Min(sq.D[c], 0); }
         }
@@ -594,7 +594,7 @@ public sealed partial class GameWorld
             for (int i = 0; i < HNN; i++)
             {
                 float d = sq.D[i];
-                if (d == 0 || sq.Fx[i] != 0) continue;
+                if (d == 0 || sq.Fx[i] != FxNone) continue;
                 float h = sq.H[i] + d;
                 // Anything under 10 µm is dried to exactly zero.
                 if (h < 1e-5f) h = 0;
@@ -611,7 +611,7 @@ public sealed partial class GameWorld
                 for (int i = 0; i < HNN; i++)
                 {
                     float h = sq.H[i];
-                    if (h <= 0 || sq.Fx[i] != 0) continue;
+                    if (h <= 0 || sq.Fx[i] != FxNone) continue;
                     if (!Still(sq, i, h)) continue;
                     h -= h < heavy ? soak : parked;
                     // Still water thinner than half of WetDepth goes at once instead of soaking
@@ -631,13 +631,13 @@ public sealed partial class GameWorld
     private static bool Still(HSquare sq, int i, float h)
     {
         // These masks and shifts fix a row at 32 points.
-        int k = i & 31, j = i >> 5;
+        int k = i & (HN - 1), j = i >> 5;
         // A point's west and north faces are stored on the point before it, or on the neighbour
-        // square's last column (i+HN-1) or last row (i+992). With no neighbour they count as zero.
+        // square's last column (i+HN-1) or last row (i+HNN-HN). With no neighbour they count as zero.
         float across = MathF.Abs(sq.Qx[i])
             + MathF.Abs(k > 0 ? sq.Qx[i - 1] : sq.W?.Qx[i + HN - 1] ?? 0f)
             + MathF.Abs(sq.Qz[i])
-            + MathF.Abs(j > 0 ? sq.Qz[i - HN] : sq.N?.Qz[i + 32 * HN - HN] ?? 0f);
+            + MathF.Abs(j > 0 ? sq.Qz[i - HN] : sq.N?.Qz[i + HNN - HN] ?? 0f);
         // Half the summed flow through the four faces is compared with 5% of depth. At 0.2 m deep,
         // the faces together must carry under 0.02.
         return across * 0.5f < 0.05f * h;
@@ -680,10 +680,10 @@ public sealed partial class GameWorld
             if (sq.W is { Work: false } w)
                 for (int j = 0; j < HN; j++)
                     Face(phase, w, j * HN + HN - 1, sq, j * HN, ref w.Qx[j * HN + HN - 1], dt);
-            // 992 is the first point of the last row, 31*32.
+            // HNN - HN is the first point of the last row, 31*32.
             if (sq.N is { Work: false } n)
                 for (int k = 0; k < HN; k++)
-                    Face(phase, n, 992 + k, sq, k, ref n.Qz[992 + k], dt);
+                    Face(phase, n, HNN - HN + k, sq, k, ref n.Qz[HNN - HN + k], dt);
         }
     }
 
@@ -715,16 +715,16 @@ public sealed partial class GameWorld
     /// tallied instead; water leaving a nearly dry point may be offered as a flood.</summary>
     private void Move(HSquare s, int i, float d, HSquare from, int fi)
     {
-        if (s.Fx[i] == 0) { s.D[i] += d; return; }
+        if (s.Fx[i] == FxNone) { s.D[i] += d; return; }
         // These tallies are net: water the sea or a river gives back is subtracted.
-        if (s.Fx[i] == 1) _hToSea += d * 2f * 2f;
-        else if (s.Fx[i] == 3) _hToRiver += d * 2f * 2f;
-        if (s.Fx[i] == 2 && s.Lakes![i] is Lake lake)
+        if (s.Fx[i] == FxSea) _hToSea += d * 2f * 2f;
+        else if (s.Fx[i] == FxRiver) _hToRiver += d * 2f * 2f;
+        if (s.Fx[i] == FxLake && s.Lakes![i] is Lake lake)
             _lakeNet[lake] = _lakeNet.GetValueOrDefault(lake) + d * 2f * 2f;
         // d is negative here when sea, river or lake gives water to the plain point from, which
         // gets the matching lift in the other Move call. Only a point at or under WetDepth is
         // offered, and only while a plugin listens for FloodEvent.
-        if (d < 0 && from.Fx[fi] == 0 && from.H[fi] <= HydroRules.WetDepth && _plugins.Listens<FloodEvent>())
-            _floods.Add((from, fi, s.Fx[i], s.Fx[i] == 2 ? s.Lakes![i] : null));
+        if (d < 0 && from.Fx[fi] == FxNone && from.H[fi] <= HydroRules.WetDepth && _plugins.Listens<FloodEvent>())
+            _floods.Add((from, fi, s.Fx[i], s.Fx[i] == FxLake ? s.Lakes![i] : null));
     }
 }

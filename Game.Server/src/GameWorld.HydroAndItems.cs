@@ -12,8 +12,8 @@ public sealed partial class GameWorld
     // ---- water --------------------------------------------------------------
     private float Flux(HSquare a, int ia, HSquare b, int ib, float q, float dt)
     {
-        var dryA = a.Fx[ia] != 0;
-        var dryB = b.Fx[ib] != 0;
+        var dryA = a.Fx[ia] != FxNone;
+        var dryB = b.Fx[ib] != FxNone;
         // Two open cells that both hold no water have nothing to move, and neither do two cells
         // that are both marked.
         if (!dryA && !dryB)
@@ -22,7 +22,7 @@ public sealed partial class GameWorld
         }
         else if (dryA && dryB) return 0f;
         // A cell marked 4 exchanges no water with either side.
-        if (a.Fx[ia] == 4 || b.Fx[ib] == 4) return 0f;
+        if (a.Fx[ia] == FxWall || b.Fx[ib] == FxWall) return 0f;
 
         var l = a.G[ia]; var r = b.G[ib];
         var ea = Eta(a, ia); var eb = Eta(b, ib);
@@ -52,7 +52,7 @@ public sealed partial class GameWorld
     {
         // A lake cell (mark 2) stays held until its time in _lakeHeld passes. Separately, the
         // receiving cell can be held by the flood set.
-        if (f.Fx[fi] == 2 && f.Lakes[fi] is { } lk && _lakeHeld.TryGetValue(lk.Id, out var u) && u > Now)
+        if (f.Fx[fi] == FxLake && f.Lakes[fi] is { } lk && _lakeHeld.TryGetValue(lk.Id, out var u) && u > Now)
             return true;
         return _floodHeld.Count > 0 && _floodHeld.Contains(CellKey(s, si));
     }
@@ -65,7 +65,7 @@ public sealed partial class GameWorld
             {
                 var i = j * HN + k;
                 // Only open cells deeper than twice the wet depth can ask for a neighbour square.
-                if (sq.Fx[i] != 0 || sq.H[i] <= 2f * HydroRules.WetDepth) continue;
+                if (sq.Fx[i] != FxNone || sq.H[i] <= 2f * HydroRules.WetDepth) continue;
                 var xg = sq.Cx * HN + k + ox; var zg = sq.Cz * HN + j + oz;
                 // The water must stand above the ground on the far side of the edge, or it
                 // couldn't spill there.
@@ -79,7 +79,7 @@ public sealed partial class GameWorld
         void Bleed(HSquare sq, int k, int j, int dk, int dj)
         {
             for (var n = 0; n < HN; n++, k += dk, j += dj)
-            { var i = j * HN + k; if (sq.Fx[i] == 0) sq.H[i] *= 0.8f; }
+            { var i = j * HN + k; if (sq.Fx[i] == FxNone) sq.H[i] *= 0.8f; }
         }
 
         _hWant.Clear();
@@ -119,7 +119,7 @@ public sealed partial class GameWorld
         foreach (var sq in _hs.Values)
         {
             var live = false;
-            for (var i = 0; i < HNN && !live; i++) if (sq.Fx[i] == 0 && sq.H[i] > HydroRules.WetDepth) live = true;
+            for (var i = 0; i < HNN && !live; i++) if (sq.Fx[i] == FxNone && sq.H[i] > HydroRules.WetDepth) live = true;
             // A square holding a spring is never dropped, even when it is dry.
             if (!live) foreach (var s in _springs.Values) if (s.Ix >> 5 == sq.Cx && s.Iz >> 5 == sq.Cz) { live = true; break; }
             if (live) { sq.DryAt = 0; continue; }
@@ -147,7 +147,7 @@ public sealed partial class GameWorld
             for (var i = 0; i < HNN; i++)
             {
                 var h = sq.H[i];
-                if (h <= 0f || sq.Fx[i] != 0 || !Still(sq, i, h)) continue;
+                if (h <= 0f || sq.Fx[i] != FxNone || !Still(sq, i, h)) continue;
                 // Shallow water below SoakBelow uses the soak rate, and deeper pools use the pool
                 // rate. Depth never goes below zero.
                 sq.H[i] = MathF.Max(0f, h - (h < below ? soak : pool));
@@ -166,7 +166,7 @@ public sealed partial class GameWorld
         {
             // NaN means there is no water to show in that cell. Otherwise the value is the surface
             // height.
-            var v = sq.Fx[i] == 0 && sq.H[i] > wet ? sq.G[i] + sq.H[i] : float.NaN;
+            var v = sq.Fx[i] == FxNone && sq.H[i] > wet ? sq.G[i] + sq.H[i] : float.NaN;
             var was = top[i];
             var same = float.IsNaN(v) ? float.IsNaN(was) : MathF.Abs(v - was) < 0.0001f;
             if (same) continue;
@@ -273,7 +273,7 @@ public sealed partial class GameWorld
             {
                 // Depth is stored as thousandths in a ushort, so 0.25 saves as 250, anything above
                 // 65.535 saves as 65535, and marked cells save as 0.
-                var v = (ushort)Math.Clamp((int)MathF.Round((sq.Fx[i] == 0 ? sq.H[i] : 0f) * 1000f), 0, 65535);
+                var v = (ushort)Math.Clamp((int)MathF.Round((sq.Fx[i] == FxNone ? sq.H[i] : 0f) * 1000f), 0, 65535);
                 if (v > 0) any = true;
                 BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(i * 2), v);
             }
@@ -359,7 +359,7 @@ public sealed partial class GameWorld
             var got = HNeed(sq.Cx, sq.Cz);
             // Once a square can't be made, no further squares are loaded.
             if (got == null) break;
-            for (int i = 0; i < HNN; i++) if (got.Fx[i] == 0) got.H[i] = BinaryPrimitives.ReadUInt16LittleEndian(buf.AsSpan(i * 2)) / 1000f;
+            for (int i = 0; i < HNN; i++) if (got.Fx[i] == FxNone) got.H[i] = BinaryPrimitives.ReadUInt16LittleEndian(buf.AsSpan(i * 2)) / 1000f;
             Publish(got);
             loaded++;
         }

@@ -402,7 +402,7 @@ public sealed partial class GameWorld
                 var dd = Vector3.DistanceSquared(m.Pos, p.Pos);
                 // Mobs are sent within 120 and dropped only beyond 136, so a mob near the edge
                 // doesn't flicker in and out.
-                if (dd < 120 * 120)
+                if (dd < MobView * MobView)
                 {
                     if (p.MobsSeen.Add(m.Id) || m.Fresh) p.Conn.Send(new NetMsg { T = "mob", Mob = m.Info() });
                     else
