@@ -405,7 +405,7 @@ public sealed partial class GameWorld
         if (!Upgrading && p.Mode != GameMode.Creative) { Hint(p, "Upgrading is off on this server."); return; }
         if (!Can(p, "build.place")) { Toast(p, "You don't have permission to build."); return; }
         if (BlockedBy(p, at) is { } claim) { Toast(p, "This area is claimed by " + claim.OwnerName + "."); return; }
-        if (!Can(p, "build.spawn") && Vector2.DistanceSquared(new Vector2(at.X, at.Z), _spawn) < LandLimitCreative) { Toast(p, "You can't build on the spawn point."); return; }
+        if (!Can(p, "build.spawn") && Vector2.DistanceSquared(new Vector2(at.X, at.Z), _spawn) < 64f) { Toast(p, "You can't build on the spawn point."); return; }
         if (_regions.Off(at.X, at.Z, "build") is { } region && !Can(p, "build.regions")) { Toast(p, "Building is off in " + region.Name + "."); return; }
         if (!MayEdit(p, s)) { Toast(p, s.Wild ? "Claim the ground it stands on before you upgrade it." : "That belongs to " + s.OwnerName + "."); return; }
         if (p.Mode != GameMode.Creative && now - s.HitAt < Materials.MendAfterHit)

@@ -166,14 +166,14 @@ public sealed partial class GameWorld
         {
             PutWater(at.X, at.Z, Waterworks.BucketLitres);
             // Plugin values are bounded: a non-finite value becomes 0, the radius stays within
-            // LandLimitCreative and the time within one day (86400 s).
-            Soak(at, float.IsFinite(e.Wets) ? Math.Clamp(e.Wets, 0, LandLimitCreative) : 0,
+            // 64 and the time within one day (86400 s).
+            Soak(at, float.IsFinite(e.Wets) ? Math.Clamp(e.Wets, 0, 64f) : 0,
                  float.IsFinite(e.Seconds) ? Math.Clamp(e.Seconds, 0, 86400) : 0, "bucket");
         }
         SwapHeld(p, "water_bucket", "bucket");
         Sound("pour", at, .7f); Particles(new()
-        { X=at.X, Y=at.Y + DropEdge, Z=at.Z, Count=18, Kind="splash", Color=0x3f9bd6, Color2=0x18fd0f0,
-          Size=.09f, Life=.55f, Speed=2.2f, Gravity=12, Vy=DropLift }, null);
+        { X=at.X, Y=at.Y + .25f, Z=at.Z, Count=18, Kind="splash", Color=0x3f9bd6, Color2=0x18fd0f0,
+          Size=.09f, Life=.55f, Speed=2.2f, Gravity=12, Vy=1.6f }, null);
     }
 
     void FlasksAtTank(Player p, Structure tank, ItemInfo flask)

@@ -217,8 +217,8 @@ public sealed partial class GameWorld
         int cx = frameFr is null ? WorldGen.ChunkOf(gx * 2f) : WorldGen.ChunkOf(wc.X);
         int cz = frameFr is null ? WorldGen.ChunkOf(gz * 2f) : WorldGen.ChunkOf(wc.Z);
 
-        // A chunk already holding MobLimit pieces takes no more.
-        if (_structs.TryGetValue(WorldGen.Key(cx, cz), out var list) && list.Count >= MobLimit) return null;
+        // A chunk already holding 600 pieces takes no more.
+        if (_structs.TryGetValue(WorldGen.Key(cx, cz), out var list) && list.Count >= 600) return null;
         // A piece built with no owner is recorded as the server's.
         var s = new Structure { Id = Store.NewId(), Piece = t, Gx = gx, Y2 = y2, Gz = gz, Rot = r, Cx = cx, Cz = cz, Fr = frameFr, OwnerId = owner?.Conn.UserId ?? "", OwnerName = owner?.Conn.Name ?? "Server", Free = true };
         if (Defs.IsContainer(t)) s.Store = [];

@@ -35,7 +35,7 @@ public sealed partial class GameWorld
     {
         id = id?.Trim() ?? "";
         // A null id counts as empty, and an empty or overlong id is refused.
-        if (id.Length is > HN or 0) return false;
+        if (id.Length is > 32 or 0) return false;
         if (!_bars.TryGetValue(id, out var b))
         {
             // The limit is only checked for a new id, so an existing bar can still be changed when
@@ -377,11 +377,11 @@ public sealed partial class GameWorld
         // Normalized before the slot check, so two placements that describe the same spot collide.
         Defs.Normalize(k, ref gx, ref gy, ref gz, ref rot);
         if (_slots.Contains(Defs.Slot(k, gx, gy, gz, rot))) return null;           // something is built there already
-        // The chunk comes from the grid position in metres (gx * 2) divided by the creative land
+        // The chunk comes from the grid position in metres (gx * 2) divided by the 64 m chunk
         // width.
-        int cx = (int)MathF.Floor(gx * 2f / LandLimitCreative);
-        int cz = (int)MathF.Floor(gz * 2f / LandLimitCreative);
-        if (_structs.TryGetValue(WorldGen.Key(cx, cz), out var crowd) && crowd.Count >= MobLimit)
+        int cx = (int)MathF.Floor(gx * 2f / 64f);
+        int cz = (int)MathF.Floor(gz * 2f / 64f);
+        if (_structs.TryGetValue(WorldGen.Key(cx, cz), out var crowd) && crowd.Count >= 600)
             return null;                                                           // that chunk's list is as full as one is allowed to be
 
         var s = new Structure
@@ -409,7 +409,7 @@ public sealed partial class GameWorld
         var found = new List<IStructure>();
         if (!float.IsFinite(x + z + radius)) return found;
         // A negative radius becomes 0. The upper bound limits how many chunks one call can walk.
-        radius = Math.Clamp(radius, 0, LandLimitCreative);
+        radius = Math.Clamp(radius, 0, 64f);
         // The 2 m margin is one grid cell of slack, so a structure filed under the next chunk but
         // centred inside the circle is still examined.
         int x0 = WorldGen.ChunkOf(x - radius - 2f), x1 = WorldGen.ChunkOf(x + radius + 2f);

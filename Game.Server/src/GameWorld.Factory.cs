@@ -53,7 +53,7 @@ public sealed partial class GameWorld
                 return;
             }
 
-            if (!Can(p, "build.spawn") && Vector2.DistanceSquared(new Vector2(x.X, x.Z), _spawn) < LandLimitCreative)
+            if (!Can(p, "build.spawn") && Vector2.DistanceSquared(new Vector2(x.X, x.Z), _spawn) < 64f)
             {
                 Toast(p, "You can't build on the spawn point.");
                 return;
@@ -110,12 +110,12 @@ public sealed partial class GameWorld
     private Structure? LinkUp(Piece piece, Vector3 a, Vector3 b, Player? owner, bool free, bool ask = true)
     {
         // Cells are 2 units across and heights snap to half units. chunkX and chunkZ scale the cell back
-        // to world units, so with a.X = 5, cx is 2 and chunkX is floor(4 / LandLimitCreative).
+        // to world units, so with a.X = 5, cx is 2 and chunkX is floor(4 / 64).
         var cx = (int)MathF.Floor(a.X / 2f);
         var cz = (int)MathF.Floor(a.Z / 2f);
         var snap = (int)MathF.Round(a.Y / 0.5f);
-        var chunkX = (int)MathF.Floor(cx * 2f / LandLimitCreative);
-        var chunkZ = (int)MathF.Floor(cz * 2f / LandLimitCreative);
+        var chunkX = (int)MathF.Floor(cx * 2f / 64f);
+        var chunkZ = (int)MathF.Floor(cz * 2f / 64f);
         // An area holds at most 600 structures. Any more and the link is refused.
         if (_structs.TryGetValue(WorldGen.Key(chunkX, chunkZ), out var nearby) && nearby.Count >= 600)
         {

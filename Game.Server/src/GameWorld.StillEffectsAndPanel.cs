@@ -468,7 +468,7 @@ public sealed partial class GameWorld
 		if (now - p.LastUse < 0.15) return;
 		p.LastUse = now;
 		// Pitch is taken even when the use fails the reach or plugin checks below.
-		if (float.IsFinite(m.Y)) p.Pitch = Math.Clamp(m.Y, -1.6f, DropLift);
+		if (float.IsFinite(m.Y)) p.Pitch = Math.Clamp(m.Y, -1.6f, 1.6f);
 		// Reach is measured from one unit above the feet.
 		if (Vector3.Distance(CenterOf(s), p.Pos + new Vector3(0, 1f, 0)) > 7f) return;
 		if (!Interacted(p, s)) return;

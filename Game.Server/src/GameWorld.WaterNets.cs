@@ -455,7 +455,7 @@ public sealed partial class GameWorld
         // The pattern packs the rounded rate and the state flags into low bits. It then toggles
         // one bit per running tap or pump, starting at bit 24 and wrapping after bit 62, so it
         // acts as a fingerprint rather than an exact key.
-        long pat = (int)MathF.Round(net.Rate * LandReach) | (standing ? 1 << 20 : 0)
+        long pat = (int)MathF.Round(net.Rate * 10f) | (standing ? 1 << 20 : 0)
             | (draining ? 0x200000L : 0) | (filling ? 0x400000L : 0) | (pumping ? 0x800000L : 0) | (levelling ? 0x80000L : 0);
         int b = 24;
         foreach (Structure u in net.Users) { if (u.Flow > 0.0001f) pat ^= 1L << b; b = b >= 62 ? 24 : b + 1; }
@@ -532,8 +532,8 @@ public sealed partial class GameWorld
             {
                 // A pipe runs from A to B only when A is nearer a source and B is nearer a sink.
                 // Pipes where the two measures disagree, or tie, show no flow.
-                if (from[s.NodeA] < from[s.NodeB] && to[s.NodeB] < to[s.NodeA]) { f = net.Rate; along = (int)(from[s.NodeA] * LandReach); }
-                else if (from[s.NodeB] < from[s.NodeA] && to[s.NodeA] < to[s.NodeB]) { f = -net.Rate; along = (int)(from[s.NodeB] * LandReach); }
+                if (from[s.NodeA] < from[s.NodeB] && to[s.NodeB] < to[s.NodeA]) { f = net.Rate; along = (int)(from[s.NodeA] * 10f); }
+                else if (from[s.NodeB] < from[s.NodeA] && to[s.NodeA] < to[s.NodeB]) { f = -net.Rate; along = (int)(from[s.NodeB] * 10f); }
             }
             // A pipe is resent only when its flow moves by at least 0.04, its wet state flips, or
             // its along offset changes.
