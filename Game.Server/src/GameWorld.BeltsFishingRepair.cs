@@ -50,7 +50,7 @@ public sealed partial class GameWorld
         // leaves 30.
         var free = to.Piece == Piece.Chest ? Items.RoomFor(store, load.Item, Defs.ChestSlots) - store.GetValueOrDefault(load.Item)
                  : Defs.MachineCapacity - store.Values.Sum();
-        var take = (int)Math.Min((long)load.N, free);
+        var take = Math.Min(load.N, free);
         // When the target is full, free is zero or below; nothing moves and the load waits.
         if (take <= 0) return false;
 
@@ -354,7 +354,7 @@ public sealed partial class GameWorld
         }
 
         // Hit is damage taken. One blow mends at most MendPerBlow and never more than there is.
-        var mend = Math.Min(s.Hit, (double)Materials.MendPerBlow);
+        var mend = Math.Min(s.Hit, Materials.MendPerBlow);
         var cost = new Dictionary<string, int>();
         if (p.Mode != GameMode.Creative)
             foreach (var (item, n) in Materials.RepairCost(s.Piece, s.Mat, mend, RepairScale)) cost[item] = n;
@@ -366,7 +366,7 @@ public sealed partial class GameWorld
             if (!Ask(p, ev)) return;
             // Plugin costs keep only positive amounts of known items, each capped at 100000.
             cost = ev.Cost.Where(c => c.Value > 0 && Item(c.Key) is not null).ToDictionary(c => c.Key, c => Math.Min(c.Value, 100000));
-            mend = float.IsFinite(ev.Mended) ? Math.Clamp((double)ev.Mended, 0, s.Hit) : mend;
+            mend = float.IsFinite(ev.Mended) ? Math.Clamp(ev.Mended, 0, s.Hit) : mend;
         }
         if (mend <= 0) return;
 

@@ -15,12 +15,11 @@ public sealed partial class GameWorld
     {
         var now = Now;
         Structure? st = null;
-        var touch = Waterworks.BucketReach + 2.5f;
         // When an id is given, the block must be near the player's chest: within 20 m for a peek
         // and BucketReach + 2.5 for a use. Without an id there is no check here, and Scoop and
         // Pour check the target point themselves.
         if (m.Id != null && (!_structById.TryGetValue(m.Id, out st)
-            || Vector3.Distance(CenterOf(st), p.Pos + new Vector3(0, 1, 0)) > (m.A == 4 ? 20f : touch)))
+            || Vector3.Distance(CenterOf(st), p.Pos + new Vector3(0, 1, 0)) > (m.A == 4 ? 20f : Waterworks.BucketReach + 2.5f)))
             return;
 
         // Looking is answered before the cooldown, so peeking never spends or waits on LastUse.

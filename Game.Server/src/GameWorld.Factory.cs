@@ -77,7 +77,7 @@ public sealed partial class GameWorld
         }
 
         foreach (var wire in piece == Piece.Belt ? _belts
-                     : Waterworks.IsPipe(piece) ? _pipes : (IEnumerable<Structure>)_wires)
+                     : Waterworks.IsPipe(piece) ? _pipes : _wires)
         {
             var wa = SpanA(wire);
             var wb = SpanB(wire);
@@ -313,7 +313,7 @@ public sealed partial class GameWorld
             // A network without wires keeps float.MaxValue as its limit, so its supply is just
             // what it makes. The plugin sees that case as a Limit of 0.
             n.Limit = float.MaxValue;
-            foreach (var w in n.Wires) n.Limit = MathF.Min(n.Limit, (float)Waterworks.WireCarries(w.Piece));
+            foreach (var w in n.Wires) n.Limit = MathF.Min(n.Limit, Waterworks.WireCarries(w.Piece));
         }
     }
 

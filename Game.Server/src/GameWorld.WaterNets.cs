@@ -59,12 +59,11 @@ public sealed partial class GameWorld
         var grid = new Dictionary<(int, int, int), List<Structure>>();
         foreach (Structure k in _tanks)
         {
-            Structure s = k;
-            s.Water ??= new();
+            k.Water ??= new();
             // Tank links are rebuilt from scratch. A tank that no pipe end reaches keeps Net null
             // until the loop below gives it a net of its own.
-            s.Water.Net = null; s.Water.NodeA = -1;
-            s.Water.Lines?.Clear();
+            k.Water.Net = null; k.Water.NodeA = -1;
+            k.Water.Lines?.Clear();
             Vector3 at = PortOf(k);
             var key = ((int)MathF.Floor(at.X / cell), (int)MathF.Floor(at.Y / cell), (int)MathF.Floor(at.Z / cell));
             if (!grid.TryGetValue(key, out List<Structure>? inCell)) grid[key] = inCell = [];
