@@ -1,7 +1,5 @@
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
-using System.Net.WebSockets;
 using System.Numerics;
 using Game.Plugins;
 using Game.Shared;

@@ -1,11 +1,8 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Numerics;
-using System.Text.Json;
 using Game.Plugins;
 using Game.Shared;
 using Microsoft.Extensions.Logging;
-using WS = System.Net.WebSockets;
 
 namespace Game.Server;
 

@@ -1,9 +1,5 @@
 using System.Numerics;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.Net.WebSockets;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using Game.Shared;
 using Game.Plugins;
 
