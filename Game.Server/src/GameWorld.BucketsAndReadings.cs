@@ -38,16 +38,16 @@ public sealed partial class GameWorld
             case 2 when held == "water_bucket": Pour(p, st, m); break;
             case 3:
                 if (st == null || !Interacted(p, st)) return;
-                if (held == "bucket" && (st.Piece == Game.Shared.Piece.WaterTank
-                                         || st.Piece == Game.Shared.Piece.Crank)) Scoop(p, st, m);
+                if (held == "bucket" && (st.Piece == Piece.WaterTank
+                                         || st.Piece == Piece.Crank)) Scoop(p, st, m);
                 else if (held == "water_bucket"
-                         && (st.Piece == Game.Shared.Piece.WaterTank || st.Piece == Game.Shared.Piece.Plot)) Pour(p, st, m);
+                         && (st.Piece == Piece.WaterTank || st.Piece == Piece.Plot)) Pour(p, st, m);
                 else
                 {
-                    if (st.Piece == Game.Shared.Piece.WaterTank && Item(held) is {Acts: "fill"} flask)
+                    if (st.Piece == Piece.WaterTank && Item(held) is {Acts: "fill"} flask)
                         FlasksAtTank(p, st, flask);
-                    else if (st.Piece == Game.Shared.Piece.Plot) UsePlot(p, st, held);
-                    else if (st.Piece == Game.Shared.Piece.Crank) Crank(p, st, now);
+                    else if (st.Piece == Piece.Plot) UsePlot(p, st, held);
+                    else if (st.Piece == Piece.Crank) Crank(p, st, now);
                     else if (Waterworks.Switches(st.Piece)) Switch(p, st);
                 }
                 // The reading is resent after every use, including a refused one.
@@ -83,12 +83,12 @@ public sealed partial class GameWorld
         {
             if (!MayWork(p, s)) return;
             at = FootOf(s);
-            if (s.Piece == Game.Shared.Piece.WaterTank)
+            if (s.Piece == Piece.WaterTank)
             {
                 if (s.Fill < Waterworks.BucketLitres)
                 { Hint(p, "There is not a bucketful left in the tank."); return; }
             }
-            else if (s.Piece == Game.Shared.Piece.Crank)
+            else if (s.Piece == Piece.Crank)
             {
                 if (Intake(s, Now) == null && s.Fill < Waterworks.BucketLitres)
                 { Hint(p, "The pump finds no water. Stand it within three metres of some."); return; }
@@ -110,7 +110,7 @@ public sealed partial class GameWorld
         if (!Ask(p, new BucketFillEvent {X = at.X, Y = at.Y, Z = at.Z, Structure = s==null ? null : Handle(s), Litres = Waterworks.BucketLitres})) return;
 
         if (s == null) got = TakeWater(at.X, at.Z, Waterworks.BucketLitres);
-        else if (s.Piece == Game.Shared.Piece.WaterTank)
+        else if (s.Piece == Piece.WaterTank)
         { got = Waterworks.BucketLitres; s.Fill -= got; LevelNews(s, Now - 2, "water"); }
         else
         {
@@ -138,10 +138,10 @@ public sealed partial class GameWorld
         Vector3 at;
         if (s != null)
         {
-            if (s.Piece is not (Game.Shared.Piece.WaterTank or Game.Shared.Piece.Plot)) return;
+            if (s.Piece is not (Piece.WaterTank or Piece.Plot)) return;
             if (!MayWork(p, s)) return;
             at = FootOf(s);
-            if (s.Piece == Game.Shared.Piece.WaterTank && s.Fill > Holds(s) - .5f)
+            if (s.Piece == Piece.WaterTank && s.Fill > Holds(s) - .5f)
             { Hint(p, "The tank is full."); return; }
         }
         else
@@ -154,11 +154,11 @@ public sealed partial class GameWorld
 
         // A tank gets no soaking radius, so pouring into it wets no plots.
         var e = new BucketPourEvent {X = at.X, Y = at.Y, Z = at.Z, Structure = s==null ? null : Handle(s),
-            Litres = Waterworks.BucketLitres, Wets = s!=null && s.Piece==Game.Shared.Piece.WaterTank ? 0f : Waterworks.PourRadius,
+            Litres = Waterworks.BucketLitres, Wets = s!=null && s.Piece==Piece.WaterTank ? 0f : Waterworks.PourRadius,
             Seconds = Waterworks.PourWet};
         if (!Ask(p, e)) return;
 
-        if (s != null && s.Piece == Game.Shared.Piece.WaterTank)
+        if (s != null && s.Piece == Piece.WaterTank)
         { s.Fill = MathF.Min(Holds(s), s.Fill + Waterworks.BucketLitres); LevelNews(s, Now - 2, "water"); }
         else
         {
@@ -292,7 +292,7 @@ public sealed partial class GameWorld
         var w = s.Water;
         switch (s.Piece)
         {
-            case Game.Shared.Piece.WaterTank:
+            case Piece.WaterTank:
                 lines.Add($"{name}  {Litres(s.Fill)} / {Litres(Holds(s))} L");
                 // With several lines, only the first four are listed.
                 if (w?.Lines is {Count: >1} l) lines.Add(string.Join("   ", l.Take(4).Select(
@@ -303,14 +303,14 @@ public sealed partial class GameWorld
                     : held == "water_bucket" ? "POUR IT IN"
                     : Item(held)?.Acts == "fill" ? "FILL THE FLASKS" : null;
                 break;
-            case Game.Shared.Piece.Crank:
+            case Piece.Crank:
                 lines.Add(name + (s.Fill > .5f ? "  HOLDS " + Litres(s.Fill) + " L" : ""));
                 lines.Add(Intake(s, Now) is not null
                     ? (w?.Net?.Pipes is {Count: >0} ? PipeLine(w.Net) : "NO PIPE: IT RUNS OUT AT ITS FOOT")
                     : "NO WATER WITHIN REACH");
                 act = held == "bucket" ? "FILL THE BUCKET" : "PUMP";
                 break;
-            case Game.Shared.Piece.Pump:
+            case Piece.Pump:
                 lines.Add(name + (s.Off ? "  OFF" : s.Flow > .001f ? "  " + Litres(s.Flow) + " L/S" : "  ON"));
                 lines.Add(s.Off ? "SWITCHED OFF"
                     : Intake(s, Now) is null ? "NO WATER WITHIN REACH"
@@ -319,27 +319,27 @@ public sealed partial class GameWorld
                     : "NOTHING ASKS FOR WATER");
                 act = s.Off ? "SWITCH IT ON" : "SWITCH IT OFF";
                 break;
-            case Game.Shared.Piece.Sprinkler:
-            case Game.Shared.Piece.Spout:
+            case Piece.Sprinkler:
+            case Piece.Spout:
                 lines.Add(name + (s.Off ? "  OFF" : s.Flow > .001f ? "  " + Litres(s.Flow) + " L/S" : "  ON"));
                 lines.Add(s.Off ? "SWITCHED OFF"
-                    : s.Piece == Game.Shared.Piece.Sprinkler && w?.Plots is not {Count: >0} ? "NO CROP PLOT IN REACH"
-                    : s.Piece == Game.Shared.Piece.Sprinkler && w!.Ask <= 0 ? $"{w.Plots.Count} PLOTS, ALL WET"
+                    : s.Piece == Piece.Sprinkler && w?.Plots is not {Count: >0} ? "NO CROP PLOT IN REACH"
+                    : s.Piece == Piece.Sprinkler && w!.Ask <= 0 ? $"{w.Plots.Count} PLOTS, ALL WET"
                     : s.Flow <= .001f ? "NO WATER REACHES IT"
-                    : s.Piece == Game.Shared.Piece.Sprinkler ? $"WATERING {w!.Plots.Count} PLOTS"
+                    : s.Piece == Piece.Sprinkler ? $"WATERING {w!.Plots.Count} PLOTS"
                     : PipeLine(w?.Net));
                 act = s.Off ? "SWITCH IT ON" : "SWITCH IT OFF";
                 break;
-            case Game.Shared.Piece.Pipe:
-            case Game.Shared.Piece.Pipe2:
+            case Piece.Pipe:
+            case Piece.Pipe2:
                 lines.Add(name + (MathF.Abs(s.Flow) > .001f ? "  " + Litres(MathF.Abs(s.Flow)) + " L/S"
                     : w is {Wet: true} ? "  FULL, STANDING" : "  EMPTY"));
                 lines.Add(PipeLine(w?.Net));
                 break;
-            case Game.Shared.Piece.Plot:
+            case Piece.Plot:
                 PlotLines(s, held, lines, out act, out frac);
                 break;
-            case Game.Shared.Piece.Turbine:
+            case Piece.Turbine:
                 WheelLines(s, name, lines);
                 break;
             default:
@@ -349,7 +349,7 @@ public sealed partial class GameWorld
                 if (n == null) { if (Defs.Electric(s.Piece) || Waterworks.IsWire(s.Piece)) { lines.Add(name); lines.Add("NOT WIRED TO ANYTHING"); } }   // a lamp in the air has nothing to say
                 else
                 {
-                    if (s.Piece == Game.Shared.Piece.Battery)
+                    if (s.Piece == Piece.Battery)
                     { lines.Add($"{name}  {s.Fill:0.#} / {Holds(s):0} WM");
                       lines.Add(s.Flow > .05f ? $"CHARGING {s.Flow:0.#} OF {RateOf(s):0.#} W"
                           : s.Flow < -.05f ? $"GIVING {-s.Flow:0.#} OF {BatteryGives(s):0.#} W"
@@ -396,7 +396,7 @@ public sealed partial class GameWorld
         }
     }
 
-    bool SlotTaken(Game.Shared.Piece piece, int gx, int y2, int gz, int rot, int fid) =>
+    bool SlotTaken(Piece piece, int gx, int y2, int gz, int rot, int fid) =>
         fid == 0 ? _slots.Contains(Defs.Slot(piece, gx, y2, gz, rot))
                  : _fslots.Contains((fid, Defs.Slot(piece, gx, y2, gz, rot)));
 
@@ -411,7 +411,7 @@ public sealed partial class GameWorld
                     if (s.Span == null && Vector3.DistanceSquared(CenterOf(s), at) < reach * reach) yield return s;
     }
 
-    string? PlaceFrame(NetMsg m, Game.Shared.Piece piece, ref int gx, ref int y2, ref int gz, ref int rot,
+    string? PlaceFrame(NetMsg m, Piece piece, ref int gx, ref int y2, ref int gz, ref int rot,
         out List<float>? fr, out int fid)
     {
         fr = null;
@@ -438,7 +438,7 @@ public sealed partial class GameWorld
     }
 
     /// A wheel stands only where water stands under its paddles; the refusal is returned.
-    string? NeedsWaterRefused(Game.Shared.Piece piece, Vector3 c)
+    string? NeedsWaterRefused(Piece piece, Vector3 c)
     {
         if (!Placing.NeedsWater(piece)) return null;
         var step = Placing.WheelReach;

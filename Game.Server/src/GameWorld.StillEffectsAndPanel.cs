@@ -37,7 +37,7 @@ public sealed partial class GameWorld
 		// An item no brew uses is let in.
 		if (!open && gated != null)
 		{
-			Toast(p, Game.Shared.Styled.Strip(ItemName(gated.Item)) + " opens at level " + LevelNeed(gated.Item) + ".");
+			Toast(p, Styled.Strip(ItemName(gated.Item)) + " opens at level " + LevelNeed(gated.Item) + ".");
 			return false;
 		}
 		// Creative sets the skill to int.MaxValue; otherwise the skill only ever rises, to the
