@@ -160,8 +160,8 @@ public sealed partial class GameWorld
         Sound("upgrade", spot, 0.9f, 1f, 40f, null);
         Particles(new FxInfo { X = spot.X, Y = spot.Y + 1.2f, Z = spot.Z, Count = 26, Color = Claims.Tier(to).Color, Size = 0.09f, Life = 0.9f, Speed = 3.2f }, null);
 
-        string note2 = $"Your claim is now {Claims.A(to, false)}: it reaches {Claims.Radius(to):0} m.";
-        if (by != null) Toast(by, note2); else if (owner != null) Reply(owner, note2); else s.TierNote = note2;
+        string doneNote = $"Your claim is now {Claims.A(to, false)}: it reaches {Claims.Radius(to):0} m.";
+        if (by != null) Toast(by, doneNote); else if (owner != null) Reply(owner, doneNote); else s.TierNote = doneNote;
         // The note may have been set after the save above, so it is saved again.
         if (s.TierNote != null) SaveStruct(s);
         Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "{Owner}'s claim at {X:0},{Z:0} is now {Tier} ({Reach:0} m)",

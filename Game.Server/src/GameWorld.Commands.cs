@@ -439,7 +439,7 @@ public sealed partial class GameWorld {
                         var gone = _store.PlayerByName(parts[1]);
                         // An offline player's level is worked out from saved experience. A record
                         // with no state counts as 0.
-                        if (gone != null) { long helped = gone.State?.Xp ?? 0; say($"{gone.Name} is level {Levels.LevelOf(helped)} with {helped} experience (offline)."); break; }
+                        if (gone != null) { long xp = gone.State?.Xp ?? 0; say($"{gone.Name} is level {Levels.LevelOf(xp)} with {xp} experience (offline)."); break; }
                     }
                     say(NoSuchPlayer(parts[1]));
                     break;

@@ -194,8 +194,8 @@ public sealed partial class GameWorld
         _crafting.TryGetValue(p, out var jobs);
         // The cost is checked here only when nothing is queued. Otherwise CraftNext checks it when
         // the job's turn comes.
-        var built = jobs is null || jobs.Count == 0;
-        if (built)
+        var idle = jobs is null || jobs.Count == 0;
+        if (idle)
         {
             var lack = CraftLack(p, recipe);
             if (lack is not null)
@@ -208,14 +208,14 @@ public sealed partial class GameWorld
         var more = Math.Clamp((int)m.A, 1, 200);
         // Repeating the last queued recipe adds to that job, up to 200, and does not use up a
         // place under QueueMax. The match is by reference to the instance in _recipes.
-        if (!built && ReferenceEquals(_crafting[p][^1].Recipe, recipe))
+        if (!idle && ReferenceEquals(_crafting[p][^1].Recipe, recipe))
         {
             _crafting[p][^1].Left = Math.Min(200, _crafting[p][^1].Left + more);
         }
         else
         {
             // This counts jobs in the queue, not the items they make.
-            if (!built && jobs.Count >= QueueMax)
+            if (!idle && jobs.Count >= QueueMax)
             {
                 Toast(p, "That is enough waiting to be made. Let some of it finish first.");
                 return;
@@ -223,7 +223,7 @@ public sealed partial class GameWorld
             jobs ??= _crafting[p] = new();
             jobs.Add(new() { Recipe = recipe, Cells = cells, Size = size, Left = more });
         }
-        if (built)
+        if (idle)
         {
             CraftNext(p);  // Nothing was waiting: start on it now.
         }

@@ -239,7 +239,7 @@ public sealed partial class GameWorld
                 respawn = TimeSpan.FromMinutes(3);
                 break;
         }
-        int hinted = 0, have = 0;
+        int bonus = 0, have = 0;
         string needKind = node.Kind == NodeKind.Ore ? "stone" : give;   // an ore swings the gear you use on rock
         foreach (string id in p.Inv.Keys)
         {
@@ -247,7 +247,7 @@ public sealed partial class GameWorld
             if (c == null) continue;
             // Bonus comes from the best gear for this resource, and have is the highest Tier of
             // any item carried.
-            if (c.Bonus > hinted && c.Gathers == needKind) hinted = c.Bonus;
+            if (c.Bonus > bonus && c.Gathers == needKind) bonus = c.Bonus;
             if (c.Tier > have) have = c.Tier;
         }
         // Rock needs a good enough pickaxe, unless you're in creative.
@@ -262,7 +262,7 @@ public sealed partial class GameWorld
         // Example: need 1 with have 4 adds 2, the most a better pick can add.
         crops += node.Kind == NodeKind.Ore
             ? Math.Clamp(have - need, 0, 2)                              // a better pick than needed yields a little more
-            : hinted;
+            : bonus;
         if (p.Has("strong")) crops++;
         // Depletion is decided before the plugin runs, and only Amount is read back from the
         // event.
@@ -275,11 +275,11 @@ public sealed partial class GameWorld
         {
             _damage.Remove((key, m.I));
             if (gone == null) _gone[key] = gone = new();
-            var roots = DateTime.UtcNow + respawn;
-            gone[m.I] = roots;
+            var respawnAt = DateTime.UtcNow + respawn;
+            gone[m.I] = respawnAt;
             MobGroundChanged(m.Cx, m.Cz, false);
             // The id "cx:cz:i" is the same one RespawnNodes removes.
-            var doc = new NodeDoc { Id = $"{m.Cx}:{m.Cz}:{m.I}", Cx = m.Cx, Cz = m.Cz, I = m.I, RespawnAt = roots };
+            var doc = new NodeDoc { Id = $"{m.Cx}:{m.Cz}:{m.I}", Cx = m.Cx, Cz = m.Cz, I = m.I, RespawnAt = respawnAt };
             _store.Put(doc);
             SendNear(m.Cx, m.Cz, new NetMsg { T = "node", Cx = m.Cx, Cz = m.Cz, I = m.I, A = 1 });
         }
@@ -355,8 +355,8 @@ public sealed partial class GameWorld
         if (silly) { Toast(p, "Can't build there."); return; }
         // The top is the centre mirrored above the foot. Example: foot 3 and centre Y 4 give a top
         // of 5.
-        string lookup = OutOfLimits(p, foot, MathF.Max(foot, c.Y * 2f - foot));
-        if (lookup != null) { Toast(p, lookup); return; }
+        string outside = OutOfLimits(p, foot, MathF.Max(foot, c.Y * 2f - foot));
+        if (outside != null) { Toast(p, outside); return; }
         if (SlotTaken(kind, gx, y2, gz, rot, on))
         {   // server authority: one piece per slot, whatever the client previewed
             Toast(p, "Something is already built there."); return;
@@ -369,10 +369,10 @@ public sealed partial class GameWorld
             return;
         }
         string item = d.Id;
-        string plainF = Defs.Pieces[(int)Defs.PlainOf(kind)].Id;
+        string plainId = Defs.Pieces[(int)Defs.PlainOf(kind)].Id;
         // The plain variant is spent instead when you carry it and either have it selected or have
         // none of the styled one left.
-        if (plainF != item && p.Get(plainF) > 0 && (p.Hotbar[p.Sel] == plainF || p.Get(item) <= 0)) item = plainF;
+        if (plainId != item && p.Get(plainId) > 0 && (p.Hotbar[p.Sel] == plainId || p.Get(item) <= 0)) item = plainId;
         if (!creative && p.Get(item) <= 0) { Toast(p, "You have no " + d.Name.ToLowerInvariant() + " left. Craft more in the bag (E)."); return; }
         string refused;
         if (kind == Piece.Bed && (refused = BedRefused(p)) != null) { Toast(p, refused); return; }
@@ -382,11 +382,11 @@ public sealed partial class GameWorld
         // At most 600 structures per bucket.
         if (_structs.TryGetValue(WorldGen.Key(nx, nz), out var here) && here.Count >= 600) { Toast(p, "This area is full."); return; }
         int sty = Doors.Of(kind, m.A);
-        Structure? on0;
-        on0 = m.On != null && _structById.TryGetValue(m.On, out var tb) ? tb : null;
+        Structure? onStruct;
+        onStruct = m.On != null && _structById.TryGetValue(m.On, out var tb) ? tb : null;
         var ev = new StructurePlaceEvent { Piece = kind.ToString(), X = c.X, Y = c.Y, Z = c.Z, Style = Doors.All[sty].Id,
             Yaw = (frame?[0] ?? 0) * 180 / MathF.PI,   // an off-grid piece's own bearing; 0 on the grid
-            On = on0 == null ? null : Handle(on0), Free = frame != null && on != (on0?.Fid ?? 0) };
+            On = onStruct == null ? null : Handle(onStruct), Free = frame != null && on != (onStruct?.Fid ?? 0) };
         if (!Ask(p, ev)) return;    // refused: nothing spent
         // A style the plugin names is only taken if it is known, which means an index of 0 or
         // more.

@@ -155,10 +155,10 @@ public sealed partial class GameWorld
         if (!float.IsFinite(seconds) || seconds <= 0f) return;
         // Adding sums the two; setting takes the larger, so it never lowers moisture. With Wet 40
         // and seconds 60, setting gives 60 and adding gives 100, both capped.
-        var now = Math.Min(cap, add ? plot.Wet + seconds : Math.Max(plot.Wet, seconds));
-        if (now <= plot.Wet) return;                         // no rise, nothing to do
+        var to = Math.Min(cap, add ? plot.Wet + seconds : Math.Max(plot.Wet, seconds));
+        if (to <= plot.Wet) return;                         // no rise, nothing to do
         var was = plot.Wet > 0;
-        plot.Wet = now;
+        plot.Wet = to;
         (plot.Water ??= new()).Unsaved = true;
         if (was) return;                                     // the fill already went: this is only topping it up
 
@@ -200,14 +200,14 @@ public sealed partial class GameWorld
 
             if (p.Crop is not null && Crops.Find(p.Crop) is { } crop)
             {
-                var was_stage = Crops.Stage(crop, p.Grow);
+                var wasStage = Crops.Stage(crop, p.Grow);
                 var wilted = false;
                 // With farm water off, crops grow whether wet or not.
                 if (wet || !FarmWater)
                 {
                     p.Dry = 0;
                     // Growth stops at Stages * StageSecs, which is fully ripe.
-                    if (was_stage < crop.Stages) p.Grow = MathF.Min(crop.Stages * crop.StageSecs, p.Grow + dt * CropScale);
+                    if (wasStage < crop.Stages) p.Grow = MathF.Min(crop.Stages * crop.StageSecs, p.Grow + dt * CropScale);
                 }
                 else if ((p.Dry += dt) >= WiltSeconds && WiltSeconds > 0)
                 {
@@ -215,10 +215,10 @@ public sealed partial class GameWorld
                     p.Dry = 0;
                     // With StageSecs 60, a crop in stage 3 drops to Grow 120. A stage-0 crop only
                     // has its Dry count reset.
-                    if (was_stage > 0) { p.Grow = (was_stage - 1) * crop.StageSecs; wilted = true; }
+                    if (wasStage > 0) { p.Grow = (wasStage - 1) * crop.StageSecs; wilted = true; }
                 }
-                var now_stage = Crops.Stage(crop, p.Grow);
-                if (now_stage != was_stage)
+                var nowStage = Crops.Stage(crop, p.Grow);
+                if (nowStage != wasStage)
                 {
                     if (!kept) SendPlot(p, now);
                     kept = true;
@@ -227,7 +227,7 @@ public sealed partial class GameWorld
                     SaveStruct(p);
                     w.Unsaved = false;
                     if (_plugins.Listens<Game.Plugins.CropGrowEvent>())
-                        Fire(new Game.Plugins.CropGrowEvent { Structure = Handle(p), Crop = crop.Seed, Stage = now_stage, Ripe = now_stage >= crop.Stages, Wilted = wilted });
+                        Fire(new Game.Plugins.CropGrowEvent { Structure = Handle(p), Crop = crop.Seed, Stage = nowStage, Ripe = nowStage >= crop.Stages, Wilted = wilted });
                 }
             }
         }

@@ -154,7 +154,7 @@ public sealed partial class GameWorld {
         var cost = new Dictionary<string, int>();   // what the styling takes off them
         var back = new Dictionary<string, int>();   // what comes back with the old style
         if (p.Mode != GameMode.Creative) {
-            if (Doors.Cost(s.Piece, style, Doors.ChangeCost) is (var have, var shards)) cost[have] = shards;
+            if (Doors.Cost(s.Piece, style, Doors.ChangeCost) is (var item, var shards)) cost[item] = shards;
             // A free structure gives nothing back.
             if (!s.Free && Doors.Cost(s.Piece, from, Doors.ChangeBack) is (var giveBack, var returned))
                 back[giveBack] = returned;
@@ -176,22 +176,22 @@ public sealed partial class GameWorld {
             style = Doors.Index(e.To);
             if (style < 0 || style == from) return;
         }
-        var now_ = Doors.Name(s.Piece, s.Mat, style);
+        var toName = Doors.Name(s.Piece, s.Mat, style);
         // This is checked after the plugin event, so the level gate applies to whatever style the
         // plugin picked.
         if (p.Mode != GameMode.Creative && Leveling && Doors.Level(style) > p.Level) {
-            Toast(p, $"A {now_.ToLowerInvariant()} opens at level {Doors.Level(style)}."); return;
+            Toast(p, $"A {toName.ToLowerInvariant()} opens at level {Doors.Level(style)}."); return;
         }
         // Every cost is checked before any is taken, so a player short of one item is charged
         // nothing.
         if (cost.Any(x => p.Get(x.Key) < x.Value)) {
-            Toast(p, $"A {now_.ToLowerInvariant()} takes {CostText(cost, ItemWord)}."); return;
+            Toast(p, $"A {toName.ToLowerInvariant()} takes {CostText(cost, ItemWord)}."); return;
         }
         foreach (var (key, amount) in cost) p.Add(key, -amount);
         foreach (var (key, amount) in back) p.Add(key, amount);
         if (cost.Count > 0 || back.Count > 0) SendInv(p);
         SetStyle(s, style);
-        Toast(p, back.Count > 0 ? now_ + ". You got " + CostText(back, ItemWord) + " back." : now_ + ".");
+        Toast(p, back.Count > 0 ? toName + ". You got " + CostText(back, ItemWord) + " back." : toName + ".");
     }
 
     /// <summary>A structure's look, set and sent to everyone.</summary>

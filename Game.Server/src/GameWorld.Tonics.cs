@@ -341,11 +341,11 @@ public sealed partial class GameWorld
         if (m.Health > dmg || by == null) return HurtMob(m, dmg, null, f.Item);
         if (_plugins.Listens<MobDamageEvent>())
         {
-            var vev = Fire(new MobDamageEvent { Mob = Handle(m), Attacker = Handle(by), Item = f.Item, Damage = dmg });
+            var ev = Fire(new MobDamageEvent { Mob = Handle(m), Attacker = Handle(by), Item = f.Item, Damage = dmg });
             // A handler may have removed the mob; returning Gone tells the tick loop to stop on
             // it.
-            if (vev.Cancelled || m.Gone) return m.Gone;
-            dmg = float.IsFinite(vev.Damage) ? Math.Clamp(vev.Damage, 0, 1e6f) : 0;
+            if (ev.Cancelled || m.Gone) return m.Gone;
+            dmg = float.IsFinite(ev.Damage) ? Math.Clamp(ev.Damage, 0, 1e6f) : 0;
             if (dmg <= 0) return false;
             // A reduced dose that no longer kills is taken straight off health, with no second
             // damage event.

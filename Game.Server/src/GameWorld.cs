@@ -26,10 +26,10 @@ public sealed partial class GameWorld
                 // A line starting with # is a switched-off number and is skipped entirely, so "#
                 // key: 3" leaves that number at the game's own.
                 if (text.Length == 0 || text[0] == '#') continue;
-                int hush = text.IndexOf('#');
+                int hash = text.IndexOf('#');
                 // Anything after a # is a trailing note and is cut before the name and value are
                 // split.
-                if (hush >= 0) text = text.Substring(0, hush).Trim();
+                if (hash >= 0) text = text.Substring(0, hash).Trim();
                 int colon = text.IndexOf(':');
                 // colon <= 0 catches both a missing colon and an empty name such as ": 4".
                 if (colon <= 0) { _log.LogWarning("balance.yml: skipped the line \"{Line}\" (a line is  name: number)", raw.Trim()); continue; }
@@ -294,19 +294,19 @@ public sealed partial class GameWorld
         if (rows.Count > 40) say($"... and {rows.Count - 40} more: narrow it down, or read balance.yml.");
         return;
     }
-    BalanceEntry e2 = Balance.Find(key);
-    if (e2 == null) { say($"There is no number called {key}."); return; }
+    BalanceEntry entry = Balance.Find(key);
+    if (entry == null) { say($"There is no number called {key}."); return; }
     string word = parts[2].Trim().ToLowerInvariant();
     double? value;
     // The word is lowercased first, so ON, Yes and Reset work here, unlike in balance.yml.
     if (word == "reset" || word == "default" || word == "usual") value = null;
-    else if (e2.Kind == "switch" && (word == "true" || word == "on" || word == "yes")) value = 1;
-    else if (e2.Kind == "switch" && (word == "false" || word == "off" || word == "no")) value = 0;
+    else if (entry.Kind == "switch" && (word == "true" || word == "on" || word == "yes")) value = 1;
+    else if (entry.Kind == "switch" && (word == "false" || word == "off" || word == "no")) value = 0;
     else if (double.TryParse(word, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double n) && double.IsFinite(n)) value = n;
     else { say($"{parts[2]} is not a number. Write a number, or reset."); return; }
-    string error = SetBalance(new Dictionary<string, double?> { [e2.Key] = value }, by);
+    string error = SetBalance(new Dictionary<string, double?> { [entry.Key] = value }, by);
     if (error != null) say(error);
-    else say(BalanceLine(e2));
+    else say(BalanceLine(entry));
 }
     private void BedIndex(Structure s, bool add)
     {
