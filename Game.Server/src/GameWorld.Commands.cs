@@ -552,7 +552,7 @@ public sealed partial class GameWorld {
             } else if (p == null) { say("From here it needs a spot: terrain restore <radius> <x> <z>"); break; }
             float range = 8;
             // The negated checks also reject NaN, since it fails both comparisons.
-            if (parts.Length >= 3 && (!float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out range) || !(range >= 1) || !(range <= LandLimitCreative))) { say("The radius is a number from 1 to 64."); break; }
+            if (parts.Length >= 3 && (!float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out range) || !(range >= 1) || !(range <= 64f))) { say("The radius is a number from 1 to 64."); break; }
             int worked = RestoreLand(px, pz, range);
             int planted = PluginClearFlora(px, pz, range, false, false) + PluginClearFlora(px, pz, range, false, true);
             say(worked + planted == 0 ? "The ground there is already as the world made it." : $"Put the ground back within {range:0.#} m of {px:0}, {pz:0}.");

@@ -155,7 +155,7 @@ public sealed partial class GameWorld
         {
             // An empty cell may come as null. One overlong id drops the whole request.
             var id = cs[i] ?? "";
-            if (id.Length > HN)
+            if (id.Length > 32)
             {
                 return;
             }

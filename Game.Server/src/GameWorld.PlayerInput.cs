@@ -344,7 +344,7 @@ public sealed partial class GameWorld
         string refuse;
         // A claim has its own placement rules.
         if (kind == Piece.Claim && (refuse = ClaimPlaceRefused(p, c)) != null) { Toast(p, refuse); return; }
-        if (!Can(p, "build.spawn") && Vector2.DistanceSquared(new Vector2(c.X, c.Z), _spawn) < LandLimitCreative) { Toast(p, "You can't build on the spawn point."); return; }
+        if (!Can(p, "build.spawn") && Vector2.DistanceSquared(new Vector2(c.X, c.Z), _spawn) < 64f) { Toast(p, "You can't build on the spawn point."); return; }
         var off = _regions.Off(c.X, c.Z, "build");
         if (off != null && !Can(p, "build.regions")) { Toast(p, "Building is off in " + off.Name + "."); return; }
         bool creative = p.Mode == GameMode.Creative;
@@ -376,7 +376,7 @@ public sealed partial class GameWorld
         if (!creative && p.Get(item) <= 0) { Toast(p, "You have no " + d.Name.ToLowerInvariant() + " left. Craft more in the bag (E)."); return; }
         string refused;
         if (kind == Piece.Bed && (refused = BedRefused(p)) != null) { Toast(p, refused); return; }
-        int nx = (int)MathF.Floor(gx * 2f / LandLimitCreative), nz = (int)MathF.Floor(gz * 2f / LandLimitCreative);
+        int nx = (int)MathF.Floor(gx * 2f / 64f), nz = (int)MathF.Floor(gz * 2f / 64f);
         // An off-grid piece is filed under the chunk of its centre, not the grid bucket.
         if (frame != null) { nx = WorldGen.ChunkOf(c.X); nz = WorldGen.ChunkOf(c.Z); }
         // At most 600 structures per bucket.
@@ -467,7 +467,7 @@ public sealed partial class GameWorld
             {
                 "name" => Shown(p), "message" => body, "tag" => tag, _ => p.Conn.Name,
             });
-            line = new NetMsg { T = "chat", Text = Clip(filled, MaxShots), A = 4 };
+            line = new NetMsg { T = "chat", Text = Clip(filled, 400), A = 4 };
         }
         else line = new NetMsg { T = "chat", Name = p.Conn.Name, Text = body, Pid = p.Pid };
 

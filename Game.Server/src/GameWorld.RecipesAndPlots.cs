@@ -88,7 +88,7 @@ public sealed partial class GameWorld
             // The bare item id is tried first, then suffixes from _2 upward.
             id = item;
             // Generated names are cut short before the number.
-            for (var n = 2; _recipes.Any(r => r.Id == id); n++) id = $"{(item.Length > PathWindow ? item[..PathWindow] : item)}_{n}";
+            for (var n = 2; _recipes.Any(r => r.Id == id); n++) id = $"{(item.Length > 28 ? item[..28] : item)}_{n}";
         }
         // Read before anything is removed.
         var rec = ReadRecipe(id, item, d.Makes, d.Station, d.Shape, d.Key, d.Parts, d.Seconds);
@@ -259,7 +259,7 @@ public sealed partial class GameWorld
             SendInv(p);
             SaveStruct(s);
             SendPlot(s, Now);
-            Sound("pick", FootOf(s), DropStep, 1f, 18f, null);
+            Sound("pick", FootOf(s), 0.6f, 1f, 18f, null);
             return;
         }
 
@@ -276,7 +276,7 @@ public sealed partial class GameWorld
         SendInv(p);
         SaveStruct(s);
         SendPlot(s, Now);
-        Sound("dig", FootOf(s), DropStep, 1.2f, 18f, null);
+        Sound("dig", FootOf(s), 0.6f, 1.2f, 18f, null);
         if (FarmWater && s.Wet <= 0) Hint(p, "The soil is dry. It grows once it is watered.");
     }
 

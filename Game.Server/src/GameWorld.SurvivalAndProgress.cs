@@ -133,8 +133,8 @@ public sealed partial class GameWorld {
         if (style < 0 || style >= Doors.All.Length || style == from) return;
         if (!Can(p, "build.place")) { Toast(p, "You don't have permission to build."); return; }
         if (BlockedBy(p, at) is { } cb) { Toast(p, "This area is claimed by " + cb.OwnerName + "."); return; }
-        // The comparison is squared, so LandLimitCreative is a squared distance in the XZ plane.
-        if (!Can(p, "build.spawn") && Vector2.DistanceSquared(new Vector2(at.X, at.Z), _spawn) < LandLimitCreative) {
+        // The comparison is squared, so 64 is a squared distance in the XZ plane.
+        if (!Can(p, "build.spawn") && Vector2.DistanceSquared(new Vector2(at.X, at.Z), _spawn) < 64f) {
             Toast(p, "You can't build on the spawn point."); return;
         }
         if (_regions.Off(at.X, at.Z, "build") is { } rg && !Can(p, "build.regions")) {
@@ -336,7 +336,7 @@ public sealed partial class GameWorld {
         var now = Now;
         // Pitch is set before the cooldown check, so it updates even when the use is refused. A
         // non-finite value becomes 0.
-        p.Pitch = float.IsFinite(m.Y) ? Math.Clamp(m.Y, -1.6f, DropLift) : 0f;
+        p.Pitch = float.IsFinite(m.Y) ? Math.Clamp(m.Y, -1.6f, 1.6f) : 0f;
         // The cooldown accepts requests up to 0.2 s early. The time is stamped only once plugins
         // allow the use.
         if (p.UsedAt.TryGetValue(a.Id, out var at) && now - at < a.Cooldown - 0.2) return;
@@ -363,7 +363,7 @@ public sealed partial class GameWorld {
     void RegisterAbility(AbilityInfo a) {
         var id = (a.Id ?? "").Trim().ToLowerInvariant();
         // Ids are trimmed and lower-cased first, so case and spacing cannot make a separate id.
-        bool tidy = id.Length is > 0 and <= HN && id.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '_');
+        bool tidy = id.Length is > 0 and <= 32 && id.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '_');
         if (!tidy) throw new ArgumentException("An ability id is lower-case letters, digits and underscores, at most 32 of them.");
         if (Ability(id) is { Custom: false }) throw new ArgumentException($"\"{id}\" is one of the game's own abilities.");
         var key = string.IsNullOrWhiteSpace(a.Key) ? null : a.Key.Trim().ToUpperInvariant();
@@ -372,7 +372,7 @@ public sealed partial class GameWorld {
         // A key may be reused only under the same id, which is being replaced.
         if (key != null && _abilityDefs.Find(o => o.Custom && o.Id != id && o.Key == key) is { } taken)
             throw new ArgumentException($"The {key} key already uses {taken.Name}.");
-        var name = Clip(a.Name, PathWindow);
+        var name = Clip(a.Name, 28);
         // An empty name falls back to the id, and a non-finite cooldown becomes 0.
         var fresh = new AbilityDef(id, name is { Length: > 0 } ? name : id, Clip(a.Blurb, 90),
             Math.Clamp(a.Price, 0, 100000000), key, Math.Clamp(a.Level, 0, 40), true,
