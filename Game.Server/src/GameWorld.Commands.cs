@@ -448,7 +448,7 @@ public sealed partial class GameWorld {
             if (t == null) { say(Usage(cmd, isConsole)); break; }
             var w = t == p ? "You are" : $"{t.Conn.Name} is";
             if (!Leveling) { say("Levels are switched off on this server: everything can be made by everybody."); break; }
-            if (t.Level >= 40) { say($"{w} level {t.Level}, the top, with {t.Xp} experience."); break; }
+            if (t.Level >= Levels.Top) { say($"{w} level {t.Level}, the top, with {t.Xp} experience."); break; }
             // Items that open at the next level. Only the first eight are named: with 11, eight
             // are listed and "3 more" is added.
             var next = _items.Values.Where(i => i.Level == t.Level + 1).OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase).Select(i => i.Name).ToList();
@@ -461,7 +461,7 @@ public sealed partial class GameWorld {
         case "deposits": DepositsCommand(p, parts, say); break;
         case "tune": TuneCommand(parts, say, p?.Conn.Name ?? "the console"); break;
         case "setlevel": {
-            if (parts.Length < 3 || !NameRule().IsMatch(parts[1]) || !int.TryParse(parts[2], out int to) || to < 1 || to > 40) { say(Usage(cmd, isConsole) + "  (1 to 40)"); break; }
+            if (parts.Length < 3 || !NameRule().IsMatch(parts[1]) || !int.TryParse(parts[2], out int to) || to < 1 || to > Levels.Top) { say(Usage(cmd, isConsole) + "  (1 to 40)"); break; }
             var t = Exact(parts[1]);
             // Experience is set to exactly the threshold of the chosen level, so progress within
             // the current level is lost.

@@ -375,7 +375,7 @@ public sealed partial class GameWorld {
         var name = Clip(a.Name, 28);
         // An empty name falls back to the id, and a non-finite cooldown becomes 0.
         var fresh = new AbilityDef(id, name is { Length: > 0 } ? name : id, Clip(a.Blurb, 90),
-            Math.Clamp(a.Price, 0, 100000000), key, Math.Clamp(a.Level, 0, 40), true,
+            Math.Clamp(a.Price, 0, 100000000), key, Math.Clamp(a.Level, 0, Levels.Top), true,
             double.IsFinite(a.Cooldown) ? Math.Clamp(a.Cooldown, 0, 86400) : 0);
         var at = _abilityDefs.FindIndex(o => o.Id == id);
         if (at >= 0) _abilityDefs[at] = fresh; else _abilityDefs.Add(fresh);
