@@ -513,7 +513,7 @@ public sealed partial class GameWorld
         if (Gen.HeightAt(p.Pos.X, p.Pos.Z) < Gen.Sea(p.Pos.X, p.Pos.Z) - 0.4f && p.Pos.Y <= Gen.Sea(p.Pos.X, p.Pos.Z) + 0.5f) return;
 
         // `fall-damage` set to false in a region turns it off there.
-        var off = _regions.Flag(p.Pos.X, p.Pos.Z, "fall-damage"); if (off is false) return;
+        if (_regions.Flag(p.Pos.X, p.Pos.Z, "fall-damage") is false) return;
 
         // Only the height past SafeFall hurts, at FallDamagePerMetre per metre.
         Hurt(p, (height - Defs.SafeFall) * Defs.FallDamagePerMetre, "fall", fall: height);

@@ -114,8 +114,7 @@ public sealed partial class GameWorld {
             say(wholeList
                 ? $"Commands ({rows.Count}):"
                 : $"Commands, page {page} of {pages}:");
-            // The cast gives both branches of the conditional one type.
-            foreach (var (_, line) in wholeList ? (IEnumerable<(string, string)>)rows : rows.Skip((page - 1) * 8).Take(8)) say(line);
+            foreach (var (_, line) in wholeList ? rows : rows.Skip((page - 1) * 8).Take(8)) say(line);
             if (!wholeList && page < pages) say($"{(isConsole ? "" : "/")}help {page + 1} for the next page, {(isConsole ? "" : "/")}help <command> for one command.");
             break;
         }
@@ -148,10 +147,9 @@ public sealed partial class GameWorld {
             var power = PowerHook;
             if (power == null) { say("This server cannot do that from in the game."); break; }
             Broadcast(new Msg { T = "chat", Name = "SERVER", Text = cmd == "stop" ? who + " is stopping the server." : who + " is restarting the server. Join again in a moment.", A = 3 });
-            string action = cmd;
             // Runs off this thread and is not awaited. The announcement above has already gone out
             // by then.
-            _ = Task.Run(() => RunPower(power, action, say));
+            _ = Task.Run(() => RunPower(power, cmd, say));
             break;
         }
         case "who": {

@@ -37,8 +37,7 @@ public sealed partial class GameWorld
         var set = CosmeticRules.Clean(worn);
         if (_plugins.Listens<PlayerCosmeticsEvent>())
         {
-            var e = new PlayerCosmeticsEvent { Player = Handle(p), Cosmetics = set.Select(c => new Cosmetic(c.Id, c.Name, c.Slot)).ToList() };
-            var ev = Fire(e);
+            var ev = Fire(new PlayerCosmeticsEvent { Player = Handle(p), Cosmetics = set.Select(c => new Cosmetic(c.Id, c.Name, c.Slot)).ToList() });
             // Cancelling takes everything off. Otherwise a plugin can only take items away: ids it
             // adds are not kept.
             if (ev.Cancelled) { set.Clear(); }
@@ -205,7 +204,7 @@ public sealed partial class GameWorld
             }
         }
         // How many to make, held to 1..200.
-        var more = Math.Clamp((int)m.A, 1, 200);
+        var more = Math.Clamp(m.A, 1, 200);
         // Repeating the last queued recipe adds to that job, up to 200, and does not use up a
         // place under QueueMax. The match is by reference to the instance in _recipes.
         if (!idle && ReferenceEquals(_crafting[p][^1].Recipe, recipe))

@@ -211,7 +211,7 @@ public sealed partial class GameWorld
         long key = WorldGen.Key(m.Cx, m.Cz);
         if (_gone.TryGetValue(key, out var gone) && gone.ContainsKey(m.I)) return;
         // Reach is 5.1, measured from a point 1.2 above the feet to the node's hit shape.
-        if (Hit.Distance(Hit.Node(node.Kind, (int)node.Variant), new Vector3(node.X, node.Y, node.Z), 0, node.Scale, p.Pos + new Vector3(0, 1.2f, 0)) > 5.1f) return;
+        if (Hit.Distance(Hit.Node(node.Kind, node.Variant), new Vector3(node.X, node.Y, node.Z), 0, node.Scale, p.Pos + new Vector3(0, 1.2f, 0)) > 5.1f) return;
         string give = node.Gives;
         int crops;
         TimeSpan respawn;
@@ -293,7 +293,7 @@ public sealed partial class GameWorld
         }
         Progress(p, give, crops);
         if (node.Kind == NodeKind.Ore) Progress(p, "ore", crops);
-        if (crops > 0) Earn(p, node.Kind == NodeKind.Ore ? Levels.OreWorth((int)node.Variant) : Levels.GatherXp, "gather");
+        if (crops > 0) Earn(p, node.Kind == NodeKind.Ore ? Levels.OreWorth(node.Variant) : Levels.GatherXp, "gather");
     }
 
     private void RespawnNodes()
@@ -316,8 +316,7 @@ public sealed partial class GameWorld
                 var node = Array.Find(Nodes(cx, cz), n => n.Index == i);
                 if (node.MaxHp > 0) Fire(new NodeRespawnEvent { Kind = node.KindName, X = node.X, Z = node.Z });
             }
-            string id = $"{cx}:{cz}:{i}";
-            _store.RemoveNode(id);
+            _store.RemoveNode($"{cx}:{cz}:{i}");
             SendNear(cx, cz, new NetMsg { T = "node", Cx = cx, Cz = cz, I = i, A = 0 });
         }
     }

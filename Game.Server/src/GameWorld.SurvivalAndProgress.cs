@@ -284,8 +284,7 @@ public sealed partial class GameWorld {
             var deed = new TaskCompleteEvent { Player = Handle(p), Task = id, Tier = tier,
                 Reward = td.RewardAt(tier) };
             // A plugin may change the reward; it is then clamped to 0..1000000 coins.
-            var pay = Fire(deed).Reward;
-            var reward = Math.Clamp(pay, 0, 1000000);
+            var reward = Math.Clamp(Fire(deed).Reward, 0, 1000000);
             AddCoins(p, reward, "task");
             Earn(p, Levels.TaskWorth(tier), "task");
             tier++;
