@@ -70,7 +70,7 @@ public sealed partial class GameWorld
         s.TierTo = to; s.TierAt = now + secs; s.TierSecs = secs;
         SaveStruct(s); SendStruct(s); ClaimBoxes(s);
         Toast(p, $"The {Claims.Title(to).ToLowerInvariant()} is in the building: {Span(secs)}.");
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "{Player} began taking their claim at {X:0},{Z:0} up to {Tier}",
+        _log.LogInformation("{Player} began taking their claim at {X:0},{Z:0} up to {Tier}",
             p.Conn.Name, CenterOf(s).X, CenterOf(s).Z, Claims.Tier(to).Id);
     }
 
@@ -164,7 +164,7 @@ public sealed partial class GameWorld
         if (by != null) Toast(by, doneNote); else if (owner != null) Reply(owner, doneNote); else s.TierNote = doneNote;
         // The note may have been set after the save above, so it is saved again.
         if (s.TierNote != null) SaveStruct(s);
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "{Owner}'s claim at {X:0},{Z:0} is now {Tier} ({Reach:0} m)",
+        _log.LogInformation("{Owner}'s claim at {X:0},{Z:0} is now {Tier} ({Reach:0} m)",
             s.OwnerName, spot.X, spot.Z, Claims.Tier(to).Id, Claims.Radius(to));
         if (_plugins.Listens<Plugins.ClaimUpgradeDoneEvent>())
             Fire(new Plugins.ClaimUpgradeDoneEvent
@@ -428,7 +428,7 @@ public sealed partial class GameWorld
         // A refusing plugin ends the tag quietly, and nothing is dropped.
         if (!Ask(p, ev)) { EndCombat(p, false); return; }
         string with = p.CombatWith is string n ? " with " + n : "";
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "{Name} left during a fight{With} and dropped everything", p.Conn.Name, with);
+        _log.LogInformation("{Name} left during a fight{With} and dropped everything", p.Conn.Name, with);
         var ko = Fire(new Plugins.PlayerDeathEvent { Player = Handle(p), Cause = "combatlog", Drop = "all",
             Message = p.Conn.Name + " left during a fight" + with + " and dropped everything." });
         // Any drop mode other than "half" or "none" is treated as "all".
@@ -502,7 +502,7 @@ public sealed partial class GameWorld
         };
         Fallen(p, cause, title);
         if (!string.IsNullOrWhiteSpace(ev.Message)) Broadcast(new NetMsg { T = "chat", Text = ev.Message });
-        if (killer != null) Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "{Victim} was killed by {Killer}", p.Conn.Name, killer.Conn.Name);
+        if (killer != null) _log.LogInformation("{Victim} was killed by {Killer}", p.Conn.Name, killer.Conn.Name);
     }
 
     private void Landed(Player p, float height)

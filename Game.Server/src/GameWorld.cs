@@ -354,7 +354,7 @@ public sealed partial class GameWorld
     var taken = BedsOf(p.Conn.UserId).Where(b => b != s).Select(BedName).ToHashSet(StringComparer.OrdinalIgnoreCase);
     string name = "Bed";
     // Tries Bed, Bed 2 … Bed 99; after that it keeps "Bed 99" even if taken.
-    for (int i = 2; taken.Contains(name) && i < 100; i++) name = $"{"Bed"} {i}";
+    for (int i = 2; taken.Contains(name) && i < 100; i++) name = $"Bed {i}";
     bool on = BedsOn;
     if (_plugins.Listens<BedSetEvent>())
     {
