@@ -187,7 +187,7 @@ public sealed partial class GameWorld
         if (moved) UpdateRegions(p);
     }
 
-    private Game.Shared.ResourceNode[] Nodes(int cx, int cz)
+    private ResourceNode[] Nodes(int cx, int cz)
     {
         long k = WorldGen.Key(cx, cz);
         if (_nodeCache.TryGetValue(k, out var a)) return a;

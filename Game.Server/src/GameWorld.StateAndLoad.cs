@@ -241,7 +241,7 @@ public sealed partial class GameWorld
     /// <summary>
     /// Nothing is read from the store here; Load fills the world.
     /// </summary>
-    public GameWorld(Store store, Microsoft.Extensions.Logging.ILogger log, RoleBook roles)
+    public GameWorld(Store store, ILogger log, RoleBook roles)
     {
         _store = store;
         _log = log;

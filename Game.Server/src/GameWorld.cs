@@ -363,7 +363,7 @@ public sealed partial class GameWorld
         // Cancelling keeps the bed but makes it non-waking; otherwise a plugin may rename it, and
         // waking still needs BedsOn.
         if (e.Cancelled) { on = false; if (!string.IsNullOrWhiteSpace(e.Reason)) Toast(p, e.Reason); }
-        else { name = Game.Shared.Beds.CleanName(e.Name); on = e.Wake && BedsOn; }
+        else { name = Beds.CleanName(e.Name); on = e.Wake && BedsOn; }
     }
     // A ready time of 0 means a new bed has no cooldown.
     SetBed(s, name, on, 0);
@@ -383,8 +383,8 @@ public sealed partial class GameWorld
     if (!BedsOn) return;
     // Measured from a point one unit above the player's position, with 2 units of slack over
     // SetReach.
-    if (Vector3.Distance(CenterOf(s), p.Pos + new Vector3(0, 1, 0)) > Game.Shared.Beds.SetReach + 2) return;
-    string name = Game.Shared.Beds.CleanName(m.Lines is { Count: > 0 } lines ? lines[0] : null);
+    if (Vector3.Distance(CenterOf(s), p.Pos + new Vector3(0, 1, 0)) > Beds.SetReach + 2) return;
+    string name = Beds.CleanName(m.Lines is { Count: > 0 } lines ? lines[0] : null);
     bool wakes = m.Lines is not { Count: > 1 } l || l[1] != "0";
     // No change means no save, event or toast.
     if (name == BedName(s) && wakes == BedWakes(s)) return;
@@ -392,7 +392,7 @@ public sealed partial class GameWorld
     {
         var e = new BedSetEvent { Structure = Handle(s), Name = name, Wake = wakes };
         if (!Ask(p, e)) return;
-        name = Game.Shared.Beds.CleanName(e.Name);
+        name = Beds.CleanName(e.Name);
         wakes = e.Wake;
     }
     // Keeps the existing ready time, so renaming does not reset the cooldown.
