@@ -4,7 +4,6 @@ using System.Numerics;
 using Game.Plugins;
 using Game.Shared;
 using static Game.Shared.Defs;
-using Item = Game.Shared.ItemInfo;
 using Msg = Game.Shared.NetMsg;
 
 public sealed partial class GameWorld {

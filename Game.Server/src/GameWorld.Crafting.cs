@@ -1,10 +1,6 @@
-using System.Collections.Concurrent;
-using System.Text.RegularExpressions;
 using Game.Plugins;
 using Game.Shared;
 using Microsoft.Extensions.Logging;
-using YamlDotNet.Serialization;
-using YamlDotNet.Serialization.NamingConventions;
 using static Game.Shared.Recipes;
 
 namespace Game.Server;

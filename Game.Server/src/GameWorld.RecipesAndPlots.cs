@@ -1,8 +1,5 @@
 using System.Numerics;
 using System.Linq;
-using System.Text.Json;
-using YamlDotNet.Serialization;
-using YamlDotNet.Serialization.NamingConventions;
 using Game.Shared;
 
 namespace Game.Server;

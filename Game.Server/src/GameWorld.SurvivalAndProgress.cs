@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.WebSockets;
 using System.Numerics;
-using System.Threading.Tasks;
 using Game.Plugins;
 using Game.Shared;
 
