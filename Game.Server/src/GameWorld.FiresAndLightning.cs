@@ -102,7 +102,7 @@ public sealed partial class GameWorld
         // The strike starts on the ground, or on the sea surface where the ground lies below it.
         Vector3 hit = new(x, Math.Max(gy, Gen.Sea(x, z)), z);
         string surface = gy < Gen.Sea(x, z) ? "water" : "ground";
-        Player onHim = null; Mob onIt = null; Structure onIf = null;
+        Player struckPlayer = null; Mob struckMob = null; Structure struckStructure = null;
         // A storm searches 16 around the point; any other cause searches 2.5.
         float range = cause == "storm" ? 16 : 2.5f;
         // Whatever stands or grows within reach takes the strike first: a tree
@@ -120,21 +120,21 @@ public sealed partial class GameWorld
                 // A later candidate wins only when strictly higher, so on a tie trees beat
                 // structures, which beat players, which beat creatures.
                 if (dx * dx + dz * dz > range * range || top <= hit.Y || !OpenSky(r.X, r.Y + 0.2f, r.Z)) continue;
-                hit = new(r.X, top, r.Z); surface = "tree"; onHim = null; onIt = null; onIf = null;
+                hit = new(r.X, top, r.Z); surface = "tree"; struckPlayer = null; struckMob = null; struckStructure = null;
             }
-            if (_structs.TryGetValue(key, out var people))
-                foreach (var s in people)
+            if (_structs.TryGetValue(key, out var built))
+                foreach (var s in built)
                 {
                     Vector3 c = CenterOf(s);
                     float dx = c.X - x, dz = c.Z - z;
                     if (dx * dx + dz * dz > range * range) continue;
-                    // The strike takes the roof found over the structure's centre, and onIf
+                    // The strike takes the roof found over the structure's centre, and struckStructure
                     // becomes that roof, not necessarily s itself.
                     var under = RoofOver(c.X, -1e6f, c.Z);
                     if (under == null) continue;
-                    var (tz, near) = under.Value;
-                    if (near <= hit.Y) continue;
-                    hit = new(c.X, near, c.Z); surface = "structure"; onIf = tz; onHim = null; onIt = null;
+                    var (roof, top) = under.Value;
+                    if (top <= hit.Y) continue;
+                    hit = new(c.X, top, c.Z); surface = "structure"; struckStructure = roof; struckPlayer = null; struckMob = null;
                 }
         }
         foreach (var pl in _players.Values)
@@ -143,7 +143,7 @@ public sealed partial class GameWorld
             Vector3 b = Body(pl); float dx = b.X - x, dz = b.Z - z, top = b.Y + 1.8f;
             // A body counts as 1.8 tall. Anyone more than 1 below the sea surface is passed over.
             if (dx * dx + dz * dz > range * range || top <= hit.Y || b.Y < Gen.Sea(b.X, b.Z) - 1 || !OpenSky(b.X, b.Y, b.Z)) continue;
-            hit = new(b.X, top, b.Z); surface = "player"; onHim = pl; onIt = null; onIf = null;
+            hit = new(b.X, top, b.Z); surface = "player"; struckPlayer = pl; struckMob = null; struckStructure = null;
         }
         foreach (var m in _mobs.Values)
         {
@@ -151,7 +151,7 @@ public sealed partial class GameWorld
             // A creature counts as 1.1 tall.
             float dx = m.Pos.X - x, dz = m.Pos.Z - z, top = m.Pos.Y + 1.1f;
             if (dx * dx + dz * dz > range * range || top <= hit.Y || !OpenSky(m.Pos.X, m.Pos.Y, m.Pos.Z)) continue;
-            hit = new(m.Pos.X, top, m.Pos.Z); surface = "creature"; onIt = m; onHim = null; onIf = null;
+            hit = new(m.Pos.X, top, m.Pos.Z); surface = "creature"; struckMob = m; struckPlayer = null; struckStructure = null;
         }
         // Ground in reach that rises well above what was found takes the
         // strike instead.
@@ -164,7 +164,7 @@ public sealed partial class GameWorld
             // Ground must stand more than 2.5 above the best find and not below zero, so a small
             // rise never steals a strike from a tree.
             if (t <= hit.Y + 2.5f || t < 0) continue;
-            hit = new(nx, t, nz); surface = "ground"; onHim = null; onIt = null; onIf = null;
+            hit = new(nx, t, nz); surface = "ground"; struckPlayer = null; struckMob = null; struckStructure = null;
         }
         // How hard it hurts and how wide it reaches come from the weather,
         // not from the reach searched above.
@@ -176,7 +176,7 @@ public sealed partial class GameWorld
         {
             var ev = Fire(new Game.Plugins.LightningStrikeEvent {
                 X = hit.X, Y = hit.Y, Z = hit.Z, Damage = hurt, Radius = blast, Target = surface, Cause = cause,
-                Player = onHim == null ? null : Handle(onHim), Mob = onIt == null ? null : Handle(onIt), Structure = onIf == null ? null : Handle(onIf) });
+                Player = struckPlayer == null ? null : Handle(struckPlayer), Mob = struckMob == null ? null : Handle(struckMob), Structure = struckStructure == null ? null : Handle(struckStructure) });
             if (ev.Cancelled) { _strikeStopped = "plugin"; return null; }
             // The sum is not finite if any coordinate is NaN or infinite, or if they overflow
             // together. The spot then stays where the search put it.
@@ -304,7 +304,7 @@ public sealed partial class GameWorld
         return h;
     }
     /// <summary>May this item go on a belt? Only materials may.</summary>
-    bool BeltTakes(string k) { var ii = Item(k); return ii != null && ii.Type == ItemType.Material; }
+    bool BeltTakes(string k) { var item = Item(k); return item != null && item.Type == ItemType.Material; }
     /// <summary>The structure with this id, if it still stands.</summary>
     Structure LiveStructure(string id) => id != null && _structById.TryGetValue(id, out var s) ? s : null;
     bool IsUncovered(Deposit d) => Gen.Uncovered(ref d);

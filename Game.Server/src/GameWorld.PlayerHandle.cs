@@ -23,13 +23,13 @@ public sealed partial class GameWorld
         public IReadOnlyList<IPlayer> Riders => _m.Riders == null ? [] : _m.Riders.Select(r => r == null ? null : _w.Handle(r)).ToList();
         public bool Seat(IPlayer player)
         {
-            return player is PlayerHandle H && H.Online && _w.SeatPlayer(H.P, _m, false);
+            return player is PlayerHandle h && h.Online && _w.SeatPlayer(h.P, _m, false);
         }
         public void Unseat()
         {
             if (_m.Riders == null) return;
             // The loop runs over a copy, so it is unaffected if unseating edits the riders list.
-            foreach (var R in _m.Riders.ToArray()) if (R != null) _w.Unseat(R, "plugin");
+            foreach (var rider in _m.Riders.ToArray()) if (rider != null) _w.Unseat(rider, "plugin");
         }
         public string Name
         {
@@ -59,10 +59,10 @@ public sealed partial class GameWorld
             {
                 if (_m.Gone) return;
                 // An offline or foreign handle sets no target, which clears the current one.
-                var P = value is PlayerHandle H && H.Online ? H.P : null;
+                var target = value is PlayerHandle h && h.Online ? h.P : null;
                 // A hand on a mob's shoulder is a quarrel it answers.
-                if (P != null) { _m.AngryUntil = _w.Now + 60; _m.CalmUntil = 0; }
-                _w.SetTarget(_m, P, "plugin");
+                if (target != null) { _m.AngryUntil = _w.Now + 60; _m.CalmUntil = 0; }
+                _w.SetTarget(_m, target, "plugin");
             }
         }
 
@@ -72,27 +72,27 @@ public sealed partial class GameWorld
             // finite values large enough that the sum overflows.
             if (_m.Gone || !float.IsFinite(x + y + z)) return;
             // Into a cave means into the cave, and out of one sits on open ground.
-            var U = _w.MobLayer(_w.Gen.Caves && _w.Gen.Under(x, y, z) && y > _w.Gen.BaseAt(x, z) - 3);
+            var layer = _w.MobLayer(_w.Gen.Caves && _w.Gen.Under(x, y, z) && y > _w.Gen.BaseAt(x, z) - 3);
             _m.Pos = new Vector3(x, MathF.Max(y, _w.MobFloor(x, z)), z);
             // The previous layer must be restored only after MobFloor runs, or later code works in
             // the layer chosen for this mob.
-            _w.MobLayer(U);
+            _w.MobLayer(layer);
             _m.Path = null; _m.Moved = true; _m.Fresh = true;
         }
 
         public bool WalkTo(float x, float z, bool run = false)
         {
             if (_m.Gone || !float.IsFinite(x + z)) return false;
-            var G = new Vector3(x, 0, z);
+            var goal = new Vector3(x, 0, z);
             // The path test runs in the mob's own layer, with the previous layer restored before
             // any early return.
-            var U = _w.MobLayer(_w.LayerOf(_m));
-            var OK = _w.Standable(x, z) && (_w.ClearWalk(_m.Pos, G) || _w.FindPath(_m.Pos, G) != null);
-            _w.MobLayer(U);
-            if (!OK) return false;
+            var layer = _w.MobLayer(_w.LayerOf(_m));
+            var ok = _w.Standable(x, z) && (_w.ClearWalk(_m.Pos, goal) || _w.FindPath(_m.Pos, goal) != null);
+            _w.MobLayer(layer);
+            if (!ok) return false;
             // The target is cleared so the walk is not cut short by a chase, and path and stuck
             // count are reset for the new goal.
-            _m.Target = null; _m.Goal = G; _m.GoRun = run;
+            _m.Target = null; _m.Goal = goal; _m.GoRun = run;
             _m.State = MobState.Go; _m.Until = _w.Now + 120; _m.Path = null; _m.Stuck = 0;
             return true;
         }
@@ -100,7 +100,7 @@ public sealed partial class GameWorld
         public bool Damage(float amount, IPlayer by = null)
         {
             // Damage is credited to an attacker only if that player is online.
-            return _w.HurtMob(_m, amount, by is PlayerHandle H && H.Online ? H.P : null, null);
+            return _w.HurtMob(_m, amount, by is PlayerHandle h && h.Online ? h.P : null, null);
         }
 
         public bool AddEffect(string id, float seconds, int level = 1) => _w.AddEffect(_m, id, seconds, level, "plugin");
@@ -117,7 +117,7 @@ public sealed partial class GameWorld
 
         public string Get(string key)
         {
-            return _m.Data != null && _m.Data.TryGetValue(key, out var V) ? V : null;
+            return _m.Data != null && _m.Data.TryGetValue(key, out var v) ? v : null;
         }
 
         public void Set(string key, string value)
@@ -169,16 +169,16 @@ public sealed partial class GameWorld
     {
         public float? Top(float x, float z)
         {
-            var T = w.WaterTop(x, z);
+            var top = w.WaterTop(x, z);
             // A non-finite water top is reported as null.
-            return float.IsFinite(T) ? T : null;
+            return float.IsFinite(top) ? top : null;
         }
 
         public float Depth(float x, float z) => w.WaterDepth(x, z);
         public (float X, float Z) Flow(float x, float z)
         {
-            var F = w.WaterFlow(x, z);
-            return (F.X, F.Y);
+            var flow = w.WaterFlow(x, z);
+            return (flow.X, flow.Y);
         }
         public float Take(float x, float z, float litres)
         {
@@ -204,8 +204,8 @@ public sealed partial class GameWorld
         public LakeInfo LakeAt(float x, float z)
         {
             if (!float.IsFinite(x + z)) return null;
-            var L = w.Gen.LakeAt(x, z, 0.5f);
-            return L == null ? null : LakeFace(L);
+            var lake = w.Gen.LakeAt(x, z, 0.5f);
+            return lake == null ? null : LakeFace(lake);
         }
         public IReadOnlyList<LakeInfo> Lakes(float x, float z, float radius)
         {
@@ -256,14 +256,14 @@ public sealed partial class GameWorld
             if (!Online || id == null || !p.Bars.Remove(id)) return;
             // If a world bar is registered under the same id, its own message is sent again
             // instead of a plain removal.
-            p.Conn.Send(w._bars.TryGetValue(id, out var B) ? B.Msg() : new NetMsg { T = "unboss", Id = id });
+            p.Conn.Send(w._bars.TryGetValue(id, out var bar) ? bar.Msg() : new NetMsg { T = "unboss", Id = id });
         }
         public void Sidebar(string title, params string[] lines)
         {
             if (Online) p.Conn.Send(SideMsg(title, lines));
         }
 
-        public string Get(string key) => p.Meta != null && key != null && p.Meta.TryGetValue(key, out var V) ? V : null;
+        public string Get(string key) => p.Meta != null && key != null && p.Meta.TryGetValue(key, out var v) ? v : null;
 
         public void Set(string key, string value)
         {
@@ -366,12 +366,12 @@ public sealed partial class GameWorld
             item = (item ?? "").Trim().ToLowerInvariant();
             if (w.Item(item) == null)
                 throw new ArgumentException($"Unknown item \"{item}\". Register it with Server.Items first, or see the items command.");
-            var Was = p.Get(item);
+            var was = p.Get(item);
             // The sum is taken as a long so a huge amount cannot wrap, then held to
             // 0..100,000,000; with 99,999,990 held, giving 50 adds only 10.
-            var Now = (int)Math.Clamp((long)Was + amount, 0, 100_000_000);
-            if (Now == Was) return;
-            p.Add(item, Now - Was);
+            var now = (int)Math.Clamp((long)was + amount, 0, 100_000_000);
+            if (now == was) return;
+            p.Add(item, now - was);
             if (Online) w.SendInv(p);
         }
 
@@ -411,11 +411,11 @@ public sealed partial class GameWorld
         public void Damage(float amount, string cause = "plugin", IPlayer attacker = null, bool armor = false)
         {
             if (!Online) return;
-            var Q = attacker is PlayerHandle H && H.Online ? H.P : null;
+            var by = attacker is PlayerHandle h && h.Online ? h.P : null;
             // A blank cause becomes "plugin"; the held item is passed only when an online attacker
             // exists.
             w.Hurt(p, amount, string.IsNullOrWhiteSpace(cause) ? "plugin" : cause.Trim().ToLowerInvariant(),
-                Q, Q == null ? null : w.HeldId(Q), armor);
+                by, by == null ? null : w.HeldId(by), armor);
         }
 
         public void Kill(string cause = "plugin")
@@ -456,9 +456,9 @@ public sealed partial class GameWorld
             {
                 // The level is clamped to 1..40 and stored as the XP it needs; offline players are
                 // written directly and marked dirty.
-                var Needed = Levels.XpFor(Math.Clamp(value, 1, 40));
-                if (Online) w.SetXp(p, Needed, "plugin");
-                else { p.Xp = Needed; p.Level = Levels.LevelOf(p.Xp); p.Dirty = true; }
+                var xp = Levels.XpFor(Math.Clamp(value, 1, 40));
+                if (Online) w.SetXp(p, xp, "plugin");
+                else { p.Xp = xp; p.Level = Levels.LevelOf(p.Xp); p.Dirty = true; }
             }
         }
 
@@ -494,9 +494,9 @@ public sealed partial class GameWorld
         public void Toast(string text) => GameWorld.Toast(p, text);
         public bool HudShown(string feature)
         {
-            var Name = HudName(feature);
+            var name = HudName(feature);
             // An unknown feature reads as not shown.
-            return Name != null && w.HudShown(p, Name);
+            return name != null && w.HudShown(p, name);
         }
         public void SetHud(string feature, bool? shown)
         {

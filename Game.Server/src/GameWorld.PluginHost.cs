@@ -285,8 +285,8 @@ public sealed partial class GameWorld
             public bool HasCaves => W.Gen.Caves;
             public float GroundAt(float x, float y, float z) => W.Gen.FloorAt(x, y, z);
             public bool IsUnderground(float x, float y, float z) => W.Gen.Under(x, y, z);
-            public float? CaveFloorAt(float x, float z) { float floor, roof; return W.Gen.Caves && W.Gen.RoofAt(x, z, out floor, out roof) ? W.Gen.BaseAt(x, z) : null; }
-            public float? CaveRoofAt(float x, float z) { float floor, roof; return W.Gen.Caves && W.Gen.RoofAt(x, z, out floor, out roof) ? floor : null; }
+            public float? CaveFloorAt(float x, float z) { float floor, roof; return W.Gen.Caves && W.Gen.RoofAt(x, z, out roof, out floor) ? W.Gen.BaseAt(x, z) : null; }
+            public float? CaveRoofAt(float x, float z) { float floor, roof; return W.Gen.Caves && W.Gen.RoofAt(x, z, out roof, out floor) ? roof : null; }
             public float DarknessAt(float x, float y, float z) => W.Gen.DarkAt(x, y, z);
             public bool HasBuriedOre => W.Gen.Buried;
             public IReadOnlyList<DepositInfo> Deposits(float x, float z, float radius, string? kind = null) => W.PluginDeposits(x, z, radius, kind);

@@ -21,8 +21,8 @@ public sealed partial class GameWorld
         // the pace is the hammer's: a quick tool hits often, a heavy one hard and slowly.
         // Too soon after the last blow and this one is dropped, without a word - a client is
         // allowed a little faster than that
-        var raidN = HeldId(p);
-        var raidItem = raidN != null ? Item(raidN) : null;
+        var heldId = HeldId(p);
+        var raidItem = heldId != null ? Item(heldId) : null;
         var now = Now;
         var gap = raidItem is { Cooldown: > 0 } ? raidItem.Cooldown : 0.5f;
         // Blows may come at 85 percent of the tool's cooldown. A hammer with a 1 second cooldown

@@ -444,7 +444,7 @@ public sealed partial class GameWorld
                         if (!d.Gone && Vector3.DistanceSquared(d.Pos, at) < radius * radius) (near ??= []).Add(d);
         if (near == null) return;
 
-        int thrown_ = 0;
+        int pushed = 0;
         foreach (Drop d in near)
         {
             ItemInfo info = Item(d.Item);
@@ -466,7 +466,7 @@ public sealed partial class GameWorld
                 continue;
             }
             // Only drops lying loose are pushed, at most 16 per blast.
-            if (d.Lie != 0 || thrown_ >= 16) continue;
+            if (d.Lie != 0 || pushed >= 16) continue;
             var dir = new Vector3(d.Pos.X - at.X, 0, d.Pos.Z - at.Z);
             float len = dir.Length();
             // A drop at the very center takes a direction from its id, so drops stacked there
@@ -479,7 +479,7 @@ public sealed partial class GameWorld
             // Pushes that would change a drop's height by more than BrushMin are refused.
             if (MathF.Abs(to.Y - d.Pos.Y) > BrushMin) continue;
             d.Pos = to;
-            thrown_++;
+            pushed++;
             SendNear(d.Cx, d.Cz, new NetMsg { T = "drop", Drop = d.Info() });
         }
     }

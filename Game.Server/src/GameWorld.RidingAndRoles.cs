@@ -118,13 +118,13 @@ public sealed partial class GameWorld
                 if (r != null && (!_players.TryGetValue(r.Conn.UserId, out var cur) || cur != r || r.Riding != m))
                 { m.Riders[i] = null; m.Fresh = true; } // left without telling us
             }
-            if (m.Riders[0] is { } at) // the helm sets the way
+            if (m.Riders[0] is { } helm) // the helm sets the way
             {
-                var next = at.Pos;
-                if (m.Type.Floats) next.Y = BoatPose(next.X, next.Z, at.Yaw).Y;
-                if (next != m.Pos || at.Yaw != m.Yaw) { m.Pos = next; m.Yaw = at.Yaw; m.Moved = true; }
+                var next = helm.Pos;
+                if (m.Type.Floats) next.Y = BoatPose(next.X, next.Z, helm.Yaw).Y;
+                if (next != m.Pos || helm.Yaw != m.Yaw) { m.Pos = next; m.Yaw = helm.Yaw; m.Moved = true; }
                 // Only the rider's two low animation bits are kept; the rest come from the mob.
-                m.Anim = (at.Anim & 3) | m.Flags(now);
+                m.Anim = (helm.Anim & 3) | m.Flags(now);
                 m.Target = null; m.State = MobState.Idle; m.Path = null; m.Until = now + 3; // whoever is steering
                 return true;
             }

@@ -245,10 +245,10 @@ public sealed partial class GameWorld
     private float WheelWatts(Structure s)
     {
         var c = Placing.Center(s.Piece, s.Gx, s.Y2, s.Gz, s.Rot, s.Fr);
-        float road = 0f;
+        float watts = 0f;
         float v = WheelSpeed(s);
         // Below WheelMinFlow the current gives nothing, and only the spouts count.
-        if (v >= FlowRules.WheelMinFlow) road = v * FlowRules.WheelWatts;
+        if (v >= FlowRules.WheelMinFlow) watts = v * FlowRules.WheelWatts;
         // Every running spout close to the wheel adds by how much water it throws.
         if (FlowRules.WheelSpoutWatts > 0)
             foreach (var u in _waterUsers)
@@ -257,10 +257,10 @@ public sealed partial class GameWorld
                 // Squared distances are compared, so the reach is 3.2 m.
                 if (Vector3.DistanceSquared(Placing.Center(u.Piece, u.Gx, u.Y2, u.Gz, u.Rot, u.Fr), c)
                     >= 3.2f * 3.2f) continue;
-                road += u.Flow * FlowRules.WheelSpoutWatts;
+                watts += u.Flow * FlowRules.WheelSpoutWatts;
             }
         // The upper bound is kept at 0 or more because Math.Clamp throws when max is below min.
-        return Math.Clamp(road, 0, MathF.Max(0, FlowRules.WheelMax));
+        return Math.Clamp(watts, 0, MathF.Max(0, FlowRules.WheelMax));
     }
 
     /// The strongest current among nine points around a wheel, counted more the more
@@ -350,8 +350,8 @@ public sealed partial class GameWorld
 
     private bool OpenSky(float x, float y, float z)
     {
-        // Under a cave roof, a point below its floor value is covered.
-        if (Gen.Caves && Gen.RoofAt(x, z, out float floor, out _) && y < floor) return false;
+        // Under a cave roof, a point below its roof value is covered.
+        if (Gen.Caves && Gen.RoofAt(x, z, out float roof, out _) && y < roof) return false;
         return RoofOver(x, y, z) == null;
     }
 

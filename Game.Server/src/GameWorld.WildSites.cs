@@ -61,29 +61,29 @@ public sealed partial class GameWorld
   private static Plan Blueprint(string kind, bool stone, ref Rng rng)
   {
     var plan = new Plan { Kind = kind };
-    var F = stone ? Piece.StoneFloor : Piece.Floor;
-    var W = stone ? Piece.StoneWall : Piece.Wall;
-    var LW = stone ? Piece.LowStoneWall : Piece.LowWall;
-    var kit = new RuinKit { wall = W, low = LW };
-    var Bm = stone ? Piece.StoneBeam : Piece.Beam;
-    var Rf = stone ? Piece.StoneRoof : Piece.Roof;
-    var Ba = stone ? Piece.StoneBrace : Piece.Brace;
+    var floor = stone ? Piece.StoneFloor : Piece.Floor;
+    var wall = stone ? Piece.StoneWall : Piece.Wall;
+    var lowWall = stone ? Piece.LowStoneWall : Piece.LowWall;
+    var kit = new RuinKit { wall = wall, low = lowWall };
+    var beam = stone ? Piece.StoneBeam : Piece.Beam;
+    var roof = stone ? Piece.StoneRoof : Piece.Roof;
+    var brace = stone ? Piece.StoneBrace : Piece.Brace;
     if (kind == "cabin")
     {
       plan.W = 2; plan.D = 3;
       for (var row = 1; row <= 2; row++)
         for (var c = 0; c < 2; c++)
-          plan.Add(F, c, row, 0, 0, false);
+          plan.Add(floor, c, row, 0, 0, false);
       plan.Add(stone ? Piece.StoneEdge : Piece.Edge, 0, 1, 0, 0, false);
       plan.Add(stone ? Piece.StoneCorner : Piece.Corner, 1, 1, 0, 0, false);
       var perim = (new (int x, int z, int rot)[]
       { (0, 2, 2), (1, 2, 2), (0, 1, 3), (0, 2, 3), (1, 1, 1), (1, 2, 1) });
       foreach (var (x, z, rot) in perim)
-        if (rng.Next() > 0.10) plan.Add(W, x, z, 0, rot, false);
+        if (rng.Next() > 0.10) plan.Add(wall, x, z, 0, rot, false);
       for (var x = 0; x < 2; x++)
       {
-        if (rng.Next() > 0.12) plan.Add(Rf, x, 1, 5, 2, false);
-        if (rng.Next() > 0.12) plan.Add(Rf, x, 2, 5, 0, false);
+        if (rng.Next() > 0.12) plan.Add(roof, x, 1, 5, 2, false);
+        if (rng.Next() > 0.12) plan.Add(roof, x, 2, 5, 0, false);
       }
       plan.Add(Piece.Chest, 1, 2, 0, 0, true);
       plan.Ground(Piece.Campfire, 0, 0, 0, false);
@@ -95,15 +95,15 @@ public sealed partial class GameWorld
       for (var z = 0; z <= 1; z++)
         for (var x = 0; x <= 1; x++)
         {
-          plan.Corner(Bm, x, z, 0, false);
-          plan.Corner(Bm, x, z, 5, false);
+          plan.Corner(beam, x, z, 0, false);
+          plan.Corner(beam, x, z, 5, false);
         }
-      plan.Add(F, 0, 0, 5, 0, false);
-      plan.Add(F, 0, 0, 10, 0, false);
+      plan.Add(floor, 0, 0, 5, 0, false);
+      plan.Add(floor, 0, 0, 10, 0, false);
       plan.Add(stone ? Piece.StoneLantern : Piece.Lantern, 0, 1, 0, 0, false);
-      plan.Add(Ba, 0, 0, 5, 0, false);
-      plan.Add(Ba, 0, 0, 5, 1, false);
-      plan.Add(Ba, 0, 0, 5, 3, false);
+      plan.Add(brace, 0, 0, 5, 0, false);
+      plan.Add(brace, 0, 0, 5, 1, false);
+      plan.Add(brace, 0, 0, 5, 3, false);
       plan.Add(Piece.Chest, 0, 0, 5, 0, true);
     }
     else if (kind == "outpost")
@@ -111,23 +111,23 @@ public sealed partial class GameWorld
       plan.W = 3; plan.D = 3;
       for (var row = 0; row < 3; row++)
         for (var c = 0; c < 3; c++)
-          if (rng.Next() > 0.15 || (c == 1 && row == 1)) plan.Add(F, c, row, 0, 0, false);
+          if (rng.Next() > 0.15 || (c == 1 && row == 1)) plan.Add(floor, c, row, 0, 0, false);
       for (var c = 0; c < 3; c++)
       {
         var a = c == 1 ? (stone ? Piece.StoneBlock : Piece.Block) : RuinPiece(ref rng, ref kit);
         var b = RuinPiece(ref rng, ref kit);
         var d = RuinPiece(ref rng, ref kit);
-        var e2 = RuinPiece(ref rng, ref kit);
+        var e = RuinPiece(ref rng, ref kit);
         // A negative RuinPiece result means no piece in that spot.
         if (a >= 0) plan.Add(a, c, 0, 0, 0, false);
         if (b >= 0) plan.Add(b, c, 2, 0, 2, false);
         if (d >= 0) plan.Add(d, 0, c, 0, 3, false);
-        if (e2 >= 0) plan.Add(e2, 2, c, 0, 1, false);
+        if (e >= 0) plan.Add(e, 2, c, 0, 1, false);
       }
-      plan.Corner(Bm, 0, 0, 0, false);
-      plan.Corner(Bm, 3, 0, 0, false);
-      plan.Corner(Bm, 0, 3, 0, false);
-      plan.Corner(Bm, 3, 3, 0, false);
+      plan.Corner(beam, 0, 0, 0, false);
+      plan.Corner(beam, 3, 0, 0, false);
+      plan.Corner(beam, 0, 3, 0, false);
+      plan.Corner(beam, 3, 3, 0, false);
       plan.Add(Piece.Chest, 1, 1, 0, 0, true);
       plan.Add(Piece.BiscuitSmall, 2, 0, 0, 0, false);
       plan.Add(Piece.Campfire, 0, 2, 0, 0, false);
@@ -302,12 +302,12 @@ public sealed partial class GameWorld
     // result is ceil(6.0) = 6. With hi 3.3 it is ceil(6.4) = 7.
     var ty = (int)MathF.Ceiling(hi / 0.5f - 0.2f);
     var built = new List<Structure>();
-    foreach (var (piece, ax, az, offY, rot, how, lootSpot, rest) in plan.Parts)
+    foreach (var (piece, ax, az, offY, rot, how, lootSpot, lines) in plan.Parts)
     {
       // how 1 or 3 places across cells, and how 2 or more follows the ground at the piece centre.
-      bool offsided = how == 1 || how == 3, reach = how >= 2;
+      bool atCorner = how == 1 || how == 3, onGround = how >= 2;
       int lx, lz;
-      if (!offsided) (lx, lz) = TurnCell(ax, az, ref pt);
+      if (!atCorner) (lx, lz) = TurnCell(ax, az, ref pt);
       else (lx, lz) = TurnCorner(ax, az, ref pt);
       var gx = hx + lx; var gz = hz + lz;
       var r = (rot + turn) & 3;
@@ -316,12 +316,12 @@ public sealed partial class GameWorld
       if (!def.Edge && !def.Turns && !def.Faces && def.Shape != PieceShape.Slope) r = 0;
       Defs.Normalize(piece, ref gx, ref gz, ref r);
       var gy = ty + offY;
-      if (reach)
+      if (onGround)
       {
         var mid = Defs.Center(piece, gx, 0, gz, r);
         gy = (int)MathF.Ceiling(Gen.HeightAt(mid.X, mid.Z) / 0.5f - 0.35f);
       }
-      var s = WildPiece(piece, gx, gy, gz, r, lootSpot ? loot : null, rest);
+      var s = WildPiece(piece, gx, gy, gz, r, lootSpot ? loot : null, lines);
       if (s != null) built.Add(s);
     }
     // The scree does not hold everything up: carry the cabin on short
