@@ -434,15 +434,15 @@ public sealed partial class GameWorld
         /// A square is awake until Calm reaches CalmSteps.
         /// </summary>
         public bool Awake => Calm < CalmSteps;
-        public readonly float[] H = new float[1024];
-        public readonly float[] G = new float[1024];
-        public readonly float[] Lv = new float[1024];
-        public readonly float[] Qx = new float[1024];
-        public readonly float[] Qz = new float[1024];
-        public readonly float[] Out = new float[1024];
-        public readonly float[] D = new float[1024];
-        public readonly float[] Sent = new float[1024];
-        public readonly byte[] Fx = new byte[1024];
+        public readonly float[] H = new float[HNN];
+        public readonly float[] G = new float[HNN];
+        public readonly float[] Lv = new float[HNN];
+        public readonly float[] Qx = new float[HNN];
+        public readonly float[] Qz = new float[HNN];
+        public readonly float[] Out = new float[HNN];
+        public readonly float[] D = new float[HNN];
+        public readonly float[] Sent = new float[HNN];
+        public readonly byte[] Fx = new byte[HNN];
         public float Floor = float.NaN;
 
         public HSquare(int cx, int cz, HydroTile pub)
@@ -602,7 +602,7 @@ public sealed partial class GameWorld
         public LevelsFace(GameWorld w) => _w = w;
 
         public bool Enabled => _w.Leveling;
-        public int Max => 40;
+        public int Max => Levels.Top;
         public long XpFor(int level) => Levels.XpFor(level);
         public int LevelOf(long xp) => Levels.LevelOf(xp);
         public int ItemLevel(string item) => _w.LevelNeed(item?.Trim().ToLowerInvariant());

@@ -113,7 +113,7 @@ public sealed partial class GameWorld
         public IReadOnlyList<ActiveEffect> Effects => _w.ActiveOn(_m.Fx);
 
         public void Kill() => _w.KillMob(_m, null);
-        public void Remove() => _w.RemoveMob(_m, 0, "removed");
+        public void Remove() => _w.RemoveMob(_m, RemoveReason.Far, "removed");
 
         public string Get(string key)
         {
@@ -456,7 +456,7 @@ public sealed partial class GameWorld
             {
                 // The level is clamped to 1..40 and stored as the XP it needs; offline players are
                 // written directly and marked dirty.
-                var xp = Levels.XpFor(Math.Clamp(value, 1, 40));
+                var xp = Levels.XpFor(Math.Clamp(value, 1, Levels.Top));
                 if (Online) w.SetXp(p, xp, "plugin");
                 else { p.Xp = xp; p.Level = Levels.LevelOf(p.Xp); p.Dirty = true; }
             }

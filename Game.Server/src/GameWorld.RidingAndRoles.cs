@@ -35,7 +35,7 @@ public sealed partial class GameWorld
         if (m.Type.Packs is { } pack && Item(pack) != null)
         {
             if (!Ask(p, new MobPickUpEvent { Mob = Handle(m), Item = pack }) || m.Gone) return;
-            p.Add(pack, 1); SendInv(p); RemoveMob(m, 0, "packed"); return;
+            p.Add(pack, 1); SendInv(p); RemoveMob(m, RemoveReason.Far, "packed"); return;
         }
         if (m.Saddled)
         {

@@ -57,7 +57,7 @@ public sealed partial class GameWorld
 
     private static string KindName(int kind) => kind switch
     {
-        1 => "sea", 2 => "lake", 3 => "river", 4 => "loose", _ => "none"
+        Water.Sea => "sea", Water.Lake => "lake", Water.River => "river", Water.Loose => "loose", _ => "none"
     };
 
     private void Tell(double now)

@@ -216,8 +216,8 @@ public sealed partial class GameWorld
     if (!GenerateSites) return;
     var any = false;
     // Visits every 3-chunk square touching cx ± 4. For cx = 0, sx runs from -2 to 1.
-    for (var sz = FloorDiv(cz - 4, 3); sz <= FloorDiv(cz + 4, 3); sz++)
-      for (var sx = FloorDiv(cx - 4, 3); sx <= FloorDiv(cx + 4, 3); sx++)
+    for (var sz = FloorDiv(cz - 4, SiteChunks); sz <= FloorDiv(cz + 4, SiteChunks); sz++)
+      for (var sx = FloorDiv(cx - 4, SiteChunks); sx <= FloorDiv(cx + 4, SiteChunks); sx++)
       {
         // The square is recorded before it is tried, so a square that gets no site or throws is
         // never tried again.
@@ -241,8 +241,8 @@ public sealed partial class GameWorld
     {
       // Keeps the point DropEdge chunks inside each side of its square, then scales chunks to
       // world units.
-      var x = (sx * 3 + DropEdge + rng.NextF() * (3 - DropEdge * 2)) * LandLimitCreative;
-      var z = (sz * 3 + DropEdge + rng.NextF() * (3 - DropEdge * 2)) * LandLimitCreative;
+      var x = (sx * SiteChunks + DropEdge + rng.NextF() * (SiteChunks - DropEdge * 2)) * LandLimitCreative;
+      var z = (sz * SiteChunks + DropEdge + rng.NextF() * (SiteChunks - DropEdge * 2)) * LandLimitCreative;
       // The mask keeps turn in 0–3 even if the draw reaches 1.
       var turn = (int)(rng.Next() * 4) & 3;
       var pick = rng.Next();
