@@ -58,9 +58,9 @@ public sealed partial class GameWorld
                 // its entry goes once the count reaches zero.
                 if (!wet) { if (left > 0) { left -= every; if (left > 0) _soak[f.Id] = left; else _soak.Remove(f.Id); } continue; }
                 // Heavier rain soaks it quicker.
-                left += every * Math.Clamp(_sky.Rain / DropStep, 0.3f, DropLift);
-                // Each check adds 5 × clamp(Rain / DropStep, 0.3, DropLift) seconds. At Rain equal
-                // to DropStep that is 5 a check, so a DouseSeconds of 60 would take 12 checks.
+                left += every * Math.Clamp(_sky.Rain / 0.6f, 0.3f, 1.6f);
+                // Each check adds 5 × clamp(Rain / 0.6, 0.3, 1.6) seconds. At Rain equal
+                // to 0.6 that is 5 a check, so a DouseSeconds of 60 would take 12 checks.
                 if (left < Weathers.DouseSeconds) _soak[f.Id] = left;
                 else { _soak.Remove(f.Id); SetFire(f, false, "rain"); }
             }

@@ -149,9 +149,9 @@ public sealed partial class GameWorld
             set
             {
                 // Non-finite values reset decay to 0. Otherwise decay is clamped to 0..99.9, and
-                // SentDmg is the truncated quotient by LandReach.
+                // SentDmg is the truncated quotient by 10.
                 _s.Dmg = float.IsFinite(value) ? Math.Clamp(value, 0f, 99.9f) : 0f;
-                _s.SentDmg = (int)(_s.Dmg / LandReach);
+                _s.SentDmg = (int)(_s.Dmg / 10f);
                 Changed();
             }
         }
@@ -173,17 +173,17 @@ public sealed partial class GameWorld
             set
             {
                 // A null or empty list clears the model. At most 48 boxes are kept. X and Z stay
-                // within ±8 and Y within ±BrushMaxCreative, and each size is at least 0.01, so
+                // within ±8 and Y within ±12, and each size is at least 0.01, so
                 // non-finite sizes end up as 0.01.
                 _s.Boxes = value == null || value.Count == 0
                     ? null
                     : value.Take(48).Select(m => new ItemBox
                     {
                         X = Lim(m.X, 8f),
-                        Y = Lim(m.Y, BrushMaxCreative),
+                        Y = Lim(m.Y, 12f),
                         Z = Lim(m.Z, 8f),
                         W = Math.Clamp(Lim(m.Width, 8f), 0.01f, 8f),
-                        H = Math.Clamp(Lim(m.Height, BrushMaxCreative), 0.01f, BrushMaxCreative),
+                        H = Math.Clamp(Lim(m.Height, 12f), 0.01f, 12f),
                         D = Math.Clamp(Lim(m.Depth, 8f), 0.01f, 8f),
                         C = Rgb(m.Color),
                         M = ItemBox.MaterialId(m.Material),
@@ -254,7 +254,7 @@ public sealed partial class GameWorld
             get => _s.Label;
             set
             {
-                var label = Clip(value, GridN);
+                var label = Clip(value, 64);
                 // An empty label after clipping is stored as null.
                 _s.Label = label.Length == 0 ? null : label;
                 Changed();
@@ -303,7 +303,7 @@ public sealed partial class GameWorld
 
         public void Set(string key, string? value)
         {
-            if (string.IsNullOrWhiteSpace(key) || key.Length > GridN)
+            if (string.IsNullOrWhiteSpace(key) || key.Length > 64)
                 throw new ArgumentException("A key is 1 to 64 characters.");
             if (value == null)
             {
@@ -321,7 +321,7 @@ public sealed partial class GameWorld
                 _s.Data ??= new Dictionary<string, string>();
                 // The count limit applies only to new keys. An existing key can still be
                 // overwritten when the piece is full.
-                if (_s.Data.Count >= HN && !_s.Data.ContainsKey(key))
+                if (_s.Data.Count >= 32 && !_s.Data.ContainsKey(key))
                     throw new InvalidOperationException("A piece keeps 32 values at most.");
                 _s.Data[key] = value;
             }
@@ -796,9 +796,9 @@ public sealed partial class GameWorld
         public string Cause = "natural";
 
         /// <summary>
-        /// Bit 16 marks a saddle and HN marks a shorn fleece that has not grown back yet.
+        /// Bit 16 marks a saddle and 32 marks a shorn fleece that has not grown back yet.
         /// </summary>
-        public int Flags(double now) => (Saddled ? 16 : 0) | (ShornUntil > now ? HN : 0);
+        public int Flags(double now) => (Saddled ? 16 : 0) | (ShornUntil > now ? 32 : 0);
 
         /// <summary>
         /// Health is a percentage rounded up, and a type Health below 1 counts as 1. For example, 1

@@ -234,7 +234,7 @@ public sealed partial class GameWorld
         if (Vector3.Distance(at, p.Pos + new Vector3(0f, 1.0f, 0f)) > 8f) return;
         if (!Can(p, "build.place")) { Toast(p, "You don't have permission to build."); return; }
         if (BlockedBy(p, at) is { } claim && !Can(p, "build.claims")) { Toast(p, "This area is claimed by " + claim.OwnerName + "."); return; }
-        if (!Can(p, "build.spawn") && Vector2.DistanceSquared(new Vector2(at.X, at.Z), _spawn) < LandLimitCreative) { Toast(p, "You can't build on the spawn point."); return; }
+        if (!Can(p, "build.spawn") && Vector2.DistanceSquared(new Vector2(at.X, at.Z), _spawn) < 64f) { Toast(p, "You can't build on the spawn point."); return; }
         if (_regions.Off(at.X, at.Z, "build") is { } off && !Can(p, "build.regions")) { Toast(p, "Building is off in " + off.Name + "."); return; }
         if (PiecesNear(at, ShapeReach + 1).Any()) { Hint(p, "Something built stands on this ground."); return; }
         var mode = (LandMode)m.A;

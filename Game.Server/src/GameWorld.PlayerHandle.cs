@@ -122,11 +122,11 @@ public sealed partial class GameWorld
 
         public void Set(string key, string value)
         {
-            if (string.IsNullOrEmpty(key) || key.Length > GridN) return;
+            if (string.IsNullOrEmpty(key) || key.Length > 64) return;
             if (value == null) { _m.Data?.Remove(key); return; }
-            // A new key is refused once GridN keys exist, but an existing key can still be
+            // A new key is refused once 64 keys exist, but an existing key can still be
             // overwritten.
-            if ((_m.Data ??= []).Count >= GridN && !_m.Data.ContainsKey(key)) return;
+            if ((_m.Data ??= []).Count >= 64 && !_m.Data.ContainsKey(key)) return;
             // Mob values are cut to 2000 characters without complaint, while player values over
             // 4000 throw.
             _m.Data[key] = value.Length > 2000 ? value[..2000] : value;
@@ -193,7 +193,7 @@ public sealed partial class GameWorld
             // PourWet, at the higher of ground and sea level.
             if (wets > 0)
                 w.Soak(new Vector3(x, MathF.Max(w.Gen.HeightAt(x, z), w.Gen.Sea(x, z)), z),
-                    MathF.Min(wets, LandLimitCreative), Waterworks.PourWet * litres / Waterworks.BucketLitres,
+                    MathF.Min(wets, 64f), Waterworks.PourWet * litres / Waterworks.BucketLitres,
                     "plugin", true);
         }
         /// <summary>
@@ -267,7 +267,7 @@ public sealed partial class GameWorld
 
         public void Set(string key, string value)
         {
-            if (string.IsNullOrWhiteSpace(key) || key.Length > GridN)
+            if (string.IsNullOrWhiteSpace(key) || key.Length > 64)
                 throw new ArgumentException("A key is 1 to 64 characters.");
             // Removing a key that isn't there returns early, so the player is not marked dirty.
             if (value == null) { if (p.Meta?.Remove(key) != true) return; }
@@ -276,7 +276,7 @@ public sealed partial class GameWorld
                 if (value.Length > 4000)
                     throw new ArgumentException("A value kept with a player is 4000 characters at most. Keep bigger things in a file of your own.");
                 p.Meta ??= [];
-                if (p.Meta.Count >= GridN && !p.Meta.ContainsKey(key))
+                if (p.Meta.Count >= 64 && !p.Meta.ContainsKey(key))
                     throw new InvalidOperationException("A player keeps 64 values at most.");
                 p.Meta[key] = value;
             }

@@ -45,7 +45,7 @@ public sealed partial class GameWorld
             return;
         }
         // Inside the spawn, measured on X and Z only, blows are dropped without a hint.
-        if (Vector2.DistanceSquared(new Vector2(at.X, at.Z), _spawn) < LandLimitCreative) return;
+        if (Vector2.DistanceSquared(new Vector2(at.X, at.Z), _spawn) < 64f) return;
         var rg = _regions.Off(at.X, at.Z, "build");          // a region with building off stops blows, not just the raze
         if (rg != null) { Hint(p, "Nothing can be broken in " + rg.Name + "."); return; }
 
@@ -62,7 +62,7 @@ public sealed partial class GameWorld
             // A plugin saying no stops the blow before any wear.
             if (!Ask(p, e)) return;
             // a plugin's damage is kept finite and in range: a NaN or an infinity deals nothing
-            dmg = float.IsFinite(e.Damage) ? Math.Clamp(e.Damage, 0f, NoGround) : 0f;
+            dmg = float.IsFinite(e.Damage) ? Math.Clamp(e.Damage, 0f, 1000000f) : 0f;
         }
         // With no damage left, such as a plugin's zero, there is no wear and no warning to the
         // owner.
@@ -205,7 +205,7 @@ public sealed partial class GameWorld
             if (id.Length == 0 || Item(id) is not { Durability: > 0 } d || d.Armor <= 0) continue;
             // worn down until it breaks
             var wear = p.Wear.GetValueOrDefault(id)
-                       + Math.Max(DropEdge, absorbed * d.Armor / total);
+                       + Math.Max(0.25f, absorbed * d.Armor / total);
             if (wear < d.Durability) { p.Wear[id] = wear; continue; }
             p.Wear.Remove(id);
             p.Worn[i] = "";
@@ -519,7 +519,7 @@ public sealed partial class GameWorld
                 if (!clear && on == null) { say("Use on, off or clear."); break; }
                 // The limit counts only when a new flag is turned on. Changing or clearing one
                 // already set always passes.
-                if (on != null && !rg.Flags.ContainsKey(flag) && rg.Flags.Count >= HN)
+                if (on != null && !rg.Flags.ContainsKey(flag) && rg.Flags.Count >= 32)
                 { say("That is as many flags as one region takes."); break; }
                 _regions.SetFlag(rg.Name, flag, on);
                 RegionsChanged();

@@ -476,8 +476,8 @@ public sealed partial class GameWorld
             // A drop is filed under its chunk, so a push that would leave the chunk is skipped.
             if (WorldGen.ChunkOf(to.X) != d.Cx || WorldGen.ChunkOf(to.Z) != d.Cz) continue;
             to.Y = RestY(to + new Vector3(0, 0.4f, 0));
-            // Pushes that would change a drop's height by more than BrushMin are refused.
-            if (MathF.Abs(to.Y - d.Pos.Y) > BrushMin) continue;
+            // Pushes that would change a drop's height by more than 1.5 are refused.
+            if (MathF.Abs(to.Y - d.Pos.Y) > 1.5f) continue;
             d.Pos = to;
             pushed++;
             SendNear(d.Cx, d.Cz, new NetMsg { T = "drop", Drop = d.Info() });

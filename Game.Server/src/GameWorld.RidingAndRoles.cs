@@ -174,10 +174,10 @@ public sealed partial class GameWorld
     }
 
     // ---- breathing --------------------------------------------------------------------------------------
-    // Underwater means standing below the sea surface by more than BrushMin while not riding.
+    // Underwater means standing below the sea surface by more than 1.5 while not riding.
     private bool BreathTick(Player p)
     {
-        var under = p.Riding == null && p.Pos.Y < Gen.Sea(p.Pos.X, p.Pos.Z) - BrushMin;
+        var under = p.Riding == null && p.Pos.Y < Gen.Sea(p.Pos.X, p.Pos.Z) - 1.5f;
         // BreathSeconds of 20 drains 5 per call at FxBreath 1, so full air lasts 20 calls; zero or
         // less keeps air full.
         var want = BreathSeconds <= 0 ? 100f

@@ -167,7 +167,7 @@ public sealed partial class GameWorld
         // The shore band runs from 0.4 m below the sea to 1.9 m above it.
         if (t.Shore) return g > sea - 0.4f && g < sea + 1.9f && Standable(x, z);
         float d = sea - g;
-        return d >= t.Depth || (t.Lands && d > HStep) || (t.Lands && g < sea + 1.3f && Standable(x, z));
+        return d >= t.Depth || (t.Lands && d > 0.1f) || (t.Lands && g < sea + 1.3f && Standable(x, z));
     }
 
     /// The height a swimmer keeps at a column: on or near land it is the floor; in the water it stays below the surface by its own hull, a group drifting between the bottom and there over time. `aim`, when given, is the height it is headed for instead.
@@ -176,24 +176,24 @@ public sealed partial class GameWorld
         var t = m.Type;
         if (t.Shore) return MobFloor(x, z);
         float g = Gen.HeightAt(x, z);
-        if (g > Gen.Sea(x, z) - HStep) return MobFloor(x, z);
-        // The highest it may sit, keeping its back under the surface by HStep.
-        float sea = Gen.Sea(x, z) - SeaBack(t) - HStep;
+        if (g > Gen.Sea(x, z) - 0.1f) return MobFloor(x, z);
+        // The highest it may sit, keeping its back under the surface by 0.1.
+        float sea = Gen.Sea(x, z) - SeaBack(t) - 0.1f;
         // Water too shallow to hold it under: it rests on the bottom.
-        if (sea <= g + HStep) return g;
+        if (sea <= g + 0.1f) return g;
         // A group drifts between 0.12 and 0.72 of the way from floor to top height (0.42 ± 0.3).
         // It cycles about every 27 s, and the phase is offset by Id so members are not in step.
         float l = aim ?? (t.Group > 2 ? g + (sea - g) * (0.42f + 0.3f * MathF.Sin((float)(now * 0.23) + m.Id * 1.7f)) : sea);
-        return Math.Clamp(l, g + HStep, sea);
+        return Math.Clamp(l, g + 0.1f, sea);
     }
 
     /// The height a swimmer is put in at: the floor on land, otherwise just below the surface, or halfway down for a group.
     float SeaSpawnY(MobType t, Vector3 at)
     {
         float g = Gen.HeightAt(at.X, at.Z), sea = Gen.Sea(at.X, at.Z);
-        if (g > sea - HStep) return MobFloor(at.X, at.Z);
-        float w = sea - SeaBack(t) - HStep;
-        if (w <= g + HStep) return g;
+        if (g > sea - 0.1f) return MobFloor(at.X, at.Z);
+        float w = sea - SeaBack(t) - 0.1f;
+        if (w <= g + 0.1f) return g;
         return t.Group > 2 ? (g + w) / 2f : w;
     }
 
@@ -213,8 +213,8 @@ public sealed partial class GameWorld
     {
         var t = m.Type;
         float d = Mobs.Size(t.Body).R * Mobs.Scale(t);
-        // A swimmer is stranded once the ground under it is higher than DropEdge below the sea.
-        bool stuck = t.Swims && Gen.HeightAt(m.Pos.X, m.Pos.Z) > Gen.Sea(m.Pos.X, m.Pos.Z) - DropEdge;
+        // A swimmer is stranded once the ground under it is higher than 0.25 below the sea.
+        bool stuck = t.Swims && Gen.HeightAt(m.Pos.X, m.Pos.Z) > Gen.Sea(m.Pos.X, m.Pos.Z) - 0.25f;
         if (t.Lands && (stuck || Random.Shared.Next(9) == 0))
         {
             for (int i = 0; i < 14; i++)
@@ -318,7 +318,7 @@ public sealed partial class GameWorld
                 // Flee case rests it. The order of these cases is load-bearing.
                 case MobState.Flee when now < m.Until && !SeaNear(m, m.Goal, 0.8f) && SeaMove(m, m.Goal, t.Run, dt, now): a = 2; break;
                 case MobState.Flee: Rest(m, now, 0.2, 1); break;
-                case MobState.Wander or MobState.Go when now < m.Until && !SeaNear(m, m.Goal, DropStep) && SeaMove(m, m.Goal, m.State == MobState.Go && m.GoRun ? t.Run : t.Walk, dt, now): a = m.State == MobState.Go && m.GoRun ? 2 : 1; break;
+                case MobState.Wander or MobState.Go when now < m.Until && !SeaNear(m, m.Goal, 0.6f) && SeaMove(m, m.Goal, m.State == MobState.Go && m.GoRun ? t.Run : t.Walk, dt, now): a = m.State == MobState.Go && m.GoRun ? 2 : 1; break;
                 case MobState.Wander or MobState.Go:
                     // One that has got up onto dry ground rests a long while; a member of a group only pauses, so the group keeps milling about; anything else rests a little.
                     if (t.Lands && Gen.HeightAt(m.Pos.X, m.Pos.Z) > Gen.Sea(m.Pos.X, m.Pos.Z)) Rest(m, now, 16, 40);
@@ -452,9 +452,9 @@ public sealed partial class GameWorld
         if (!s.Wild && n.Index < 36) return false;
         Span<Box> b = stackalloc Box[GridN];
         int count = Placing.Boxes(s.Piece, s.Gx, s.Y2, s.Gz, s.Rot, s.Fr, b);
-        // Wild structures use BrushMin or DropStep. Built ones use 0.35 m for trees and HStep
+        // Wild structures use 1.5 or 0.6. Built ones use 0.35 m for trees and 0.1
         // otherwise.
-        float m = s.Wild ? (n.Kind == NodeKind.Tree ? BrushMin : DropStep) : (n.Kind == NodeKind.Tree ? 0.35f : HStep);
+        float m = s.Wild ? (n.Kind == NodeKind.Tree ? 1.5f : 0.6f) : (n.Kind == NodeKind.Tree ? 0.35f : 0.1f);
         for (int i = 0; i < count; i++) if (Covers(b[i], n, m)) return true;
         return false;
     }

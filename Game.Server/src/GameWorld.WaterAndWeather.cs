@@ -147,8 +147,8 @@ public sealed partial class GameWorld
                     {
                         if (LandEdits.Flat(tiles)) continue;
                         // The bound is inclusive, so both edges of the shaped square are sampled.
-                        for (float z = cz * LandLimitCreative; z <= (cz + 1) * LandLimitCreative; z += 16)
-                            for (float x = cx * LandLimitCreative; x <= (cx + 1) * LandLimitCreative; x += 16)
+                        for (float z = cz * 64f; z <= (cz + 1) * 64f; z += 16)
+                            for (float x = cx * 64f; x <= (cx + 1) * 64f; x += 16)
                                 foreach (long id in Gen.WetIdsNear(x, z, 14f))
                                     gone.Add(id);
                     }
@@ -554,10 +554,10 @@ public sealed partial class GameWorld
     private void LightningCommand(Player p, string[] parts, string usage, Action<string> say)
     {
         float x, z;
-        // With no argument, the strike lands BrushMaxCreative ahead along the yaw. From the
+        // With no argument, the strike lands 12 ahead along the yaw. From the
         // console, where p is null, this falls through to usage.
         if (parts.Length == 1 && p != null)
-        { x = p.Pos.X + MathF.Sin(p.Yaw) * BrushMaxCreative; z = p.Pos.Z + MathF.Cos(p.Yaw) * BrushMaxCreative; }
+        { x = p.Pos.X + MathF.Sin(p.Yaw) * 12f; z = p.Pos.Z + MathF.Cos(p.Yaw) * 12f; }
         else if (parts.Length == 2 && Exact(parts[1]) is { } pl)
         { x = pl.Pos.X; z = pl.Pos.Z; }
         else if (parts.Length != 3 || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out x)

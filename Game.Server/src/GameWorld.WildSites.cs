@@ -239,10 +239,10 @@ public sealed partial class GameWorld
     if (rng.Next() > SiteChance) return;
     for (var attempt = 0; attempt < 4; attempt++)
     {
-      // Keeps the point DropEdge chunks inside each side of its square, then scales chunks to
+      // Keeps the point 0.25 chunks inside each side of its square, then scales chunks to
       // world units.
-      var x = (sx * SiteChunks + DropEdge + rng.NextF() * (SiteChunks - DropEdge * 2)) * LandLimitCreative;
-      var z = (sz * SiteChunks + DropEdge + rng.NextF() * (SiteChunks - DropEdge * 2)) * LandLimitCreative;
+      var x = (sx * SiteChunks + 0.25f + rng.NextF() * (SiteChunks - 0.25f * 2)) * 64f;
+      var z = (sz * SiteChunks + 0.25f + rng.NextF() * (SiteChunks - 0.25f * 2)) * 64f;
       // The mask keeps turn in 0–3 even if the draw reaches 1.
       var turn = (int)(rng.Next() * 4) & 3;
       var pick = rng.Next();
@@ -356,9 +356,9 @@ public sealed partial class GameWorld
   {
     // An occupied slot yields null, so a site can end up with only some of its plan.
     if (_slots.Contains(Defs.Slot(piece, gx, y2, gz, rot))) return null;
-    var cx = (int)MathF.Floor(gx * 2f / LandLimitCreative);
-    var cz = (int)MathF.Floor(gz * 2f / LandLimitCreative);
-    if (_structs.TryGetValue(WorldGen.Key(cx, cz), out var here) && here.Count >= MobLimit) return null;
+    var cx = (int)MathF.Floor(gx * 2f / 64f);
+    var cz = (int)MathF.Floor(gz * 2f / 64f);
+    if (_structs.TryGetValue(WorldGen.Key(cx, cz), out var here) && here.Count >= 600) return null;
     // Non-portable pieces are marked Free, so lifting them never puts an item in a bag.
     var free = !Defs.Portable(piece);
     var s = new Structure
@@ -391,7 +391,7 @@ public sealed partial class GameWorld
     volume = Math.Clamp(volume, 0f, 1f);
     // Too quiet to hear counts as success but sends nothing.
     if (volume < 0.01f) return true;
-    range = Math.Clamp(range, 5f, MobView);
+    range = Math.Clamp(range, 5f, 120f);
     var msg = new NetMsg
     {
       T = "sound", Id = name,
@@ -472,7 +472,7 @@ public sealed partial class GameWorld
   }
 
   private static Vector3 ThrowFrom(Player p, Vector3 dir) =>
-    Body(p) + new Vector3(0f, BrushMin, 0f) + new Vector3(dir.X, 0f, dir.Z) * 0.45f;
+    Body(p) + new Vector3(0f, 1.5f, 0f) + new Vector3(dir.X, 0f, dir.Z) * 0.45f;
 
   /// <summary>
   /// Positive pitch aims up. Yaw 0 with pitch 0 gives (0, 0, 1).
