@@ -17,10 +17,9 @@ public sealed partial class GameWorld
             {
                 for (int j = -1; j <= 1; j++)
                 {
-                    System.Collections.Generic.List<int> value;
                     // Only the 3x3 block of grid cells around the piece's own cell is scanned, so
                     // a piece held by this one must be stored in one of those cells to be found.
-                    if (this.cells.TryGetValue((under.Gx + j, under.Gz + i), out value))
+                    if (this.cells.TryGetValue((under.Gx + j, under.Gz + i), out var value))
                     {
                         foreach (int item in value)
                         {

@@ -208,7 +208,7 @@ public sealed partial class GameWorld
                 // Hit is kept within 0..99.9, so Health reads back between 0.1 and 100 and setting
                 // it never takes a piece to 0. A value of 0 stores Hit 99.9 and reads back 0.1; a
                 // value of 150 stores Hit 0 and reads back 100.
-                _s.Hit = Math.Clamp((double)(100f - value), 0d, 99.9);
+                _s.Hit = Math.Clamp(100f - value, 0d, 99.9);
                 Changed();
             }
         }

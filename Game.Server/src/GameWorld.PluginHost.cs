@@ -228,7 +228,7 @@ public sealed partial class GameWorld
         public void Run(string plugin, PluginCommand c, Sender sender, string[] args)
         {
             // The sender gets only a general reply. The error itself goes to the console.
-            try { c.Handler((ICommandSender)sender, args); }
+            try { c.Handler(sender, args); }
             catch (Exception e) { Complain(plugin, "/" + c.Name, e); sender.Reply("That command ran into a problem. The server owner can see why in the console."); }
         }
 
@@ -324,8 +324,8 @@ public sealed partial class GameWorld
             public ILevels Levels => W._levelsFace ??= new LevelsFace(W);
             public IBalance Balance => W._balanceFace ??= new BalanceFace(W);
             public IRegions Regions => W._regionsFace ??= new RegionsFace(W);
-            public IReadOnlyList<IDroppedItem> DroppedItems => W._drops.Values.Select(d => (IDroppedItem)W.Handle(d)).ToList();
-            public IReadOnlyList<IMob> Mobs => W._mobs.Values.Select(m => (IMob)W.Handle(m)).ToList();
+            public IReadOnlyList<IDroppedItem> DroppedItems => W._drops.Values.Select(d => W.Handle(d)).ToList();
+            public IReadOnlyList<IMob> Mobs => W._mobs.Values.Select(m => W.Handle(m)).ToList();
             public IMob? Mob(int id) => W._mobs.TryGetValue(id, out Mob? m) ? W.Handle(m) : null;
         }
     }

@@ -515,7 +515,7 @@ public sealed partial class GameWorld
                 { say("Flag names are letters, digits, - and _."); break; }
                 var word = parts[4].ToLowerInvariant();
                 var clear = word is "clear" or "unset" or "default";
-                var on = clear ? (bool?)null : RuleBook.OnOff(parts[4]);
+                var on = clear ? null : RuleBook.OnOff(parts[4]);
                 if (!clear && on == null) { say("Use on, off or clear."); break; }
                 // The limit counts only when a new flag is turned on. Changing or clearing one
                 // already set always passes.

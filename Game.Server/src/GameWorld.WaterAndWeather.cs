@@ -167,8 +167,7 @@ public sealed partial class GameWorld
                 }
                 // A new world stores an empty list too, so this decision is never made again.
                 shut = gone.ToList();
-                var keep = shut;
-                _store.ChangeMeta(m => m.WatersShut = keep);
+                _store.ChangeMeta(m => m.WatersShut = shut);
             }
             _wetShut = shut;
             Gen.SetWaters(true, shut, style);
