@@ -12,7 +12,7 @@ public sealed partial class GameWorld
 {
     private sealed partial record PluginCommand;
 
-    /// <summary>A timer a plugin schedules. It is cancelled when its plugin is switched off [§8.8].</summary>
+    /// <summary>A timer a plugin schedules. It is cancelled when its plugin is switched off.</summary>
     private sealed class PluginTimer : IRunnable, IDisposable
     {
         public string Plugin = "";
@@ -59,7 +59,7 @@ public sealed partial class GameWorld
 
     /// <summary>
     /// Every dll is read once, and a dependency that turns out to be another plugin is loaded where that plugin
-    /// is, so the pair agree on what they pass between them [§8.10].
+    /// is, so the pair agree on what they pass between them.
     /// </summary>
     private sealed partial class PluginHost(GameWorld w, string dir)
     {
@@ -121,7 +121,7 @@ public sealed partial class GameWorld
             }
         }
 
-        /// <summary>Starts the plugins a library holds, unless one it builds on did not start [§8.10].</summary>
+        /// <summary>Starts the plugins a library holds, unless one it builds on did not start.</summary>
         private void Enable(string name, System.Reflection.Assembly assembly, List<string> needs)
         {
             string file = Path.GetFileName(_files[name]);
@@ -168,7 +168,7 @@ public sealed partial class GameWorld
             foreach (PluginTimer timer in _timers.Where(t => t.Plugin == plugin)) timer.Dead = true;
         }
 
-        /// <summary>Switch the loaded plugins off, the last loaded first [§8.8].</summary>
+        /// <summary>Switch the loaded plugins off, the last loaded first.</summary>
         public void Disable()
         {
             // The cast selects LINQ's Reverse. List.Reverse would reverse Loaded in place and
