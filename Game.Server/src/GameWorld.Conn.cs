@@ -11,7 +11,7 @@ public sealed partial class GameWorld
 {
     private sealed partial class SupportScan
     {
-        internal System.Collections.Generic.IEnumerable<int> HeldBy(GameWorld.Structure under)
+        internal IEnumerable<int> HeldBy(GameWorld.Structure under)
         {
             for (int i = -1; i <= 1; i++)
             {
@@ -19,14 +19,14 @@ public sealed partial class GameWorld
                 {
                     // Only the 3x3 block of grid cells around the piece's own cell is scanned, so
                     // a piece held by this one must be stored in one of those cells to be found.
-                    if (this.cells.TryGetValue((under.Gx + j, under.Gz + i), out var value))
+                    if (cells.TryGetValue((under.Gx + j, under.Gz + i), out var value))
                     {
                         foreach (int item in value)
                         {
-                            GameWorld.Structure structure = this.parts[item];
+                            GameWorld.Structure structure = parts[item];
                             // The piece is skipped by reference, never by equal values. Holds
                             // takes the lower piece first and the candidate second.
-                            if (!object.ReferenceEquals(structure, under) && Game.Shared.Placing.Holds(under.Piece, under.Gx, under.Y2, under.Gz, under.Rot, structure.Piece, structure.Gx, structure.Y2, structure.Gz, structure.Rot))
+                            if (!object.ReferenceEquals(structure, under) && Placing.Holds(under.Piece, under.Gx, under.Y2, under.Gz, under.Rot, structure.Piece, structure.Gx, structure.Y2, structure.Gz, structure.Rot))
                             {
                                 yield return item;
                             }
@@ -40,7 +40,7 @@ public sealed partial class GameWorld
         {
             // The removed piece is passed as the lower piece, matching the argument order used in
             // HeldBy.
-            return Game.Shared.Placing.Holds(this.gone.Piece, this.gone.Gx, this.gone.Y2, this.gone.Gz, this.gone.Rot, s.Piece, s.Gx, s.Y2, s.Gz, s.Rot);
+            return Placing.Holds(gone.Piece, gone.Gx, gone.Y2, gone.Gz, gone.Rot, s.Piece, s.Gx, s.Y2, s.Gz, s.Rot);
         }
 
     }
@@ -64,13 +64,13 @@ public sealed class Conn
 
     public readonly string Name;
 
-    public readonly Game.Shared.Avatar Avatar;
+    public readonly Avatar Avatar;
 
     public readonly PlayerDoc Doc;
 
-    public System.Collections.Generic.List<string> Roles;
+    public List<string> Roles;
 
-    public System.Collections.Generic.List<Game.Shared.CosmeticInfo> Cosmetics;
+    public List<CosmeticInfo> Cosmetics;
 
     public bool WasAdmin;
 
@@ -84,100 +84,100 @@ public sealed class Conn
         SingleReader = true
     });
 
-    private readonly System.Threading.CancellationTokenSource _cts = new System.Threading.CancellationTokenSource();
+    private readonly CancellationTokenSource _cts = new CancellationTokenSource();
 
     private volatile bool _ending;
 
-    public Conn(IPlayerLink link, string userId, string name, Game.Shared.Avatar avatar, PlayerDoc doc)
+    public Conn(IPlayerLink link, string userId, string name, Avatar avatar, PlayerDoc doc)
     {
-        this.Link = link;
-        this.UserId = userId;
-        this.Name = name;
-        this.Avatar = avatar;
-        this.Doc = doc;
+        Link = link;
+        UserId = userId;
+        Name = name;
+        Avatar = avatar;
+        Doc = doc;
     }
 
-    public System.Threading.CancellationToken Token
+    public CancellationToken Token
     {
         get
         {
-            return this._cts.Token;
+            return _cts.Token;
         }
     }
 
-    public void Send(Game.Shared.NetMsg m)
+    public void Send(NetMsg m)
     {
         // TryWrite fails when the queue is full or completed. A player 512 frames behind is then
         // closed rather than stalling the game; a kicked or leaving one is left to drain what it has.
-        if (!this._out.Writer.TryWrite(Game.Shared.Wire.Encode(m)) && !this._ending)
+        if (!_out.Writer.TryWrite(Wire.Encode(m)) && !_ending)
         {
-            this.Close();
+            Close();
         }
     }
 
     public void Close()
     {
-        this._out.Writer.TryComplete(null);
+        _out.Writer.TryComplete(null);
         try
         {
-            this._cts.Cancel();
+            _cts.Cancel();
         }
-        catch (System.ObjectDisposedException)
+        catch (ObjectDisposedException)
         {
         }
     }
 
     public void Kick(string reason)
     {
-        this.Kicked = true;
-        this._out.Writer.TryWrite(Game.Shared.Wire.Encode(new Game.Shared.NetMsg
+        Kicked = true;
+        _out.Writer.TryWrite(Wire.Encode(new NetMsg
         {
             T = "kick",
             Text = reason
         }));
-        this.End();
+        End();
     }
 
     public void End()
     {
-        this._ending = true;
+        _ending = true;
         // Completing lets the sender drain queued frames, a kick frame included, and then call Finish.
-        this._out.Writer.TryComplete(null);
+        _out.Writer.TryComplete(null);
         // After 1500 ms the token is cancelled so a stalled send cannot hold the link open.
-        System.Threading.Tasks.Task.Delay(1500).ContinueWith(delegate (System.Threading.Tasks.Task _)
+        Task.Delay(1500).ContinueWith(delegate (Task _)
         {
-            this.Close();
+            Close();
         });
     }
 
-    public async System.Threading.Tasks.Task RunSender()
+    public async Task RunSender()
     {
         try
         {
             // The loop ends normally once the writer is completed and drained. Cancellation throws
             // instead, skipping Finish.
-            await foreach (byte[] frame in this._out.Reader.ReadAllAsync(this._cts.Token))
+            await foreach (byte[] frame in _out.Reader.ReadAllAsync(_cts.Token))
             {
-                await this.Link.Send(frame, this._cts.Token);
+                await Link.Send(frame, _cts.Token);
             }
-            await this.Link.Finish(this._cts.Token);
+            await Link.Finish(_cts.Token);
         }
-        catch (System.Exception)
+        catch (Exception)
         {
         }
     }
 
 }
 
-public readonly record struct Ev(EvKind Kind, Conn Conn, Game.Shared.NetMsg Msg);
+public readonly record struct Ev(EvKind Kind, Conn Conn, NetMsg Msg);
 
 public sealed class HydroDoc
 {
-    public System.Collections.Generic.List<long> Live { get; set; }
+    public List<long> Live { get; set; }
 
-    public System.Collections.Generic.Dictionary<string, float> Shares { get; set; }
+    public Dictionary<string, float> Shares { get; set; }
 
-    public System.Collections.Generic.List<HydroSquareDoc> Squares { get; set; }
+    public List<HydroSquareDoc> Squares { get; set; }
 
 }
 

@@ -10,31 +10,31 @@ namespace Game.Server;
 /// why, what is where, who holds what, and the few things they may change.</summary>
 public sealed partial class GameWorld
 {
-    private sealed class BalanceFace : Game.Plugins.IBalance
+    private sealed class BalanceFace : IBalance
     {
         readonly GameWorld _w;
         public BalanceFace(GameWorld w) { _w = w; }
         /// <summary>
         /// A fresh list on each read.
         /// </summary>
-        public System.Collections.Generic.IReadOnlyList<string> Keys { get => Balance.All.Select(e => e.Key).ToList(); }
+        public IReadOnlyList<string> Keys { get => Balance.All.Select(e => e.Key).ToList(); }
         public bool Has(string key) => Balance.Find(key) != null;
         /// <summary>
         /// Reads by the entry's own key, so any form of the name that Find accepts gives the same
         /// value.
         /// </summary>
-        public double Get(string key) { var e = Balance.Find(key) ?? throw new System.ArgumentException("There is no number called \"" + key + "\"."); return Balance.Get(e.Key); }
-        public double Usual(string key) { var e = Balance.Find(key) ?? throw new System.ArgumentException("There is no number called \"" + key + "\"."); return e.Usual; }
+        public double Get(string key) { var e = Balance.Find(key) ?? throw new ArgumentException("There is no number called \"" + key + "\"."); return Balance.Get(e.Key); }
+        public double Usual(string key) { var e = Balance.Find(key) ?? throw new ArgumentException("There is no number called \"" + key + "\"."); return e.Usual; }
         public string Note(string key) => Balance.Find(key)?.Note ?? "";
         /// <summary>
         /// One key in the map, and a refusal from SetBalance comes back as an ArgumentException
         /// carrying its message.
         /// </summary>
-        public void Set(string key, double value) { var err = _w.SetBalance(new Dictionary<string, double?> { [key] = value }, "a plugin"); if (err != null) throw new System.ArgumentException(err); }
+        public void Set(string key, double value) { var err = _w.SetBalance(new Dictionary<string, double?> { [key] = value }, "a plugin"); if (err != null) throw new ArgumentException(err); }
         /// <summary>
         /// A null value in the map is how a number is put back to the game's own.
         /// </summary>
-        public void Reset(string key) { var err = _w.SetBalance(new Dictionary<string, double?> { [key] = null }, "a plugin"); if (err != null) throw new System.ArgumentException(err); }
+        public void Reset(string key) { var err = _w.SetBalance(new Dictionary<string, double?> { [key] = null }, "a plugin"); if (err != null) throw new ArgumentException(err); }
     }
     private void FireTick(double now)
     {
@@ -84,9 +84,9 @@ public sealed partial class GameWorld
     {
         // Already in the asked state, so no event is raised and nothing is saved or sent.
         if (f.Off == !lit) return;
-        if (_plugins.Listens<Game.Plugins.CampfireStateEvent>())
+        if (_plugins.Listens<CampfireStateEvent>())
         {
-            var ev = Fire(new Game.Plugins.CampfireStateEvent { Structure = Handle(f), Lit = lit, Cause = cause });
+            var ev = Fire(new CampfireStateEvent { Structure = Handle(f), Lit = lit, Cause = cause });
             if (ev.Cancelled) return;                              // the fire keeps what it was doing
         }
         f.Off = !lit;
@@ -172,9 +172,9 @@ public sealed partial class GameWorld
         // A region may stop it, unless a plugin forced it. A plugin is asked
         // too, and may move the spot, the burn and how wide it reaches.
         if (cause != "plugin" && _regions.Off(hit.X, hit.Z, "lightning") != null) { _strikeStopped = "region"; return null; }
-        if (_plugins.Listens<Game.Plugins.LightningStrikeEvent>())
+        if (_plugins.Listens<LightningStrikeEvent>())
         {
-            var ev = Fire(new Game.Plugins.LightningStrikeEvent {
+            var ev = Fire(new LightningStrikeEvent {
                 X = hit.X, Y = hit.Y, Z = hit.Z, Damage = hurt, Radius = blast, Target = surface, Cause = cause,
                 Player = struckPlayer == null ? null : Handle(struckPlayer), Mob = struckMob == null ? null : Handle(struckMob), Structure = struckStructure == null ? null : Handle(struckStructure) });
             if (ev.Cancelled) { _strikeStopped = "plugin"; return null; }
@@ -357,21 +357,21 @@ public sealed partial class GameWorld
         if (why != null) Hint(a.by, why);
     }
 
-    private sealed class RecipeBook : Game.Plugins.IRecipes
+    private sealed class RecipeBook : IRecipes
     {
         readonly GameWorld _w;
         public RecipeBook(GameWorld w) { _w = w; }
-        public System.Collections.Generic.IReadOnlyList<Game.Plugins.RecipeDef> All { get => _w._recipes.Select(ToDef).ToList(); }
-        public System.Collections.Generic.IReadOnlyList<Game.Plugins.RecipeDef> For(string item) => _w._recipes.Where(r => r.Item == CleanId(item)).Select(ToDef).ToList();
-        public Game.Plugins.RecipeDef Get(string id) { var r = _w._recipes.FirstOrDefault(x => x.Id == CleanId(id)); return r == null ? null : ToDef(r); }
-        public string Add(Game.Plugins.RecipeDef recipe) => _w.AddRecipe(recipe ?? throw new System.ArgumentNullException(nameof(recipe)));
+        public IReadOnlyList<RecipeDef> All { get => _w._recipes.Select(ToDef).ToList(); }
+        public IReadOnlyList<RecipeDef> For(string item) => _w._recipes.Where(r => r.Item == CleanId(item)).Select(ToDef).ToList();
+        public RecipeDef Get(string id) { var r = _w._recipes.FirstOrDefault(x => x.Id == CleanId(id)); return r == null ? null : ToDef(r); }
+        public string Add(RecipeDef recipe) => _w.AddRecipe(recipe ?? throw new ArgumentNullException(nameof(recipe)));
         public bool Remove(string id) => _w.RemoveRecipe(id);
-        public Game.Plugins.RecipeDef Match(System.Collections.Generic.IReadOnlyList<string> cells)
+        public RecipeDef Match(IReadOnlyList<string> cells)
         {
             // Only full 2×2 or 3×3 grids are matched; any other count finds nothing.
             if (cells == null || (cells.Count != 4 && cells.Count != 9)) return null;
             int size = cells.Count == 4 ? 2 : 3;
-            var r = Game.Shared.Recipes.Match(_w._recipes, cells, size);
+            var r = Recipes.Match(_w._recipes, cells, size);
             return r == null ? null : ToDef(r);
         }
     }

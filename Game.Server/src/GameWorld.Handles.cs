@@ -39,11 +39,11 @@ public sealed partial class GameWorld
         public float Wet
         {
             // Non-plot pieces always read 0, and a negative stored value reads as 0.
-            get => _s.Piece != Game.Shared.Piece.Plot ? 0f : MathF.Max(0f, _s.Wet);
+            get => _s.Piece != Piece.Plot ? 0f : MathF.Max(0f, _s.Wet);
             set
             {
                 // Non-plot pieces and non-finite values are ignored.
-                if (_s.Piece != Game.Shared.Piece.Plot || !float.IsFinite(value))
+                if (_s.Piece != Piece.Plot || !float.IsFinite(value))
                     return;
                 float wet = Math.Clamp(value, 0f, Waterworks.WetMax);
                 // Raising wetness goes through WetPlot, while lowering it writes the value
@@ -86,19 +86,19 @@ public sealed partial class GameWorld
 
         public string ClaimTier
         {
-            get => _s.Piece != Game.Shared.Piece.Claim ? "" : Claims.Tier(_s.Tier).Id;
+            get => _s.Piece != Piece.Claim ? "" : Claims.Tier(_s.Tier).Id;
             set
             {
                 // Failure throws, with a message that depends on whether the piece is a claim
                 // marker at all.
                 if (!_w.TierByPlugin(_s, value))
-                    throw new ArgumentException(_s.Piece == Game.Shared.Piece.Claim
+                    throw new ArgumentException(_s.Piece == Piece.Claim
                         ? $"There is no claim tier called \"{value}\"."
                         : "Only a claim marker has a tier.");
             }
         }
 
-        public float ClaimRadius => _s.Piece != Game.Shared.Piece.Claim ? 0f : Reach(_s);
+        public float ClaimRadius => _s.Piece != Piece.Claim ? 0f : Reach(_s);
 
         public bool Upgrade(string? material = null) => _w.UpgradeByPlugin(_s, material);
 
@@ -222,7 +222,7 @@ public sealed partial class GameWorld
             }
             set
             {
-                if (!Exists || _s.Piece != Game.Shared.Piece.Sign)
+                if (!Exists || _s.Piece != Piece.Sign)
                     return;
                 // A sign keeps at most 4 lines of 22 characters each. Null clears the sign.
                 _w.SetSign(_s, (value ?? Array.Empty<string>()).Take(4).Select(l => Clip(l, 22)).ToList());
@@ -234,13 +234,13 @@ public sealed partial class GameWorld
             get
             {
                 // A picture keeps its link as the first entry of Lines.
-                if (_s.Piece == Game.Shared.Piece.PictureFrame && _s.Lines is { Count: > 0 } lines)
+                if (_s.Piece == Piece.PictureFrame && _s.Lines is { Count: > 0 } lines)
                     return lines[0];
                 return null;
             }
             set
             {
-                if (!Exists || _s.Piece != Game.Shared.Piece.PictureFrame)
+                if (!Exists || _s.Piece != Piece.PictureFrame)
                     return;
                 var url = PictureLinks.Clean(value, out _);
                 // When Clean returns null the current picture stays and no error is raised.

@@ -40,7 +40,7 @@ public sealed partial class GameWorld
             _resolver = new System.Runtime.Loader.AssemblyDependencyResolver(path);
         }
 
-        protected override System.Reflection.Assembly? Load(System.Reflection.AssemblyName name)
+        protected override Assembly? Load(AssemblyName name)
         {
             // These two libraries come from the server's own context, so the Plugin, GameEvent and
             // interface types a plugin sees are the ones the host casts to.
@@ -49,7 +49,7 @@ public sealed partial class GameWorld
             if (name.Name != null) {
                 // A reference to another plugin's library returns that plugin's single loaded copy
                 // rather than a second one from this plugin's folder.
-                System.Reflection.Assembly? shared = _host.Shared(name.Name);
+                Assembly? shared = _host.Shared(name.Name);
                 if (shared is not null) return shared;
             }
             string? path = _resolver.ResolveAssemblyToPath(name);
@@ -72,13 +72,13 @@ public sealed partial class GameWorld
         public readonly Dictionary<string, PluginCommand> Commands = new(StringComparer.OrdinalIgnoreCase);
         public readonly List<(Plugin Plugin, PluginAttribute Attr)> Loaded = [];
         private readonly Dictionary<string, string> _files = new(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, System.Reflection.Assembly> _assemblies = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, Assembly> _assemblies = new(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<string> _failed = new(StringComparer.OrdinalIgnoreCase);
         public bool Listens<T>() => _handlers.ContainsKey(typeof(T));
 
-        public System.Reflection.Assembly? Shared(string name)
+        public Assembly? Shared(string name)
         {
-            if (_assemblies.TryGetValue(name, out System.Reflection.Assembly? loaded)) return loaded;
+            if (_assemblies.TryGetValue(name, out Assembly? loaded)) return loaded;
             if (!_files.TryGetValue(name, out string? path)) return null;
             // A null entry marks a library as being loaded or as failed. A reference cycle then
             // returns null instead of recursing, and a failed library is never retried.
@@ -97,7 +97,7 @@ public sealed partial class GameWorld
         {
             Directory.CreateDirectory(_dir);
             foreach (string file in Directory.GetFiles(_dir, "*.dll").OrderBy(f => f, StringComparer.OrdinalIgnoreCase)) {
-                try { _files[System.Reflection.AssemblyName.GetAssemblyName(file).Name ?? Path.GetFileNameWithoutExtension(file)] = file; }
+                try { _files[AssemblyName.GetAssemblyName(file).Name ?? Path.GetFileNameWithoutExtension(file)] = file; }
                 catch (Exception) { _w._log.LogWarning("plugins/{File} is not a .NET library; skipped", Path.GetFileName(file)); }
             }
             // Every library is loaded before any plugin starts, so a reference from one plugin to
@@ -112,17 +112,17 @@ public sealed partial class GameWorld
                 // Each name is handled once, which also ends a dependency cycle: the library met
                 // again is treated as present.
                 if (!done.Add(name)) return;
-                System.Reflection.Assembly? assembly = Shared(name);
+                Assembly? assembly = Shared(name);
                 if (assembly is null) { _failed.Add(name); return; }
                 List<string> needs = [];
-                foreach (System.Reflection.AssemblyName use in assembly.GetReferencedAssemblies())
+                foreach (AssemblyName use in assembly.GetReferencedAssemblies())
                     if (use.Name is { } n && _files.ContainsKey(n) && !n.Equals(name, StringComparison.OrdinalIgnoreCase)) { needs.Add(n); LoadOne(n); }
                 Enable(name, assembly, needs);
             }
         }
 
         /// <summary>Starts the plugins a library holds, unless one it builds on did not start.</summary>
-        private void Enable(string name, System.Reflection.Assembly assembly, List<string> needs)
+        private void Enable(string name, Assembly assembly, List<string> needs)
         {
             string file = Path.GetFileName(_files[name]);
             // A dependency that failed, or whose library never loaded, keeps this one out and

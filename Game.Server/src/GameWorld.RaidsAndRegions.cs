@@ -375,7 +375,7 @@ public sealed partial class GameWorld
     /// from the console the leading slash is left off the usage lines, and what needs a player's
     /// position has to be typed out.
     /// </summary>
-    private void RegionCommand(Player p, string[] parts, System.Action<string> say)
+    private void RegionCommand(Player p, string[] parts, Action<string> say)
     {
         var console = p == null;
         var pre = console ? "" : "/";
@@ -560,7 +560,7 @@ public sealed partial class GameWorld
         _mobs.Values.Count(m => string.Equals(m.Owner, name, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>A mob's type name without the styling it may carry, in lower case.</summary>
-    private static string Plain(Mob m) => Game.Shared.Styled.Strip(m.Type.Name).ToLowerInvariant();
+    private static string Plain(Mob m) => Styled.Strip(m.Type.Name).ToLowerInvariant();
 
     /// <summary>
     /// Where a player's feet are: on the ground, or where the body is while riding. The body sits

@@ -490,7 +490,7 @@ public sealed partial class GameWorld
         double seconds = minutes > 0 ? Math.Min(minutes, 1440) * 60 : Weathers.Stay(to, Random.Shared.NextDouble());
         if (_plugins.Listens<WeatherChangeEvent>())
         {
-            var beforeIt = this.Fire(new WeatherChangeEvent {
+            var beforeIt = Fire(new WeatherChangeEvent {
                 From = Weathers.Of(_weather).Id, To = Weathers.Of(to).Id,
                 Minutes = seconds / 60, Cause = cause });
             if (beforeIt.Cancelled) { why = beforeIt.Reason; return false; }

@@ -328,7 +328,7 @@ public sealed partial class GameWorld
     // balks so a steep spot cannot topple what the plan put there.
     if (kind == "cabin" || kind == "outpost")
     {
-      var reinforcement = plan.Parts.Any(p => p.Item1 == Game.Shared.Piece.StoneFloor) ? Game.Shared.Piece.StoneBeam : Game.Shared.Piece.Beam;
+      var reinforcement = plan.Parts.Any(p => p.Item1 == Piece.StoneFloor) ? Piece.StoneBeam : Piece.Beam;
       // Cabin floors start at row 1, so its row 0 gets no support.
       for (int row = kind == "cabin" ? 1 : 0; row <= plan.D; row++)
         for (int col = 0; col <= plan.W; col++)
@@ -383,7 +383,7 @@ public sealed partial class GameWorld
     return s;
   }
 
-  private bool Sound(string name, System.Numerics.Vector3? at, float volume, float pitch = 1f, float range = 45f, Player? only = null)
+  private bool Sound(string name, Vector3? at, float volume, float pitch = 1f, float range = 45f, Player? only = null)
   {
     if (!SoundNames.Known(name)) return false;
     if (!float.IsFinite(volume) || !float.IsFinite(pitch) || !float.IsFinite(range)) return false;
