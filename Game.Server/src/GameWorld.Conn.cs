@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Timer = System.Timers.Timer;
 using Game.Shared;
 
 namespace Game.Server;

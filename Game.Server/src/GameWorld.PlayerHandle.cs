@@ -1,11 +1,5 @@
 using System.Buffers;
-using System.Collections.Concurrent;
-using System.Net.WebSockets;
 using System.Numerics;
-using System.Text.Json;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 using Game.Plugins;
 using Game.Shared;
 

@@ -1,7 +1,6 @@
 using Game.Plugins;
 using Game.Shared;
 using RegionInfo = Game.Shared.RegionInfo;
-using System.Globalization;
 using System.Numerics;
 
 namespace Game.Server;

@@ -1,11 +1,8 @@
 using System.Globalization;
 using System.Numerics;
-using System.Runtime.InteropServices;
 using Game.Plugins;
 using Game.Shared;
 using Microsoft.Extensions.Logging;
-using YamlDotNet.Serialization;
-using YamlDotNet.Serialization.NamingConventions;
 
 namespace Game.Server;
 
