@@ -641,7 +641,7 @@ public sealed partial class GameWorld
         _nextFlow = now + 0.5;
 
         // Lakes fill from below and from the sky.
-        if (!FillsExt.IsEmpty(Gen.Fills))
+        if (!Gen.Fills.IsEmpty())
             foreach ((long id, float fill) in Gen.Fills.ToList())
             {
                 float rise = MathF.Max(0, FlowRules.LakeSpring);
